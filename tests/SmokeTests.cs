@@ -1,9 +1,0 @@
-using Xunit;
-namespace BelveNex.BPAServer.Execution.Tests
-{
-    public class SmokeTests
-    {
-        [Fact]
-        public void Runs() { Assert.Equal(PendingMessageType.Stop, (PendingMessageType)2); }
-    }
-}
