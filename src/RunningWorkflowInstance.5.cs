@@ -45,7 +45,7 @@ namespace BelveNex.BPAServer.Execution {
 						return returnValue;
 					}
 
-					if (rwfi.ConstructType == WorkFlow.ConstructType.WORKFLOW) rwfi.Output = Result.ResultData;
+					if (rwfi.ConstructType == WorkFlow::ConstructType.WORKFLOW) rwfi.Output = Result.ResultData;
 
 					// A step with this status marker only records its raw result under its item ID
 					// for a pending agent metric query and returns. It does not follow links,
@@ -71,74 +71,74 @@ namespace BelveNex.BPAServer.Execution {
 
 					switch (workflowItem.ConstructType) {
 					
-						case WorkFlow.ConstructType.TRIGGER:
-							if (Result.Result == WorkFlow.AutomationObjectRunResultType.FAILED) {
+						case WorkFlow::ConstructType.TRIGGER:
+							if (Result.Result == WorkFlow::AutomationObjectRunResultType.FAILED) {
 								if (!properties.TriggerEvaluationFailure) {
 									rwfi.IgnoredErrors.Add(Result.Text);
-									resultType = WorkFlow.AutomationObjectRunResultType.DONE;
+									resultType = WorkFlow::AutomationObjectRunResultType.DONE;
 								}
-								else resultType = WorkFlow.AutomationObjectRunResultType.FAILED;
+								else resultType = WorkFlow::AutomationObjectRunResultType.FAILED;
 							}
-							if (Result.Result == WorkFlow.AutomationObjectRunResultType.STOPPED) {
+							if (Result.Result == WorkFlow::AutomationObjectRunResultType.STOPPED) {
 								if (!properties.TriggerStopped) {
 									rwfi.IgnoredErrors.Add(ResourceStrings.RunningWorkflowInstanceStrings.ConditionEvaluationStopped);
-									resultType = WorkFlow.AutomationObjectRunResultType.DONE;
+									resultType = WorkFlow::AutomationObjectRunResultType.DONE;
 								}
-								else resultType = WorkFlow.AutomationObjectRunResultType.FAILED;
+								else resultType = WorkFlow::AutomationObjectRunResultType.FAILED;
 							}
-							if (Result.Result == WorkFlow.AutomationObjectRunResultType.TIMEDOUT) {
+							if (Result.Result == WorkFlow::AutomationObjectRunResultType.TIMEDOUT) {
 								if (!properties.TriggerTimedOut) {
 									rwfi.IgnoredErrors.Add(ResourceStrings.RunningWorkflowInstanceStrings.ConditionEvaluationTimedOut);
-									resultType = WorkFlow.AutomationObjectRunResultType.DONE;
+									resultType = WorkFlow::AutomationObjectRunResultType.DONE;
 								}
-								else resultType = WorkFlow.AutomationObjectRunResultType.FAILED;
+								else resultType = WorkFlow::AutomationObjectRunResultType.FAILED;
 							}
-							if (Result.Result == WorkFlow.AutomationObjectRunResultType.END_TASK_EARLY) {
-								resultType = WorkFlow.AutomationObjectRunResultType.END_TASK_EARLY;
+							if (Result.Result == WorkFlow::AutomationObjectRunResultType.END_TASK_EARLY) {
+								resultType = WorkFlow::AutomationObjectRunResultType.END_TASK_EARLY;
 							}
 							break;
-						case WorkFlow.ConstructType.TASK:
-						case WorkFlow.ConstructType.BEGIN:
-						case WorkFlow.ConstructType.WORKFLOW:
-							if (Result.Result == WorkFlow.AutomationObjectRunResultType.FAILED) {
+						case WorkFlow::ConstructType.TASK:
+						case WorkFlow::ConstructType.BEGIN:
+						case WorkFlow::ConstructType.WORKFLOW:
+							if (Result.Result == WorkFlow::AutomationObjectRunResultType.FAILED) {
 								if (!properties.TaskRuntimeFailure) {
 									rwfi.IgnoredErrors.Add(ResourceStrings.RunningWorkflowInstanceStrings.ExecutionFailed);
-									resultType = WorkFlow.AutomationObjectRunResultType.DONE;
+									resultType = WorkFlow::AutomationObjectRunResultType.DONE;
 								}
-								else resultType = WorkFlow.AutomationObjectRunResultType.FAILED;
+								else resultType = WorkFlow::AutomationObjectRunResultType.FAILED;
 							}
-							if (Result.Result == WorkFlow.AutomationObjectRunResultType.ABORTED) {
+							if (Result.Result == WorkFlow::AutomationObjectRunResultType.ABORTED) {
 								if (!properties.TaskAborted) {
 									rwfi.IgnoredErrors.Add(ResourceStrings.RunningWorkflowInstanceStrings.ExecutionAborted);
-									resultType = WorkFlow.AutomationObjectRunResultType.DONE;
+									resultType = WorkFlow::AutomationObjectRunResultType.DONE;
 								}
-								else resultType = WorkFlow.AutomationObjectRunResultType.FAILED;
+								else resultType = WorkFlow::AutomationObjectRunResultType.FAILED;
 							}
-							if (Result.Result == WorkFlow.AutomationObjectRunResultType.STOPPED) {
+							if (Result.Result == WorkFlow::AutomationObjectRunResultType.STOPPED) {
 								if (!properties.TaskStopped) {
 									rwfi.IgnoredErrors.Add(ResourceStrings.RunningWorkflowInstanceStrings.ExecutionStopped);
-									resultType = WorkFlow.AutomationObjectRunResultType.DONE;
+									resultType = WorkFlow::AutomationObjectRunResultType.DONE;
 								}
-								else resultType = WorkFlow.AutomationObjectRunResultType.FAILED;
+								else resultType = WorkFlow::AutomationObjectRunResultType.FAILED;
 							}
-							if (Result.Result == WorkFlow.AutomationObjectRunResultType.TIMEDOUT) {
+							if (Result.Result == WorkFlow::AutomationObjectRunResultType.TIMEDOUT) {
 								if (!properties.TaskTimedOut) {
 									rwfi.IgnoredErrors.Add(ResourceStrings.RunningWorkflowInstanceStrings.ExecutionTimedOut);
-									resultType = WorkFlow.AutomationObjectRunResultType.DONE;
+									resultType = WorkFlow::AutomationObjectRunResultType.DONE;
 								}
-								else resultType = WorkFlow.AutomationObjectRunResultType.FAILED;
+								else resultType = WorkFlow::AutomationObjectRunResultType.FAILED;
 							}
-							if (Result.Result == WorkFlow.AutomationObjectRunResultType.END_TASK) {
-								resultType = WorkFlow.AutomationObjectRunResultType.FAILED;
+							if (Result.Result == WorkFlow::AutomationObjectRunResultType.END_TASK) {
+								resultType = WorkFlow::AutomationObjectRunResultType.FAILED;
 							}
-							if (Result.Result == WorkFlow.AutomationObjectRunResultType.END_TASK_EARLY) {
-								resultType = WorkFlow.AutomationObjectRunResultType.END_TASK_EARLY;
+							if (Result.Result == WorkFlow::AutomationObjectRunResultType.END_TASK_EARLY) {
+								resultType = WorkFlow::AutomationObjectRunResultType.END_TASK_EARLY;
 							}
-							if (Result.Result == WorkFlow.AutomationObjectRunResultType.END_TASK_INDICATE_FAILURE) {
-								resultType = WorkFlow.AutomationObjectRunResultType.END_TASK_INDICATE_FAILURE;
+							if (Result.Result == WorkFlow::AutomationObjectRunResultType.END_TASK_INDICATE_FAILURE) {
+								resultType = WorkFlow::AutomationObjectRunResultType.END_TASK_INDICATE_FAILURE;
 							}
-							if (Result.Result == WorkFlow.AutomationObjectRunResultType.FAILED_TO_START) {
-								resultType = WorkFlow.AutomationObjectRunResultType.FAILED_TO_START;
+							if (Result.Result == WorkFlow::AutomationObjectRunResultType.FAILED_TO_START) {
+								resultType = WorkFlow::AutomationObjectRunResultType.FAILED_TO_START;
 							}
 							break;
 						default:
@@ -148,21 +148,21 @@ namespace BelveNex.BPAServer.Execution {
 					// For this exact failure text, the instance status is written as DONE.
 					// resultType keeps its value, so the links and failure handling below are not
 					// affected.
-					if (setResult == WorkFlow.AutomationObjectRunResultType.FAILED && Result.Text == @"01191980")
-						UpdateWorkFlowItemInstanceStatusByResult(WorkflowItemInstanceID, WorkFlow.AutomationObjectRunResultType.DONE, Result.Text);
+					if (setResult == WorkFlow::AutomationObjectRunResultType.FAILED && Result.Text == @"01191980")
+						UpdateWorkFlowItemInstanceStatusByResult(WorkflowItemInstanceID, WorkFlow::AutomationObjectRunResultType.DONE, Result.Text);
 					else UpdateWorkFlowItemInstanceStatusByResult(WorkflowItemInstanceID, resultType, Result.Text);
 
 					// This runs after the status update, so the stored status stays
 					// FAILED_TO_START while link choice uses the resolved did-not-run status.
-					if (Result.Result == WorkFlow.AutomationObjectRunResultType.FAILED_TO_START) {
+					if (Result.Result == WorkFlow::AutomationObjectRunResultType.FAILED_TO_START) {
 						resultType = TaskManager.ResolveDidNotRunStatus(Result.Text);
 					}
 
 					RemoveRunningWorkflowItemInstance(WorkflowItemInstanceID);
 
 					//ok
-					if (resultType == WorkFlow.AutomationObjectRunResultType.FAILED) {
-						if (properties.OnBeforeErrorAction == WorkFlow.OnErrorActions.BEFORERETRY_TASK) {
+					if (resultType == WorkFlow::AutomationObjectRunResultType.FAILED) {
+						if (properties.OnBeforeErrorAction == WorkFlow::OnErrorActions.BEFORERETRY_TASK) {
 							//get retry varibales
 							bool shouldRetry = false;
 							if (rwfi.PotentialErrors != null && rwfi.PotentialErrors.Count > 0) {
@@ -176,8 +176,8 @@ namespace BelveNex.BPAServer.Execution {
 							// END_TASK and FAILED_TO_START become FAILED only for task-like steps,
 							// so they are retried here as well as agent failure or agent offline.
 							// Any other failure is not retried.
-							if (setResult == WorkFlow.AutomationObjectRunResultType.END_TASK) shouldRetry = true;
-							if (setResult == WorkFlow.AutomationObjectRunResultType.FAILED_TO_START) shouldRetry = true;
+							if (setResult == WorkFlow::AutomationObjectRunResultType.END_TASK) shouldRetry = true;
+							if (setResult == WorkFlow::AutomationObjectRunResultType.FAILED_TO_START) shouldRetry = true;
 
 							if (shouldRetry) {
 
@@ -214,7 +214,7 @@ namespace BelveNex.BPAServer.Execution {
 
 									WorkFlowItemConstruct rti = null;
 
-									if (rwfi.ConstructType == WorkFlow.ConstructType.TRIGGER) {
+									if (rwfi.ConstructType == WorkFlow::ConstructType.TRIGGER) {
 
 										//triggers take trigger construct
 										rti = new WorkFlowTriggerConstruct { TriggerType = ((WorkFlowTriggerConstruct)workflowItem).TriggerType };
@@ -292,7 +292,7 @@ namespace BelveNex.BPAServer.Execution {
 
 								if (adgi.WorkflowItemInstanceIDToAgentID.ContainsKey(tID)) {
 									didRun = true;
-									Dictionary<string, WorkFlow.AutomationObjectRunResultType> runResults = adgi.WorkflowItemInstanceIDToRunResult;
+									Dictionary<string, WorkFlow::AutomationObjectRunResultType> runResults = adgi.WorkflowItemInstanceIDToRunResult;
 
 									// The slot is updated only if it already exists. An instance
 									// the group did not register leaves the tally as it is.
@@ -302,20 +302,20 @@ namespace BelveNex.BPAServer.Execution {
 										runResults.Add(tID, setResult);
 									}
 
-									foreach (WorkFlow.AutomationObjectRunResultType i in runResults.Values)
-										if (i == WorkFlow.AutomationObjectRunResultType.UNKNOWN) done = false;
+									foreach (WorkFlow::AutomationObjectRunResultType i in runResults.Values)
+										if (i == WorkFlow::AutomationObjectRunResultType.UNKNOWN) done = false;
 
 									// UNKNOWN marks an agent that has not reported yet. The group
 									// result is decided only after every slot is filled.
 									if (!done) return 1;
 
-									WorkFlow.AutomationObjectRunResultType finalResult = WorkFlow.AutomationObjectRunResultType.DONE;
+									WorkFlow::AutomationObjectRunResultType finalResult = WorkFlow::AutomationObjectRunResultType.DONE;
 
-									if (properties.DistributionType == WorkFlow.AgentDistributionTypes.Subset) {
+									if (properties.DistributionType == WorkFlow::AgentDistributionTypes.Subset) {
 										int count = 0;
 
-										foreach (WorkFlow.AutomationObjectRunResultType result in runResults.Values)
-											if (result == WorkFlow.AutomationObjectRunResultType.DONE) count++;
+										foreach (WorkFlow::AutomationObjectRunResultType result in runResults.Values)
+											if (result == WorkFlow::AutomationObjectRunResultType.DONE) count++;
 
 										// In Subset and PolicySubset modes, if no agent has
 										// succeeded and some agents have not been tried yet, the
@@ -333,11 +333,11 @@ namespace BelveNex.BPAServer.Execution {
 										}
 
 									}
-									else if (properties.DistributionType == WorkFlow.AgentDistributionTypes.PolicySubset) {
+									else if (properties.DistributionType == WorkFlow::AgentDistributionTypes.PolicySubset) {
 										int count = 0;
 
-										foreach (WorkFlow.AutomationObjectRunResultType result in runResults.Values)
-											if (result == WorkFlow.AutomationObjectRunResultType.DONE) count++;
+										foreach (WorkFlow::AutomationObjectRunResultType result in runResults.Values)
+											if (result == WorkFlow::AutomationObjectRunResultType.DONE) count++;
 
 										if (count < 1) {
 
@@ -355,26 +355,26 @@ namespace BelveNex.BPAServer.Execution {
 											case SubsetErrorCauses.SubsetHasErrors:
 												int againCount = 0;
 
-												foreach (WorkFlow.AutomationObjectRunResultType result in runResults.Values)
-													if (result != WorkFlow.AutomationObjectRunResultType.DONE) againCount++;
+												foreach (WorkFlow::AutomationObjectRunResultType result in runResults.Values)
+													if (result != WorkFlow::AutomationObjectRunResultType.DONE) againCount++;
 
-												if (againCount >= 1) finalResult = WorkFlow.AutomationObjectRunResultType.FAILED;
+												if (againCount >= 1) finalResult = WorkFlow::AutomationObjectRunResultType.FAILED;
 												break;
 											case SubsetErrorCauses.SubsetErrorsCount:
 
 												int count = 0;
 
-												foreach (WorkFlow.AutomationObjectRunResultType result in runResults.Values)
-													if (result != WorkFlow.AutomationObjectRunResultType.DONE) count++;
+												foreach (WorkFlow::AutomationObjectRunResultType result in runResults.Values)
+													if (result != WorkFlow::AutomationObjectRunResultType.DONE) count++;
 
-												if (count >= properties.ErrorsCount) finalResult = WorkFlow.AutomationObjectRunResultType.FAILED;
+												if (count >= properties.ErrorsCount) finalResult = WorkFlow::AutomationObjectRunResultType.FAILED;
 												break;
 
 											case SubsetErrorCauses.SubsetErrorsPercentage:
 
 												int percentErrorCount = 0;
 
-												foreach (WorkFlow.AutomationObjectRunResultType result in runResults.Values)
+												foreach (WorkFlow::AutomationObjectRunResultType result in runResults.Values)
 													if (result != AutomationObjectRunResultType.DONE) percentErrorCount++;
 
 												// Example: 2 errors out of 5 results gives 0.4. With
@@ -384,11 +384,11 @@ namespace BelveNex.BPAServer.Execution {
 												float errorPercentage = (float)percentErrorCount / (float)runResults.Values.Count;
 												float requestedPercentage = properties.ErrorsPercentage / 100f;
 
-												if (errorPercentage >= requestedPercentage) finalResult = WorkFlow.AutomationObjectRunResultType.FAILED;
+												if (errorPercentage >= requestedPercentage) finalResult = WorkFlow::AutomationObjectRunResultType.FAILED;
 
 												break;
 											case SubsetErrorCauses.SubsetAlwaysSucceeds:
-												finalResult = WorkFlow.AutomationObjectRunResultType.DONE;
+												finalResult = WorkFlow::AutomationObjectRunResultType.DONE;
 												break;
 										}
 									}
@@ -411,7 +411,7 @@ namespace BelveNex.BPAServer.Execution {
 						}
 					}
 
-					if (rwfi.ConstructType == WorkFlow.ConstructType.TRIGGER) {
+					if (rwfi.ConstructType == WorkFlow::ConstructType.TRIGGER) {
 
 						// A trigger reports the agent it was evaluated on. Later steps that follow
 						// inline conditions run on that agent.
@@ -424,14 +424,14 @@ namespace BelveNex.BPAServer.Execution {
 							string baseAgentID = workflowItem.AgentID;
 
 							switch (properties.DistributionType) {
-								case WorkFlow.AgentDistributionTypes.Automatic:
-								case WorkFlow.AgentDistributionTypes.All:
+								case WorkFlow::AgentDistributionTypes.Automatic:
+								case WorkFlow::AgentDistributionTypes.All:
 									rwfi.PreviousExecutionAgentID = GetIDOfAgentGroupPrimaryAgent(baseAgentID, rwfi.LastInlineConditionAgentID, rwfi.PreviousExecutionAgentID);
 									break;
-								case WorkFlow.AgentDistributionTypes.Subset:
-								case WorkFlow.AgentDistributionTypes.RoundRobin:
-								case WorkFlow.AgentDistributionTypes.Random:
-								case WorkFlow.AgentDistributionTypes.PolicySubset:
+								case WorkFlow::AgentDistributionTypes.Subset:
+								case WorkFlow::AgentDistributionTypes.RoundRobin:
+								case WorkFlow::AgentDistributionTypes.Random:
+								case WorkFlow::AgentDistributionTypes.PolicySubset:
 									rwfi.PreviousExecutionAgentID = rwfi.AgentID;
 									break;
 								default:
@@ -451,9 +451,9 @@ namespace BelveNex.BPAServer.Execution {
 						m_BranchCount--;
 					}
 
-					if (rwfi.ConstructType == WorkFlow.ConstructType.ENDTASK) {
+					if (rwfi.ConstructType == WorkFlow::ConstructType.ENDTASK) {
 
-						Dictionary<string, WorkFlow.AutomationObjectRunResultType> mylist = m_WaitLists[rwfi.RunningWorkFlowItemID];
+						Dictionary<string, WorkFlow::AutomationObjectRunResultType> mylist = m_WaitLists[rwfi.RunningWorkFlowItemID];
 						// An end step reached by several waiting branches closes all of them.
 						// Example: a wait list with 3 sources lowers the count by 2 more, for 3 in
 						// total.
@@ -462,7 +462,7 @@ namespace BelveNex.BPAServer.Execution {
 					// If this was a group item check if we should fail or not
 					if (!didRun || (didRun && done)) {
 						
-						if (resultType == WorkFlow.AutomationObjectRunResultType.FAILED || resultType == WorkFlow.AutomationObjectRunResultType.FAILED_TO_START) {
+						if (resultType == WorkFlow::AutomationObjectRunResultType.FAILED || resultType == WorkFlow::AutomationObjectRunResultType.FAILED_TO_START) {
 							// ErrorOnUnhandledFailure is read into ignoreError. When it is set,
 							// this step is handled further down, where the workflow fails only if
 							// no link handles the failure.
@@ -475,7 +475,7 @@ namespace BelveNex.BPAServer.Execution {
 					if (!didRun || (didRun && done)) {
 
 						//timeout the workflow if needed
-						if (m_Status == WorkFlow.WorkFlowItemExecutionStatus.TIMING_OUT) {
+						if (m_Status == WorkFlow::WorkFlowItemExecutionStatus.TIMING_OUT) {
 							//lets make sure this happens
 
 							if (m_BranchCount <= 0) {
@@ -489,22 +489,22 @@ namespace BelveNex.BPAServer.Execution {
 						}
 
 						//otherwise continue
-						else if (setResult == WorkFlow.AutomationObjectRunResultType.ENDWORKFLOW_BREAKLOOP) {
+						else if (setResult == WorkFlow::AutomationObjectRunResultType.ENDWORKFLOW_BREAKLOOP) {
 							PerformWorkFlowErrorNotification(rwfi, Result);
 							EndWorkFlow(AutomationObjectRunResultType.FAILED, Result.Text);
 						}
-						else if (resultType == WorkFlow.AutomationObjectRunResultType.DONE || (ignoreError && resultType == WorkFlow.AutomationObjectRunResultType.FAILED) || (!ignoreError && resultType == WorkFlow.AutomationObjectRunResultType.FAILED && properties.OnBeforeErrorAction == WorkFlow.OnErrorActions.BEFORERETRY_TASK) || (!ignoreError && resultType == WorkFlow.AutomationObjectRunResultType.FAILED && properties.OnErrorAction == WorkFlow.OnErrorActions.STOP_TASK) || (!ignoreError && resultType == WorkFlow.AutomationObjectRunResultType.FAILED && properties.OnErrorAction == WorkFlow.OnErrorActions.KILL_TASK)) {
+						else if (resultType == WorkFlow::AutomationObjectRunResultType.DONE || (ignoreError && resultType == WorkFlow::AutomationObjectRunResultType.FAILED) || (!ignoreError && resultType == WorkFlow::AutomationObjectRunResultType.FAILED && properties.OnBeforeErrorAction == WorkFlow::OnErrorActions.BEFORERETRY_TASK) || (!ignoreError && resultType == WorkFlow::AutomationObjectRunResultType.FAILED && properties.OnErrorAction == WorkFlow::OnErrorActions.STOP_TASK) || (!ignoreError && resultType == WorkFlow::AutomationObjectRunResultType.FAILED && properties.OnErrorAction == WorkFlow::OnErrorActions.KILL_TASK)) {
 
-							if ((!ignoreError && resultType == WorkFlow.AutomationObjectRunResultType.FAILED && properties.OnErrorAction == WorkFlow.OnErrorActions.KILL_TASK)) {
+							if ((!ignoreError && resultType == WorkFlow::AutomationObjectRunResultType.FAILED && properties.OnErrorAction == WorkFlow::OnErrorActions.KILL_TASK)) {
 								KillAllRunningWorkFlowItemInstances();
 							}
 
 							//check the workflow status.
 							//you can not begin a new branch if the workflow is paused, pausing or any timing out status
 
-							if (m_Status != WorkFlow.WorkFlowItemExecutionStatus.PAUSED && m_Status != WorkFlow.WorkFlowItemExecutionStatus.TIMING_OUT) {
+							if (m_Status != WorkFlow::WorkFlowItemExecutionStatus.PAUSED && m_Status != WorkFlow::WorkFlowItemExecutionStatus.TIMING_OUT) {
 								if (!didRun || (didRun && done)) {
-									List<WorkFlow.WorkFlowLinkConstruct> links = null;
+									List<WorkFlow::WorkFlowLinkConstruct> links = null;
 
 									// If the item also appears among the triggers, the trigger
 									// links take precedence.
@@ -517,10 +517,10 @@ namespace BelveNex.BPAServer.Execution {
 										// ignored error follows the success links. setResult is
 										// restored after the loop.
 										Result.Result = resultType;
-										foreach (WorkFlow.WorkFlowLinkConstruct myLink in links) {
+										foreach (WorkFlow::WorkFlowLinkConstruct myLink in links) {
 											bool isLinkOK = false;
 											switch (workflowItem.ConstructType) {
-												case WorkFlow.ConstructType.BEGINLOOP://SETUP
+												case WorkFlow::ConstructType.BEGINLOOP://SETUP
 
 													switch (myLink.LinkType) {
 
@@ -566,10 +566,10 @@ namespace BelveNex.BPAServer.Execution {
 										// If a loop step returned neither TRUE nor FALSE and no
 										// link matched, the ONEVENT links on the argument result
 										// are followed.
-										if (rwfi.ConstructType == WorkFlow.ConstructType.BEGINLOOP && localWorkflowItemsToRun.Count == 0) {//AFTER none of the links do
+										if (rwfi.ConstructType == WorkFlow::ConstructType.BEGINLOOP && localWorkflowItemsToRun.Count == 0) {//AFTER none of the links do
 
 											//check for all link
-											foreach (WorkFlow.WorkFlowLinkConstruct myLink in links) {
+											foreach (WorkFlow::WorkFlowLinkConstruct myLink in links) {
 												if (myLink.LinkType == LinkType.ONEVENT && myLink.ResultType == ResultType.ARGUMENT && Result.ResultData.ToUpper() != "TRUE" && Result.ResultData.ToUpper() != "FALSE") {
 													if (!String.IsNullOrEmpty(myLink.DestinationID)) {
 														if (m_WorkFlow.ItemIDToItem.ContainsKey(myLink.DestinationID)) {
@@ -592,7 +592,7 @@ namespace BelveNex.BPAServer.Execution {
 								}
 
 								foreach (string key in m_WaitLists.Keys) {
-									Dictionary<string, WorkFlow.AutomationObjectRunResultType> ls = m_WaitLists[key];
+									Dictionary<string, WorkFlow::AutomationObjectRunResultType> ls = m_WaitLists[key];
 
 									if (ls.ContainsKey(rwfi.RunningWorkFlowItemID)) {
 										string waitDestinationID = key;
@@ -600,7 +600,7 @@ namespace BelveNex.BPAServer.Execution {
 										if (!didRun || (didRun && done)) {
 											bool found = false;
 
-											foreach (WorkFlow.WorkFlowItemConstruct ci in localWorkflowItemsToRun)
+											foreach (WorkFlow::WorkFlowItemConstruct ci in localWorkflowItemsToRun)
 												if (ci.ID == waitDestinationID)
 													found = true;
 
@@ -610,11 +610,11 @@ namespace BelveNex.BPAServer.Execution {
 											// that every source has reported.
 											ls.Remove(rwfi.RunningWorkFlowItemID);
 											if (found) {
-												ls.Add(rwfi.RunningWorkFlowItemID, WorkFlow.AutomationObjectRunResultType.DONE);
+												ls.Add(rwfi.RunningWorkFlowItemID, WorkFlow::AutomationObjectRunResultType.DONE);
 											}
 											else {
 												//force a not run
-												ls.Add(rwfi.RunningWorkFlowItemID, WorkFlow.AutomationObjectRunResultType.FAILED);
+												ls.Add(rwfi.RunningWorkFlowItemID, WorkFlow::AutomationObjectRunResultType.FAILED);
 
 												WorkFlowItemConstruct failedItem = GetWorkflowItemByID(waitDestinationID);
 												localWorkflowItemsToRun.Add(failedItem);
@@ -627,19 +627,19 @@ namespace BelveNex.BPAServer.Execution {
 								if (ignoreError) {
 									// With ignoreError set, a failure that has no link to handle
 									// it applies the fail-workflow and error actions here.
-									if (resultType == WorkFlow.AutomationObjectRunResultType.FAILED || resultType == WorkFlow.AutomationObjectRunResultType.FAILED_TO_START)
+									if (resultType == WorkFlow::AutomationObjectRunResultType.FAILED || resultType == WorkFlow::AutomationObjectRunResultType.FAILED_TO_START)
 										if (localWorkflowItemsToRun.Count == 0) {
 											if (properties.FailWorkflow) {
 												m_WorkflowFailed = true;
 											}
-											if (properties.OnErrorAction == WorkFlow.OnErrorActions.KILL_TASK) KillAllRunningWorkFlowItemInstances();
-											else if (properties.OnErrorAction == WorkFlow.OnErrorActions.STOP_WORKFLOW) StopAllRunningWorkFlowItemInstances();
+											if (properties.OnErrorAction == WorkFlow::OnErrorActions.KILL_TASK) KillAllRunningWorkFlowItemInstances();
+											else if (properties.OnErrorAction == WorkFlow::OnErrorActions.STOP_WORKFLOW) StopAllRunningWorkFlowItemInstances();
 										}
 								}
 
 
 
-								foreach (WorkFlow.WorkFlowItemConstruct i in localWorkflowItemsToRun) {
+								foreach (WorkFlow::WorkFlowItemConstruct i in localWorkflowItemsToRun) {
 									// When single-stepping this item, a breakpoint is queued on
 									// each next item before it starts.
 									if (m_ListOfSteppedWorkflowItemIDs.Contains(workflowItem.ID)) {
@@ -679,7 +679,7 @@ namespace BelveNex.BPAServer.Execution {
 
 							}
 
-							if (m_Status == WorkFlow.WorkFlowItemExecutionStatus.PAUSED) {
+							if (m_Status == WorkFlow::WorkFlowItemExecutionStatus.PAUSED) {
 								//lets make sure this happens
 
 								if (m_BranchCount <= 0) {
@@ -704,7 +704,7 @@ namespace BelveNex.BPAServer.Execution {
 							}
 
 						}
-						else if (resultType == WorkFlow.AutomationObjectRunResultType.FAILED && !ignoreError && properties.OnErrorAction == WorkFlow.OnErrorActions.STOP_WORKFLOW) {
+						else if (resultType == WorkFlow::AutomationObjectRunResultType.FAILED && !ignoreError && properties.OnErrorAction == WorkFlow::OnErrorActions.STOP_WORKFLOW) {
 							// STOP_WORKFLOW stops every running instance and ends the workflow at
 							// once. The result is FAILED only if an earlier step set
 							// m_WorkflowFailed.
@@ -718,7 +718,7 @@ namespace BelveNex.BPAServer.Execution {
 								EndWorkFlow(AutomationObjectRunResultType.DONE);
 							}
 						}
-						else if (resultType == WorkFlow.AutomationObjectRunResultType.FAILED && !ignoreError && properties.OnErrorAction == WorkFlow.OnErrorActions.IGNORE_TASK) {
+						else if (resultType == WorkFlow::AutomationObjectRunResultType.FAILED && !ignoreError && properties.OnErrorAction == WorkFlow::OnErrorActions.IGNORE_TASK) {
 							if (returnValue == 0 && m_RunningWorkFlowItems.Count == 0 && m_BranchCount <= 0) {
 								if (m_WorkflowFailed) {
 									PerformWorkFlowErrorNotification(rwfi, Result);
