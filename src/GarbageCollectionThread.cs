@@ -1,9 +1,7 @@
 using System;
 using System.Threading;
 using BelveNex.Utilities.v11;
-using BelveNex.BPAServer;
 using BelveNex.Constructs.v11;
-using BelveNex.Communications.Messages.v11;
 using System.Diagnostics;
 
 namespace BelveNex.BPAServer.Execution

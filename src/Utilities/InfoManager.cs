@@ -3,6 +3,7 @@ using System.Data.SqlTypes;
 using System.IO;
 using System.Reflection;
 using System.Xml;
+using BelveNex.Constructs.v11;
 
 namespace BelveNex.Utilities.v11
 {
@@ -20,16 +21,20 @@ namespace BelveNex.Utilities.v11
         public const string HOLIDAY_FILENAME = "Holidays.xml";
 
         /// <summary>
-        /// The virtual agents that the server resolves itself: default, triggered, condition, previous
-        /// and all connected agents.
+        /// The virtual agents that the server resolves itself: default (workflow), triggered, condition,
+        /// previous and all connected agents, and the built-in agents that run on the server.
         /// </summary>
         private static readonly string[] SYSTEM_AGENT_IDS = new string[]
         {
-            "{CC3AD52F-C1DC-4d24-B6BE-32467159C86C}",
+            WorkFlowAgentConstruct._ID,
             "{C1E0C335-CF54-42f0-AA90-BB2854E37E8A}",
             "{2C046FDD-97A9-4a79-B34F-0C7A97E9CE69}",
             "{AC557F76-ABFF-4860-9ED4-259CC8758C76}",
             "{EEF25965-316C-4a47-98F7-8D113F76333D}",
+            TempBuiltInScriptAgentConstruct._ID,
+            BPAMoveFilesAgentConstruct._ID,
+            BPALogInOutAgentConstruct._ID,
+            BPASelfProcessFileShrinkAgentConstruct._ID,
         };
         #endregion
 
