@@ -2,8 +2,6 @@ using System.Collections.Generic;
 
 using BelveNex.BPAServer.DataManager.v11;
 using BelveNex.Constructs.v11;
-using BelveNex.Triggers.Runtime;
-using BelveNex.Triggers.Stock.Runtime;
 
 namespace BelveNex.BPAServer.Execution
 {

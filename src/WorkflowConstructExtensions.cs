@@ -1,28 +1,8 @@
-using BelveNex.BPAServer.Agents;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BelveNex.BPAServer.Constructs;
-using BelveNex.BPAServer.DataManager;
-using BelveNex.BPAServer.Messages;
-using BelveNex.BPAServer.Messages.Files;
-using BelveNex.BPAServer.Messages.Mail;
-using BelveNex.BPAServer.Messages.Process;
-using BelveNex.BPAServer.Messages.Receive;
-using BelveNex.BPAServer.Messages.Send;
-using BelveNex.BPAServer.Messages.Port;
-using BelveNex.BPAServer.Messages.SQL;
-using BelveNex.BPAServer.Messages.Transport;
-using BelveNex.BPAServer.Resources;
-using BelveNex.BPAServer.Utilities;
 using BelveNex.BPAServer.Execution;
-using BelveNex.BPAServer.DataManager.Queries;
 using BelveNex.Constructs.v11;
-using BelveNex.Messages.Schedule;
-using BelveNex.Communications.CredentialBroker;
-using BelveNex.BPAServer.Beta.Functions;
-using BelveNex.BPAServer.Beta.Run_Functions;
-using BelveNex.Communications.Server.Transports.EmailTransport;
 
 namespace BelveNex.BPAServer.Execution
 {
