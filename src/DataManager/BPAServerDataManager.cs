@@ -198,7 +198,8 @@ namespace BelveNex.BPAServer.DataManager.v11
 
         public ConstructCollection GetConstructsModifiedSinceReference(ConstructType Type, DateTime Reference)
         {
-            return Query(Type, "\"LastModifiedOn\" > @p0", Reference);
+            // Stores may keep whole seconds only, so the reference's own second is included.
+            return Query(Type, "\"LastModifiedOn\" >= @p0", Reference.AddTicks(-(Reference.Ticks % TimeSpan.TicksPerSecond)));
         }
 
         public ConstructCollection GetConstructsWithWhereClause(ConstructType Type, string WhereClause)

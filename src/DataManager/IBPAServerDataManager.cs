@@ -91,7 +91,7 @@ namespace BelveNex.BPAServer.DataManager.v11
         ConstructCollection GetConstructInfosByParentID(ConstructType Type, string ParentID);
 
         /// <summary>
-        /// Constructs of the type whose LastModifiedOn (UTC) is later than Reference.
+        /// Constructs of the type whose LastModifiedOn (UTC) is not before the second of Reference.
         /// </summary>
         ConstructCollection GetConstructsModifiedSinceReference(ConstructType Type, DateTime Reference);
 

@@ -1,0 +1,68 @@
+using System.Net;
+using System.Net.Sockets;
+using BelveNex.BPAServer.DataManager.v11;
+using BelveNex.BPAServer.Migration.v11;
+using BelveNex.Constructs.v11;
+using BelveNex.Utilities.Database;
+using Xunit;
+
+namespace BelveNex.BPAServer.Execution.Tests.DataManager
+{
+    public class MigrationManagerTests
+    {
+        [Fact]
+        public void TablesAreCreatedFoundMigratedAndCleared()
+        {
+            using (TestDatabase source = new TestDatabase())
+            using (TestDatabase destination = new TestDatabase())
+            {
+                bool couldConnect = false, tablesExist = true;
+                MigrationManager.QueryDoTablesExist(DataStoreType.MySQL, source.ConnectionString, ref couldConnect, ref tablesExist);
+                Assert.True(couldConnect);
+                Assert.False(tablesExist);
+
+                MigrationManager.CreateDatabaseTables(DataStoreType.MySQL, source.ConnectionString);
+                MigrationManager.QueryDoTablesExist(DataStoreType.MySQL, source.ConnectionString, ref couldConnect, ref tablesExist);
+                Assert.True(tablesExist);
+
+                BPAServerDataManager dataManager = new BPAServerDataManager();
+                dataManager.LoadDataAdapter(DataStoreType.MySQL, source.ConnectionString);
+                dataManager.CreateRecord(new AgentConstruct { Name = "Agent 1" });
+                dataManager.CreateRecord(new BPASystemConstruct { SchemaVersion = "22.1.0.64" });
+
+                new MigrationManager().MigrateFromSourceDatastore11ToDestinationDatastore11(DataStoreType.MySQL, source.ConnectionString, DataStoreType.MySQL, destination.ConnectionString);
+                dataManager.LoadDataAdapter(DataStoreType.MySQL, destination.ConnectionString);
+                Assert.Equal("Agent 1", dataManager.GetAllConstructs(ConstructType.Agent)[0].Name);
+                Assert.Equal("22.1.0.64", dataManager.GetBPASystemConstruct().SchemaVersion);
+
+                MigrationManager.ClearDatabaseTables(DataStoreType.MySQL, destination.ConnectionString);
+                Assert.Empty(dataManager.GetAllConstructs(ConstructType.Agent));
+                Assert.Null(dataManager.GetBPASystemConstruct());
+            }
+        }
+
+        [Fact]
+        public void ConnectionTestFailsForAClosedPort()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+
+            Assert.False(MigrationManager.TestDataStoreConnection(DataStoreType.MySQL, "Host=127.0.0.1;Port=" + port + ";User Id=bpas;Password=bpas;SslMode=None", false));
+            Assert.True(MigrationManager.TestDataStoreConnection(DataStoreType.MySQL, TestDatabase.Server, false));
+        }
+
+        [Fact]
+        public void MySqlSyntaxQuotesIdentifiersWithBackticksAndKeepsLiterals()
+        {
+            Assert.Equal("`StartDateTime` < '2024-01-02 03:04:05' AND `Name` <> 'say \"hi\"'",
+                DatabaseManager.ConvertToMYSQLSyntax("\"StartDateTime\" < '2024-01-02 03:04:05' AND \"Name\" <> 'say \"hi\"'"));
+
+            string create = DatabaseManager.ConvertToMYSQLSyntax(DatabaseManager.GetTableCreationCommands_SQL()["Credentials"]);
+            Assert.StartsWith("CREATE TABLE `Credentials` (`ID` nvarchar(38) NOT NULL PRIMARY KEY", create);
+            Assert.Contains("`Data` LONGTEXT", create);
+            Assert.DoesNotContain("\"", create);
+        }
+    }
+}
