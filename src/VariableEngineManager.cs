@@ -310,6 +310,20 @@ namespace BelveNex.BPAServer.Execution
             return bRetValue;
         }
 
+        /// <summary>
+        /// Gives a workflow item that starts with saved variables (a resumed run) an engine of its
+        /// own, keyed by the item's ID and loaded with them; a previous engine of the item is
+        /// released first.
+        /// </summary>
+        public void CreateWorkflowItemVariableEngine(string WorkflowItemID, string SerializedVariables)
+        {
+            if (String.IsNullOrEmpty(SerializedVariables))
+                return;
+            UninitializeVariableEngine(WorkflowItemID);
+            if (CreateAndInitializeVariableEngine(WorkflowItemID))
+                SetBase64Serialization(WorkflowItemID, SerializedVariables);
+        }
+
         public void UninitializeVariableEngine(string WorkflowInstanceID)
         {
             if (ENABLE_VARENGINE == false)
