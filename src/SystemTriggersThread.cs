@@ -168,6 +168,8 @@ namespace BelveNex.BPAServer.Execution
                     InfoManager.AppendLineToFile(InfoManager.ServerDatabaseFolder + "\\", SCHEDULETHREAD_PROFILING_FILENAME, line, ref m_Profiling_FirstLine, string.Empty);
                 }
 
+                theScheduleInstanceChain.Poll();
+
                 Thread.Sleep(250);
             }
 

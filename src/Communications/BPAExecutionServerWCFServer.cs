@@ -170,6 +170,10 @@ namespace BelveNex.Communications.Server
         {
             Enqueue(Request, theSession);
         }
+        public void UpdateTriggerOnAgentRequestAsync(UpdateTriggerOnAgentRequestMessage Request, BPAExecutionServerSession theSession)
+        {
+            Enqueue(Request, theSession);
+        }
         public void NotifyOfLicenseChangedRequestAsync(NotifyOfLicenseChangedRequestMessage Request, BPAExecutionServerSession theSession)
         {
             Enqueue(Request, theSession);
@@ -269,9 +273,17 @@ namespace BelveNex.Communications.Server
         {
             return ServerImplementor.NotifyOfStepLoggingEventRequest(Request, FindSession(Request));
         }
+        public GetTriggersForAgentResponseMessage GetTriggersForAgentRequest(GetTriggersForAgentRequestMessage Request)
+        {
+            return ServerImplementor.GetTriggersForAgentRequest(Request, FindSession(Request));
+        }
         #endregion
 
         #region IBPAExecutionServerWCFService - Agent Responses
+        public void UpdateTriggerOnAgentResponse(UpdateTriggerOnAgentResponseMessage Response)
+        {
+            ServerImplementor.UpdateTriggerOnAgentResponse(Response, FindSession(Response));
+        }
         public void UpdateAgentPropertiesOnAgentResponse(UpdateAgentPropertiesOnAgentResponseMessage Response)
         {
             ServerImplementor.UpdateAgentPropertiesOnAgentResponse(Response, FindSession(Response));

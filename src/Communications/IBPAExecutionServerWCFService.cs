@@ -34,9 +34,13 @@ namespace BelveNex.Communications.Server
         QueryAgentMessagesResponseMessage QueryAgentMessagesRequest(QueryAgentMessageQueueRequestMessage Request);
         [OperationContract]
         NotifyOfStepLoggingEventResponseMessage NotifyOfStepLoggingEventRequest(NotifyOfStepLoggingEventRequestMessage Request);
+        [OperationContract]
+        GetTriggersForAgentResponseMessage GetTriggersForAgentRequest(GetTriggersForAgentRequestMessage Request);
         #endregion
 
         #region Agent Responses
+        [OperationContract]
+        void UpdateTriggerOnAgentResponse(UpdateTriggerOnAgentResponseMessage Response);
         [OperationContract]
         void UpdateAgentPropertiesOnAgentResponse(UpdateAgentPropertiesOnAgentResponseMessage Response);
         [OperationContract]
