@@ -191,9 +191,6 @@ namespace BelveNex.BPAServer.Execution
             }
         }
 
-        /// <summary>
-        /// Unlike stop, pause and resume only queue the instance; no request event is raised.
-        /// </summary>
         public void PauseProcess(string ProcessInstanceID)
         {
             RunningProcessInstance Instance = null;
@@ -211,6 +208,9 @@ namespace BelveNex.BPAServer.Execution
                     if (!m_ProcessInstancesToPause.Contains(Instance))
                         m_ProcessInstancesToPause.Add(Instance);
                 }
+
+                if (OnSendPauseProcessRequest != null)
+                    OnSendPauseProcessRequest(Instance);
             }
         }
 
@@ -231,6 +231,9 @@ namespace BelveNex.BPAServer.Execution
                     if (!m_ProcessInstancesToResume.Contains(Instance))
                         m_ProcessInstancesToResume.Add(Instance);
                 }
+
+                if (OnSendResumeProcessRequest != null)
+                    OnSendResumeProcessRequest(Instance);
             }
         }
 

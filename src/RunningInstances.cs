@@ -1,9 +1,5 @@
 using System;
-using BelveNex.BPAServer.Constructs;
 
-using BelveNex.BPAServer.Constructs.ProcessResource.Variables;
-using BelveNex.BPAServer.Agents;
-using BelveNex.BPAServer.Utilities;
 
 using BelveNex.Constructs.v11;
 using BelveNex.Utilities.v11;

@@ -12,6 +12,11 @@ namespace BelveNex.BPAServer.Execution
         /// Start a workflow item as a task or on the thread pool, as the settings define.
         /// If neither option is set, run on the current thread
         /// </summary>
+        private void StartWorkFlowItem(WorkFlowItemConstruct WorkFlowItem, string LastInlineConditionAgentID, string PreviousExecutionAgentID)
+        {
+            StartWorkFlowItem(WorkFlowItem, LastInlineConditionAgentID, PreviousExecutionAgentID, string.Empty, false, null, string.Empty);
+        }
+
         private void StartWorkFlowItem(WorkFlowItemConstruct WorkFlowItem, string LastInlineConditionAgentID, string PreviousExecutionAgentID, string SourceWorkflowItemInstanceID, bool Resuming, string SerializedVariables, string RetryInstanceID)
         {
             // The parameters are packed positionally into one list because WaitCallback takes a

@@ -2,14 +2,6 @@ using System;
 using System.Security.Principal;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
-using BelveNex.BPAServer.Common;
-using BelveNex.BPAServer.DataManager.Interface;
-using BelveNex.BPAServer.Migration.Interface;
-using BelveNex.BPAServer.Security;
-using BelveNex.BPAServer.ServerManagement;
-using BelveNex.BPAServer.UILogging;
-using BelveNex.CentralEventManager;
-using BelveNex.Utilities;
 using BelveNex.Utilities.Database;
 
 namespace BelveNex.BPAServer.Execution

@@ -717,13 +717,19 @@ namespace BelveNex.BPAServer.Execution
 		#region Workflow step process methods.
 		/// <summary>
 		/// The ID is recorded as stepped before the resume, so it is already in the list when the
-		/// resumed item runs.
+		/// resumed item runs. Halted instances are keyed by instance ID, so each halted instance of
+		/// the item is resumed.
 		/// </summary>
 		public void StepWorkFlowItem(string WorkflowItemID)
 		{
 			m_ListOfSteppedWorkflowItemIDs.Add(WorkflowItemID);
 
-			ResumeWorkFlowItemInstance(WorkflowItemID);
+			List<string> HaltedInstanceIDs = new List<string>();
+			lock (m_HaltedWorkflowItems)
+				foreach (KeyValuePair<string, List<object>> Halted in m_HaltedWorkflowItems)
+					if (((WorkFlowItemConstruct)Halted.Value[0]).ID == WorkflowItemID) HaltedInstanceIDs.Add(Halted.Key);
+			foreach (string HaltedInstanceID in HaltedInstanceIDs)
+				ResumeWorkFlowItemInstance(HaltedInstanceID);
 		}
 		#endregion
 

@@ -836,18 +836,12 @@ namespace BelveNex.BPAServer.Execution
 					status = WorkFlowItemExecutionStatus.Success;
 					break;
 
-				case AutomationObjectRunResultType.Exception:
-				// Exception and Failure both map to Failure, while Error keeps its own status.
 				case AutomationObjectRunResultType.Failure:
 					status = WorkFlowItemExecutionStatus.Failure;
 					break;
 
 				case AutomationObjectRunResultType.Error:
 					status = WorkFlowItemExecutionStatus.Error;
-					break;
-
-				case AutomationObjectRunResultType.Completed:
-					status = WorkFlowItemExecutionStatus.Completed;
 					break;
 
 				case AutomationObjectRunResultType.Stopped:

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using BelveNex.BPAServer;
 using BelveNex.BPAServer.Execution.ResourceStrings;
 using BelveNex.Constructs.v11;
 using BelveNex.Utilities.v11;
@@ -797,7 +796,7 @@ namespace BelveNex.BPAServer.Execution
 								// A trigger item expands into every item it triggers, and all of
 								// them share the starting item's serialized variables.
 								// Dictionary.Add throws if the same item ID comes up twice.
-								List<WorkFlowItemConstruct> EPs = GetTriggeredExecutableWorkFlowItems(m_WorkflowTriggerID);
+								List<WorkFlowItemConstruct> EPs = GetTriggeredExecutableWorkFlowItems(ID);
 								foreach (WorkFlowItemConstruct EP in EPs)
 								{
 									EntryPointItems.Add(EP);

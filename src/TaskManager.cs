@@ -5,13 +5,10 @@ using System.Linq;
 using System.Threading;
 using System.Security.Cryptography;
 
-using BelveNex.BPAServer;
 using BelveNex.BPAServer.DataManager.v11;
 using BelveNex.Utilities.v11;
 using BelveNex.Communications.Server;
-using BelveNex.Communications.Messages.v11;
 using BelveNex.Constructs.v11;
-using BelveNex.Communications.Server.v11;
 using BelveNex.BPAServer.Execution.ResourceStrings;
 
 namespace BelveNex.BPAServer.Execution

@@ -1,13 +1,8 @@
 using BelveNex.BPAServer.DataManager.v11;
 using BelveNex.BPAServer.Execution.ResourceStrings;
 using BelveNex.Constructs.v11;
-using BelveNex.Licensing;
-using BelveNex.Triggers.Stock;
-using BelveNex.Triggers.Stock.Binders.Schedule;
-using BelveNex.Triggers.Stock.Runtime.Instances;
 using BelveNex.Utilities.Database;
 using BelveNex.Utilities.v11;
-using BelveNex.VariableEngine.v11;
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
@@ -681,7 +676,7 @@ namespace BelveNex.BPAServer.Execution
 									if (CanStartWorkflow())
 									{
 										BeginWorkflowNotification theQueueWorkflowMessage = theQueueWorkflowItem.WorkflowNotification;
-										m_PriorityQueuedWorkflowMessages.RemoveAt(count);
+										m_PriorityQueuedWorkflowMessages.RemoveAt(count--);
 
 										// responsible for generating workflow instances
 										StartWorkflowPart2(theQueueWorkflowMessage);
@@ -691,7 +686,7 @@ namespace BelveNex.BPAServer.Execution
 										lock (m_QueuedWorkflowMessages)
 										{
 											m_QueuedWorkflowMessages.Add(theQueueWorkflowItem.WorkflowNotification);
-											m_PriorityQueuedWorkflowMessages.RemoveAt(count);
+											m_PriorityQueuedWorkflowMessages.RemoveAt(count--);
 										}
 									}
 								}

@@ -25,10 +25,8 @@ namespace BelveNex.Constructs.v11
             switch (Result)
             {
                 case AutomationObjectRunResultType.Success:
-                case AutomationObjectRunResultType.Completed:
                     return WorkFlowItemExecutionStatus.Completed;
                 case AutomationObjectRunResultType.Failure:
-                case AutomationObjectRunResultType.Exception:
                     return WorkFlowItemExecutionStatus.Failure;
                 case AutomationObjectRunResultType.Error:
                     return WorkFlowItemExecutionStatus.Error;
