@@ -23,6 +23,7 @@ namespace BelveNex.Communications.Server
         public bool Authenticated { get; set; }
         public AgentConstruct Agent { get; set; }
         public List<MessageBase> AgentMessageQueue { get; } = new List<MessageBase>();
+        public AgentMetrics LatestMetrics { get; set; }
         #endregion
     }
 }

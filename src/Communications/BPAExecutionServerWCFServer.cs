@@ -277,6 +277,10 @@ namespace BelveNex.Communications.Server
         {
             return ServerImplementor.GetTriggersForAgentRequest(Request, FindSession(Request));
         }
+        public NotifyOfMetricsReportedResponseMessage NotifyOfMetricsReportedRequest(NotifyOfMetricsReportedRequestMessage Request)
+        {
+            return ServerImplementor.NotifyOfMetricsReportedRequest(Request, FindSession(Request));
+        }
         #endregion
 
         #region IBPAExecutionServerWCFService - Agent Responses

@@ -1,3 +1,5 @@
+using BelveNex.Messages.WCF;
+
 namespace BelveNex.Communications.Server
 {
     /// <summary>
@@ -21,6 +23,7 @@ namespace BelveNex.Communications.Server
         QueryAgentMessagesResponseMessage QueryAgentMessagesRequest(QueryAgentMessageQueueRequestMessage Request, BPAExecutionServerSession theSession);
         NotifyOfStepLoggingEventResponseMessage NotifyOfStepLoggingEventRequest(NotifyOfStepLoggingEventRequestMessage Request, BPAExecutionServerSession theSession);
         GetTriggersForAgentResponseMessage GetTriggersForAgentRequest(GetTriggersForAgentRequestMessage Request, BPAExecutionServerSession theSession);
+        NotifyOfMetricsReportedResponseMessage NotifyOfMetricsReportedRequest(NotifyOfMetricsReportedRequestMessage Request, BPAExecutionServerSession theSession);
         #endregion
 
         #region Agent Responses

@@ -1,5 +1,7 @@
 using System.ServiceModel;
 
+using BelveNex.Messages.WCF;
+
 namespace BelveNex.Communications.Server
 {
     /// <summary>
@@ -36,6 +38,8 @@ namespace BelveNex.Communications.Server
         NotifyOfStepLoggingEventResponseMessage NotifyOfStepLoggingEventRequest(NotifyOfStepLoggingEventRequestMessage Request);
         [OperationContract]
         GetTriggersForAgentResponseMessage GetTriggersForAgentRequest(GetTriggersForAgentRequestMessage Request);
+        [OperationContract]
+        NotifyOfMetricsReportedResponseMessage NotifyOfMetricsReportedRequest(NotifyOfMetricsReportedRequestMessage Request);
         #endregion
 
         #region Agent Responses

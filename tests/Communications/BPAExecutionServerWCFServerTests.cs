@@ -41,6 +41,11 @@ namespace BelveNex.BPAServer.Execution.Tests.Communications
             public NotifyOfStepLoggingEventResponseMessage NotifyOfStepLoggingEventRequest(NotifyOfStepLoggingEventRequestMessage Request, BPAExecutionServerSession theSession) => throw new NotImplementedException();
             public GetTriggersForAgentResponseMessage GetTriggersForAgentRequest(GetTriggersForAgentRequestMessage Request, BPAExecutionServerSession theSession) => throw new NotImplementedException();
             public void UpdateTriggerOnAgentResponse(UpdateTriggerOnAgentResponseMessage Response, BPAExecutionServerSession theSession) => throw new NotImplementedException();
+            public NotifyOfMetricsReportedResponseMessage NotifyOfMetricsReportedRequest(NotifyOfMetricsReportedRequestMessage Request, BPAExecutionServerSession theSession)
+            {
+                theSession.LatestMetrics = (AgentMetrics)Request.Metrics;
+                return new NotifyOfMetricsReportedResponseMessage();
+            }
             public void UpdateAgentPropertiesOnAgentResponse(UpdateAgentPropertiesOnAgentResponseMessage Response, BPAExecutionServerSession theSession) => throw new NotImplementedException();
             public void RunTaskOnAgentResponse(RunTaskOnAgentResponseMessage Response, BPAExecutionServerSession theSession) => throw new NotImplementedException();
             public void StopTaskOnAgentResponse(StopTaskOnAgentResponseMessage Response, BPAExecutionServerSession theSession) => throw new NotImplementedException();
@@ -104,6 +109,15 @@ namespace BelveNex.BPAServer.Execution.Tests.Communications
             m_Server.RunTaskOnAgentRequestAsync(new RunTaskOnAgentRequestMessage { InstanceID = "instance-2" }, theSession);
             IBPAExecutionServerWCFService theHTTPAgent = Agent(new BasicHttpBinding(), "http", m_Host.HTTPServicePort);
             Assert.Equal("instance-2", ((RunTaskOnAgentRequestMessage)Assert.Single(theHTTPAgent.QueryAgentMessagesRequest(theQuery).Messages)).InstanceID);
+        }
+
+        [Fact]
+        public void AgentMetricsReachTheSession()
+        {
+            IBPAExecutionServerWCFService theAgent = Agent(new NetTcpBinding(SecurityMode.None), "net.tcp", m_Host.TCPServicePort);
+            OpenSessionResponseMessage theOpened = theAgent.OpenSessionRequest(new OpenSessionRequestMessage { ClientType = ClientType.ExecutionAgent, ClientID = "agent-2" });
+            theAgent.NotifyOfMetricsReportedRequest(new NotifyOfMetricsReportedRequestMessage { ConnectionID = theOpened.ConnectionID, MetricsSource = MetricsSource.Agent, Metrics = new AgentMetrics { TotalCPUPercentage = 42 } });
+            Assert.Equal(42, m_Server.GetSessionFromAgentID("agent-2").LatestMetrics.TotalCPUPercentage);
         }
 
         [Fact]
