@@ -68,6 +68,7 @@ namespace BelveNex.BPAServer.DataManager.v11
             new KeyValuePair<Type, string>(typeof(ExecutionEventConstruct), "executionevents"),
             new KeyValuePair<Type, string>(typeof(InstanceConstruct), "instances"),
             new KeyValuePair<Type, string>(typeof(ExclusionPeriod), "exclusionperiods"),
+            new KeyValuePair<Type, string>(typeof(AuditEventConstruct), "auditevents"),
             new KeyValuePair<Type, string>(typeof(AutomationConstruct), CONSTRUCTS_TABLE),
         };
         #endregion
