@@ -4,6 +4,7 @@ using System.ServiceModel;
 using BelveNex.Constructs.v11;
 using BelveNex.Constructs.v11.Licensing;
 using BelveNex.Communications.Server;
+using BelveNex.Messages.WCF;
 
 namespace BelveNex.CommunicationBridge
 {
@@ -184,6 +185,14 @@ namespace BelveNex.CommunicationBridge
         public List<ConnectionInformation> GetConnectedAgentInfoListRequested()
         {
             return Server.GetConnectedAgentInfoListRequested();
+        }
+        public ExecutionServerMetrics GetExecutionServerMetricsRequested()
+        {
+            return Server.GetExecutionServerMetricsRequested();
+        }
+        public List<AgentMetrics> GetAllAgentMetricsRequested()
+        {
+            return Server.GetAllAgentMetricsRequested();
         }
         public List<TriggerConstruct> GetTriggersAssignedToAgentRequested(string AgentID)
         {

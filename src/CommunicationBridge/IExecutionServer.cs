@@ -3,6 +3,7 @@ using System.ServiceModel;
 
 using BelveNex.Constructs.v11;
 using BelveNex.Constructs.v11.Licensing;
+using BelveNex.Messages.WCF;
 
 namespace BelveNex.Communications.Server
 {
@@ -93,6 +94,10 @@ namespace BelveNex.Communications.Server
         bool RetrieveExecutionServerStatusRequested();
         [OperationContract]
         List<ConnectionInformation> GetConnectedAgentInfoListRequested();
+        [OperationContract]
+        ExecutionServerMetrics GetExecutionServerMetricsRequested();
+        [OperationContract]
+        List<AgentMetrics> GetAllAgentMetricsRequested();
         [OperationContract]
         List<TriggerConstruct> GetTriggersAssignedToAgentRequested(string AgentID);
         [OperationContract]

@@ -70,11 +70,11 @@ namespace BelveNex.BPAServer.Execution.Tests.CommunicationBridge
         {
             string SessionID = m_ManagementServer.OpenBridgeSessionRequest();
 
-            m_Bridge.SendMessageToAllClientsOfTypeRequested(new NotifyOfAgentEventRequestMessage { AgentID = "agent-1" }, ClientType.Management);
+            m_Bridge.SendMessageToAllClientsOfTypeRequested(new NotifyOfMetricsReportedRequestMessage { Metrics = new ExecutionServerMetrics { ConnectedAgentsCount = 2 } }, ClientType.Management);
 
             BridgeMessage theMessage = Assert.Single(m_ManagementServer.QueryBridgeMessagesRequest(SessionID));
             Assert.Equal(ClientType.ManagementConsole, theMessage.ClientType);
-            Assert.Equal("agent-1", Assert.IsType<NotifyOfAgentEventRequestMessage>(theMessage.Message).AgentID);
+            Assert.Equal(2, Assert.IsType<NotifyOfMetricsReportedRequestMessage>(theMessage.Message).Metrics.ConnectedAgentsCount);
             Assert.Empty(m_ManagementServer.QueryBridgeMessagesRequest(SessionID));
         }
     }
