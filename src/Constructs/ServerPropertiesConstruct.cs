@@ -17,6 +17,8 @@ namespace BelveNex.Constructs.v11
         private int m_MaximumRunningWorkflows = 0;
         private int m_WorkflowDelayAfterStartup = 0;
         private bool m_EnableStepLogging = false;
+        private bool m_UseLowestCompletionState = false;
+        private int m_LowestCompletionState = 0;
 
         private LogDatabaseTrimType m_TrimTimeFrame = LogDatabaseTrimType.Never;
         private int m_TrimCount = 30;
@@ -52,6 +54,11 @@ namespace BelveNex.Constructs.v11
         /// </summary>
         public int WorkflowDelayAfterStartup { get => m_WorkflowDelayAfterStartup; set => m_WorkflowDelayAfterStartup = value; }
         public bool EnableStepLogging { get => m_EnableStepLogging; set => m_EnableStepLogging = value; }
+        /// <summary>
+        /// When set, the server runs only constructs whose CompletionState is at least LowestCompletionState.
+        /// </summary>
+        public bool UseLowestCompletionState { get => m_UseLowestCompletionState; set => m_UseLowestCompletionState = value; }
+        public int LowestCompletionState { get => m_LowestCompletionState; set => m_LowestCompletionState = value; }
         #endregion
 
         #region Log Trimming

@@ -1,9 +1,12 @@
+using System.Collections.Generic;
+
 namespace BelveNex.Constructs.v11
 {
     public class UserGroupConstruct : AutomationConstruct
     {
         #region Fields
         private string m_Notes = string.Empty;
+        private List<string> m_UserIDs = new List<string>();
         #endregion
 
         #region Constructors
@@ -15,6 +18,10 @@ namespace BelveNex.Constructs.v11
 
         #region Properties
         public string Notes { get => m_Notes; set => m_Notes = value; }
+        /// <summary>
+        /// The members of the group.
+        /// </summary>
+        public List<string> UserIDs { get => m_UserIDs; set => m_UserIDs = value; }
         #endregion
     }
 }
