@@ -1,6 +1,9 @@
 using BelveNex.BPAServer.DataManager.v11;
 using BelveNex.BPAServer.Execution.ResourceStrings;
 using BelveNex.Constructs.v11;
+using BelveNex.Licensing;
+using BelveNex.Triggers.Stock.Binders.Schedule;
+using BelveNex.Triggers.Stock.Runtime.Instances;
 using BelveNex.Utilities.Database;
 using BelveNex.Utilities.v11;
 using System;
@@ -465,6 +468,10 @@ namespace BelveNex.BPAServer.Execution
 			m_VariableEngineManager = new VariableEngineManager();
 			m_VariableEngineManager.Start();
 
+			// The engine reads each item's properties through PropertiesManager when it starts the
+			// item; they are this manager's composite item properties.
+			PropertiesManager.OnGetWorkflowItemProperties = (WorkflowID, WorkflowItemID) => GetCompositeWorkflowItemProperties(WorkflowItemID, WorkflowID, "{F910794D-0969-409d-9096-BB9A5BF3D5FE}", null);
+
 			// The two flags choose between List-plus-polling loops and BlockingCollection loops,
 			// and between dedicated threads and long-running tasks. The same choice must drive
 			// AddPendingNotification and StartWorkflowPart1.
@@ -541,7 +548,7 @@ namespace BelveNex.BPAServer.Execution
 			{
 				lock (m_RunningWorkflowInstances)
 				{
-					foreach (RunningWorkFlowInstance RW in m_RunningWorkflowInstances.Values)
+					foreach (RunningWorkFlowInstance RW in m_RunningWorkflowInstances.Values.ToList())
 						RW.Stop();
 				}
 			}
@@ -1433,7 +1440,7 @@ namespace BelveNex.BPAServer.Execution
 			{
 				try
 				{
-					foreach (KeyValuePair<string, RunningWorkFlowInstance> KVP in m_RunningWorkflowInstances)
+					foreach (KeyValuePair<string, RunningWorkFlowInstance> KVP in m_RunningWorkflowInstances.ToList())
 					{
 						RunningWorkFlowInstance rw = KVP.Value;
                         // Only paused, breakpoint-paused, queued and running instances are
