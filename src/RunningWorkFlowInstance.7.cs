@@ -918,8 +918,8 @@ namespace BelveNex.BPAServer.Execution
 		
 
 		/// <summary>
-		/// Any follows a link on Error, Exception, TimedOut or Completed only. Success, Failure and
-		/// the other results do not follow an Any link. Unlisted link types never follow.
+		/// Any follows a link on Error, Exception (the same as Failure), TimedOut or Completed (the
+		/// same as Success). Unlisted link types never follow.
 		/// </summary>
 		private bool ShouldFollowLink(WorkFlowLinkConstruct WorkFlowLink, AutomationObjectRunResult Result)
 		{
