@@ -107,8 +107,8 @@ namespace BelveNex.BPAServer.DataManager.v11
         }
 
         /// <summary>
-        /// A construct that could not run, logged as Blocked with the notes; FailureAction is the
-        /// workflow's failure action (1 continue, 2 stop), which the notes already tell.
+        /// A construct that could not run, logged as Blocked with the notes. FailureAction is the
+        /// workflow's failure action (1 continue, 2 stop); the log does not keep it.
         /// </summary>
         public void LogConstructBlockedEvent(RunningWorkflowItemInstanceInfo Info, string Notes, int FailureAction, string ReportingConnectionID)
         {
