@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 
 using BelveNex.BPAServer.DataManager.v11;
+using BelveNex.CommunicationBridge;
 using BelveNex.Constructs.v11;
 using BelveNex.Messages.WCF;
 using BelveNex.Triggers.Runtime;
