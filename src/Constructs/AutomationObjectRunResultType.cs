@@ -16,7 +16,7 @@ namespace BelveNex.Constructs.v11
         TimedOut,
         Aborted,
         /// <summary>The object never ran: it failed to start, or could not be run at all.</summary>
-        DidNotRun,
+        FAILED_TO_START,
         Unknown,
         /// <summary>No result reported yet (an agent group or wait-list slot still open).</summary>
         Undefined,
@@ -67,9 +67,13 @@ namespace BelveNex.Constructs.v11
         Timeout = TimedOut,
         ABORTED = Aborted,
         Abort = Aborted,
-        FAILED_TO_START = DidNotRun,
-        NotRun = DidNotRun,
-        Unrunnable = DidNotRun,
+        /// <summary>
+        /// A start failure that TaskManager.ResolveDidNotRunStatus does not resolve to Success:
+        /// the workflow takes it as a failure (failure links, retry, FailWorkflow).
+        /// </summary>
+        DidNotRun = Failure,
+        NotRun = FAILED_TO_START,
+        Unrunnable = FAILED_TO_START,
         UNKNOWN = Undefined,
         Ready = Undefined
         #endregion

@@ -36,7 +36,7 @@ namespace BelveNex.Constructs.v11
                     return WorkFlowItemExecutionStatus.TimedOut;
                 case AutomationObjectRunResultType.Aborted:
                     return WorkFlowItemExecutionStatus.Aborted;
-                case AutomationObjectRunResultType.DidNotRun:
+                case AutomationObjectRunResultType.FAILED_TO_START:
                     return WorkFlowItemExecutionStatus.NotRun;
                 case AutomationObjectRunResultType.Canceled:
                     return WorkFlowItemExecutionStatus.Cancelled;
@@ -95,7 +95,7 @@ namespace BelveNex.Constructs.v11
                 case WorkFlowItemExecutionStatus.Aborted:
                     return AutomationObjectRunResultType.Aborted;
                 case WorkFlowItemExecutionStatus.NotRun:
-                    return AutomationObjectRunResultType.DidNotRun;
+                    return AutomationObjectRunResultType.FAILED_TO_START;
                 case WorkFlowItemExecutionStatus.Cancelled:
                     return AutomationObjectRunResultType.Canceled;
                 case WorkFlowItemExecutionStatus.InfoButtonContinue:

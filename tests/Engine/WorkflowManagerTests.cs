@@ -196,13 +196,15 @@ namespace BelveNex.BPAServer.Execution.Tests.Engine
             WaitFor(Ended(AutomationObjectRunResultType.Success));
         }
 
-        [Fact]
-        public void FailureOfADoesNotStartBAndEndsTheWorkflowFailed()
+        [Theory]
+        [InlineData(AutomationObjectRunResultType.Failure)]
+        [InlineData(AutomationObjectRunResultType.FAILED_TO_START)]
+        public void FailureOfADoesNotStartBAndEndsTheWorkflowFailed(AutomationObjectRunResultType ResultOfA)
         {
             StartFromGUI(TriggerThenAThenB(LinkType.Success));
             WaitFor("started A");
 
-            Post("A", AutomationObjectRunResultType.Failure);
+            Post("A", ResultOfA);
             WaitFor(Ended(AutomationObjectRunResultType.Failure));
             Assert.False(Seen("started B"));
         }
