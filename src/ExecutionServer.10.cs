@@ -12,14 +12,11 @@ using BelveNex.Triggers.Stock.Binders.Schedule;
 
 using BelveNex.Messages.WCF;
 
-using Triggers = BelveNex.Triggers.v11;
 
 using BelveNex.Communications.Server;
 using BelveNex.Communications.CredentialBroker;
-using BelveNex.Communications.CredentialBroker.Permissions;
 
 using BelveNex.Utilities.v11;
-using BelveNex.Utilities.v11.LogManager;
 using BelveNex.Utilities.Database;
 using System.Threading.Tasks;
 

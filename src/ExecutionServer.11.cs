@@ -5,14 +5,9 @@ using System.Timers;
 using System.Collections.Generic;
 using System.Linq;
 using BelveNex.Messages.WCF;
-using BelveNex.Messages.Model;
 using BelveNex.Constructs.v11;
-using BelveNex.VariableEngine.v11;
 using BelveNex.Triggers;
-using BelveNex.Triggers.Logic;
-using BelveNex.Triggers.Stock;
 using BelveNex.Triggers.Runtime;
-using BelveNex.Communications.Half;
 using BelveNex.Communications.Server;
 using BelveNex.BPAServer.DataManager.v11;
 using BelveNex.BPAServer.Migration.v11;
@@ -301,7 +296,7 @@ namespace BelveNex.BPAServer.Execution
                         break;
 
                     case InstanceStatus.Running:
-                        newWorkFlowInstanceStatus = WorkFlowItemExecutionStatus.BlockedWaitingForOpening;
+                        newWorkFlowInstanceStatus = WorkFlowItemExecutionStatus.Running;
                         break;
 
                     case InstanceStatus.Stopping:
@@ -746,6 +741,7 @@ namespace BelveNex.BPAServer.Execution
         public List<TriggerConstruct> GetTriggersAssignedToAgentRequested(string AgentID)
         {
             List<TriggerConstruct> theTriggers = new List<TriggerConstruct>();
+            AgentID = AgentID.ToLower();
             if (m_AgentTriggerAssignments.ContainsKey(AgentID))
             {
                 Dictionary<string, TriggerConstruct> theTriggerAssignments = m_AgentTriggerAssignments[AgentID];

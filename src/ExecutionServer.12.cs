@@ -648,6 +648,7 @@ namespace BelveNex.BPAServer.Execution
             theRunningWorkflowItemInstanceInfo.ConstructType = ConstructType.Task;
             theRunningWorkflowItemInstanceInfo.ConstructID = Instance.Task.ID;
             theRunningWorkflowItemInstanceInfo.ConstructName = Instance.Task.Name;
+            theRunningWorkflowItemInstanceInfo.AgentID = Instance.AgentProperties.ParentID;
 
             AutomationConstruct theAgent = Instance.Agent;
 
@@ -655,8 +656,7 @@ namespace BelveNex.BPAServer.Execution
                 theRunningWorkflowItemInstanceInfo.AgentName = theAgent.Name;
 
             // This temporary instance exists only so GetInstanceStatusText can build Notes from
-            // the result text; its AgentID is taken from the info object, which was never set
-            // here.
+            // the result text.
             RunningWorkFlowItemInstance theRunningWorkFlowItemInstance = new RunningWorkFlowItemInstance(theRunningWorkflowItemInstanceInfo.WorkflowInstanceID, theRunningWorkflowItemInstanceInfo.WorkflowItemID, theRunningWorkflowItemInstanceInfo.ConstructID, theRunningWorkflowItemInstanceInfo.ConstructName, theRunningWorkflowItemInstanceInfo.ConstructType, theRunningWorkflowItemInstanceInfo.AgentID);
             theRunningWorkFlowItemInstance.StatusText = ObjectRunResult.Text;
 

@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using BelveNex.Constructs.v11;
 using BelveNex.Communications.Server;
-using BelveNex.Messages;
 using BelveNex.Messages.WCF;
 using BelveNex.Utilities.v11;
-using BelveNex.Utilities.v11.Communications;
 using BelveNex.BPAServer.Execution;
 using BelveNex.Triggers.Runtime;
 using System.Timers;
@@ -14,8 +12,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.ServiceModel.Description;
 using System.ServiceModel;
 using BelveNex.BPAServer.DataManager.v11;
-using BelveNex.Communications.Server.ClientConnectionInfo;
-using BelveNex.Utilities.v11.Licensing;
 
 namespace BelveNex.BPAServer.Execution
 {
@@ -192,6 +188,7 @@ namespace BelveNex.BPAServer.Execution
                     PauseProcessOnAgentRequestMessage Request = new PauseProcessOnAgentRequestMessage();
                     Request.InstanceID = InstanceID;
                     Request.ConnectionID = s.SessionID;
+                    m_WCFServer.PauseProcessOnAgentRequestAsync(Request, s);
                 }
             }
         }
@@ -209,6 +206,7 @@ namespace BelveNex.BPAServer.Execution
                     ResumeProcessOnAgentRequestMessage Request = new ResumeProcessOnAgentRequestMessage();
                     Request.InstanceID = InstanceID;
                     Request.ConnectionID = s.SessionID;
+                    m_WCFServer.ResumeProcessOnAgentRequestAsync(Request, s);
                 }
             }
         }

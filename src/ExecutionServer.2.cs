@@ -13,7 +13,6 @@ using Oracle.ManagedDataAccess.Client;
 
 using BelveNex.Constructs.v11;
 using BelveNex.Utilities.v11;
-using BelveNex.Notifications;
 using BelveNex.Licensing;
 using BelveNex.Communications.Server;
 

@@ -11,20 +11,13 @@ using BelveNex.Constructs.v11;
 
 using BelveNex.Utilities.v11;
 
-using BelveNex.Communications;
 using BelveNex.Communications.Server;
 
-using BelveNex.BPAServer.Media;
 using BelveNex.BPAServer.DataManager.v11;
-using BelveNex.BPAServer.Notifications;
 
-using BelveNex.BPAServer.Security;
-using BelveNex.BPAServer.Media.Action;
 
-using BelveNex.BPAServer.Data;
 using BelveNex.BPAServer.Migration.v11;
 
-using BelveNex.BPAServer;
 using BelveNex.Triggers.Runtime;
 
 namespace BelveNex.BPAServer.Execution

@@ -1,9 +1,6 @@
 using BelveNex.BPAServer.Migration.v11;
-using BelveNex.Communications;
 using BelveNex.Communications.Server;
 using BelveNex.Constructs.v11;
-using BelveNex.DataManager.v11;
-using BelveNex.Utilities.Customize;
 using BelveNex.Utilities.v11;
 using System;
 using System.Collections.Generic;

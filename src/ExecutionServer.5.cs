@@ -2,21 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Text;
-using BelveNex.Common;
-using BelveNex.Constructs;
 using BelveNex.Constructs.v11;
-using BelveNex.BPAServer;
-using BelveNex.BPAServer.DataManager;
-using BelveNex.Communications.Common;
 using BelveNex.Communications.Server;
 using BelveNex.Licensing;
-using BelveNex.Logging;
 using BelveNex.Triggers;
-using BelveNex.Triggers.Common;
 using BelveNex.Triggers.Runtime;
-using BelveNex.Triggers.Stock;
 using BelveNex.Triggers.Stock.Runtime;
-using BelveNex.Utilities.Common;
 using BelveNex.Utilities.v11;
 using BelveNex.VariableEngine;
 
@@ -242,7 +233,7 @@ namespace BelveNex.BPAServer.Execution
 				// the most advanced encryption. Any other password is fed back through Password,
 				// so it is stored again under that scheme. This relies on Password accepting the
 				// old cipher text and re-encrypting it.
-				if ( !userConstruct.CipherPassword.StartsWith(StringManager.GetEncryptionHeaderOfMostAdvanced() ) )
+				if ( !userConstruct.CipherPassword.StartsWith(StringManager.GetEncryptionHeaderOfMostAdvanced() + "") )
 				{
 					userConstruct.Password = userConstruct.CipherPassword;
 					// This server user ID is the same one the purge and admin checks act under, so
@@ -617,7 +608,7 @@ namespace BelveNex.BPAServer.Execution
                     // the same call do not query the store again.
                     if (!TriggerIdToTrigger.ContainsKey(wftc.ConstructID))
                     {
-                        tc = (TriggerConstruct)ServerBase.m_DataManager.GetRecord(wftc.ConstructID, ConstructType.ConstructTrigger);
+                        tc = (TriggerConstruct)m_DataManager.GetRecord(wftc.ConstructID, ConstructType.ConstructTrigger);
                         if (tc != null)
                         {
                             List<ExclusionPeriod> Exclusions = null;

@@ -9,10 +9,8 @@ using System.IO;
 using System.Linq;
 using System.Xml.Serialization;
 
-using BelveNex.BPAServer;
 using BelveNex.BPAServer.Migration.v11;
 using BelveNex.BPAServer.DataManager.v11;
-using BelveNex.Triggers.Stock;
 using BelveNex.Triggers;
 using BelveNex.Constructs.v11;
 using BelveNex.Communications.Server;

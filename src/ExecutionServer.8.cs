@@ -1,30 +1,13 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.ServiceModel;
-using BelveNex.BPAServer.Communications;
-using BelveNex.BPAServer.DataAccess;
-using BelveNex.BPAServer.DataAccess.Migration;
 using BelveNex.BPAServer.Execution;
-using BelveNex.BPAServer.Factories;
-using BelveNex.BPAServer.Monitoring;
-using BelveNex.BPAServer.Scripting;
-using BelveNex.BPAServer.ServerSideAgent;
 using BelveNex.Communications.Server;
-using BelveNex.Communications.Server.Protocol;
 using BelveNex.Constructs.v11;
-using BelveNex.Enumerations;
 using BelveNex.Licensing;
-using BelveNex.Notifications;
 using BelveNex.Triggers;
 using BelveNex.Triggers.Runtime;
 using BelveNex.Triggers.Stock.Runtime;
-using BelveNex.Triggers.Stock.Runtime.Scheduler;
-using BelveNex.Triggers.Stock.Runtime.WindowsEvents;
-using BelveNex.Utilities;
-using BelveNex.Variable_Engine;
-using BelveNex.Utilities.Extensions;
-using BelveNex.Utilities.DatabaseService;
-using BelveNex.Utilities.DataStructures;
 
 namespace BelveNex.BPAServer.Execution
 {
@@ -395,6 +378,14 @@ namespace BelveNex.BPAServer.Execution
 			RunningWorkFlowItemInstance instanceToString = new RunningWorkFlowItemInstance(InstanceName, TypeOfConstruct, StatusText);
 			instanceToString.AgentID = AgentID;
 			return GetInstanceStatusText(instanceToString, Status, Agent);
+		}
+		private string GetInstanceStatusText(string InstanceName, ConstructType TypeOfConstruct, WorkFlowItemExecutionStatus Status)
+		{
+			return GetInstanceStatusText(InstanceName, TypeOfConstruct, string.Empty, Status, string.Empty, null);
+		}
+		private string GetInstanceStatusText(string InstanceName, ConstructType TypeOfConstruct, string StatusText, WorkFlowItemExecutionStatus Status)
+		{
+			return GetInstanceStatusText(InstanceName, TypeOfConstruct, StatusText, Status, string.Empty, null);
 		}
 	}
 }

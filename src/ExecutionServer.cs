@@ -14,22 +14,16 @@ using System.IO;
 using System.Diagnostics;
 using System.Security.Cryptography.X509Certificates;
 using BelveNex.Utilities.v11;
-using BelveNex.BPAServer;
 using BelveNex.BPAServer.Execution.ResourceStrings;
 using BelveNex.BPAServer.DataManager.v11;
 using BelveNex.Constructs.v11;
-using BelveNex.Notifications;
 using BelveNex.Triggers;
 using BelveNex.Triggers.Runtime;
 using BelveNex.CommunicationBridge;
 using BelveNex.Licensing;
 using BelveNex.Communications.Server;
-using BelveNex.Communications.Messages.WCF;
-using BelveNex.Communications.Common;
 using BelveNex.Communications.CredentialBroker;
-using BelveNex.Constructs.v11.HelperClasses;
 using BelveNex.VariableEngine;
-using BelveNex.Triggers.Email;
 
 namespace BelveNex.BPAServer.Execution
 {
@@ -123,7 +117,7 @@ namespace BelveNex.BPAServer.Execution
 
                 // Read at machine scope rather than process scope, so the folder used is the
                 // service machine's TEMP.
-                String temp = System.Environment.GetEnvironmentVariable("TEMP", EnvironmentVariableTarget.Machine);
+                String temp = System.Environment.GetEnvironmentVariable("TEMP", EnvironmentVariableTarget.Machine) ?? Path.GetTempPath();
                 Directory.CreateDirectory(temp);
 
                 // ensure the local server directories even exist at all

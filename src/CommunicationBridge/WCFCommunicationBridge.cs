@@ -48,7 +48,7 @@ namespace BelveNex.CommunicationBridge
             ThreadPool.GetMinThreads(out nWorkerThreads, out nIOThreads);
             ThreadPool.SetMinThreads(Math.Max(nWorkerThreads, MIN_POOL_THREADS), nIOThreads);
 
-            m_ServiceHost.Open();
+            BPAExecutionServerWCFServer.OpenHost(m_ServiceHost);
         }
 
         public override void Disconnect()

@@ -50,8 +50,32 @@ namespace BelveNex.Communications.Server
             foreach (ServiceHost theHost in new[] { TCPServiceHost, HTTPServiceHost, RESTServiceHost })
             {
                 if (theHost != null)
-                    theHost.Open();
+                    OpenHost(theHost);
             }
+        }
+
+        /// <summary>
+        /// Opens the host on a thread of its own: Mono's Open leaves an ambient transaction on the
+        /// calling thread, in which that thread's later database connections would enlist.
+        /// </summary>
+        public static void OpenHost(ServiceHost theHost)
+        {
+            Exception theFailure = null;
+            Thread theThread = new Thread(() =>
+            {
+                try
+                {
+                    theHost.Open();
+                }
+                catch (Exception e)
+                {
+                    theFailure = e;
+                }
+            });
+            theThread.Start();
+            theThread.Join();
+            if (theFailure != null)
+                throw theFailure;
         }
 
         public void Close()

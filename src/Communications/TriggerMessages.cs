@@ -26,6 +26,10 @@ namespace BelveNex.Communications.Server
     public class UpdateTriggerOnAgentRequestMessage : MessageBase
     {
         public TriggerConstruct Trigger { get; set; }
+        /// <summary>
+        /// The agent's full trigger list, when the message carries all of them.
+        /// </summary>
+        public List<TriggerConstruct> Triggers { get; set; } = new List<TriggerConstruct>();
     }
 
     public class UpdateTriggerOnAgentResponseMessage : MessageBase

@@ -3,9 +3,9 @@ using System.Collections.Generic;
 namespace BelveNex.Constructs.v11
 {
     /// <summary>
-    /// The credentials (IDs of credential records) handed to an agent with its properties.
+    /// The credential records handed to an agent with its properties.
     /// </summary>
-    public class CredentialsArrayList : List<string>
+    public class CredentialsArrayList : List<AutomationConstruct>
     {
     }
 }

@@ -88,7 +88,7 @@ namespace BelveNex.Communications.CredentialBroker
         {
             m_Host = new ServiceHost(this, new Uri("net.tcp://localhost:" + m_Properties.Port + "/" + SERVICE_PATH));
             m_Host.AddServiceEndpoint(typeof(ICredentialBrokerService), new NetTcpBinding(SecurityMode.None), "");
-            m_Host.Open();
+            BelveNex.Communications.Server.BPAExecutionServerWCFServer.OpenHost(m_Host);
         }
 
         public void Close()

@@ -114,8 +114,8 @@ namespace BelveNex.BPAServer.Execution
 
         #region Data Store
         /// <summary>
-        /// For a MySQL store, rewrites the connection string in the form the driver reads: keys
-        /// the driver does not know (an OLE DB Provider) go, the rest stays as given.
+        /// For a MySQL store, drops from the connection string the key the driver does not know
+        /// (an OLE DB Provider); a string without one stays as given.
         /// </summary>
         protected void CorrectMySqlConnectionString(ServerPropertiesBaseConstruct Properties)
         {
@@ -124,8 +124,8 @@ namespace BelveNex.BPAServer.Execution
 
             DbConnectionStringBuilder theBuilder = new DbConnectionStringBuilder();
             theBuilder.ConnectionString = Properties.ConnectionString;
-            theBuilder.Remove("Provider");
-            Properties.ConnectionString = theBuilder.ConnectionString;
+            if (theBuilder.Remove("Provider"))
+                Properties.ConnectionString = theBuilder.ConnectionString;
         }
 
         /// <summary>
@@ -377,11 +377,17 @@ namespace BelveNex.BPAServer.Execution
                     theProperty.SetValue(theResult, theProperty.GetValue(theBase, null), null);
             }
 
+            // The composite stands for the record of the last ID (e.g. an agent's properties have
+            // the agent as parent).
+            theResult.NewID();
+            theResult.ParentID = IDs[IDs.Length - 1];
             foreach (string theID in IDs)
             {
                 T theLayer = FindProperties<T>(PropertiesType, theID);
                 if (theLayer == null)
                     continue;
+                if (theID == IDs[IDs.Length - 1])
+                    theResult.ID = theLayer.ID;
 
                 foreach (KeyValuePair<string, string[]> theGroup in PROPERTY_GROUPS.Where(g => g.Key.StartsWith(typeof(T).Name + ".")))
                 {

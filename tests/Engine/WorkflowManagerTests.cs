@@ -17,6 +17,7 @@ namespace BelveNex.BPAServer.Execution.Tests.Engine
     /// that ExecutionServer wires answered by small handlers. The agent is left out: a test posts
     /// the results that the agent path would post.
     /// </summary>
+    [Collection("WorkflowManager")]
     public class WorkflowManagerTests : IClassFixture<WorkflowManagerTests.Store>, IDisposable
     {
         #region Store
