@@ -1,0 +1,140 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.ServiceModel;
+using BelveNex.BPAServer.DataManager.v11;
+using BelveNex.Communications.Server;
+using BelveNex.Constructs.v11;
+using BelveNex.Messages.WCF;
+using BelveNex.Utilities.v11;
+using Xunit;
+
+namespace BelveNex.BPAServer.Execution.Tests.Server
+{
+    /// <summary>
+    /// Workflows run by the server's own WorkflowManager, TaskManager and handlers as the program
+    /// joins them, with a connected agent whose session the test puts in place (the licence refuses
+    /// a real one); the test starts behind the licence gate where the request is gated.
+    /// </summary>
+    [Collection("WorkflowManager")]
+    public class WorkflowRunTests
+    {
+        private readonly ServerRig m_Rig;
+        private readonly IBPAServerDataManager m_Data;
+        private readonly AgentConstruct m_Agent = new AgentConstruct { Name = "Agent " + Guid.NewGuid().ToString("N"), ParentID = "{A5B6AF52-5DAC-45a0-8B26-602E3E3BBC59}" };
+        private readonly BPAExecutionServerSession m_Session;
+
+        public WorkflowRunTests(SharedServer theShared)
+        {
+            m_Rig = theShared.Rig;
+            m_Data = m_Rig.Get<IBPAServerDataManager>("m_DataManager");
+            m_Data.CreateRecord(m_Agent);
+            m_Session = Connect(m_Rig, m_Agent);
+        }
+
+        /// <summary>
+        /// An authenticated session of the agent in the server's session table, as an accepted
+        /// OpenSession and Authenticate leave it.
+        /// </summary>
+        public static BPAExecutionServerSession Connect(ServerRig Rig, AgentConstruct Agent)
+        {
+            BPAExecutionServerSession theSession = new BPAExecutionServerSession { SessionID = Guid.NewGuid().ToString(), ClientType = ClientType.ExecutionAgent, ClientVersion = "22.1.0.64", Authenticated = true, Agent = Agent };
+            List<BPAExecutionServerSession> theSessions = (List<BPAExecutionServerSession>)ServerRig.Get(Rig.Get<BPAExecutionServerWCFServer>("m_WCFServer"), "m_Sessions");
+            lock (theSessions)
+                theSessions.Add(theSession);
+            return theSession;
+        }
+
+        /// <summary>
+        /// Task A on the agent; with a trigger, trigger item T starts A.
+        /// </summary>
+        private WorkFlowConstruct OneTaskWorkflow(TriggerConstruct Trigger = null)
+        {
+            TaskConstruct theTask = new TaskConstruct { Name = "Task", ParentID = "{E893A7FD-2758-4315-9181-93F8728332E5}" };
+            m_Data.CreateRecord(theTask);
+            WorkFlowConstruct theWorkflow = new WorkFlowConstruct { Name = "W", ParentID = "{589D12C2-1282-4466-B7E3-FE547509AF31}" };
+            theWorkflow.Items.Add(new WorkFlowItemConstruct { ID = "A", Name = "A", ConstructType = ConstructType.Task, ConstructID = theTask.ID, AgentID = m_Agent.ID });
+            if (Trigger != null)
+            {
+                m_Data.CreateRecord(Trigger);
+                theWorkflow.Triggers.Add(new WorkFlowTriggerConstruct { ID = "T", ConstructID = Trigger.ID, TriggerType = TriggerType.StartySchedule, AgentID = m_Agent.ID });
+                theWorkflow.Links.Add(new WorkFlowLinkConstruct { SourceID = "T", DestinationID = "A" });
+            }
+            m_Data.CreateRecord(theWorkflow);
+            return theWorkflow;
+        }
+
+        private string StartFromGUI(WorkFlowConstruct Workflow, bool ResumeFromFailure = false, Dictionary<string, List<WorkflowBreakpoint>> Breakpoints = null)
+        {
+            string theTransaction = InfoManager.NewGUID();
+            m_Rig.Get<LoggingManager>("m_LoggingManager").StartMonitoringTransaction(theTransaction);
+            m_Rig.Get<WorkflowManager>("m_WorkflowManager").StartWorkflowFromGUI(Workflow, Breakpoints ?? new Dictionary<string, List<WorkflowBreakpoint>>(), new List<string> { "A" }, string.Empty, null, ResumeFromFailure, theTransaction, null);
+            return theTransaction;
+        }
+
+        /// <summary>
+        /// The running workflow items, as the server reports them behind the licence gate.
+        /// </summary>
+        private List<RunningWorkflowItemInstanceInfo> Running()
+        {
+            return (List<RunningWorkflowItemInstanceInfo>)m_Rig.Call("GetRunningWorkflowItemInstanceInfos");
+        }
+
+        private T Queued<T>() where T : MessageBase
+        {
+            T theMessage = null;
+            ServerRig.WaitFor(() => (theMessage = m_Session.AgentMessageQueue.OfType<T>().FirstOrDefault()) != null, typeof(T).Name + " queued for the agent");
+            return theMessage;
+        }
+
+        [Fact]
+        public void TaskOfAWorkflowGoesToItsAgentAndItsResultEndsTheWorkflow()
+        {
+            WorkFlowConstruct theWorkflow = OneTaskWorkflow();
+            string theTransaction = StartFromGUI(theWorkflow);
+
+            RunTaskOnAgentRequestMessage theRun = Queued<RunTaskOnAgentRequestMessage>();
+            Assert.Equal(m_Session.SessionID, theRun.ConnectionID);
+
+            m_Rig.Get<TaskManager>("m_TaskManager").TaskCompleted(theRun.InstanceID, RunTaskResult_t.OK, string.Empty, null);
+            ServerRig.WaitFor(() => !Running().Any(i => i.WorkflowID == theWorkflow.ID), "the workflow ended " + string.Join(" | ", Running().Where(i => i.WorkflowID == theWorkflow.ID).Select(i => i.ConstructType + " " + i.Status + " " + i.Notes)));
+            Assert.Contains(m_Rig.Get<LoggingManager>("m_LoggingManager").GetTransactionEvents(theTransaction), e => e.ConstructID == theWorkflow.ID);
+            Assert.NotEqual("0", m_Rig.Database.Values("SELECT COUNT(*) FROM executionevents WHERE ConstructID = '" + theWorkflow.Items.Cast<WorkFlowItemConstruct>().First().ConstructID + "'"));
+        }
+    
+        [Fact]
+        public void ScheduleTriggerIsScheduledAndItsFiringStartsTheWorkflowBehindTheLicence()
+        {
+            ScheduleTriggerConstruct theTrigger = new ScheduleTriggerConstruct { Name = "Hourly", Wait = true, StartDateTime = DateTime.Now.AddHours(1), Interval = 1, IntervalUnit = TimeMeasure.Hours };
+            WorkFlowConstruct theWorkflow = OneTaskWorkflow(theTrigger);
+            m_Rig.Call("SetSystemTriggersForAllWorkFlows");
+            Assert.True(((BelveNex.Triggers.Stock.Runtime.ScheduleInstanceChain)ServerRig.Get(m_Rig.Get<object>("ScheduleTriggers"), "theScheduleInstanceChain")).Contains(theTrigger.ID));
+
+            // The licence refuses the firing; behind it, the start that StartWorkflowsByTriggerID makes.
+            m_Rig.Call("HandleTriggerFired", new Dictionary<string, string>(), theTrigger);
+            Assert.Empty(m_Rig.Get<System.Collections.Concurrent.BlockingCollection<TriggerFiredNotification>>("m_TriggerNotificationQueue"));
+            m_Rig.Get<WorkflowManager>("m_WorkflowManager").StartWorkflowByTrigger(new object[] { theWorkflow, theTrigger, new Dictionary<string, string>(), string.Empty, false, null, m_Rig.Get<ServerPropertiesConstruct>("m_ServerProperties"), new List<ExclusionPeriod>(), null });
+            RunTaskOnAgentRequestMessage theRun = Queued<RunTaskOnAgentRequestMessage>();
+
+            m_Rig.Get<TaskManager>("m_TaskManager").TaskCompleted(theRun.InstanceID, RunTaskResult_t.OK, string.Empty, null);
+        }
+
+        [Fact]
+        public void PauseResumeAndStopOfARunningWorkflowReachItsAgent()
+        {
+            WorkFlowConstruct theWorkflow = OneTaskWorkflow();
+            StartFromGUI(theWorkflow);
+            Queued<RunTaskOnAgentRequestMessage>();
+            WorkflowManager theManager = m_Rig.Get<WorkflowManager>("m_WorkflowManager");
+            string theInstanceID = Running().First(i => i.WorkflowID == theWorkflow.ID).WorkflowInstanceID;
+
+            theManager.PauseWorkflowInstance(theInstanceID);
+            Queued<PauseTaskOnAgentRequestMessage>();
+            theManager.ResumeWorkflowInstance(theInstanceID);
+            Queued<ResumeTaskOnAgentRequestMessage>();
+            theManager.StopWorkFlowInstance(theInstanceID);
+            Queued<StopTaskOnAgentRequestMessage>();
+            ServerRig.WaitFor(() => !Running().Any(i => i.WorkflowInstanceID == theInstanceID), "the stopped workflow ended");
+        }
+    }
+}
