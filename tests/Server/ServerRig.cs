@@ -95,8 +95,8 @@ namespace BelveNex.BPAServer.Execution.Tests.Server
         }
 
         /// <summary>
-        /// Runs a WCF client call on a thread of its own, which takes Mono's leftover ambient
-        /// transaction with it.
+        /// Runs a WCF client (its factory and calls) on a thread of its own, which takes Mono's
+        /// leftover ambient transaction with it.
         /// </summary>
         public static T OnOwnThread<T>(Func<T> Call)
         {

@@ -43,15 +43,18 @@ namespace BelveNex.BPAServer.Execution.Tests.Server
         [Fact]
         public void AgentOpeningASessionOverTcpIsRefusedForTheLicence()
         {
-            IBPAExecutionServerWCFService theAgent = new ChannelFactory<IBPAExecutionServerWCFService>(new NetTcpBinding(SecurityMode.None), "net.tcp://127.0.0.1:" + m_Shared.Port + "/" + BPAExecutionServerWCFServerHost.SERVICE_PATH).CreateChannel();
-
-            OpenSessionResponseMessage theResponse = ServerRig.OnOwnThread(() => theAgent.OpenSessionRequest(new OpenSessionRequestMessage { ClientType = ClientType.ExecutionAgent, ClientID = "agent-1", ClientVersion = "22.1.0.64", MessageID = "m1" }));
+            OpenSessionResponseMessage theResponse = ServerRig.OnOwnThread(() =>
+            {
+                IBPAExecutionServerWCFService theAgent = new ChannelFactory<IBPAExecutionServerWCFService>(new NetTcpBinding(SecurityMode.None), "net.tcp://127.0.0.1:" + m_Shared.Port + "/" + BPAExecutionServerWCFServerHost.SERVICE_PATH).CreateChannel();
+                OpenSessionResponseMessage theAnswer = theAgent.OpenSessionRequest(new OpenSessionRequestMessage { ClientType = ClientType.ExecutionAgent, ClientID = "agent-1", ClientVersion = "22.1.0.64", MessageID = "m1" });
+                ((IClientChannel)theAgent).Abort();
+                return theAnswer;
+            });
 
             Assert.False(theResponse.ResponseResult);
             Assert.Equal(AuthenticationResult.Failed, theResponse.AuthenticationResultCode);
             Assert.Equal("m1", theResponse.MessageID);
             Assert.Contains("licence", theResponse.ResponseErrorText);
-            ((IClientChannel)theAgent).Abort();
         }
 
         [Fact]
