@@ -58,6 +58,20 @@ namespace BelveNex.BPAServer.Execution.Tests.Server
             throw new MissingFieldException(Field);
         }
 
+        public static void Set(object Target, string Field, object Value)
+        {
+            for (Type t = Target.GetType(); t != null; t = t.BaseType)
+            {
+                FieldInfo theField = t.GetField(Field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+                if (theField != null)
+                {
+                    theField.SetValue(Target, Value);
+                    return;
+                }
+            }
+            throw new MissingFieldException(Field);
+        }
+
         /// <summary>
         /// Calls the server's method of that name whose parameters take the arguments.
         /// </summary>
@@ -67,7 +81,7 @@ namespace BelveNex.BPAServer.Execution.Tests.Server
             {
                 MethodInfo theMethod = t.GetMethods(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly)
                     .FirstOrDefault(m => m.Name == Method && m.GetParameters().Length == Arguments.Length
-                        && m.GetParameters().Zip(Arguments, (p, a) => a == null || p.ParameterType.IsInstanceOfType(a)).All(x => x));
+                        && m.GetParameters().Zip(Arguments, (p, a) => a == null || (p.ParameterType.IsByRef ? p.ParameterType.GetElementType() : p.ParameterType).IsInstanceOfType(a)).All(x => x));
                 if (theMethod != null)
                 {
                     try

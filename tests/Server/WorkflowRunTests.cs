@@ -23,6 +23,7 @@ namespace BelveNex.BPAServer.Execution.Tests.Server
         private readonly IBPAServerDataManager m_Data;
         private readonly AgentConstruct m_Agent = new AgentConstruct { Name = "Agent " + Guid.NewGuid().ToString("N"), ParentID = "{A5B6AF52-5DAC-45a0-8B26-602E3E3BBC59}" };
         private readonly BPAExecutionServerSession m_Session;
+        private const string SERVER_ID = "{F910794D-0969-409d-9096-BB9A5BF3D5FE}";
 
         public WorkflowRunTests(SharedServer theShared)
         {
@@ -48,12 +49,12 @@ namespace BelveNex.BPAServer.Execution.Tests.Server
         /// <summary>
         /// Task A on the agent; with a trigger, trigger item T starts A.
         /// </summary>
-        private WorkFlowConstruct OneTaskWorkflow(TriggerConstruct Trigger = null)
+        private WorkFlowConstruct OneTaskWorkflow(TriggerConstruct Trigger = null, AutomationConstruct Construct = null)
         {
-            TaskConstruct theTask = new TaskConstruct { Name = "Task", ParentID = "{E893A7FD-2758-4315-9181-93F8728332E5}" };
+            AutomationConstruct theTask = Construct ?? new TaskConstruct { Name = "Task", ParentID = "{E893A7FD-2758-4315-9181-93F8728332E5}" };
             m_Data.CreateRecord(theTask);
             WorkFlowConstruct theWorkflow = new WorkFlowConstruct { Name = "W", ParentID = "{589D12C2-1282-4466-B7E3-FE547509AF31}" };
-            theWorkflow.Items.Add(new WorkFlowItemConstruct { ID = "A", Name = "A", ConstructType = ConstructType.Task, ConstructID = theTask.ID, AgentID = m_Agent.ID });
+            theWorkflow.Items.Add(new WorkFlowItemConstruct { ID = "A", Name = "A", ConstructType = theTask.Type, ConstructID = theTask.ID, AgentID = m_Agent.ID });
             if (Trigger != null)
             {
                 m_Data.CreateRecord(Trigger);
@@ -64,11 +65,11 @@ namespace BelveNex.BPAServer.Execution.Tests.Server
             return theWorkflow;
         }
 
-        private string StartFromGUI(WorkFlowConstruct Workflow, bool ResumeFromFailure = false, Dictionary<string, List<WorkflowBreakpoint>> Breakpoints = null)
+        private string StartFromGUI(WorkFlowConstruct Workflow, bool ResumeFromFailure = false, Dictionary<string, List<WorkflowBreakpoint>> Breakpoints = null, List<string> StartingItemIDs = null)
         {
             string theTransaction = InfoManager.NewGUID();
             m_Rig.Get<LoggingManager>("m_LoggingManager").StartMonitoringTransaction(theTransaction);
-            m_Rig.Get<WorkflowManager>("m_WorkflowManager").StartWorkflowFromGUI(Workflow, Breakpoints ?? new Dictionary<string, List<WorkflowBreakpoint>>(), new List<string> { "A" }, string.Empty, null, ResumeFromFailure, theTransaction, null);
+            m_Rig.Get<WorkflowManager>("m_WorkflowManager").StartWorkflowFromGUI(Workflow, Breakpoints ?? new Dictionary<string, List<WorkflowBreakpoint>>(), StartingItemIDs ?? new List<string> { "A" }, string.Empty, null, ResumeFromFailure, theTransaction, null);
             return theTransaction;
         }
 
@@ -135,6 +136,42 @@ namespace BelveNex.BPAServer.Execution.Tests.Server
             theManager.StopWorkFlowInstance(theInstanceID);
             Queued<StopTaskOnAgentRequestMessage>();
             ServerRig.WaitFor(() => !Running().Any(i => i.WorkflowInstanceID == theInstanceID), "the stopped workflow ended");
+        }
+    
+        [Fact]
+        public void ProcessOfAWorkflowGoesToItsAgentAndItsResultEndsTheWorkflow()
+        {
+            WorkFlowConstruct theWorkflow = OneTaskWorkflow(null, new ProcessConstruct { Name = "Process", ParentID = "{8E19BEB0-9625-4810-AF6E-5EAD7069E83C}" });
+            StartFromGUI(theWorkflow);
+
+            RunProcessOnAgentRequestMessage theRun = Queued<RunProcessOnAgentRequestMessage>();
+            m_Rig.Server.RunProcessOnAgentResponse(new RunProcessOnAgentResponseMessage { InstanceID = theRun.InstanceID, Result = RunTaskRequestResult_t.OK }, m_Session);
+            m_Rig.Get<ProcessManager>("m_ProcessManager").ProcessCompleted(theRun.InstanceID, RunTaskResult_t.COMPLETED, string.Empty, null, string.Empty);
+            ServerRig.WaitFor(() => !Running().Any(i => i.WorkflowID == theWorkflow.ID), "the workflow ended");
+        }
+
+        [Fact]
+        public void FailedWorkflowResumesFromItsFailedTask()
+        {
+            WorkFlowConstruct theWorkflow = OneTaskWorkflow();
+            TaskConstruct theSecond = new TaskConstruct { Name = "Second", ParentID = "{E893A7FD-2758-4315-9181-93F8728332E5}" };
+            m_Data.CreateRecord(theSecond);
+            string theItemID = "B" + Guid.NewGuid().ToString("N");
+            m_Data.CreateRecord(new WorkflowItemPropertiesConstruct { ParentID = theItemID, OnErrorPropertiesSpecified = true, FailWorkflow = true });
+            theWorkflow.Items.Add(new WorkFlowItemConstruct { ID = theItemID, Name = "B", ConstructType = ConstructType.Task, ConstructID = theSecond.ID, AgentID = m_Agent.ID });
+            theWorkflow.Links.Add(new WorkFlowLinkConstruct { SourceID = "A", DestinationID = theItemID });
+            m_Data.UpdateRecord(theWorkflow, SERVER_ID);
+            TaskManager theTasks = m_Rig.Get<TaskManager>("m_TaskManager");
+
+            StartFromGUI(theWorkflow);
+            theTasks.TaskCompleted(Queued<RunTaskOnAgentRequestMessage>().InstanceID, RunTaskResult_t.OK, string.Empty, null);
+            ServerRig.WaitFor(() => m_Session.AgentMessageQueue.OfType<RunTaskOnAgentRequestMessage>().Any(m => m.TaskID == theSecond.ID), "the second task queued");
+            theTasks.TaskCompleted(m_Session.AgentMessageQueue.OfType<RunTaskOnAgentRequestMessage>().Single(m => m.TaskID == theSecond.ID).InstanceID, RunTaskResult_t.CommFailure, string.Empty, null);
+            ServerRig.WaitFor(() => !Running().Any(i => i.WorkflowID == theWorkflow.ID), "the workflow ended");
+            m_Session.AgentMessageQueue.Clear();
+
+            StartFromGUI(theWorkflow, true, null, new List<string>());
+            Assert.Equal(theSecond.ID, Queued<RunTaskOnAgentRequestMessage>().TaskID);
         }
     }
 }

@@ -1,0 +1,114 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.ServiceModel;
+using BelveNex.BPAServer.DataManager.v11;
+using BelveNex.Communications.Server;
+using BelveNex.Constructs.v11;
+using BelveNex.Constructs.v11.Licensing;
+using Xunit;
+
+namespace BelveNex.BPAServer.Execution.Tests.Server
+{
+    /// <summary>
+    /// What agents and the management server ask of the server as the program joins it; gated
+    /// requests are taken up behind the licence gate.
+    /// </summary>
+    [Collection("WorkflowManager")]
+    public class AgentAndManagementTests
+    {
+        private const string SERVER_ID = "{F910794D-0969-409d-9096-BB9A5BF3D5FE}";
+        private readonly ServerRig m_Rig;
+        private readonly IBPAServerDataManager m_Data;
+        private readonly AgentConstruct m_Agent = new AgentConstruct { Name = "Agent " + Guid.NewGuid().ToString("N"), ParentID = "{A5B6AF52-5DAC-45a0-8B26-602E3E3BBC59}" };
+
+        public AgentAndManagementTests(SharedServer theShared)
+        {
+            m_Rig = theShared.Rig;
+            m_Data = m_Rig.Get<IBPAServerDataManager>("m_DataManager");
+            m_Data.CreateRecord(m_Agent);
+        }
+
+        private BPAExecutionServerWCFServer WCFServer => m_Rig.Get<BPAExecutionServerWCFServer>("m_WCFServer");
+
+        [Fact]
+        public void AgentFetchesItsQueuedMessagesOnceAndClosesItsSessionOverTcp()
+        {
+            BPAExecutionServerSession theSession = WorkflowRunTests.Connect(m_Rig, m_Agent);
+            WCFServer.RunTaskOnAgentRequestAsync(new RunTaskOnAgentRequestMessage { InstanceID = "i1" }, theSession);
+
+            int[] theCounts = ServerRig.OnOwnThread(() =>
+            {
+                IBPAExecutionServerWCFService theAgent = new ChannelFactory<IBPAExecutionServerWCFService>(new NetTcpBinding(SecurityMode.None), "net.tcp://127.0.0.1:" + m_Rig.Port + "/" + BPAExecutionServerWCFServerHost.SERVICE_PATH).CreateChannel();
+                int theFirst = theAgent.QueryAgentMessagesRequest(new QueryAgentMessageQueueRequestMessage { ConnectionID = theSession.SessionID }).Messages.OfType<RunTaskOnAgentRequestMessage>().Count();
+                int theSecond = theAgent.QueryAgentMessagesRequest(new QueryAgentMessageQueueRequestMessage { ConnectionID = theSession.SessionID }).Messages.Count;
+                theAgent.CloseSessionRequest(new MessageBase { ConnectionID = theSession.SessionID });
+                ((IClientChannel)theAgent).Abort();
+                return new[] { theFirst, theSecond };
+            });
+
+            Assert.Equal(new[] { 1, 0 }, theCounts);
+            Assert.Null(WCFServer.GetSessionFromAgentID(m_Agent.ID));
+            Assert.NotEqual("0", m_Rig.Database.Values("SELECT COUNT(*) FROM auditevents WHERE Data LIKE '%" + m_Agent.Name + "%disconnected%'"));
+        }
+
+        [Fact]
+        public void AgentKnownByNameIsTakenForItsRecordAndGetsItsCompositeProperties()
+        {
+            m_Data.CreateRecord(new AgentPropertiesConstruct { ParentID = m_Agent.ID, StagingPropertiesSpecified = true, UseLowestCompletionState = true, LowestCompletionState = 2, MonitorAgentConnection = false });
+
+            object[] theIDAndName = { m_Agent.Name.ToUpper(), string.Empty };
+            Assert.True((bool)m_Rig.Call("ValidateAgentID", theIDAndName));
+            Assert.Equal(new object[] { m_Agent.ID, m_Agent.Name }, theIDAndName);
+
+            AgentPropertiesConstruct theProperties = (AgentPropertiesConstruct)m_Rig.Call("GetCompositeAgentProperties", m_Agent.ID, null, SERVER_ID, null);
+            Assert.Equal(m_Agent.ID, theProperties.ParentID);
+            Assert.Equal(2, theProperties.LowestCompletionState);
+            Assert.True(theProperties.MonitorAgentConnection);
+        }
+
+        [Fact]
+        public void TriggerOfAWorkflowIsAssignedToItsAgentWhateverTheCaseOfTheAgentID()
+        {
+            TriggerConstruct theTrigger = new TriggerConstruct { Name = "File", Wait = true, TriggerType = TriggerType.File };
+            m_Data.CreateRecord(theTrigger);
+            WorkFlowConstruct theWorkflow = new WorkFlowConstruct { Name = "W", ParentID = "{589D12C2-1282-4466-B7E3-FE547509AF31}" };
+            theWorkflow.Triggers.Add(new WorkFlowTriggerConstruct { ID = "T", ConstructID = theTrigger.ID, TriggerType = TriggerType.File, AgentID = m_Agent.ID });
+            m_Data.CreateRecord(theWorkflow);
+
+            ServerRig.Set(m_Rig.Server, "m_AgentTriggerAssignments", m_Rig.Call("DetermineAgentTriggerAssignment", new object[] { null }));
+
+            Assert.Contains(m_Rig.Server.GetTriggersAssignedToAgentRequested(m_Agent.ID.ToUpper()), t => t.ID == theTrigger.ID);
+        }
+
+        [Fact]
+        public void OfflineAgentIsRenamedBehindTheLicence()
+        {
+            AgentConstruct theRenamed = new AgentConstruct { ID = m_Agent.ID, Name = "Renamed " + m_Agent.Name };
+            Assert.Null(m_Rig.Server.RenameAgentRequested(theRenamed, SERVER_ID, "c1"));
+            Assert.Equal(m_Agent.Name, m_Data.GetRecord(m_Agent.ID, ConstructType.Agent).Name);
+
+            m_Rig.Call("RenameAgent", m_Agent.ID, theRenamed.Name, SERVER_ID, "c1");
+            Assert.Equal(theRenamed.Name, m_Data.GetRecord(m_Agent.ID, ConstructType.Agent).Name);
+        }
+
+        [Fact]
+        public void StartUpIntegrityCheckEnablesADisabledAdministrator()
+        {
+            UserConstruct theAdministrator = m_Data.GetUserByUsername("Administrator");
+            theAdministrator.Enabled = false;
+            m_Data.UpdateRecord(theAdministrator, SERVER_ID);
+
+            m_Rig.Call("CheckDataIntegrity");
+
+            Assert.True(m_Data.GetUserByUsername("Administrator").Enabled);
+        }
+
+        [Fact]
+        public void LicenceKeysAreRefusedAndNoneIsValid()
+        {
+            Assert.False(m_Rig.Server.ApplyLicenseKeyRequested(new ApplyLicenseKeyRequestMessage { LicenseKey = "AAAA-BBBB" }).ResponseResult);
+            Assert.False(m_Rig.Server.GetLicenseKeyInfoRequested(new GetLicenseKeyInfoRequestMessage()).LicenseKeyInfos.Single().IsKeyValid);
+        }
+    }
+}
