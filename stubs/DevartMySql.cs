@@ -21,7 +21,8 @@ namespace Devart.Data.MySql
 
         public MySqlConnection(string connectionString)
         {
-            m_Inner = new Connector.MySqlConnection(connectionString);
+            m_Inner = new Connector.MySqlConnection();
+            ConnectionString = connectionString;
         }
         #endregion
 
@@ -29,7 +30,9 @@ namespace Devart.Data.MySql
         public override string ConnectionString
         {
             get { return m_Inner.ConnectionString; }
-            set { m_Inner.ConnectionString = value; }
+            // The program uses no System.Transactions, but Mono's WCF leaves ambient transactions
+            // on the threads that open its channels; a connection must not enlist in them.
+            set { m_Inner.ConnectionString = new Connector.MySqlConnectionStringBuilder(value ?? string.Empty) { AutoEnlist = false }.ConnectionString; }
         }
 
         public override string Database => m_Inner.Database;
