@@ -58,7 +58,7 @@ namespace BelveNex.BPAServer.Execution.Tests.Server
             if (Trigger != null)
             {
                 m_Data.CreateRecord(Trigger);
-                theWorkflow.Triggers.Add(new WorkFlowTriggerConstruct { ID = "T", ConstructID = Trigger.ID, TriggerType = TriggerType.StartySchedule, AgentID = m_Agent.ID });
+                theWorkflow.Triggers.Add(new WorkFlowTriggerConstruct { ID = "T", ConstructID = Trigger.ID, TriggerType = Trigger.TriggerType, AgentID = m_Agent.ID });
                 theWorkflow.Links.Add(new WorkFlowLinkConstruct { SourceID = "T", DestinationID = "A" });
             }
             m_Data.CreateRecord(theWorkflow);
@@ -172,6 +172,25 @@ namespace BelveNex.BPAServer.Execution.Tests.Server
 
             StartFromGUI(theWorkflow, true, null, new List<string>());
             Assert.Equal(theSecond.ID, Queued<RunTaskOnAgentRequestMessage>().TaskID);
+        }
+    
+        [Fact]
+        public void AgentsTriggerFiringIsRefusedByTheLicenceAndBehindItStartsTheWorkflowForThatAgent()
+        {
+            TriggerConstruct theTrigger = new TriggerConstruct { Name = "File", Wait = true, TriggerType = TriggerType.File };
+            WorkFlowConstruct theWorkflow = OneTaskWorkflow(theTrigger);
+
+            ServerRig.OnOwnThread(() =>
+            {
+                IBPAExecutionServerWCFService theAgent = new ChannelFactory<IBPAExecutionServerWCFService>(new NetTcpBinding(SecurityMode.None), "net.tcp://127.0.0.1:" + m_Rig.Port + "/" + BPAExecutionServerWCFServerHost.SERVICE_PATH).CreateChannel();
+                theAgent.NotifyOfTriggerFiringRequest(new NotifyOfTriggerFiringRequestMessage { ConnectionID = m_Session.SessionID, AgentID = m_Agent.ID, TriggerID = theTrigger.ID, Result = ConditionalObjectRunResult.Succeeded });
+                ((IClientChannel)theAgent).Abort();
+                return 0;
+            });
+            Assert.Empty(m_Rig.Get<System.Collections.Concurrent.BlockingCollection<TriggerFiredNotification>>("m_TriggerNotificationQueue"));
+
+            m_Rig.Get<WorkflowManager>("m_WorkflowManager").StartWorkflowByTrigger(new object[] { theWorkflow, theTrigger, new Dictionary<string, string>(), m_Agent.ID, false, m_Agent, m_Rig.Get<ServerPropertiesConstruct>("m_ServerProperties"), new List<ExclusionPeriod>(), null });
+            m_Rig.Get<TaskManager>("m_TaskManager").TaskCompleted(Queued<RunTaskOnAgentRequestMessage>().InstanceID, RunTaskResult_t.OK, string.Empty, null);
         }
     }
 }
