@@ -965,6 +965,7 @@ namespace BelveNex.BPAServer.Execution
                         }
                         break;
 
+                    case ConstructType.Workflow:
                     case ConstructType.Action:
 
                         RunningWorkFlowItemInstance NewActionInstance = CreateRunningWorkflowItemInstance(WorkFlowItem, WorkFlowItem.AgentID, LastInlineConditionAgentID, PreviousExecutionAgentID);

@@ -149,8 +149,7 @@ namespace BelveNex.BPAServer.DataManager.v11
             if (table != CONSTRUCTS_TABLE)
                 return (AutomationConstruct)Load(table, "\"ID\" = @p0", ID).FirstOrDefault();
 
-            ConstructType Alternative = Type == ConstructType.AgentGroup ? ConstructType.Agent : Normalize(Type);
-            return (AutomationConstruct)Load(table, "\"ID\" = @p0 AND (\"Type\" = @p1 OR \"Type\" = @p2)", ID, (int)Normalize(Type), (int)Alternative).FirstOrDefault();
+            return (AutomationConstruct)Load(table, "\"ID\" = @p0 AND \"Type\" = @p1", ID, (int)Normalize(Type)).FirstOrDefault();
         }
 
         public AutomationConstruct GetRecord(string ID)

@@ -60,8 +60,8 @@ namespace BelveNex.BPAServer.Execution.Tests.DataManager
             Assert.Equal(task.ID, m_DataManager.GetConstructsByParentID(ConstructType.Task, folder.ID).Single().ID);
             Assert.Equal("<AML>copy</AML>", m_DataManager.GetSteps(task.ID));
             Assert.Equal("\\Tasks\\Daily", m_DataManager.GetPath(task));
-            // An agent stands where a group may, but not where a task may.
-            Assert.Equal(agent.ID, m_DataManager.GetRecord(agent.ID, ConstructType.AgentGroup).ID);
+            // An agent is not taken for a group (callers cast a group lookup to AgentGroupConstruct) nor for a task.
+            Assert.Null(m_DataManager.GetRecord(agent.ID, ConstructType.AgentGroup));
             Assert.Null(m_DataManager.GetRecord(agent.ID, ConstructType.Task));
             Assert.Equal(ConstructType.Agent, m_DataManager.GetConstructTypeByID(agent.ID));
 

@@ -192,5 +192,34 @@ namespace BelveNex.BPAServer.Execution.Tests.Server
             m_Rig.Get<WorkflowManager>("m_WorkflowManager").StartWorkflowByTrigger(new object[] { theWorkflow, theTrigger, new Dictionary<string, string>(), m_Agent.ID, false, m_Agent, m_Rig.Get<ServerPropertiesConstruct>("m_ServerProperties"), new List<ExclusionPeriod>(), null });
             m_Rig.Get<TaskManager>("m_TaskManager").TaskCompleted(Queued<RunTaskOnAgentRequestMessage>().InstanceID, RunTaskResult_t.OK, string.Empty, null);
         }
+    
+        [Fact]
+        public void InlineConditionTakesItsTrueLinkToAnEmbeddedWorkflowWhoseEndMovesTheParentOn()
+        {
+            WorkFlowConstruct theChild = OneTaskWorkflow();
+            WorkFlowConstruct theWorkflow = OneTaskWorkflow();
+            string theTaskID = theWorkflow.Items[0].ConstructID;
+            theWorkflow.Variables.Add(new VariableConstruct { Name = "Counter", InitalValue = "12", VariableType = VariableType.NumberType });
+            theWorkflow.Items.Add(new WorkFlowConditionConstruct { ID = "C", Name = "C", Expression = "%Counter% > 9" });
+            theWorkflow.Items.Add(new WorkFlowItemConstruct { ID = "E", Name = "E", ConstructType = ConstructType.Workflow, ConstructID = theChild.ID });
+            theWorkflow.Items.Add(new WorkFlowItemConstruct { ID = "F", Name = "F", ConstructType = ConstructType.Task, ConstructID = theTaskID, AgentID = m_Agent.ID });
+            theWorkflow.Links.Add(new WorkFlowLinkConstruct { SourceID = "C", DestinationID = "E", LinkType = LinkType.OnResultData, Value = "true" });
+            theWorkflow.Links.Add(new WorkFlowLinkConstruct { SourceID = "C", DestinationID = "F", LinkType = LinkType.OnResultData, Value = "false" });
+            theWorkflow.Links.Add(new WorkFlowLinkConstruct { SourceID = "E", DestinationID = "A" });
+            m_Data.UpdateRecord(theWorkflow, SERVER_ID);
+            TaskManager theTasks = m_Rig.Get<TaskManager>("m_TaskManager");
+
+            StartFromGUI(theWorkflow, false, null, new List<string>());
+            RunTaskOnAgentRequestMessage theChildRun = Queued<RunTaskOnAgentRequestMessage>();
+            Assert.Equal(theChild.Items[0].ConstructID, theChildRun.TaskID);
+            theTasks.TaskCompleted(theChildRun.InstanceID, RunTaskResult_t.OK, string.Empty, null);
+            ServerRig.WaitFor(() => m_Session.AgentMessageQueue.OfType<RunTaskOnAgentRequestMessage>().Any(m => m.TaskID == theTaskID), "the parent's task queued");
+            theTasks.TaskCompleted(m_Session.AgentMessageQueue.OfType<RunTaskOnAgentRequestMessage>().Single(m => m.TaskID == theTaskID).InstanceID, RunTaskResult_t.OK, string.Empty, null);
+            ServerRig.WaitFor(() => !Running().Any(i => i.WorkflowID == theWorkflow.ID), "the workflow ended");
+
+            // A condition that an agent evaluates is sent to it behind the trigger-type licence.
+            m_Rig.Call("IssueStartCondition", "i1", new TriggerConstruct { Name = "File" }, m_Agent.ID, m_Session.SessionID, string.Empty);
+            Assert.Equal("i1", Queued<UpdateTriggerOnAgentRequestMessage>().Trigger.InstanceID);
+        }
     }
 }
