@@ -965,7 +965,6 @@ namespace BelveNex.BPAServer.Execution
                         }
                         break;
 
-                    case ConstructType.Workflow:
                     case ConstructType.Action:
 
                         RunningWorkFlowItemInstance NewActionInstance = CreateRunningWorkflowItemInstance(WorkFlowItem, WorkFlowItem.AgentID, LastInlineConditionAgentID, PreviousExecutionAgentID);

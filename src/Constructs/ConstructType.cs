@@ -19,7 +19,6 @@ namespace BelveNex.Constructs.v11
         Condition,
         Wait,
         Start,
-        Action,
         Group,
         BEGINLOOP,
         LogoutBelvenexSession,
@@ -53,6 +52,8 @@ namespace BelveNex.Constructs.v11
         WORKFLOW = Workflow,
         WorkflowConstruct = Workflow,
         ConstructWorkFlow = Workflow,
+        /// <summary>The engine's name for an embedded workflow item.</summary>
+        Action = Workflow,
         WaitFor = Wait,
         WaitConstruct = Wait,
         ENDTASK = Wait,
