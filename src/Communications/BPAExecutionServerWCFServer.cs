@@ -208,7 +208,8 @@ namespace BelveNex.Communications.Server
         }
         public void SendFileFragmentRequest(SendFileFragmentRequestMessage Request, BPAExecutionServerSession theSession)
         {
-            Enqueue(Request, theSession);
+            // The sender drops the fragment's bytes once this returns, so the queue keeps a copy.
+            Enqueue(new SendFileFragmentRequestMessage { ConnectionID = Request.ConnectionID, MessageID = Request.MessageID, FileID = Request.FileID, Filename = Request.Filename, FragmentID = Request.FragmentID, TotalFragments = Request.TotalFragments, Base64Bytes = Request.Base64Bytes }, theSession);
         }
         public void UpgradeAgentRequest(UpgradeAgentRequestMessage Request, BPAExecutionServerSession theSession)
         {

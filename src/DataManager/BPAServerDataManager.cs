@@ -320,8 +320,13 @@ namespace BelveNex.BPAServer.DataManager.v11
 
         public void AddStepEvents(List<InstanceConstruct> StepEvents)
         {
+            // TaskManager's steps carry no ID of their own; each is kept in a row of its own.
             foreach (InstanceConstruct theStep in StepEvents)
+            {
+                if (string.IsNullOrEmpty(theStep.ID))
+                    theStep.NewID();
                 Save("taskstepevents", theStep.ID, theStep, false);
+            }
         }
 
         public void ClearExecutionEvents(string WhereClause)

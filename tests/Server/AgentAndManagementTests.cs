@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.ServiceModel;
 using BelveNex.BPAServer.DataManager.v11;
 using BelveNex.Communications.Server;
 using BelveNex.Constructs.v11;
 using BelveNex.Constructs.v11.Licensing;
+using BelveNex.Utilities.v11;
 using Xunit;
 
 namespace BelveNex.BPAServer.Execution.Tests.Server
@@ -109,6 +111,38 @@ namespace BelveNex.BPAServer.Execution.Tests.Server
         {
             Assert.False(m_Rig.Server.ApplyLicenseKeyRequested(new ApplyLicenseKeyRequestMessage { LicenseKey = "AAAA-BBBB" }).ResponseResult);
             Assert.False(m_Rig.Server.GetLicenseKeyInfoRequested(new GetLicenseKeyInfoRequestMessage()).LicenseKeyInfos.Single().IsKeyValid);
+        }
+
+        [Fact]
+        public void AgentUpgradeIsRefusedByTheLicenceAndBehindItTheInstallerGoesInFragmentsAndTheWaitTimesOut()
+        {
+            BPAExecutionServerSession theSession = WorkflowRunTests.Connect(m_Rig, m_Agent);
+            string theInstaller = Path.Combine(InfoManager.GetExePath(), "Belvenex Agent 2022 (32-bit).msi");
+            File.WriteAllBytes(theInstaller, new byte[1536 * 1024]);
+            try
+            {
+                m_Rig.Server.UpgradeAgentRequested(m_Agent.ID, m_Data.GetUserByUsername("Administrator"));
+                Assert.Empty(theSession.AgentMessageQueue);
+
+                m_Rig.Call("SendAgentUpdateOld", m_Agent.ID, false);
+                List<SendFileFragmentRequestMessage> theFragments = theSession.AgentMessageQueue.OfType<SendFileFragmentRequestMessage>().ToList();
+                Assert.Equal(new[] { 0, 1 }, theFragments.Select(f => f.FragmentID));
+                Assert.All(theFragments, f => Assert.True(f.Filename == "BelveNex BPA Agent.msi" && f.TotalFragments == 2));
+                Assert.Equal(1536 * 1024, theFragments.Sum(f => Convert.FromBase64String(f.Base64Bytes).Length));
+            }
+            finally
+            {
+                File.Delete(theInstaller);
+            }
+
+            // The wait for the agent to come back, as the request leaves it, times out.
+            System.Timers.Timer theTimer = new System.Timers.Timer();
+            Dictionary<string, System.Timers.Timer> theTimers = m_Rig.Get<Dictionary<string, System.Timers.Timer>>("m_AgentIDToUpgradeTimer");
+            lock (theTimers)
+                theTimers.Add(m_Agent.ID, theTimer);
+            m_Rig.Call("theAgentUpgradeTimer_Elapsed", theTimer, null);
+            Assert.Equal(AgentUpgradeStep.ReinstallTimedOut, ((AgentConstruct)m_Data.GetRecord(m_Agent.ID, ConstructType.Agent)).AgentUpgradeStep);
+            Assert.False(theTimers.ContainsKey(m_Agent.ID));
         }
     }
 }

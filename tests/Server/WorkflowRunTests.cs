@@ -221,5 +221,38 @@ namespace BelveNex.BPAServer.Execution.Tests.Server
             m_Rig.Call("IssueStartCondition", "i1", new TriggerConstruct { Name = "File" }, m_Agent.ID, m_Session.SessionID, string.Empty);
             Assert.Equal("i1", Queued<UpdateTriggerOnAgentRequestMessage>().Trigger.InstanceID);
         }
+
+        [Fact]
+        public void AgentsInstanceStatusAndStepsReachTheRunningTaskAndTheDataStoreBehindTheLicence()
+        {
+            StartFromGUI(OneTaskWorkflow());
+            string theInstanceID = Queued<RunTaskOnAgentRequestMessage>().InstanceID;
+            m_Rig.Server.RunTaskOnAgentResponse(new RunTaskOnAgentResponseMessage { InstanceID = theInstanceID, Result = RunTaskRequestResult_t.OK }, m_Session);
+            TaskManager theTasks = m_Rig.Get<TaskManager>("m_TaskManager");
+            Func<bool> IsRunning = () => ((List<RunningWorkflowItemInstanceInfo>)m_Rig.Call("GetRunningTaskInstanceInfos")).Any(i => i.WorkflowItemInstanceID == theInstanceID);
+            m_Rig.Get<ServerPropertiesConstruct>("m_ServerProperties").EnableStepLogging = true;
+            try
+            {
+                // The licence refuses both requests; behind it, what they hand on.
+                m_Rig.Server.UpdateInstanceStatusRequest(new UpdateInstanceStatusRequestMessage { InstanceID = theInstanceID, Status = InstanceStatus.Running }, m_Session);
+                Assert.False(IsRunning());
+                theTasks.UpdateTaskInstanceStatus(theInstanceID, InstanceStatus.Running);
+                m_Rig.Get<WorkflowManager>("m_WorkflowManager").UpdateRunningWorkFlowItemInstanceStatus(theInstanceID, WorkFlowItemExecutionStatus.Running);
+                Assert.True(IsRunning());
+
+                m_Rig.Server.NotifyOfStepLoggingEventRequest(new NotifyOfStepLoggingEventRequestMessage { StepInstances = { new InstanceConstruct { InstanceID = theInstanceID, LastChanged = DateTime.UtcNow } } }, m_Session);
+
+                for (int theStep = 1; theStep <= 2; theStep++)
+                    theTasks.UpdateTaskInstance(m_Agent.ID, theInstanceID, DateTime.UtcNow.AddSeconds(theStep), "Copy", theStep, "Copy files");
+                Assert.Equal(2, theTasks.GetAgentInstances(m_Agent.ID).Single().CurrentStepNumber);
+                typeof(TaskManager).GetMethod("FlushTaskStepCache", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(theTasks, null);
+                Assert.Equal("2", m_Rig.Database.Values("SELECT COUNT(*) FROM taskstepevents WHERE InstanceID = '" + theInstanceID + "'"));
+            }
+            finally
+            {
+                m_Rig.Get<ServerPropertiesConstruct>("m_ServerProperties").EnableStepLogging = false;
+            }
+            theTasks.TaskCompleted(theInstanceID, RunTaskResult_t.OK, string.Empty, null);
+        }
     }
 }
