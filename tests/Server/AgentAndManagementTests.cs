@@ -51,7 +51,7 @@ namespace BelveNex.BPAServer.Execution.Tests.Server
 
             Assert.Equal(new[] { 1, 0 }, theCounts);
             Assert.Null(WCFServer.GetSessionFromAgentID(m_Agent.ID));
-            Assert.NotEqual("0", m_Rig.Database.Values("SELECT COUNT(*) FROM auditevents WHERE Data LIKE '%" + m_Agent.Name + "%disconnected%'"));
+            ServerRig.WaitFor(() => m_Rig.Database.Values("SELECT COUNT(*) FROM auditevents WHERE Data LIKE '%" + m_Agent.Name + "%disconnected%'") != "0", "the disconnection audited (written in the background)");
         }
 
         [Fact]
