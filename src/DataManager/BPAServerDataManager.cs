@@ -304,7 +304,10 @@ namespace BelveNex.BPAServer.DataManager.v11
         #region Logs
         public void LogFinishedItem(RunningWorkflowItemInstanceInfo Item)
         {
-            Save("finisheditems", Item.WorkflowItemID, Item, false);
+            // One row per item of a workflow (items of two workflows may share an ID): the row ID,
+            // one GUID wide, is made from both IDs.
+            using (System.Security.Cryptography.MD5 theHash = System.Security.Cryptography.MD5.Create())
+                Save("finisheditems", new Guid(theHash.ComputeHash(Encoding.UTF8.GetBytes(Item.WorkflowID + "|" + Item.WorkflowItemID))).ToString("B").ToUpper(), Item, false);
         }
 
         public List<RunningWorkflowItemInstanceInfo> GetErrorPoints(string WorkflowID)

@@ -148,6 +148,7 @@ namespace BelveNex.BPAServer.Execution.Tests.DataManager
             m_DataManager.LogFinishedItem(new RunningWorkflowItemInstanceInfo { WorkflowID = workflowID, WorkflowItemID = "ok", Status = WorkFlowItemExecutionStatus.CompletedWithSuccess });
             m_DataManager.LogFinishedItem(new RunningWorkflowItemInstanceInfo { WorkflowID = workflowID, WorkflowItemID = "bad", Status = WorkFlowItemExecutionStatus.CompletedWithSuccess });
             m_DataManager.LogFinishedItem(new RunningWorkflowItemInstanceInfo { WorkflowID = workflowID, WorkflowItemID = "bad", Status = WorkFlowItemExecutionStatus.CompletedWithFailure });
+            m_DataManager.LogFinishedItem(new RunningWorkflowItemInstanceInfo { WorkflowID = Guid.NewGuid().ToString("B"), WorkflowItemID = "bad", Status = WorkFlowItemExecutionStatus.CompletedWithSuccess });
 
             Assert.Equal("bad", m_DataManager.GetErrorPoints(workflowID).Single().WorkflowItemID);
             m_DataManager.CleanCacheOfWorkflow(workflowID);

@@ -144,5 +144,41 @@ namespace BelveNex.BPAServer.Execution.Tests.Server
             Assert.Equal(AgentUpgradeStep.ReinstallTimedOut, ((AgentConstruct)m_Data.GetRecord(m_Agent.ID, ConstructType.Agent)).AgentUpgradeStep);
             Assert.False(theTimers.ContainsKey(m_Agent.ID));
         }
+
+        [Fact]
+        public void TriggerChangedInTheStoreIsFoundByTheRefreshThreadTheDebugFileEnablesAndBehindTheLicenceReachesTheAgent()
+        {
+            BPAExecutionServerSession theSession = WorkflowRunTests.Connect(m_Rig, m_Agent);
+            TriggerConstruct theTrigger = new TriggerConstruct { Name = "File", Wait = true, TriggerType = TriggerType.File };
+            m_Data.CreateRecord(theTrigger);
+            WorkFlowConstruct theWorkflow = new WorkFlowConstruct { Name = "W", ParentID = "{589D12C2-1282-4466-B7E3-FE547509AF31}" };
+            theWorkflow.Triggers.Add(new WorkFlowTriggerConstruct { ID = "T", ConstructID = theTrigger.ID, TriggerType = TriggerType.File, AgentID = m_Agent.ID });
+            m_Data.CreateRecord(theWorkflow);
+
+            // The thread tells of a change in the event log, kept here in files of the test's own.
+            string theDebugFile = Path.Combine(InfoManager.GetExePath(), "BPAS_EXEC.debug.xml");
+            string theEventLog = Path.Combine(Path.GetTempPath(), "bpas_eventlog_" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + theEventLog);
+            File.WriteAllText(theDebugFile, "<Debug><EnableTriggerRefreshThread>true</EnableTriggerRefreshThread><TriggerRefreshFrequency>1</TriggerRefreshFrequency></Debug>");
+            try
+            {
+                Dictionary<string, TriggerConstruct> theKnown = (Dictionary<string, TriggerConstruct>)ServerRig.Get(m_Rig.Get<object>("TriggerRefreshing"), "m_IDToTrigger");
+                ServerRig.WaitFor(() => { lock (theKnown) return theKnown.ContainsKey(theTrigger.ID); }, "the thread's first pass", 20);
+                System.Threading.Thread.Sleep(1100);
+                theTrigger.Name = "Changed " + theTrigger.ID;
+                m_Data.UpdateRecord(theTrigger, SERVER_ID);
+                ServerRig.WaitFor(() => Directory.Exists(theEventLog) && Directory.GetFiles(theEventLog, "*.log", SearchOption.AllDirectories).Any(f => File.ReadAllText(f).Contains("Modified trigger detected: " + theTrigger.Name)), "the change found");
+            }
+            finally
+            {
+                File.Delete(theDebugFile);
+                Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", null);
+            }
+
+            // The thread hands the workflow to WorkflowsModified, which the licence refuses; behind it, the agent gets the changed trigger.
+            m_Rig.Server.WorkflowsModified(new List<WorkFlowConstruct> { theWorkflow });
+            m_Rig.Call("NotifyAgentsOfTriggerChanges", theWorkflow);
+            Assert.Equal(theTrigger.Name, theSession.AgentMessageQueue.OfType<UpdateTriggerOnAgentRequestMessage>().Single().Trigger.Name);
+        }
     }
 }

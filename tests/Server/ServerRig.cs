@@ -99,11 +99,11 @@ namespace BelveNex.BPAServer.Execution.Tests.Server
         #endregion
 
         /// <summary>
-        /// Waits up to ten seconds for the condition.
+        /// Waits up to ten seconds (or the seconds given) for the condition.
         /// </summary>
-        public static void WaitFor(Func<bool> Condition, string What)
+        public static void WaitFor(Func<bool> Condition, string What, int Seconds = 10)
         {
-            for (int i = 0; i < 200 && !Condition(); i++)
+            for (int i = 0; i < Seconds * 20 && !Condition(); i++)
                 System.Threading.Thread.Sleep(50);
             Assert.True(Condition(), What);
         }
