@@ -242,7 +242,9 @@ namespace BelveNex.BPAServer.Execution.Tests.Engine
         {
             StartFromGUI(TriggerThenAThenB(LinkType.Success));
             WaitFor("started A");
-            string InstanceID = m_Workflows.Single().ID;
+            WaitFor("workflow started");
+            string InstanceID;
+            lock (m_Events) InstanceID = m_Workflows.Single().ID;
 
             m_Manager.PauseWorkflowInstance(InstanceID);
             WaitFor("paused A");
@@ -269,11 +271,14 @@ namespace BelveNex.BPAServer.Execution.Tests.Engine
             Assert.False(Seen("started A"));
 
             // The halted item is on the list a moment after its halt is reported.
-            string InstanceID = m_Workflows.Single().ID;
-            for (int Attempt = 0; Attempt < 50 && !Seen("started A"); Attempt++)
+            WaitFor("workflow started");
+            string InstanceID;
+            lock (m_Events) InstanceID = m_Workflows.Single().ID;
+            for (int Attempt = 0; Attempt < 10 && !Seen("started A"); Attempt++)
             {
                 m_Manager.StepWorkflowItem(InstanceID, "A");
-                Thread.Sleep(100);
+                for (int Wait = 0; Wait < 20 && !Seen("started A"); Wait++)
+                    Thread.Sleep(100);
             }
             WaitFor("started A");
 
