@@ -735,8 +735,7 @@ namespace BelveNex.BPAServer.Execution
         }
 
         /// <summary>
-        /// The agent ID is used as given, without lowercasing, so it must match the key case in the
-        /// assignment map.
+        /// The agent ID is lowercased, as the keys of the assignment map are.
         /// </summary>
         public List<TriggerConstruct> GetTriggersAssignedToAgentRequested(string AgentID)
         {

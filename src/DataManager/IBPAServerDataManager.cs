@@ -58,8 +58,7 @@ namespace BelveNex.BPAServer.DataManager.v11
         void DeleteRecord(string ID, ConstructType Type, string UserID);
 
         /// <summary>
-        /// The stored construct of that ID and type, or null. AgentGroup finds agents as well
-        /// (an agent ID may stand where a group may).
+        /// The stored construct of that ID and type, or null.
         /// </summary>
         AutomationConstruct GetRecord(string ID, ConstructType Type);
 

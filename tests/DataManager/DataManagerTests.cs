@@ -97,7 +97,7 @@ namespace BelveNex.BPAServer.Execution.Tests.DataManager
                 m_DataManager.CreateRecord(new ExecutionEventConstruct { InstanceID = "E" + when.Ticks, StartDateTime = when });
                 m_DataManager.CreateRecord(new InstanceConstruct { InstanceID = "I" + when.Ticks, StartDateTime = when });
                 m_DataManager.AddStepEvents(new[] { new InstanceConstruct { ID = "S" + when.Ticks, LastChanged = when } }.ToList());
-                m_Store.Database.Run(string.Format("INSERT INTO auditevents (ID, EventDateTime) VALUES ('A{0}', '{1:yyyy-MM-dd HH:mm:ss}')", when.Ticks, when));
+                m_DataManager.CreateRecord(new AuditEventConstruct { ID = "A" + when.Ticks, EventDateTime = when });
             }
 
             string where = string.Format("\"StartDateTime\" < '{0:yyyy-MM-dd HH:mm:ss}'", DateTime.UtcNow.AddDays(-7));
