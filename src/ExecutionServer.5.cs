@@ -233,7 +233,7 @@ namespace BelveNex.BPAServer.Execution
 				// the most advanced encryption. Any other password is fed back through Password,
 				// so it is stored again under that scheme. This relies on Password accepting the
 				// old cipher text and re-encrypting it.
-				if ( !userConstruct.CipherPassword.StartsWith(StringManager.GetEncryptionHeaderOfMostAdvanced() + "") )
+				if ( !userConstruct.CipherPassword.StartsWith(StringManager.GetEncryptionHeaderOfMostAdvanced() ) )
 				{
 					userConstruct.Password = userConstruct.CipherPassword;
 					// This server user ID is the same one the purge and admin checks act under, so

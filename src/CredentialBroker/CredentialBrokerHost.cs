@@ -8,18 +8,22 @@ using BelveNex.Utilities.v11;
 namespace BelveNex.Communications.CredentialBroker
 {
     /// <summary>
-    /// The credential broker's settings: whether the server runs it, and its TCP port.
+    /// The credential broker's settings: whether the server runs it, its TCP port, and the seconds
+    /// a call to it may take.
     /// </summary>
     public class CredentialBrokerPropertiesConstruct
     {
         #region Fields
         private bool m_Enabled = false;
         private int m_Port = 9720;
+        private int m_ClientTimeout = 60;
         #endregion
 
         #region Properties
         public bool Enabled { get => m_Enabled; set => m_Enabled = value; }
         public int Port { get => m_Port; set => m_Port = value; }
+        [System.Xml.Serialization.XmlIgnore]
+        public int ClientTimeout { get => m_ClientTimeout; set => m_ClientTimeout = value; }
         #endregion
     }
 
@@ -87,7 +91,9 @@ namespace BelveNex.Communications.CredentialBroker
         public void Open()
         {
             m_Host = new ServiceHost(this, new Uri("net.tcp://localhost:" + m_Properties.Port + "/" + SERVICE_PATH));
-            m_Host.AddServiceEndpoint(typeof(ICredentialBrokerService), new NetTcpBinding(SecurityMode.None), "");
+            NetTcpBinding theBinding = new NetTcpBinding(SecurityMode.None);
+            theBinding.SendTimeout = theBinding.ReceiveTimeout = TimeSpan.FromSeconds(m_Properties.ClientTimeout);
+            m_Host.AddServiceEndpoint(typeof(ICredentialBrokerService), theBinding, "");
             BelveNex.Communications.Server.BPAExecutionServerWCFServer.OpenHost(m_Host);
         }
 

@@ -87,10 +87,6 @@ namespace BelveNex.BPAServer.Execution
         protected string m_EventLogSourceName = ExceptionManager.DEFAULT_EVENT_LOG_SOURCE;
         protected LicenseState m_LastLicenseState = LicenseState.Invalid;
         protected CredentialBrokerPropertiesConstruct m_CredentialBrokerPropertiesConstruct = null;
-        /// <summary>
-        /// Seconds a credential broker client waits for an answer.
-        /// </summary>
-        protected int m_CredentialBrokerClientTimeout = 60;
 
         /// <summary>
         /// Set when the server stops (or cannot start); waits and loops end on it.
@@ -295,17 +291,18 @@ namespace BelveNex.BPAServer.Execution
 
         /// <summary>
         /// Reads the client timeout (ClientTimeout, seconds) from the credential broker settings
-        /// file; the default stays when it is missing or not a positive number.
+        /// file into the broker's settings; the default stays when it is missing or not a positive
+        /// number.
         /// </summary>
         protected void LoadCredentialBrokerClientTimeout()
         {
             string theFile = Path.Combine(InfoManager.ServerDatabaseFolder, CREDENTIAL_BROKER_CONFIG_FILENAME);
-            if (!File.Exists(theFile))
+            if (m_CredentialBrokerPropertiesConstruct == null || !File.Exists(theFile))
                 return;
 
             int theTimeout;
             if (int.TryParse(InfoManager.GetXmlElementValue(FileUtilities.ReadAllText(theFile), "ClientTimeout"), out theTimeout) && theTimeout > 0)
-                m_CredentialBrokerClientTimeout = theTimeout;
+                m_CredentialBrokerPropertiesConstruct.ClientTimeout = theTimeout;
         }
         #endregion
 

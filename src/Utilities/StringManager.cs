@@ -52,9 +52,9 @@ namespace BelveNex.Utilities.v11
         #endregion
 
         #region Password Cipher
-        public static char GetEncryptionHeaderOfMostAdvanced()
+        public static string GetEncryptionHeaderOfMostAdvanced()
         {
-            return ENCRYPTION_HEADER_AES256;
+            return ENCRYPTION_HEADER_AES256.ToString();
         }
 
         /// <summary>

@@ -19,7 +19,7 @@ namespace BelveNex.BPAServer.Execution.Tests.Constructs
         public void PasswordIsStoredCipheredAndReCipheredFromOldText()
         {
             UserConstruct user = new UserConstruct { Password = "s3cret" };
-            Assert.StartsWith(StringManager.GetEncryptionHeaderOfMostAdvanced().ToString(), user.CipherPassword);
+            Assert.StartsWith(StringManager.GetEncryptionHeaderOfMostAdvanced(), user.CipherPassword);
             Assert.True(user.ValidatePassword("s3cret"));
 
             UserConstruct stored = new UserConstruct { CipherPassword = "s3cret" };

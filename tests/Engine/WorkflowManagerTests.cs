@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
+using BelveNex.BPAServer.Execution.Tests.Notifications;
 using BelveNex.BPAServer.DataManager.v11;
 using BelveNex.BPAServer.Execution.Tests.DataManager;
 using BelveNex.BPAServer.Migration.v11;
@@ -59,6 +61,7 @@ namespace BelveNex.BPAServer.Execution.Tests.Engine
         private WorkflowPropertiesConstruct m_WorkflowProperties = new WorkflowPropertiesConstruct();
         private WorkflowItemPropertiesConstruct m_ItemProperties = new WorkflowItemPropertiesConstruct { FailWorkflow = true };
         private List<ExclusionPeriod> m_Exclusions = new List<ExclusionPeriod>();
+        private readonly ServerPropertiesConstruct m_ServerProperties = new ServerPropertiesConstruct();
 
         public WorkflowManagerTests(Store theStore)
         {
@@ -66,7 +69,7 @@ namespace BelveNex.BPAServer.Execution.Tests.Engine
             m_Manager.DataManager = theStore.DataManager;
             m_Manager.LoggingManager = new LoggingManager { DataManager = theStore.DataManager };
             m_Manager.OnGetTriggerConstruct += ID => (TriggerConstruct)m_Store.DataManager.GetRecord(ID, ConstructType.Trigger);
-            m_Manager.OnGetServerPropertiesConstruct += () => new ServerPropertiesConstruct();
+            m_Manager.OnGetServerPropertiesConstruct += () => m_ServerProperties;
             m_Manager.OnMapAgentGroupIDToAgentIDs += ID => new List<string> { ID };
             m_Manager.OnGetAgentSessionID += ID => "session of " + ID;
             m_Manager.OnIsAgentOnline += ID => true;
@@ -233,6 +236,26 @@ namespace BelveNex.BPAServer.Execution.Tests.Engine
             StartFromGUI(theWorkflow, "T2");
             WaitFor("started B");
             NotSeen("started A");
+        }
+
+        [Fact]
+        public async Task AFailedWorkflowMailsItsErrorToTheAddressOfItsProperties()
+        {
+            using (SmtpSink theSink = new SmtpSink())
+            {
+                m_WorkflowProperties.ErrorNotifyEmailFromAddress = "server@example.com";
+                m_WorkflowProperties.ErrorNotifyEmailToAddress = "operator@example.com";
+                m_ServerProperties.ConfigurationConstruct = new ConfigurationConstruct { EmailServer = "127.0.0.1", EmailPort = theSink.Port };
+                StartFromGUI(TriggerThenAThenB(LinkType.Success));
+                WaitFor("started A");
+
+                Post("A", AutomationObjectRunResultType.Failure);
+                WaitFor(Ended(AutomationObjectRunResultType.Failure));
+                Assert.Same(theSink.Message, await Task.WhenAny(theSink.Message, Task.Delay(20000)));
+                string theMail = await theSink.Message;
+                Assert.Contains("Subject: Error report for BelveNex BPA workflow 'W'", theMail);
+                Assert.Contains("operator@example.com", theMail);
+            }
         }
         #endregion
 

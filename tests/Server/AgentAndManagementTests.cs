@@ -7,6 +7,7 @@ using BelveNex.BPAServer.DataManager.v11;
 using BelveNex.Communications.Server;
 using BelveNex.Constructs.v11;
 using BelveNex.Constructs.v11.Licensing;
+using BelveNex.Messages.WCF;
 using BelveNex.Utilities.v11;
 using Xunit;
 
@@ -52,6 +53,26 @@ namespace BelveNex.BPAServer.Execution.Tests.Server
             Assert.Equal(new[] { 1, 0 }, theCounts);
             Assert.Null(WCFServer.GetSessionFromAgentID(m_Agent.ID));
             ServerRig.WaitFor(() => m_Rig.Database.Values("SELECT COUNT(*) FROM auditevents WHERE Data LIKE '%" + m_Agent.Name + "%disconnected%'") != "0", "the disconnection audited (written in the background)");
+        }
+
+        [Fact]
+        public void AgentAuthenticatingOverTcpIsRefusedForTheLicenceAndStaysUnauthenticated()
+        {
+            BPAExecutionServerSession theSession = WorkflowRunTests.Connect(m_Rig, m_Agent);
+            theSession.Authenticated = false;
+
+            AuthenticateResponseMessage theResponse = ServerRig.OnOwnThread(() =>
+            {
+                IBPAExecutionServerWCFService theAgent = new ChannelFactory<IBPAExecutionServerWCFService>(new NetTcpBinding(SecurityMode.None), "net.tcp://127.0.0.1:" + m_Rig.Port + "/" + BPAExecutionServerWCFServerHost.SERVICE_PATH).CreateChannel();
+                AuthenticateResponseMessage theAnswer = theAgent.AuthenticateRequest(new AuthenticateRequestMessage { ConnectionID = theSession.SessionID, MessageID = "m1", ClientType = ClientType.ExecutionAgent, ClientID = m_Agent.ID, ClientName = m_Agent.Name, ClientVersion = "22.1.0.64" });
+                ((IClientChannel)theAgent).Abort();
+                return theAnswer;
+            });
+
+            Assert.Equal(AuthenticationResult.Failed, theResponse.AuthenticationResultCode);
+            Assert.Equal("m1", theResponse.MessageID);
+            Assert.Null(theResponse.AgentProperties);
+            Assert.False(theSession.Authenticated);
         }
 
         [Fact]

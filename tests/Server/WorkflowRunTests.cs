@@ -139,13 +139,19 @@ namespace BelveNex.BPAServer.Execution.Tests.Server
         }
     
         [Fact]
-        public void ProcessOfAWorkflowGoesToItsAgentAndItsResultEndsTheWorkflow()
+        public void ProcessOfAWorkflowGoesToItsAgentIsPausedAndResumedThereAndItsResultEndsTheWorkflow()
         {
             WorkFlowConstruct theWorkflow = OneTaskWorkflow(null, new ProcessConstruct { Name = "Process", ParentID = "{8E19BEB0-9625-4810-AF6E-5EAD7069E83C}" });
             StartFromGUI(theWorkflow);
 
             RunProcessOnAgentRequestMessage theRun = Queued<RunProcessOnAgentRequestMessage>();
             m_Rig.Server.RunProcessOnAgentResponse(new RunProcessOnAgentResponseMessage { InstanceID = theRun.InstanceID, Result = RunTaskRequestResult_t.OK }, m_Session);
+            WorkflowManager theManager = m_Rig.Get<WorkflowManager>("m_WorkflowManager");
+            string theInstanceID = Running().First(i => i.WorkflowID == theWorkflow.ID).WorkflowInstanceID;
+            theManager.PauseWorkflowInstance(theInstanceID);
+            Queued<PauseProcessOnAgentRequestMessage>();
+            theManager.ResumeWorkflowInstance(theInstanceID);
+            Queued<ResumeProcessOnAgentRequestMessage>();
             m_Rig.Get<ProcessManager>("m_ProcessManager").ProcessCompleted(theRun.InstanceID, RunTaskResult_t.COMPLETED, string.Empty, null, string.Empty);
             ServerRig.WaitFor(() => !Running().Any(i => i.WorkflowID == theWorkflow.ID), "the workflow ended");
         }
