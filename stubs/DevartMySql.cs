@@ -14,11 +14,6 @@ namespace Devart.Data.MySql
         #endregion
 
         #region Constructors
-        public MySqlConnection()
-        {
-            m_Inner = new Connector.MySqlConnection();
-        }
-
         public MySqlConnection(string connectionString)
         {
             m_Inner = new Connector.MySqlConnection();

@@ -15,10 +15,6 @@ namespace Oracle.ManagedDataAccess.Client
         #endregion
 
         #region Constructors
-        public OracleConnection()
-        {
-        }
-
         public OracleConnection(string connectionString)
         {
             m_ConnectionString = connectionString;

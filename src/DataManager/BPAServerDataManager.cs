@@ -145,11 +145,7 @@ namespace BelveNex.BPAServer.DataManager.v11
 
         public AutomationConstruct GetRecord(string ID, ConstructType Type)
         {
-            string table = TableOf(Type);
-            if (table != CONSTRUCTS_TABLE)
-                return (AutomationConstruct)Load(table, "\"ID\" = @p0", ID).FirstOrDefault();
-
-            return (AutomationConstruct)Load(table, "\"ID\" = @p0 AND \"Type\" = @p1", ID, (int)Normalize(Type)).FirstOrDefault();
+            return Query(Type, "\"ID\" = @p0", ID).FirstOrDefault();
         }
 
         public AutomationConstruct GetRecord(string ID)
@@ -526,7 +522,7 @@ namespace BelveNex.BPAServer.DataManager.v11
         {
             List<object> Result = new List<object>();
             using (DbConnection theConnection = Open())
-            using (DbCommand theCommand = CreateCommand(theConnection, string.Format("SELECT \"ClassName\", \"Data\" FROM \"{0}\"{1} ORDER BY \"{2}\"", Table,
+            using (DbCommand theCommand = DatabaseManager.CreateCommand(theConnection, m_StoreType, string.Format("SELECT \"ClassName\", \"Data\" FROM \"{0}\"{1} ORDER BY \"{2}\"", Table,
                 string.IsNullOrEmpty(Condition) ? "" : " WHERE " + Condition, DatabaseManager.GetOrderColumn(Table)), Values))
             using (DbDataReader theReader = theCommand.ExecuteReader())
             {
@@ -540,7 +536,7 @@ namespace BelveNex.BPAServer.DataManager.v11
         private int Execute(string SQL, params object[] Values)
         {
             using (DbConnection theConnection = Open())
-            using (DbCommand theCommand = CreateCommand(theConnection, SQL, Values))
+            using (DbCommand theCommand = DatabaseManager.CreateCommand(theConnection, m_StoreType, SQL, Values))
             {
                 return theCommand.ExecuteNonQuery();
             }
@@ -549,29 +545,11 @@ namespace BelveNex.BPAServer.DataManager.v11
         private object Scalar(string SQL, params object[] Values)
         {
             using (DbConnection theConnection = Open())
-            using (DbCommand theCommand = CreateCommand(theConnection, SQL, Values))
+            using (DbCommand theCommand = DatabaseManager.CreateCommand(theConnection, m_StoreType, SQL, Values))
             {
                 object Result = theCommand.ExecuteScalar();
                 return Result == DBNull.Value ? null : Result;
             }
-        }
-
-        /// <summary>
-        /// A command of the SQL (double-quoted identifiers, values as @p0, @p1 …) in the store's syntax.
-        /// </summary>
-        private DbCommand CreateCommand(DbConnection theConnection, string SQL, object[] Values)
-        {
-            DbCommand theCommand = theConnection.CreateCommand();
-            theCommand.CommandText = DatabaseManager.ConvertSyntax(m_StoreType, SQL);
-            for (int i = 0; i < Values.Length; i++)
-            {
-                DbParameter theParameter = theCommand.CreateParameter();
-                theParameter.ParameterName = "p" + i;
-                theParameter.Value = Values[i];
-                theCommand.Parameters.Add(theParameter);
-            }
-
-            return theCommand;
         }
 
         /// <summary>

@@ -118,29 +118,24 @@ namespace BelveNex.BPAServer.Migration.v11
                     if (!DoesTableExist(SourceStoreType, theSource, table))
                         continue;
 
-                    using (DbCommand theSelect = theSource.CreateCommand())
+                    using (DbCommand theSelect = DatabaseManager.CreateCommand(theSource, SourceStoreType, "SELECT * FROM \"" + table + "\""))
                     {
-                        theSelect.CommandText = DatabaseManager.ConvertSyntax(SourceStoreType, "SELECT * FROM \"" + table + "\"");
                         using (DbDataReader theReader = theSelect.ExecuteReader())
                         {
                             while (theReader.Read())
                             {
-                                using (DbCommand theInsert = theDestination.CreateCommand())
+                                StringBuilder columns = new StringBuilder();
+                                StringBuilder parameters = new StringBuilder();
+                                object[] values = new object[theReader.FieldCount];
+                                theReader.GetValues(values);
+                                for (int i = 0; i < values.Length; i++)
                                 {
-                                    StringBuilder columns = new StringBuilder();
-                                    StringBuilder values = new StringBuilder();
-                                    for (int i = 0; i < theReader.FieldCount; i++)
-                                    {
-                                        columns.Append(i == 0 ? "" : ", ").Append('"').Append(theReader.GetName(i)).Append('"');
-                                        values.Append(i == 0 ? "" : ", ").Append("@p").Append(i);
+                                    columns.Append(i == 0 ? "" : ", ").Append('"').Append(theReader.GetName(i)).Append('"');
+                                    parameters.Append(i == 0 ? "" : ", ").Append("@p").Append(i);
+                                }
 
-                                        DbParameter theParameter = theInsert.CreateParameter();
-                                        theParameter.ParameterName = "p" + i;
-                                        theParameter.Value = theReader.GetValue(i);
-                                        theInsert.Parameters.Add(theParameter);
-                                    }
-
-                                    theInsert.CommandText = DatabaseManager.ConvertSyntax(DestinationStoreType, string.Format("INSERT INTO \"{0}\" ({1}) VALUES ({2})", table, columns, values));
+                                using (DbCommand theInsert = DatabaseManager.CreateCommand(theDestination, DestinationStoreType, string.Format("INSERT INTO \"{0}\" ({1}) VALUES ({2})", table, columns, parameters), values))
+                                {
                                     theInsert.ExecuteNonQuery();
                                 }
                             }

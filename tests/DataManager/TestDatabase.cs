@@ -24,11 +24,6 @@ namespace BelveNex.BPAServer.Execution.Tests.DataManager
             Run(Server, "DROP DATABASE IF EXISTS `" + Name + "`");
         }
 
-        public void Run(string SQL)
-        {
-            Run(ConnectionString, SQL);
-        }
-
         /// <summary>
         /// The first column of the rows the query returns, joined with commas.
         /// </summary>

@@ -145,6 +145,24 @@ namespace BelveNex.Utilities.Database
         }
 
         /// <summary>
+        /// A command of the SQL (double-quoted identifiers, values as @p0, @p1 …) in the store's syntax.
+        /// </summary>
+        internal static DbCommand CreateCommand(DbConnection theConnection, DataStoreType StoreType, string SQL, params object[] Values)
+        {
+            DbCommand theCommand = theConnection.CreateCommand();
+            theCommand.CommandText = ConvertSyntax(StoreType, SQL);
+            for (int i = 0; i < Values.Length; i++)
+            {
+                DbParameter theParameter = theCommand.CreateParameter();
+                theParameter.ParameterName = "p" + i;
+                theParameter.Value = Values[i];
+                theCommand.Parameters.Add(theParameter);
+            }
+
+            return theCommand;
+        }
+
+        /// <summary>
         /// SQL text with double-quoted identifiers and @-named parameters, in the syntax of the
         /// store: MySQL as ConvertToMYSQLSyntax gives it, Access with bracketed identifiers, Oracle
         /// with :-named parameters and its short table name.
