@@ -470,7 +470,7 @@ namespace BelveNex.BPAServer.Execution
 
 			// The engine reads each item's properties through PropertiesManager when it starts the
 			// item; they are this manager's composite item properties.
-			PropertiesManager.OnGetWorkflowItemProperties = (WorkflowID, WorkflowItemID) => GetCompositeWorkflowItemProperties(WorkflowItemID, WorkflowID, "{F910794D-0969-409d-9096-BB9A5BF3D5FE}", null);
+			PropertiesManager.OnGetWorkflowItemProperties = (WorkflowID, WorkflowItemID) => WorkflowInstance_OnGetCompositeWorkflowItemProperties(WorkflowItemID, WorkflowID);
 
 			// The two flags choose between List-plus-polling loops and BlockingCollection loops,
 			// and between dedicated threads and long-running tasks. The same choice must drive

@@ -31,8 +31,6 @@ namespace BelveNex.Messages.WCF
         private static DateTime m_LastSampleTime = DateTime.MinValue;
         private static TimeSpan m_LastProcessorTime = TimeSpan.Zero;
         private static readonly object m_SampleLock = new object();
-
-        private Process m_Process = null;
         #endregion
 
         #region Public Properties
@@ -94,17 +92,17 @@ namespace BelveNex.Messages.WCF
             if (FreeRAMCounter != null)
                 FreeRAM = (long)FreeRAMCounter.NextValue() / 1024;
 
-            if (m_Process == null)
-                m_Process = Process.GetCurrentProcess();
-            m_Process.Refresh();
-
-            WorkingSet = m_Process.WorkingSet64;
-            PrivateMemory = m_Process.PrivateMemorySize64;
-            HandleCount = m_Process.HandleCount;
-            ThreadCount = m_Process.Threads.Count;
-
             DateTime theNow = DateTime.UtcNow;
-            TimeSpan theProcessorTime = m_Process.TotalProcessorTime;
+            TimeSpan theProcessorTime;
+            using (Process theProcess = Process.GetCurrentProcess())
+            {
+                WorkingSet = theProcess.WorkingSet64;
+                PrivateMemory = theProcess.PrivateMemorySize64;
+                HandleCount = theProcess.HandleCount;
+                ThreadCount = theProcess.Threads.Count;
+                theProcessorTime = theProcess.TotalProcessorTime;
+            }
+
             lock (m_SampleLock)
             {
                 double theElapsed = (theNow - m_LastSampleTime).TotalMilliseconds * Environment.ProcessorCount;
@@ -116,15 +114,10 @@ namespace BelveNex.Messages.WCF
         }
 
         /// <summary>
-        /// Lets go of the process handle; the counters stay with the gatherer, which reuses them.
+        /// Lets go of the counters; they stay with the gatherer, which reuses them.
         /// </summary>
         public void CleanUp()
         {
-            if (m_Process != null)
-            {
-                m_Process.Dispose();
-                m_Process = null;
-            }
             FreeRAMCounter = null;
             TotalCPUCounter = null;
         }

@@ -16,63 +16,51 @@ namespace BelveNex.Constructs.v11
         }
         #endregion
 
+        #region Fields
+        /// <summary>
+        /// Each run result with the item status it leaves the item in; the two TranslateEnums read
+        /// these pairs one way and the other.
+        /// </summary>
+        private static readonly (AutomationObjectRunResultType Result, WorkFlowItemExecutionStatus Status)[] ResultStatusPairs =
+        {
+            (AutomationObjectRunResultType.Success, WorkFlowItemExecutionStatus.Completed),
+            (AutomationObjectRunResultType.Failure, WorkFlowItemExecutionStatus.Failure),
+            (AutomationObjectRunResultType.Error, WorkFlowItemExecutionStatus.Error),
+            (AutomationObjectRunResultType.Stopped, WorkFlowItemExecutionStatus.Stopped),
+            (AutomationObjectRunResultType.TimedOut, WorkFlowItemExecutionStatus.TimedOut),
+            (AutomationObjectRunResultType.Aborted, WorkFlowItemExecutionStatus.Aborted),
+            (AutomationObjectRunResultType.FAILED_TO_START, WorkFlowItemExecutionStatus.NotRun),
+            (AutomationObjectRunResultType.Canceled, WorkFlowItemExecutionStatus.Cancelled),
+            (AutomationObjectRunResultType.Continued, WorkFlowItemExecutionStatus.InfoButtonContinue),
+            (AutomationObjectRunResultType.Running, WorkFlowItemExecutionStatus.Running),
+            (AutomationObjectRunResultType.Queued, WorkFlowItemExecutionStatus.Queued),
+            (AutomationObjectRunResultType.Paused, WorkFlowItemExecutionStatus.Paused),
+            (AutomationObjectRunResultType.Resuming, WorkFlowItemExecutionStatus.Resuming),
+            (AutomationObjectRunResultType.Breakpoint, WorkFlowItemExecutionStatus.PausedOnBreakpoint),
+            (AutomationObjectRunResultType.AgentDisconnected, WorkFlowItemExecutionStatus.AgentUnavailable),
+            (AutomationObjectRunResultType.WaitingOnTrigger, WorkFlowItemExecutionStatus.WaitingOnTrigger),
+            (AutomationObjectRunResultType.WorkflowEnd, WorkFlowItemExecutionStatus.CompletedWorkflow),
+            (AutomationObjectRunResultType.MaxIterationsReached, WorkFlowItemExecutionStatus.MaxIterationsReached),
+            (AutomationObjectRunResultType.Skipped, WorkFlowItemExecutionStatus.Skipped),
+            (AutomationObjectRunResultType.Warning, WorkFlowItemExecutionStatus.Warning),
+            (AutomationObjectRunResultType.Brittle, WorkFlowItemExecutionStatus.Brittle),
+            (AutomationObjectRunResultType.Minor, WorkFlowItemExecutionStatus.Minor),
+            (AutomationObjectRunResultType.Trivial, WorkFlowItemExecutionStatus.Trivial)
+        };
+        #endregion
+
         #region Public Methods
         /// <summary>
         /// The item status a run result leaves the item in.
         /// </summary>
         public static WorkFlowItemExecutionStatus TranslateEnums(AutomationObjectRunResultType Result)
         {
-            switch (Result)
+            foreach (var thePair in ResultStatusPairs)
             {
-                case AutomationObjectRunResultType.Success:
-                    return WorkFlowItemExecutionStatus.Completed;
-                case AutomationObjectRunResultType.Failure:
-                    return WorkFlowItemExecutionStatus.Failure;
-                case AutomationObjectRunResultType.Error:
-                    return WorkFlowItemExecutionStatus.Error;
-                case AutomationObjectRunResultType.Stopped:
-                    return WorkFlowItemExecutionStatus.Stopped;
-                case AutomationObjectRunResultType.TimedOut:
-                    return WorkFlowItemExecutionStatus.TimedOut;
-                case AutomationObjectRunResultType.Aborted:
-                    return WorkFlowItemExecutionStatus.Aborted;
-                case AutomationObjectRunResultType.FAILED_TO_START:
-                    return WorkFlowItemExecutionStatus.NotRun;
-                case AutomationObjectRunResultType.Canceled:
-                    return WorkFlowItemExecutionStatus.Cancelled;
-                case AutomationObjectRunResultType.Continued:
-                    return WorkFlowItemExecutionStatus.InfoButtonContinue;
-                case AutomationObjectRunResultType.Running:
-                    return WorkFlowItemExecutionStatus.Running;
-                case AutomationObjectRunResultType.Queued:
-                    return WorkFlowItemExecutionStatus.Queued;
-                case AutomationObjectRunResultType.Paused:
-                    return WorkFlowItemExecutionStatus.Paused;
-                case AutomationObjectRunResultType.Resuming:
-                    return WorkFlowItemExecutionStatus.Resuming;
-                case AutomationObjectRunResultType.Breakpoint:
-                    return WorkFlowItemExecutionStatus.PausedOnBreakpoint;
-                case AutomationObjectRunResultType.AgentDisconnected:
-                    return WorkFlowItemExecutionStatus.AgentUnavailable;
-                case AutomationObjectRunResultType.WaitingOnTrigger:
-                    return WorkFlowItemExecutionStatus.WaitingOnTrigger;
-                case AutomationObjectRunResultType.WorkflowEnd:
-                    return WorkFlowItemExecutionStatus.CompletedWorkflow;
-                case AutomationObjectRunResultType.MaxIterationsReached:
-                    return WorkFlowItemExecutionStatus.MaxIterationsReached;
-                case AutomationObjectRunResultType.Skipped:
-                    return WorkFlowItemExecutionStatus.Skipped;
-                case AutomationObjectRunResultType.Warning:
-                    return WorkFlowItemExecutionStatus.Warning;
-                case AutomationObjectRunResultType.Brittle:
-                    return WorkFlowItemExecutionStatus.Brittle;
-                case AutomationObjectRunResultType.Minor:
-                    return WorkFlowItemExecutionStatus.Minor;
-                case AutomationObjectRunResultType.Trivial:
-                    return WorkFlowItemExecutionStatus.Trivial;
-                default:
-                    return WorkFlowItemExecutionStatus.Unknown;
+                if (thePair.Result == Result)
+                    return thePair.Status;
             }
+            return WorkFlowItemExecutionStatus.Unknown;
         }
 
         /// <summary>
@@ -80,57 +68,12 @@ namespace BelveNex.Constructs.v11
         /// </summary>
         public static AutomationObjectRunResultType TranslateEnums(WorkFlowItemExecutionStatus Status)
         {
-            switch (Status)
+            foreach (var thePair in ResultStatusPairs)
             {
-                case WorkFlowItemExecutionStatus.Completed:
-                    return AutomationObjectRunResultType.Success;
-                case WorkFlowItemExecutionStatus.Failure:
-                    return AutomationObjectRunResultType.Failure;
-                case WorkFlowItemExecutionStatus.Error:
-                    return AutomationObjectRunResultType.Error;
-                case WorkFlowItemExecutionStatus.Stopped:
-                    return AutomationObjectRunResultType.Stopped;
-                case WorkFlowItemExecutionStatus.TimedOut:
-                    return AutomationObjectRunResultType.TimedOut;
-                case WorkFlowItemExecutionStatus.Aborted:
-                    return AutomationObjectRunResultType.Aborted;
-                case WorkFlowItemExecutionStatus.NotRun:
-                    return AutomationObjectRunResultType.FAILED_TO_START;
-                case WorkFlowItemExecutionStatus.Cancelled:
-                    return AutomationObjectRunResultType.Canceled;
-                case WorkFlowItemExecutionStatus.InfoButtonContinue:
-                    return AutomationObjectRunResultType.Continued;
-                case WorkFlowItemExecutionStatus.Running:
-                    return AutomationObjectRunResultType.Running;
-                case WorkFlowItemExecutionStatus.Queued:
-                    return AutomationObjectRunResultType.Queued;
-                case WorkFlowItemExecutionStatus.Paused:
-                    return AutomationObjectRunResultType.Paused;
-                case WorkFlowItemExecutionStatus.Resuming:
-                    return AutomationObjectRunResultType.Resuming;
-                case WorkFlowItemExecutionStatus.PausedOnBreakpoint:
-                    return AutomationObjectRunResultType.Breakpoint;
-                case WorkFlowItemExecutionStatus.AgentUnavailable:
-                    return AutomationObjectRunResultType.AgentDisconnected;
-                case WorkFlowItemExecutionStatus.WaitingOnTrigger:
-                    return AutomationObjectRunResultType.WaitingOnTrigger;
-                case WorkFlowItemExecutionStatus.CompletedWorkflow:
-                    return AutomationObjectRunResultType.WorkflowEnd;
-                case WorkFlowItemExecutionStatus.MaxIterationsReached:
-                    return AutomationObjectRunResultType.MaxIterationsReached;
-                case WorkFlowItemExecutionStatus.Skipped:
-                    return AutomationObjectRunResultType.Skipped;
-                case WorkFlowItemExecutionStatus.Warning:
-                    return AutomationObjectRunResultType.Warning;
-                case WorkFlowItemExecutionStatus.Brittle:
-                    return AutomationObjectRunResultType.Brittle;
-                case WorkFlowItemExecutionStatus.Minor:
-                    return AutomationObjectRunResultType.Minor;
-                case WorkFlowItemExecutionStatus.Trivial:
-                    return AutomationObjectRunResultType.Trivial;
-                default:
-                    return AutomationObjectRunResultType.Unknown;
+                if (thePair.Status == Status)
+                    return thePair.Result;
             }
+            return AutomationObjectRunResultType.Unknown;
         }
         #endregion
     }

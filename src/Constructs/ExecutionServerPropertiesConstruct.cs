@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Reflection;
 using System.Xml.Serialization;
+using BelveNex.Utilities.v11;
 
 namespace BelveNex.Constructs.v11
 {
@@ -13,7 +14,7 @@ namespace BelveNex.Constructs.v11
     public class ExecutionServerPropertiesConstruct : ServerPropertiesBaseConstruct
     {
         #region Fields
-        private string m_ServerID = Guid.NewGuid().ToString("B").ToUpper();
+        private string m_ServerID = InfoManager.NewGUID();
         private int m_ExecutionServerPort = 9708;
         private int m_InterServerPort = 9716;
         #endregion

@@ -1,4 +1,5 @@
 using System;
+using BelveNex.Utilities.v11;
 
 namespace BelveNex.Constructs.v11
 {
@@ -28,7 +29,7 @@ namespace BelveNex.Constructs.v11
         /// </summary>
         public void NewID()
         {
-            m_ID = Guid.NewGuid().ToString("B").ToUpper();
+            m_ID = InfoManager.NewGUID();
         }
         #endregion
     }

@@ -31,7 +31,6 @@ namespace BelveNex.BPAServer.DataManager.v11
         private readonly object m_WriterLock = new object();
 
         private readonly Dictionary<string, List<ExecutionEventConstruct>> m_TransactionEvents = new Dictionary<string, List<ExecutionEventConstruct>>(StringComparer.OrdinalIgnoreCase);
-        private readonly HashSet<string> m_Subscriptions = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         #endregion
 
         #region Properties
@@ -194,22 +193,15 @@ namespace BelveNex.BPAServer.DataManager.v11
 
         #region Subscriptions
         /// <summary>
-        /// Records the session as subscribed to the server's logs, until RemoveSubscription.
+        /// The logs go to the data store, where they are read; no event is pushed to a session, so
+        /// a session's subscription needs no record.
         /// </summary>
         public void AddDefaultSubscription(string SessionID)
         {
-            lock (m_Subscriptions)
-            {
-                m_Subscriptions.Add(SessionID);
-            }
         }
 
         public void RemoveSubscription(string SessionID)
         {
-            lock (m_Subscriptions)
-            {
-                m_Subscriptions.Remove(SessionID);
-            }
         }
         #endregion
 

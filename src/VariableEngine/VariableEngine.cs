@@ -141,20 +141,11 @@ namespace BelveNex.VariableEngine
         }
 
         /// <summary>
-        /// The entries visible in the scope by name; in Default a shared variable hides a
-        /// constant of the same name.
+        /// The shared variables by name, the one scope the server asks for.
         /// </summary>
         public SortedList<string, VariablePropertiesOfType> RecurseVariablePropertiesInScope(BelveNexVariableScopeType Scope)
         {
-            SortedList<string, VariablePropertiesOfType> theResult = new SortedList<string, VariablePropertiesOfType>(m_SharedVariables.Comparer);
-            if (Scope == BelveNexVariableScopeType.Default)
-            {
-                foreach (KeyValuePair<string, VariablePropertiesOfType> theEntry in m_Constants)
-                    theResult[theEntry.Key] = theEntry.Value;
-            }
-            foreach (KeyValuePair<string, VariablePropertiesOfType> theEntry in m_SharedVariables)
-                theResult[theEntry.Key] = theEntry.Value;
-            return theResult;
+            return new SortedList<string, VariablePropertiesOfType>(m_SharedVariables, m_SharedVariables.Comparer);
         }
         #endregion
 

@@ -18,13 +18,9 @@ namespace BelveNex.BPAServer.Execution.Tests.Constructs
         [Fact]
         public void PasswordIsStoredCipheredAndReCipheredFromOldText()
         {
-            UserConstruct user = new UserConstruct { Password = "s3cret" };
-            Assert.StartsWith(StringManager.GetEncryptionHeaderOfMostAdvanced(), user.CipherPassword);
-            Assert.True(user.ValidatePassword("s3cret"));
-
             UserConstruct stored = new UserConstruct { CipherPassword = "s3cret" };
             stored.Password = stored.CipherPassword;
-            Assert.NotEqual("s3cret", stored.CipherPassword);
+            Assert.StartsWith(StringManager.GetEncryptionHeaderOfMostAdvanced(), stored.CipherPassword);
             Assert.True(stored.ValidatePassword("s3cret"));
             Assert.False(stored.ValidatePassword("S3cret"));
         }

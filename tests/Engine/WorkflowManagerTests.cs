@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using BelveNex.BPAServer.Execution.Tests.Notifications;
+using BelveNex.BPAServer.Execution.Tests.Server;
 using BelveNex.BPAServer.DataManager.v11;
 using BelveNex.BPAServer.Execution.Tests.DataManager;
 using BelveNex.BPAServer.Migration.v11;
@@ -354,9 +355,7 @@ namespace BelveNex.BPAServer.Execution.Tests.Engine
             WaitFor("started B");
             Post("B", AutomationObjectRunResultType.Success);
             WaitFor(Ended(AutomationObjectRunResultType.Success));
-            Stopwatch Watch = Stopwatch.StartNew();
-            while (Count("workflow started") < 2 && Watch.ElapsedMilliseconds < 15000)
-                Thread.Sleep(20);
+            ServerRig.WaitFor(() => Count("workflow started") >= 2, "the queued start", 15);
             Assert.Equal(2, Count("workflow started"));
         }
 
