@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.ServiceModel;
-using System.Threading;
 using System.Xml;
 
 using BelveNex.Communications.Server;
@@ -21,7 +20,6 @@ namespace BelveNex.CommunicationBridge
     {
         #region Constants
         public const string SERVICE_PATH = "BPACommunicationBridge";
-        private const int MIN_POOL_THREADS = 32;
         #endregion
 
         #region Private Fields
@@ -43,11 +41,6 @@ namespace BelveNex.CommunicationBridge
 
         public override void Connect()
         {
-            // Mono's WCF listeners park pool threads in blocking waits (as in BPAExecutionServerWCFServer.Open).
-            int nWorkerThreads, nIOThreads;
-            ThreadPool.GetMinThreads(out nWorkerThreads, out nIOThreads);
-            ThreadPool.SetMinThreads(Math.Max(nWorkerThreads, MIN_POOL_THREADS), nIOThreads);
-
             BPAExecutionServerWCFServer.OpenHost(m_ServiceHost);
         }
 

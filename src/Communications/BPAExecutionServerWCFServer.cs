@@ -41,12 +41,6 @@ namespace BelveNex.Communications.Server
         #region Open / Close
         public void Open()
         {
-            // Mono's WCF listeners park pool threads in blocking waits; without spare pool threads
-            // the HTTP listener's own I/O waits seconds for a thread.
-            int nWorkerThreads, nIOThreads;
-            ThreadPool.GetMinThreads(out nWorkerThreads, out nIOThreads);
-            ThreadPool.SetMinThreads(Math.Max(nWorkerThreads, MIN_POOL_THREADS), nIOThreads);
-
             foreach (ServiceHost theHost in new[] { TCPServiceHost, HTTPServiceHost, RESTServiceHost })
             {
                 if (theHost != null)
@@ -60,6 +54,12 @@ namespace BelveNex.Communications.Server
         /// </summary>
         public static void OpenHost(ServiceHost theHost)
         {
+            // Mono's WCF listeners park pool threads in blocking waits; without spare pool threads
+            // the HTTP listener's own I/O waits seconds for a thread.
+            int nWorkerThreads, nIOThreads;
+            ThreadPool.GetMinThreads(out nWorkerThreads, out nIOThreads);
+            ThreadPool.SetMinThreads(Math.Max(nWorkerThreads, MIN_POOL_THREADS), nIOThreads);
+
             Exception theFailure = null;
             Thread theThread = new Thread(() =>
             {

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Net;
-using System.Net.Sockets;
 using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
 using System.ServiceModel;
@@ -38,10 +36,7 @@ namespace BelveNex.BPAServer.Execution.Tests.CommunicationBridge
 
         public WCFCommunicationBridgeTests()
         {
-            TcpListener theListener = new TcpListener(IPAddress.Loopback, 0);
-            theListener.Start();
-            m_Bridge.Port = ((IPEndPoint)theListener.LocalEndpoint).Port;
-            theListener.Stop();
+            m_Bridge.Port = Communications.BPAExecutionServerWCFServerTests.FreePort();
 
             m_Bridge.ExecutionServer = (IExecutionServer)new TestImplementor().GetTransparentProxy();
             m_Bridge.Init();

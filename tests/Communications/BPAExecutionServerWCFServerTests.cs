@@ -76,7 +76,7 @@ namespace BelveNex.BPAServer.Execution.Tests.Communications
 
         public void Dispose() { m_Server.Close(); }
 
-        private static int FreePort()
+        internal static int FreePort()
         {
             TcpListener theListener = new TcpListener(IPAddress.Loopback, 0);
             theListener.Start();

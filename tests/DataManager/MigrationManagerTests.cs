@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using BelveNex.BPAServer.DataManager.v11;
 using BelveNex.BPAServer.Migration.v11;
 using BelveNex.Constructs.v11;
@@ -44,10 +42,7 @@ namespace BelveNex.BPAServer.Execution.Tests.DataManager
         [Fact]
         public void ConnectionTestFailsForAClosedPort()
         {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            int port = Communications.BPAExecutionServerWCFServerTests.FreePort();
 
             Assert.False(MigrationManager.TestDataStoreConnection(DataStoreType.MySQL, "Host=127.0.0.1;Port=" + port + ";User Id=bpas;Password=bpas;SslMode=None", false));
             Assert.True(MigrationManager.TestDataStoreConnection(DataStoreType.MySQL, TestDatabase.Server, false));

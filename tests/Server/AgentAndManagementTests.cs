@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.ServiceModel;
 using BelveNex.BPAServer.DataManager.v11;
 using BelveNex.Communications.Server;
 using BelveNex.Constructs.v11;
@@ -37,16 +36,14 @@ namespace BelveNex.BPAServer.Execution.Tests.Server
         [Fact]
         public void AgentFetchesItsQueuedMessagesOnceAndClosesItsSessionOverTcp()
         {
-            BPAExecutionServerSession theSession = WorkflowRunTests.Connect(m_Rig, m_Agent);
+            BPAExecutionServerSession theSession = m_Rig.Connect(m_Agent);
             WCFServer.RunTaskOnAgentRequestAsync(new RunTaskOnAgentRequestMessage { InstanceID = "i1" }, theSession);
 
-            int[] theCounts = ServerRig.OnOwnThread(() =>
+            int[] theCounts = m_Rig.AsAgent(theAgent =>
             {
-                IBPAExecutionServerWCFService theAgent = new ChannelFactory<IBPAExecutionServerWCFService>(new NetTcpBinding(SecurityMode.None), "net.tcp://127.0.0.1:" + m_Rig.Port + "/" + BPAExecutionServerWCFServerHost.SERVICE_PATH).CreateChannel();
                 int theFirst = theAgent.QueryAgentMessagesRequest(new QueryAgentMessageQueueRequestMessage { ConnectionID = theSession.SessionID }).Messages.OfType<RunTaskOnAgentRequestMessage>().Count();
                 int theSecond = theAgent.QueryAgentMessagesRequest(new QueryAgentMessageQueueRequestMessage { ConnectionID = theSession.SessionID }).Messages.Count;
                 theAgent.CloseSessionRequest(new MessageBase { ConnectionID = theSession.SessionID });
-                ((IClientChannel)theAgent).Abort();
                 return new[] { theFirst, theSecond };
             });
 
@@ -58,16 +55,10 @@ namespace BelveNex.BPAServer.Execution.Tests.Server
         [Fact]
         public void AgentAuthenticatingOverTcpIsRefusedForTheLicenceAndStaysUnauthenticated()
         {
-            BPAExecutionServerSession theSession = WorkflowRunTests.Connect(m_Rig, m_Agent);
+            BPAExecutionServerSession theSession = m_Rig.Connect(m_Agent);
             theSession.Authenticated = false;
 
-            AuthenticateResponseMessage theResponse = ServerRig.OnOwnThread(() =>
-            {
-                IBPAExecutionServerWCFService theAgent = new ChannelFactory<IBPAExecutionServerWCFService>(new NetTcpBinding(SecurityMode.None), "net.tcp://127.0.0.1:" + m_Rig.Port + "/" + BPAExecutionServerWCFServerHost.SERVICE_PATH).CreateChannel();
-                AuthenticateResponseMessage theAnswer = theAgent.AuthenticateRequest(new AuthenticateRequestMessage { ConnectionID = theSession.SessionID, MessageID = "m1", ClientType = ClientType.ExecutionAgent, ClientID = m_Agent.ID, ClientName = m_Agent.Name, ClientVersion = "22.1.0.64" });
-                ((IClientChannel)theAgent).Abort();
-                return theAnswer;
-            });
+            AuthenticateResponseMessage theResponse = m_Rig.AsAgent(theAgent => theAgent.AuthenticateRequest(new AuthenticateRequestMessage { ConnectionID = theSession.SessionID, MessageID = "m1", ClientType = ClientType.ExecutionAgent, ClientID = m_Agent.ID, ClientName = m_Agent.Name, ClientVersion = "22.1.0.64" }));
 
             Assert.Equal(AuthenticationResult.Failed, theResponse.AuthenticationResultCode);
             Assert.Equal("m1", theResponse.MessageID);
@@ -137,7 +128,7 @@ namespace BelveNex.BPAServer.Execution.Tests.Server
         [Fact]
         public void AgentUpgradeIsRefusedByTheLicenceAndBehindItTheInstallerGoesInFragmentsAndTheWaitTimesOut()
         {
-            BPAExecutionServerSession theSession = WorkflowRunTests.Connect(m_Rig, m_Agent);
+            BPAExecutionServerSession theSession = m_Rig.Connect(m_Agent);
             string theInstaller = Path.Combine(InfoManager.GetExePath(), "Belvenex Agent 2022 (32-bit).msi");
             File.WriteAllBytes(theInstaller, new byte[1536 * 1024]);
             try
@@ -169,7 +160,7 @@ namespace BelveNex.BPAServer.Execution.Tests.Server
         [Fact]
         public void TriggerChangedInTheStoreIsFoundByTheRefreshThreadTheDebugFileEnablesAndBehindTheLicenceReachesTheAgent()
         {
-            BPAExecutionServerSession theSession = WorkflowRunTests.Connect(m_Rig, m_Agent);
+            BPAExecutionServerSession theSession = m_Rig.Connect(m_Agent);
             TriggerConstruct theTrigger = new TriggerConstruct { Name = "File", Wait = true, TriggerType = TriggerType.File };
             m_Data.CreateRecord(theTrigger);
             WorkFlowConstruct theWorkflow = new WorkFlowConstruct { Name = "W", ParentID = "{589D12C2-1282-4466-B7E3-FE547509AF31}" };

@@ -1,11 +1,15 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.ServiceModel;
 using BelveNex.BPAServer.Execution.Tests.DataManager;
+using BelveNex.Communications.Server;
 using BelveNex.Constructs.v11;
+using BelveNex.Messages.WCF;
 using BelveNex.Utilities.v11;
 using Xunit;
 
@@ -109,16 +113,34 @@ namespace BelveNex.BPAServer.Execution.Tests.Server
         }
 
         /// <summary>
-        /// Runs a WCF client (its factory and calls) on a thread of its own, which takes Mono's
-        /// leftover ambient transaction with it.
+        /// Calls the server as an agent does, over TCP, with a client on a thread of its own (which
+        /// takes Mono's leftover ambient transaction with it).
         /// </summary>
-        public static T OnOwnThread<T>(Func<T> Call)
+        public T AsAgent<T>(Func<IBPAExecutionServerWCFService, T> Call)
         {
             T theResult = default(T);
-            System.Threading.Thread theThread = new System.Threading.Thread(() => theResult = Call());
+            System.Threading.Thread theThread = new System.Threading.Thread(() =>
+            {
+                IBPAExecutionServerWCFService theAgent = new ChannelFactory<IBPAExecutionServerWCFService>(new NetTcpBinding(SecurityMode.None), "net.tcp://127.0.0.1:" + Port + "/" + BPAExecutionServerWCFServerHost.SERVICE_PATH).CreateChannel();
+                theResult = Call(theAgent);
+                ((IClientChannel)theAgent).Abort();
+            });
             theThread.Start();
             theThread.Join();
             return theResult;
+        }
+
+        /// <summary>
+        /// An authenticated session of the agent in the server's session table, as an accepted
+        /// OpenSession and Authenticate leave it.
+        /// </summary>
+        public BPAExecutionServerSession Connect(AgentConstruct Agent)
+        {
+            BPAExecutionServerSession theSession = new BPAExecutionServerSession { SessionID = Guid.NewGuid().ToString(), ClientType = ClientType.ExecutionAgent, ClientVersion = "22.1.0.64", Authenticated = true, Agent = Agent };
+            List<BPAExecutionServerSession> theSessions = (List<BPAExecutionServerSession>)Get(Get<BPAExecutionServerWCFServer>("m_WCFServer"), "m_Sessions");
+            lock (theSessions)
+                theSessions.Add(theSession);
+            return theSession;
         }
 
         public static bool IsListening(int Port)

@@ -1,5 +1,4 @@
 using System;
-using System.ServiceModel;
 using BelveNex.BPAServer.DataManager.v11;
 using BelveNex.Communications.Server;
 using BelveNex.Constructs.v11;
@@ -43,13 +42,7 @@ namespace BelveNex.BPAServer.Execution.Tests.Server
         [Fact]
         public void AgentOpeningASessionOverTcpIsRefusedForTheLicence()
         {
-            OpenSessionResponseMessage theResponse = ServerRig.OnOwnThread(() =>
-            {
-                IBPAExecutionServerWCFService theAgent = new ChannelFactory<IBPAExecutionServerWCFService>(new NetTcpBinding(SecurityMode.None), "net.tcp://127.0.0.1:" + m_Shared.Port + "/" + BPAExecutionServerWCFServerHost.SERVICE_PATH).CreateChannel();
-                OpenSessionResponseMessage theAnswer = theAgent.OpenSessionRequest(new OpenSessionRequestMessage { ClientType = ClientType.ExecutionAgent, ClientID = "agent-1", ClientVersion = "22.1.0.64", MessageID = "m1" });
-                ((IClientChannel)theAgent).Abort();
-                return theAnswer;
-            });
+            OpenSessionResponseMessage theResponse = m_Shared.AsAgent(theAgent => theAgent.OpenSessionRequest(new OpenSessionRequestMessage { ClientType = ClientType.ExecutionAgent, ClientID = "agent-1", ClientVersion = "22.1.0.64", MessageID = "m1" }));
 
             Assert.False(theResponse.ResponseResult);
             Assert.Equal(AuthenticationResult.Failed, theResponse.AuthenticationResultCode);

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.ServiceModel;
 using BelveNex.BPAServer.DataManager.v11;
 using BelveNex.Communications.Server;
 using BelveNex.Constructs.v11;
@@ -30,20 +29,7 @@ namespace BelveNex.BPAServer.Execution.Tests.Server
             m_Rig = theShared.Rig;
             m_Data = m_Rig.Get<IBPAServerDataManager>("m_DataManager");
             m_Data.CreateRecord(m_Agent);
-            m_Session = Connect(m_Rig, m_Agent);
-        }
-
-        /// <summary>
-        /// An authenticated session of the agent in the server's session table, as an accepted
-        /// OpenSession and Authenticate leave it.
-        /// </summary>
-        public static BPAExecutionServerSession Connect(ServerRig Rig, AgentConstruct Agent)
-        {
-            BPAExecutionServerSession theSession = new BPAExecutionServerSession { SessionID = Guid.NewGuid().ToString(), ClientType = ClientType.ExecutionAgent, ClientVersion = "22.1.0.64", Authenticated = true, Agent = Agent };
-            List<BPAExecutionServerSession> theSessions = (List<BPAExecutionServerSession>)ServerRig.Get(Rig.Get<BPAExecutionServerWCFServer>("m_WCFServer"), "m_Sessions");
-            lock (theSessions)
-                theSessions.Add(theSession);
-            return theSession;
+            m_Session = m_Rig.Connect(m_Agent);
         }
 
         /// <summary>
@@ -186,13 +172,7 @@ namespace BelveNex.BPAServer.Execution.Tests.Server
             TriggerConstruct theTrigger = new TriggerConstruct { Name = "File", Wait = true, TriggerType = TriggerType.File };
             WorkFlowConstruct theWorkflow = OneTaskWorkflow(theTrigger);
 
-            ServerRig.OnOwnThread(() =>
-            {
-                IBPAExecutionServerWCFService theAgent = new ChannelFactory<IBPAExecutionServerWCFService>(new NetTcpBinding(SecurityMode.None), "net.tcp://127.0.0.1:" + m_Rig.Port + "/" + BPAExecutionServerWCFServerHost.SERVICE_PATH).CreateChannel();
-                theAgent.NotifyOfTriggerFiringRequest(new NotifyOfTriggerFiringRequestMessage { ConnectionID = m_Session.SessionID, AgentID = m_Agent.ID, TriggerID = theTrigger.ID, Result = ConditionalObjectRunResult.Succeeded });
-                ((IClientChannel)theAgent).Abort();
-                return 0;
-            });
+            m_Rig.AsAgent(theAgent => theAgent.NotifyOfTriggerFiringRequest(new NotifyOfTriggerFiringRequestMessage { ConnectionID = m_Session.SessionID, AgentID = m_Agent.ID, TriggerID = theTrigger.ID, Result = ConditionalObjectRunResult.Succeeded }));
             Assert.Empty(m_Rig.Get<System.Collections.Concurrent.BlockingCollection<TriggerFiredNotification>>("m_TriggerNotificationQueue"));
 
             m_Rig.Get<WorkflowManager>("m_WorkflowManager").StartWorkflowByTrigger(new object[] { theWorkflow, theTrigger, new Dictionary<string, string>(), m_Agent.ID, false, m_Agent, m_Rig.Get<ServerPropertiesConstruct>("m_ServerProperties"), new List<ExclusionPeriod>(), null });
