@@ -87,12 +87,6 @@ namespace Devart.Data.MySql
         public MySqlCommand()
         {
         }
-
-        public MySqlCommand(string commandText, MySqlConnection connection)
-        {
-            CommandText = commandText;
-            Connection = connection;
-        }
         #endregion
 
         #region DbCommand

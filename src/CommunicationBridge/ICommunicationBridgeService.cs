@@ -11,7 +11,7 @@ namespace BelveNex.CommunicationBridge
     /// IExecutionServer method, and the session and poll operations through which the management
     /// server fetches the messages the execution server sends its clients.
     /// </summary>
-    [ServiceContract(Namespace = "http://belvenex.com/BPAExecutionServer")]
+    [ServiceContract(Namespace = "http://www.contracts.example")]
     public interface ICommunicationBridgeService : IExecutionServer
     {
         #region Management Server Session

@@ -13,7 +13,7 @@ namespace BelveNex.Communications.Server
     /// WCFCommunicationBridge serves it on the inter-server port and hands each call to the
     /// bridge's ExecutionServer.
     /// </summary>
-    [ServiceContract(Namespace = "http://belvenex.com/BPAExecutionServer")]
+    [ServiceContract(Namespace = "http://www.contracts.example")]
     public interface IExecutionServer
     {
         #region Agents

@@ -9,7 +9,7 @@ namespace BelveNex.Communications.Server
     /// BPAExecutionServerWCFServerHost). Every request but OpenSessionRequest carries the caller's
     /// session ID in ConnectionID; a call with an unknown session ID is refused with a fault.
     /// </summary>
-    [ServiceContract(Namespace = "http://belvenex.com/BPAExecutionServer")]
+    [ServiceContract(Namespace = "http://www.contracts.example")]
     public interface IBPAExecutionServerWCFService
     {
         #region Session

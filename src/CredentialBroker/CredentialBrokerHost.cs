@@ -30,7 +30,7 @@ namespace BelveNex.Communications.CredentialBroker
     /// <summary>
     /// What the credential broker serves: the stored credential records.
     /// </summary>
-    [ServiceContract(Namespace = "http://belvenex.com/CredentialBroker")]
+    [ServiceContract(Namespace = "http://www.contracts.example")]
     public interface ICredentialBrokerService
     {
         [OperationContract]

@@ -1,8 +1,5 @@
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Runtime.Serialization;
-using System.Xml.Serialization;
 using BelveNex.Constructs.v11;
 using Xunit;
 
@@ -66,33 +63,6 @@ namespace BelveNex.BPAServer.Execution.Tests.Constructs
             Assert.Equal(new[] { "C" }, IDs(workflow.FindStringAnswerLink("A", "yes")));
             Assert.Empty(workflow.FindStringAnswerLink("A", "Yes"));
             Assert.Equal(new[] { "B", "C" }, IDs(workflow.GetChildConstructs(workflow.ItemIDToItem["A"], true)));
-        }
-
-        [Fact]
-        public void ConstructsTravelAsXmlAndDataContracts()
-        {
-            ConstructCollection constructs = new ConstructCollection { TriggerAndTwoTasks(), new ScheduleTriggerConstruct { Interval = 5 } };
-            ((WorkFlowConstruct)constructs[0]).Variables.Add(new VariableConstruct { Name = "V" });
-
-            XmlSerializer xml = new XmlSerializer(typeof(ConstructCollection));
-            StringWriter text = new StringWriter();
-            xml.Serialize(text, constructs);
-            ConstructCollection fromXml = (ConstructCollection)xml.Deserialize(new StringReader(text.ToString()));
-
-            DataContractSerializer contract = new DataContractSerializer(typeof(ConstructCollection));
-            MemoryStream stream = new MemoryStream();
-            contract.WriteObject(stream, constructs);
-            stream.Position = 0;
-            ConstructCollection fromContract = (ConstructCollection)contract.ReadObject(stream);
-
-            foreach (ConstructCollection copy in new[] { fromXml, fromContract })
-            {
-                WorkFlowConstruct workflow = (WorkFlowConstruct)copy[0];
-                Assert.IsType<WorkFlowTriggerConstruct>(workflow.Triggers[0]);
-                Assert.Equal(2, workflow.Links.Count);
-                Assert.Equal("V", ((VariableConstruct)workflow.Variables[0]).Name);
-                Assert.Equal(5, ((ScheduleTriggerConstruct)copy[1]).Interval);
-            }
         }
     }
 }

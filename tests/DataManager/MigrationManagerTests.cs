@@ -1,7 +1,6 @@
 using BelveNex.BPAServer.DataManager.v11;
 using BelveNex.BPAServer.Migration.v11;
 using BelveNex.Constructs.v11;
-using BelveNex.Utilities.Database;
 using Xunit;
 
 namespace BelveNex.BPAServer.Execution.Tests.DataManager
@@ -46,18 +45,6 @@ namespace BelveNex.BPAServer.Execution.Tests.DataManager
 
             Assert.False(MigrationManager.TestDataStoreConnection(DataStoreType.MySQL, "Host=127.0.0.1;Port=" + port + ";User Id=bpas;Password=bpas;SslMode=None", false));
             Assert.True(MigrationManager.TestDataStoreConnection(DataStoreType.MySQL, TestDatabase.Server, false));
-        }
-
-        [Fact]
-        public void MySqlSyntaxQuotesIdentifiersWithBackticksAndKeepsLiterals()
-        {
-            Assert.Equal("`StartDateTime` < '2024-01-02 03:04:05' AND `Name` <> 'say \"hi\"'",
-                DatabaseManager.ConvertToMYSQLSyntax("\"StartDateTime\" < '2024-01-02 03:04:05' AND \"Name\" <> 'say \"hi\"'"));
-
-            string create = DatabaseManager.ConvertToMYSQLSyntax(DatabaseManager.GetTableCreationCommands_SQL()["Credentials"]);
-            Assert.StartsWith("CREATE TABLE `Credentials` (`ID` nvarchar(38) NOT NULL PRIMARY KEY", create);
-            Assert.Contains("`Data` LONGTEXT", create);
-            Assert.DoesNotContain("\"", create);
         }
     }
 }

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Data.Common;
 using Devart.Data.MySql;
 
 namespace BelveNex.BPAServer.Execution.Tests.DataManager
@@ -25,30 +27,43 @@ namespace BelveNex.BPAServer.Execution.Tests.DataManager
         }
 
         /// <summary>
-        /// The first column of the rows the query returns, joined with commas.
+        /// The first column of the rows the query returns, joined with commas; the values go in as
+        /// the parameters @p0, @p1 ….
         /// </summary>
-        public string Values(string SQL)
+        public string Values(string SQL, params object[] Parameters)
         {
             using (MySqlConnection theConnection = new MySqlConnection(ConnectionString))
+            using (DbDataReader theReader = Command(theConnection, SQL, Parameters).ExecuteReader())
             {
-                theConnection.Open();
-                using (System.Data.Common.DbDataReader theReader = new MySqlCommand(SQL, theConnection).ExecuteReader())
-                {
-                    System.Collections.Generic.List<string> Result = new System.Collections.Generic.List<string>();
-                    while (theReader.Read())
-                        Result.Add(theReader.GetValue(0).ToString());
-                    return string.Join(",", Result);
-                }
+                List<string> Result = new List<string>();
+                while (theReader.Read())
+                    Result.Add(theReader.GetValue(0).ToString());
+                return string.Join(",", Result);
             }
         }
 
         private static void Run(string ConnectionString, string SQL)
         {
             using (MySqlConnection theConnection = new MySqlConnection(ConnectionString))
+                Command(theConnection, SQL).ExecuteNonQuery();
+        }
+
+        /// <summary>
+        /// A command of the SQL on the connection, which it opens.
+        /// </summary>
+        private static DbCommand Command(MySqlConnection theConnection, string SQL, params object[] Parameters)
+        {
+            theConnection.Open();
+            DbCommand theCommand = theConnection.CreateCommand();
+            theCommand.CommandText = SQL;
+            for (int i = 0; i < Parameters.Length; i++)
             {
-                theConnection.Open();
-                new MySqlCommand(SQL, theConnection).ExecuteNonQuery();
+                DbParameter theParameter = theCommand.CreateParameter();
+                theParameter.ParameterName = "@p" + i;
+                theParameter.Value = Parameters[i];
+                theCommand.Parameters.Add(theParameter);
             }
+            return theCommand;
         }
     }
 }

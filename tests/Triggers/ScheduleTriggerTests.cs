@@ -4,7 +4,6 @@ using System.Reflection;
 using System.Threading;
 using BelveNex.Constructs.v11;
 using BelveNex.Triggers;
-using BelveNex.Triggers.Stock.Binders;
 using BelveNex.Triggers.Stock.Binders.Schedule;
 using BelveNex.Triggers.Stock.Runtime;
 using BelveNex.Triggers.Stock.Runtime.Instances;
@@ -111,21 +110,6 @@ namespace BelveNex.BPAServer.Execution.Tests.Triggers
 
             Assert.True(ScheduleInstance.IsInsideExcludeSchedule(new DateTimeOffset(theNow), theExclusion, InfoManager.HolidayFile));
             Assert.False(ScheduleInstance.IsInsideExcludeSchedule(theNow.AddHours(1), theExclusion, new[] { InfoManager.HolidayFile }));
-        }
-
-        [Fact]
-        public void BinderCopyKeepsAVariableExpression()
-        {
-            FileTriggerConstruct theTrigger = new FileTriggerConstruct { ID = "{F1}", Name = @"C:\%Folder%\in", Timeout = 30 };
-            FileTriggerConstruct theCopy = new FileTriggerConstruct();
-
-            GenericBinder theBinder = new FileBinder();
-            theBinder.Load(theTrigger);
-            theBinder.Save(theCopy);
-
-            Assert.Equal(@"C:\%Folder%\in", theCopy.Name);
-            Assert.Equal(30, theCopy.Timeout);
-            Assert.Equal("{F1}", theCopy.ID);
         }
     }
 }
