@@ -646,6 +646,7 @@ namespace BelveNex.BPAServer.Execution
             var sharedProperties = m_DataManager.GetServerProperties("{F910794D-0969-409d-9096-BB9A5BF3D5FE}");
             m_ServerProperties = sharedProperties;
             LogTrimming.ServerProperties = sharedProperties;
+            m_TaskManager.ServerProperties = sharedProperties;
             m_WorkflowManager.MaxRunningWorkflowInstances = sharedProperties.MaximumRunningWorkflows;
 
             // Schedule triggering and metric reporting are only touched when the global triggering

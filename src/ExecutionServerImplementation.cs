@@ -535,6 +535,7 @@ namespace BelveNex.BPAServer.Execution
             List<BPAExecutionServerSession> _AgentSessions = new List<BPAExecutionServerSession>();
             List<BPAExecutionServerSession> _AGCSessions = m_WCFServer.GetSessionsFromClientType(ClientType.BPAAgentConfigurationUtility);
             List<BPAExecutionServerSession> _DesignerMachines = m_WCFServer.GetSessionsFromClientType(ClientType.BPADesignerAgent);
+            _AgentSessions.AddRange(m_WCFServer.GetSessionsFromClientType(ClientType.Agent));
             _AgentSessions.AddRange(_AGCSessions);
             _AgentSessions.AddRange(_DesignerMachines);
 
@@ -652,7 +653,12 @@ namespace BelveNex.BPAServer.Execution
             Stop(); // Well we don't know how long the Server has been running, but we've been up to this point so lets treat it as a new
             BPAErrorHandling _ErrorHandler = new BPAErrorHandling();
             ServerPropertiesConstruct theServerProperties = m_ServerProperties; // #929 - Hopefully coming back from the datastore connection failure, the Server_init will repair itself places the right configuration in its place.
-            if (theServerProperties != null) _ErrorHandler.Configuration = theServerProperties.ConfigurationConstruct;
+            if (theServerProperties != null)
+            {
+                _ErrorHandler.Configuration = theServerProperties.ConfigurationConstruct;
+                _ErrorHandler.EmailFromAddress = theServerProperties.ConfigurationConstruct.EmailFromAddress;
+                _ErrorHandler.EmailToAddress = theServerProperties.ConfigurationConstruct.EmailToAddress;
+            }
             // Deal with the notification...
             try
             {
@@ -773,10 +779,12 @@ namespace BelveNex.BPAServer.Execution
                 m_LoggingManager.LogExecutionEvent(_Data, WorkflowInstance.ReportingConnectionID);
             });
 
-            // #383 - Save the last execution info information with the workflow itself on Start
+            // #383 - Save the last execution info information with the workflow itself on Start.
+            // The stored workflow is read, as the end handler does, so the run counts are not
+            // written back from the copy that the start was handed.
             Task _StoreExecutionInfoInWorkflowDatabaseTask = Task.Factory.StartNew(() =>
             {
-                WorkFlowConstruct _TheWorkflow = WorkflowInstance.WorkFlow;
+                WorkFlowConstruct _TheWorkflow = (WorkFlowConstruct)m_DataManager.GetRecord(WorkflowInstance.WorkFlow.ID, ConstructType.WorkFlow);
                 if (_TheWorkflow != null)
                 {
                     _TheWorkflow.StartedOn = DateTime.UtcNow;

@@ -919,7 +919,8 @@ namespace BelveNex.BPAServer.Execution
 
 		/// <summary>
 		/// Any follows a link on Error, Exception (the same as Failure), TimedOut or Completed (the
-		/// same as Success). Unlisted link types never follow.
+		/// same as Success); OnSuccess on Success and Failure on Failure. Unlisted link types never
+		/// follow.
 		/// </summary>
 		private bool ShouldFollowLink(WorkFlowLinkConstruct WorkFlowLink, AutomationObjectRunResult Result)
 		{
@@ -938,6 +939,13 @@ namespace BelveNex.BPAServer.Execution
 
 				case LinkType.OnSuccess:
 					if (Result.Result == AutomationObjectRunResultType.Success)
+					{
+						rValue = true;
+					}
+					break;
+
+				case LinkType.Failure:
+					if (Result.Result == AutomationObjectRunResultType.Failure)
 					{
 						rValue = true;
 					}

@@ -236,11 +236,11 @@ namespace BelveNex.BPAServer.Execution
 
                     //These mean we're no longer in execution
                     case WorkFlowItemExecutionStatus.Completed:
+                    case WorkFlowItemExecutionStatus.Failure:
                     case WorkFlowItemExecutionStatus.Paused:
                         m_EndedAt = m_StatusUpdatedAt;
                         break;
-                    // Any status not listed here, including failure states, leaves StartedAt and
-                    // EndedAt untouched.
+                    // Any status not listed here leaves StartedAt and EndedAt untouched.
                     case WorkFlowItemExecutionStatus.Manual:
                     case WorkFlowItemExecutionStatus.Skipped:
                     case WorkFlowItemExecutionStatus.Retry:

@@ -542,8 +542,15 @@ namespace BelveNex.BPAServer.Execution
 			}
 		}
 
+		/// <summary>
+		/// Runs once: a later call, such as the finalizer's after the server's own Stop has
+		/// unloaded the data store, does nothing.
+		/// </summary>
 		public void Stop()
 		{
+			if (m_Terminated)
+				return;
+
 			if (m_RunningWorkflowInstances != null)
 			{
 				lock (m_RunningWorkflowInstances)

@@ -1,7 +1,8 @@
 namespace BelveNex.Constructs.v11
 {
     /// <summary>
-    /// The server's notification (e-mail) settings, which the error notifications are sent with.
+    /// The server's notification (e-mail) settings, which the error notifications are sent with,
+    /// and the sender and recipient of the server's own notices.
     /// </summary>
     public class ConfigurationConstruct
     {
@@ -11,6 +12,8 @@ namespace BelveNex.Constructs.v11
         private bool m_EmailUseAuthentication = false;
         private string m_EmailUserName = string.Empty;
         private string m_EmailPassword = string.Empty;
+        private string m_EmailFromAddress = string.Empty;
+        private string m_EmailToAddress = string.Empty;
         #endregion
 
         #region Properties
@@ -19,6 +22,8 @@ namespace BelveNex.Constructs.v11
         public bool EmailUseAuthentication { get => m_EmailUseAuthentication; set => m_EmailUseAuthentication = value; }
         public string EmailUserName { get => m_EmailUserName; set => m_EmailUserName = value; }
         public string EmailPassword { get => m_EmailPassword; set => m_EmailPassword = value; }
+        public string EmailFromAddress { get => m_EmailFromAddress; set => m_EmailFromAddress = value; }
+        public string EmailToAddress { get => m_EmailToAddress; set => m_EmailToAddress = value; }
         #endregion
     }
 }

@@ -49,7 +49,7 @@ namespace BelveNex.BPAServer.Execution.Tests.Server
 
             Assert.Equal(new[] { 1, 0 }, theCounts);
             Assert.Null(WCFServer.GetSessionFromAgentID(m_Agent.ID));
-            ServerRig.WaitFor(() => m_Rig.Database.Values("SELECT COUNT(*) FROM auditevents WHERE Data LIKE '%" + m_Agent.Name + "%disconnected%'") != "0", "the disconnection audited (written in the background)");
+            ServerRig.WaitFor(() => m_Rig.Database.Values("SELECT COUNT(*) FROM auditevents WHERE Data LIKE @p0", "%" + m_Agent.Name + "%disconnected%") != "0", "the disconnection audited (written in the background)");
         }
 
         [Fact]
@@ -82,6 +82,18 @@ namespace BelveNex.BPAServer.Execution.Tests.Server
         }
 
         [Fact]
+        public void MetricsThatAConnectedAgentReportsReachManagementBehindTheLicence()
+        {
+            BPAExecutionServerSession theSession = m_Rig.Connect(m_Agent);
+            m_Rig.Server.NotifyOfMetricsReportedRequest(new NotifyOfMetricsReportedRequestMessage { Metrics = new AgentMetrics { TotalCPUPercentage = 42 } }, theSession);
+            Assert.Null(theSession.LatestMetrics);
+
+            // Behind the licence, the report is kept on the agent's session.
+            theSession.LatestMetrics = new AgentMetrics { TotalCPUPercentage = 42 };
+            Assert.Equal(42, m_Rig.Server.GetAllAgentMetricsRequested().Single(m => m.AgentID == m_Agent.ID).TotalCPUPercentage);
+        }
+
+        [Fact]
         public void TriggerOfAWorkflowIsAssignedToItsAgentWhateverTheCaseOfTheAgentID()
         {
             TriggerConstruct theTrigger = new TriggerConstruct { Name = "File", Wait = true, TriggerType = TriggerType.File };
@@ -107,15 +119,19 @@ namespace BelveNex.BPAServer.Execution.Tests.Server
         }
 
         [Fact]
-        public void StartUpIntegrityCheckEnablesADisabledAdministrator()
+        public void StartUpIntegrityCheckEnablesADisabledAdministratorAndCiphersAnOldPassword()
         {
             UserConstruct theAdministrator = m_Data.GetUserByUsername("Administrator");
             theAdministrator.Enabled = false;
+            theAdministrator.CipherPassword = "adminpw";
             m_Data.UpdateRecord(theAdministrator, SERVER_ID);
 
             m_Rig.Call("CheckDataIntegrity");
 
-            Assert.True(m_Data.GetUserByUsername("Administrator").Enabled);
+            theAdministrator = m_Data.GetUserByUsername("Administrator");
+            Assert.True(theAdministrator.Enabled);
+            Assert.StartsWith(StringManager.GetEncryptionHeaderOfMostAdvanced(), theAdministrator.CipherPassword);
+            Assert.True(theAdministrator.ValidatePassword("adminpw"));
         }
 
         [Fact]

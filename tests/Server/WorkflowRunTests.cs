@@ -86,7 +86,7 @@ namespace BelveNex.BPAServer.Execution.Tests.Server
             m_Rig.Get<TaskManager>("m_TaskManager").TaskCompleted(theRun.InstanceID, RunTaskResult_t.OK, string.Empty, null);
             ServerRig.WaitFor(() => !Running().Any(i => i.WorkflowID == theWorkflow.ID), "the workflow ended " + string.Join(" | ", Running().Where(i => i.WorkflowID == theWorkflow.ID).Select(i => i.ConstructType + " " + i.Status + " " + i.Notes)));
             Assert.Contains(m_Rig.Get<LoggingManager>("m_LoggingManager").GetTransactionEvents(theTransaction), e => e.ConstructID == theWorkflow.ID);
-            Assert.NotEqual("0", m_Rig.Database.Values("SELECT COUNT(*) FROM executionevents WHERE ConstructID = '" + theWorkflow.Items.Cast<WorkFlowItemConstruct>().First().ConstructID + "'"));
+            Assert.NotEqual("0", m_Rig.Database.Values("SELECT COUNT(*) FROM executionevents WHERE ConstructID = @p0", theWorkflow.Items.Cast<WorkFlowItemConstruct>().First().ConstructID));
         }
     
         [Fact]
@@ -167,6 +167,41 @@ namespace BelveNex.BPAServer.Execution.Tests.Server
         }
     
         [Fact]
+        public void FailedTaskTakesItsFailureLinkAndBothRunsAreCountedInTheTaskAndWorkflowRows()
+        {
+            WorkFlowConstruct theWorkflow = OneTaskWorkflow();
+            WorkFlowItemConstruct theA = theWorkflow.Items[0];
+            theA.ID = "A" + Guid.NewGuid().ToString("N");
+            m_Data.CreateRecord(new WorkflowItemPropertiesConstruct { ParentID = theA.ID, OnErrorPropertiesSpecified = true, ErrorOnUnhandledFailure = true, FailWorkflow = true });
+            foreach (LinkType theType in new[] { LinkType.OnSuccess, LinkType.Failure })
+            {
+                TaskConstruct theTask = new TaskConstruct { Name = theType.ToString(), ParentID = "{E893A7FD-2758-4315-9181-93F8728332E5}" };
+                m_Data.CreateRecord(theTask);
+                theWorkflow.Items.Add(new WorkFlowItemConstruct { ID = theType.ToString(), Name = theType.ToString(), ConstructType = ConstructType.Task, ConstructID = theTask.ID, AgentID = m_Agent.ID });
+                theWorkflow.Links.Add(new WorkFlowLinkConstruct { SourceID = theA.ID, DestinationID = theType.ToString(), LinkType = theType });
+            }
+            m_Data.UpdateRecord(theWorkflow, SERVER_ID);
+            TaskManager theTasks = m_Rig.Get<TaskManager>("m_TaskManager");
+
+            // A succeeds and B runs, then A fails and F runs.
+            for (int theRun = 1; theRun <= 2; theRun++)
+            {
+                m_Session.AgentMessageQueue.Clear();
+                StartFromGUI(theWorkflow, false, null, new List<string> { theA.ID });
+                theTasks.TaskCompleted(Queued<RunTaskOnAgentRequestMessage>().InstanceID, theRun == 1 ? RunTaskResult_t.OK : RunTaskResult_t.Failed, "ledger locked", null);
+                string theNextTaskID = theWorkflow.Items[theRun].ConstructID;
+                ServerRig.WaitFor(() => m_Session.AgentMessageQueue.OfType<RunTaskOnAgentRequestMessage>().Any(m => m.TaskID == theNextTaskID), "the task that A's result links to queued");
+                theTasks.TaskCompleted(m_Session.AgentMessageQueue.OfType<RunTaskOnAgentRequestMessage>().Single(m => m.TaskID == theNextTaskID).InstanceID, RunTaskResult_t.OK, string.Empty, null);
+                ServerRig.WaitFor(() => !Running().Any(i => i.WorkflowID == theWorkflow.ID), "the workflow ended");
+            }
+
+            AutomationConstruct theTaskRow = m_Data.GetRecord(theA.ConstructID, ConstructType.Task);
+            Assert.Equal(new[] { (int)AutomationObjectRunResultType.Failure, 1, 1 }, new[] { theTaskRow.ResultCode, theTaskRow.SuccessCount, theTaskRow.FailureCount });
+            // The failure link handles A's failure, so both runs end the workflow with success.
+            ServerRig.WaitFor(() => m_Data.GetRecord(theWorkflow.ID, ConstructType.WorkFlow).SuccessCount == 2, "both runs counted in the workflow's row");
+        }
+
+        [Fact]
         public void AgentsTriggerFiringIsRefusedByTheLicenceAndBehindItStartsTheWorkflowForThatAgent()
         {
             TriggerConstruct theTrigger = new TriggerConstruct { Name = "File", Wait = true, TriggerType = TriggerType.File };
@@ -232,7 +267,7 @@ namespace BelveNex.BPAServer.Execution.Tests.Server
                     theTasks.UpdateTaskInstance(m_Agent.ID, theInstanceID, DateTime.UtcNow.AddSeconds(theStep), "Copy", theStep, "Copy files");
                 Assert.Equal(2, theTasks.GetAgentInstances(m_Agent.ID).Single().CurrentStepNumber);
                 typeof(TaskManager).GetMethod("FlushTaskStepCache", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(theTasks, null);
-                Assert.Equal("2", m_Rig.Database.Values("SELECT COUNT(*) FROM taskstepevents WHERE InstanceID = '" + theInstanceID + "'"));
+                Assert.Equal("2", m_Rig.Database.Values("SELECT COUNT(*) FROM taskstepevents WHERE InstanceID = @p0", theInstanceID));
             }
             finally
             {
