@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
+using BelveNex.Constructs.v11;
+using BelveNex.Utilities.Database;
 using Devart.Data.MySql;
 
 namespace BelveNex.BPAServer.Execution.Tests.DataManager
@@ -49,21 +51,12 @@ namespace BelveNex.BPAServer.Execution.Tests.DataManager
         }
 
         /// <summary>
-        /// A command of the SQL on the connection, which it opens.
+        /// The program's command of the SQL on the connection, which it opens.
         /// </summary>
         private static DbCommand Command(MySqlConnection theConnection, string SQL, params object[] Parameters)
         {
             theConnection.Open();
-            DbCommand theCommand = theConnection.CreateCommand();
-            theCommand.CommandText = SQL;
-            for (int i = 0; i < Parameters.Length; i++)
-            {
-                DbParameter theParameter = theCommand.CreateParameter();
-                theParameter.ParameterName = "@p" + i;
-                theParameter.Value = Parameters[i];
-                theCommand.Parameters.Add(theParameter);
-            }
-            return theCommand;
+            return DatabaseManager.CreateCommand(theConnection, DataStoreType.MySQL, SQL, Parameters);
         }
     }
 }

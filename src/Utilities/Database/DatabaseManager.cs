@@ -147,7 +147,7 @@ namespace BelveNex.Utilities.Database
         /// <summary>
         /// A command of the SQL (double-quoted identifiers, values as @p0, @p1 …) in the store's syntax.
         /// </summary>
-        internal static DbCommand CreateCommand(DbConnection theConnection, DataStoreType StoreType, string SQL, params object[] Values)
+        public static DbCommand CreateCommand(DbConnection theConnection, DataStoreType StoreType, string SQL, params object[] Values)
         {
             DbCommand theCommand = theConnection.CreateCommand();
             theCommand.CommandText = ConvertSyntax(StoreType, SQL);
