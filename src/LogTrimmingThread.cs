@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Threading;
 
 using BelveNex.Utilities.v11;
@@ -105,7 +106,8 @@ namespace BelveNex.BPAServer.Execution
         /// Returns an empty string for Never, or for an unlisted frame, and the caller then skips
         /// that table. The cutoff is local now minus the count, converted to UTC. For example, Days
         /// with a count of 7 gives the column name quoted, then less than the UTC time of one week
-        /// ago, in the format yyyy-MM-dd HH:mm:ss.
+        /// ago, in the format yyyy-MM-dd HH:mm:ss, written in the invariant culture whatever the
+        /// server's culture.
         /// </summary>
         private string GenerateWhereClause(LogDatabaseTrimType TrimTimeFrame, int TrimCount, string ColumnName)
         {
@@ -120,21 +122,21 @@ namespace BelveNex.BPAServer.Execution
                     now = DateTime.Now;
                     now = now.AddHours(-TrimCount);
                     utcNow = now.ToUniversalTime();
-                    where = string.Format("\"{1}\" < '{0}'", utcNow.ToString("yyyy-MM-dd HH:mm:ss"), ColumnName);
+                    where = string.Format("\"{1}\" < '{0}'", utcNow.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture), ColumnName);
                     break;
 
                 case LogDatabaseTrimType.Days:
                     now = DateTime.Now;
                     now = now.AddDays(-TrimCount);
                     utcNow = now.ToUniversalTime();
-                    where = string.Format("\"{1}\" < '{0}'", utcNow.ToString("yyyy-MM-dd HH:mm:ss"), ColumnName);
+                    where = string.Format("\"{1}\" < '{0}'", utcNow.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture), ColumnName);
                     break;
 
                 case LogDatabaseTrimType.Months:
                     now = DateTime.Now;
                     now = now.AddMonths(-TrimCount);
                     utcNow = now.ToUniversalTime();
-                    where = string.Format("\"{1}\" < '{0}'", utcNow.ToString("yyyy-MM-dd HH:mm:ss"), ColumnName);
+                    where = string.Format("\"{1}\" < '{0}'", utcNow.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture), ColumnName);
                     break;
             }
 

@@ -29,8 +29,11 @@ namespace BelveNex.BPAServer.Execution.Tests.Utilities
             }
         }
 
-        [Fact]
-        public void TrimsEachTableByItsOwnTimeFrame()
+        [Theory]
+        [InlineData(null)]
+        [InlineData("th-TH")]
+        [InlineData("fi-FI")]
+        public void TrimsEachTableByItsOwnTimeFrame(string ServerCulture)
         {
             ServerPropertiesConstruct properties = new ServerPropertiesConstruct();
             properties.TrimTimeFrame = LogDatabaseTrimType.Never;
@@ -47,10 +50,19 @@ namespace BelveNex.BPAServer.Execution.Tests.Utilities
             thread.ServerProperties = properties;
             thread.DataManager = (IBPAServerDataManager)recorder.GetTransparentProxy();
 
+            // The thread takes the culture the server runs under (a Buddhist calendar, a '.' time separator).
             DateTime now = DateTime.Now;
-            thread.Start();
-            for (int i = 0; i < 100 && !recorder.Calls.ContainsKey("ClearAuditEvents"); i++) Thread.Sleep(50);
-            thread.Stop();
+            CultureInfo.DefaultThreadCurrentCulture = ServerCulture == null ? null : new CultureInfo(ServerCulture);
+            try
+            {
+                thread.Start();
+                for (int i = 0; i < 100 && !recorder.Calls.ContainsKey("ClearAuditEvents"); i++) Thread.Sleep(50);
+                thread.Stop();
+            }
+            finally
+            {
+                CultureInfo.DefaultThreadCurrentCulture = null;
+            }
 
             Assert.False(recorder.Calls.ContainsKey("ClearExecutionEvents"));
             AssertCutoff(recorder.Calls["ClearInstances"], "StartDateTime", now.AddHours(-5));
