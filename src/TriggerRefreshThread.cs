@@ -98,32 +98,40 @@ namespace BelveNex.BPAServer.Execution
                     // Only the exact text "true", in any case, turns scanning on.
                     if(strTriggerAutoRefreshEnabled == "true")
                     {
-                        // The caches are filled once, on the first enabled pass; afterwards they
-                        // change only through UpdateTrigger and UpdateWorkflow, so a detected
-                        // change is compared against that last known copy.
-                        if (triggersAtFirst == null)
+                        // The caches are filled once, on the first enabled pass (a failed fill is
+                        // reported and tried again on the next pass); afterwards they change only
+                        // through UpdateTrigger and UpdateWorkflow, so a detected change is
+                        // compared against that last known copy.
+                        try
                         {
-                            triggersAtFirst = m_DataManager.GetAllConstructs(b.ConstructType.Trigger);
-                            for (int i = 0; i < triggersAtFirst.Count; i++)
+                            if (triggersAtFirst == null)
                             {
-                                b.TriggerConstruct trigger = (b.TriggerConstruct)triggersAtFirst[i];
-                                // Duplicate IDs keep the first construct returned.
-                                lock (m_IDToTrigger)
-                                    if (!m_IDToTrigger.ContainsKey(trigger.ID))
-                                        m_IDToTrigger.Add(trigger.ID, trigger);
+                                triggersAtFirst = m_DataManager.GetAllConstructs(b.ConstructType.Trigger);
+                                for (int i = 0; i < triggersAtFirst.Count; i++)
+                                {
+                                    b.TriggerConstruct trigger = (b.TriggerConstruct)triggersAtFirst[i];
+                                    // Duplicate IDs keep the first construct returned.
+                                    lock (m_IDToTrigger)
+                                        if (!m_IDToTrigger.ContainsKey(trigger.ID))
+                                            m_IDToTrigger.Add(trigger.ID, trigger);
+                                }
+                            }
+
+                            if (workflowsAtFirst == null)
+                            {
+                                workflowsAtFirst = m_DataManager.GetAllWorkflows(true);
+                                for (int i = 0; i < workflowsAtFirst.Count; i++)
+                                {
+                                    b.WorkFlowConstruct workflow = (b.WorkFlowConstruct)workflowsAtFirst[i];
+                                    lock (m_IDToWorkflow)
+                                        if (!m_IDToWorkflow.ContainsKey(workflow.ID))
+                                            m_IDToWorkflow.Add(workflow.ID, workflow);
+                                }
                             }
                         }
-
-                        if (workflowsAtFirst == null)
+                        catch (Exception ex)
                         {
-                            workflowsAtFirst = m_DataManager.GetAllWorkflows(true);
-                            for (int i = 0; i < workflowsAtFirst.Count; i++)
-                            {
-                                b.WorkFlowConstruct workflow = (b.WorkFlowConstruct)workflowsAtFirst[i];
-                                lock (m_IDToWorkflow)
-                                    if (!m_IDToWorkflow.ContainsKey(workflow.ID))
-                                        m_IDToWorkflow.Add(workflow.ID, workflow);
-                            }
+                            ExceptionManager.HandleServerException(ex);
                         }
 
                         // The window start is captured and m_LastUpdate advanced before the scan
@@ -149,14 +157,17 @@ namespace BelveNex.BPAServer.Execution
                                     b.TriggerConstruct trigger = (b.TriggerConstruct)tempColle[i];
                                     DateTime dtNewModifiedOn = trigger.LastModifiedOn;
                                     DateTime dtOldModifiedOn = DateTime.MinValue;
-                                    // The lookup here is not under the lock, while UpdateTrigger
-                                    // may replace entries from another thread.
-                                    if (m_IDToTrigger.ContainsKey(trigger.ID))
+                                    // The lookup takes the lock, as UpdateTrigger may replace
+                                    // entries from another thread.
+                                    lock (m_IDToTrigger)
                                     {
-                                        b.TriggerConstruct stockTrigger = m_IDToTrigger[trigger.ID];
-                                        if(stockTrigger != null)
+                                        if (m_IDToTrigger.ContainsKey(trigger.ID))
                                         {
-                                            dtOldModifiedOn = stockTrigger.LastModifiedOn;
+                                            b.TriggerConstruct stockTrigger = m_IDToTrigger[trigger.ID];
+                                            if(stockTrigger != null)
+                                            {
+                                                dtOldModifiedOn = stockTrigger.LastModifiedOn;
+                                            }
                                         }
                                     }
 
@@ -212,12 +223,15 @@ namespace BelveNex.BPAServer.Execution
                                     b.WorkFlowConstruct workflow = (b.WorkFlowConstruct)tempColle[i];
                                     DateTime dtNewModifiedOn = workflow.LastModifiedOn;
                                     DateTime dtOldModifiedOn = DateTime.MinValue;
-                                    if (m_IDToWorkflow.ContainsKey(workflow.ID))
+                                    lock (m_IDToWorkflow)
                                     {
-                                        b.WorkFlowConstruct stockWorkflow = m_IDToWorkflow[workflow.ID];
-                                        if (stockWorkflow != null)
+                                        if (m_IDToWorkflow.ContainsKey(workflow.ID))
                                         {
-                                            dtOldModifiedOn = stockWorkflow.LastModifiedOn;
+                                            b.WorkFlowConstruct stockWorkflow = m_IDToWorkflow[workflow.ID];
+                                            if (stockWorkflow != null)
+                                            {
+                                                dtOldModifiedOn = stockWorkflow.LastModifiedOn;
+                                            }
                                         }
                                     }
 
@@ -246,8 +260,18 @@ namespace BelveNex.BPAServer.Execution
                                 }
                             });
 
-                            // Wait for all the detect tasks to finish
-                            Task.WaitAll(new Task[] { detectTrigger, detectWorkflow });
+                            // Wait for all the detect tasks to finish. A failed scan (e.g. the
+                            // database unavailable) is reported, and its window is scanned again
+                            // on the next pass.
+                            try
+                            {
+                                Task.WaitAll(new Task[] { detectTrigger, detectWorkflow });
+                            }
+                            catch (AggregateException ex)
+                            {
+                                m_LastUpdate = Reference;
+                                ExceptionManager.HandleServerException(ex);
+                            }
 
                             List<b.WorkFlowConstruct> theWorkflows = new List<b.WorkFlowConstruct>();
                             foreach(b.WorkFlowConstruct flow in WorkflowsToUpdate.Values)                           
@@ -255,10 +279,12 @@ namespace BelveNex.BPAServer.Execution
 
                             // The notification is not awaited, so a slow reload in the execution
                             // server does not delay the next poll; theWorkflows is a fresh list
-                            // that this thread no longer touches.
+                            // that this thread no longer touches, and the server is taken now, as
+                            // the field is released when the thread stops.
+                            ExecutionServer theExecutionServer = m_ExecutionServer;
                             Task.Factory.StartNew(() =>
                             {
-                                m_ExecutionServer.WorkflowsModified(theWorkflows);                            
+                                theExecutionServer.WorkflowsModified(theWorkflows);                            
                             });  
                         }
                     }

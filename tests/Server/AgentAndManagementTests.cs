@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
 using BelveNex.BPAServer.DataManager.v11;
 using BelveNex.Communications.Server;
 using BelveNex.Constructs.v11;
@@ -207,6 +210,55 @@ namespace BelveNex.BPAServer.Execution.Tests.Server
             m_Rig.Server.WorkflowsModified(new List<WorkFlowConstruct> { theWorkflow });
             m_Rig.Call("NotifyAgentsOfTriggerChanges", theWorkflow);
             Assert.Equal(theTrigger.Name, theSession.AgentMessageQueue.OfType<UpdateTriggerOnAgentRequestMessage>().Single().Trigger.Name);
+        }
+
+        /// <summary>
+        /// The refresh thread's data manager: no constructs, and a first trigger scan that fails as
+        /// an unavailable database does; the second trigger scan stops the thread.
+        /// </summary>
+        private class FailingOnceDataManager : RealProxy
+        {
+            public readonly List<DateTime> TriggerReferences = new List<DateTime>();
+            public object RefreshThread;
+
+            public FailingOnceDataManager() : base(typeof(IBPAServerDataManager)) { }
+
+            public override IMessage Invoke(IMessage msg)
+            {
+                IMethodCallMessage call = (IMethodCallMessage)msg;
+                if (call.MethodName == "GetConstructsModifiedSinceReference" && (ConstructType)call.GetArg(0) == ConstructType.Trigger)
+                {
+                    TriggerReferences.Add((DateTime)call.GetArg(1));
+                    if (TriggerReferences.Count == 1)
+                        return new ReturnMessage(new InvalidOperationException("The database is unavailable."), call);
+                    RefreshThread.GetType().GetMethod("Stop").Invoke(RefreshThread, null);
+                }
+                return new ReturnMessage(new ConstructCollection(), null, 0, call.LogicalCallContext, call);
+            }
+        }
+
+        [Fact]
+        public void RefreshThreadOutlivesAFailedScanAndScansItsWindowAgain()
+        {
+            FailingOnceDataManager theData = new FailingOnceDataManager();
+            theData.RefreshThread = Activator.CreateInstance(typeof(ExecutionServer).Assembly.GetType("BelveNex.BPAServer.Execution.TriggerRefreshThread"));
+            ServerRig.Set(theData.RefreshThread, "m_DataManager", theData.GetTransparentProxy());
+            ServerRig.Set(theData.RefreshThread, "m_ExecutionServer", m_Rig.Server);
+
+            string theDebugFile = Path.Combine(InfoManager.GetExePath(), "BPAS_EXEC.debug.xml");
+            File.WriteAllText(theDebugFile, "<Debug><EnableTriggerRefreshThread>true</EnableTriggerRefreshThread><TriggerRefreshFrequency>1</TriggerRefreshFrequency></Debug>");
+            try
+            {
+                // The thread's loop, run here until the second scan stops it.
+                theData.RefreshThread.GetType().GetMethod("Execute", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(theData.RefreshThread, null);
+            }
+            finally
+            {
+                File.Delete(theDebugFile);
+            }
+
+            Assert.Equal(2, theData.TriggerReferences.Count);
+            Assert.Equal(theData.TriggerReferences[0], theData.TriggerReferences[1]);
         }
     }
 }
