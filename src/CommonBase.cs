@@ -83,7 +83,8 @@ namespace BelveNex.BPAServer.Execution
 
         /// <summary>
         /// Buffers entries and appends them to the file once more than CommitNumber entries are
-        /// pending; with CommitNumber 1, every second entry flushes both pending lines.
+        /// pending; with CommitNumber 1, every second entry flushes both pending lines. A failed
+        /// append keeps the entries for the next one.
         /// </summary>
         protected void WriteToReport(string entry, StringBuilder theReport, ref uint EntryCount, string Path)
         {
@@ -95,9 +96,8 @@ namespace BelveNex.BPAServer.Execution
                 if (EntryCount > CommitNumber)
                 {
                     bool Commit = true;
-                    // The write is retried every 10 ms until it succeeds, holding the report lock
-                    // all the while, so a file that stays unwritable blocks every writer of this
-                    // report.
+                    // A failed write is not retried here, so a file that stays unwritable blocks
+                    // no writer of this report; the entries stay buffered for the next commit.
                     while (Commit)
                     {
                         try
@@ -107,7 +107,7 @@ namespace BelveNex.BPAServer.Execution
                         }
                         catch (Exception)
                         {
-                            System.Threading.Thread.Sleep(10);
+                            return;
                         }
                     }
 

@@ -156,7 +156,9 @@ namespace BelveNex.BPAServer.Execution
                     m_LastUpdate = DateTime.UtcNow;
                 }
 
-                // The stopwatch only measures the time from its start to here, not any chain work.
+                // The stopwatch measures the poll of the chain.
+                theScheduleInstanceChain.Poll();
+
                 if (ENABLE_SCHEDULETHREAD_PROFILING)
                 {
                     w.Stop();
@@ -167,8 +169,6 @@ namespace BelveNex.BPAServer.Execution
                     line = string.Format(line, poll_Start.ToLocalTime(), w.ElapsedMilliseconds, uptimeSpan);
                     InfoManager.AppendLineToFile(InfoManager.ServerDatabaseFolder + "\\", SCHEDULETHREAD_PROFILING_FILENAME, line, ref m_Profiling_FirstLine, string.Empty);
                 }
-
-                theScheduleInstanceChain.Poll();
 
                 Thread.Sleep(250);
             }

@@ -247,23 +247,22 @@ namespace BelveNex.BPAServer.Execution
             bool bContainsKey = false;
             lock(m_WorkflowInstanceIDToThread)
             {
-                bContainsKey = m_WorkflowInstanceIDToThread.ContainsKey(WorkflowInstanceID);
+                bContainsKey = m_WorkflowInstanceIDToThread.TryGetValue(WorkflowInstanceID, out theThread);
             }
 
 
-            // The check and the Add take the lock separately. The Add throws if another caller
-            // pins the same ID between the two steps.
+            // The check and the Add take the lock separately. If another caller pins the same ID
+            // between the two steps, its thread is taken.
             if (bContainsKey == false)
             {
                 theThread = FindLeastUtilizedThread();
                 lock (m_WorkflowInstanceIDToThread)
                 {
-                    m_WorkflowInstanceIDToThread.Add(WorkflowInstanceID, theThread);
+                    if (m_WorkflowInstanceIDToThread.ContainsKey(WorkflowInstanceID))
+                        theThread = m_WorkflowInstanceIDToThread[WorkflowInstanceID];
+                    else
+                        m_WorkflowInstanceIDToThread.Add(WorkflowInstanceID, theThread);
                 }
-            }
-            else
-            {
-                theThread = m_WorkflowInstanceIDToThread[WorkflowInstanceID];
             }
 
             VariableEngineMessage theMessage = new VariableEngineMessage();
@@ -353,9 +352,9 @@ namespace BelveNex.BPAServer.Execution
 
             // Drops the thread pinning once the engine is released. A later create for the same ID
             // can then land on a less busy thread.
-            if (m_WorkflowInstanceIDToThread.ContainsKey(WorkflowInstanceID))
+            lock (m_WorkflowInstanceIDToThread)
             {
-                lock (m_WorkflowInstanceIDToThread)
+                if (m_WorkflowInstanceIDToThread.ContainsKey(WorkflowInstanceID))
                 {
                     m_WorkflowInstanceIDToThread.Remove(WorkflowInstanceID);
                 }
@@ -1064,8 +1063,8 @@ namespace BelveNex.BPAServer.Execution
 
             /// <summary>
             /// Binds a pooled engine to the instance. If the ID is already bound, the old entry is
-            /// replaced, which keeps the Add below from throwing on a duplicate key. A null ID is
-            /// rejected before any engine is checked out.
+            /// replaced, which keeps the Add below from throwing on a duplicate key, and its engine
+            /// goes back to the pool. A null ID is rejected before any engine is checked out.
             /// </summary>
             private Object[] CreateAndInitializeVariableEngine_OnThread(Object[] Parameters)
             {
@@ -1078,12 +1077,15 @@ namespace BelveNex.BPAServer.Execution
                     throw new ArgumentNullException("WorkflowInstanceID is NULL");
 
                 VariableEngineWrapper theWrapper = CheckOutEngine();
+                VariableEngineWrapper theOldWrapper = null;
                 lock (WorkflowInstanceIDToVariableEngine)
                 {
-                    if (WorkflowInstanceIDToVariableEngine.ContainsKey(WorkflowInstanceID))
+                    if (WorkflowInstanceIDToVariableEngine.TryGetValue(WorkflowInstanceID, out theOldWrapper))
                         WorkflowInstanceIDToVariableEngine.Remove(WorkflowInstanceID);
                     WorkflowInstanceIDToVariableEngine.Add(WorkflowInstanceID, theWrapper);
                 }
+                if (theOldWrapper != null)
+                    CheckInEngine(theOldWrapper);
 
                 Object[] Results = new Object[1];
                 Results[0] = true;
@@ -1284,7 +1286,8 @@ namespace BelveNex.BPAServer.Execution
             /// serialization is loaded into a borrowed scratch engine, and each plain variable
             /// flagged Parameter takes its value from there. The value is also written back into
             /// the variable's InitalValue, so the caller's list reflects it. A variable that fails
-            /// to copy is skipped without stopping the rest.
+            /// to copy is skipped without stopping the rest; a parent serialization that fails to
+            /// load is reported, and no value is copied.
             /// </summary>
             private Object[] ApplyParentSharedVariableValues_OnThread(Object[] Parameters)
             {
@@ -1331,8 +1334,9 @@ namespace BelveNex.BPAServer.Execution
                         }
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    ExceptionManager.HandleServerException(ex);
                 }
                 finally
                 {
@@ -1351,7 +1355,9 @@ namespace BelveNex.BPAServer.Execution
             /// <summary>
             /// Copies this instance's Private plain variables into a scratch engine loaded with the
             /// child's serialization, and returns the updated serialization. If the copy as a whole
-            /// fails, an empty string is returned. A single variable that fails is simply skipped.
+            /// fails (the serialization fails to load, say), it is reported, the scratch engine goes
+            /// back to the pool and an empty string is returned. A single variable that fails is
+            /// simply skipped.
             /// </summary>
             private Object[] ApplyChildSharedVariableValues_OnThread(Object[] Parameters)
             {
@@ -1371,10 +1377,10 @@ namespace BelveNex.BPAServer.Execution
                     theChildEngine = theChildWrapper.AMVariableEngine;
                 if (theChildEngine == null)
                     throw new NullReferenceException();
-                theChildEngine.LoadSharedVariablesFromString(Base64Serialization);
 
                 try
                 {
+                    theChildEngine.LoadSharedVariablesFromString(Base64Serialization);
                     for (int i = 0; i < WorkflowVariables.Count; i++)
                     {
                         VariableConstruct theVariable = (VariableConstruct)WorkflowVariables[i];
@@ -1392,8 +1398,9 @@ namespace BelveNex.BPAServer.Execution
                     }
                     theSerialization = theChildEngine.SaveSharedVariablesToXmlString();
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    ExceptionManager.HandleServerException(ex);
                 }
                 finally
                 {
