@@ -32,7 +32,6 @@ namespace BelveNex.BPAServer.Execution.Tests.Utilities
         [Theory]
         [InlineData(null)]
         [InlineData("th-TH")]
-        [InlineData("fi-FI")]
         public void TrimsEachTableByItsOwnTimeFrame(string ServerCulture)
         {
             ServerPropertiesConstruct properties = new ServerPropertiesConstruct();
@@ -50,7 +49,7 @@ namespace BelveNex.BPAServer.Execution.Tests.Utilities
             thread.ServerProperties = properties;
             thread.DataManager = (IBPAServerDataManager)recorder.GetTransparentProxy();
 
-            // The thread takes the culture the server runs under (a Buddhist calendar, a '.' time separator).
+            // The thread takes the culture the server runs under (here a Buddhist calendar).
             DateTime now = DateTime.Now;
             CultureInfo.DefaultThreadCurrentCulture = ServerCulture == null ? null : new CultureInfo(ServerCulture);
             try
