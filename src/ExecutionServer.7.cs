@@ -70,6 +70,7 @@ namespace BelveNex.BPAServer.Execution
                     {
                         return ConstructExecutionResult.AgentOffline;
                     }
+                    return ConstructExecutionResult.AgentFailed;
                 }
                 catch (SocketException ex)
                 {
@@ -77,6 +78,7 @@ namespace BelveNex.BPAServer.Execution
                     {
                         return ConstructExecutionResult.AgentOffline;
                     }
+                    return ConstructExecutionResult.AgentFailed;
                 }
             }
 
@@ -146,6 +148,7 @@ namespace BelveNex.BPAServer.Execution
                     {
                         return ConstructExecutionResult.AgentOffline;
                     }
+                    return ConstructExecutionResult.AgentFailed;
                 }
                 catch (SocketException ex)
                 {
@@ -153,6 +156,7 @@ namespace BelveNex.BPAServer.Execution
                     {
                         return ConstructExecutionResult.AgentOffline;
                     }
+                    return ConstructExecutionResult.AgentFailed;
                 }
             }
 

@@ -77,12 +77,12 @@ namespace BelveNex.BPAServer.Execution
 									break;
 							}
 							// This workflow-level note is built without an agent and is later
-							// overwritten by the final loop, which uses ConstructName;
-							// ConstructName is never set on this entry, so the final note gets a
-							// null name.
+							// overwritten by the final loop, which uses ConstructName, so the
+							// entry's ConstructName is the workflow's name.
 							instanceInfo.Notes = GetInstanceStatusText(instanceInfo.WorkflowName, ConstructType.Workflow, instanceInfo.Status, string.Empty, null);
 							instanceInfo.ConstructType = ConstructType.Workflow;
 							instanceInfo.ConstructID = workflowInstance.WorkFlow.ID;
+							instanceInfo.ConstructName = workflowInstance.WorkFlow.Name;
 							runningInstances.Add(instanceInfo);
 						}
 

@@ -388,12 +388,14 @@ namespace BelveNex.BPAServer.Execution
                         };
                     try
                     {
-                        // A fragment that fails to send is swallowed and the loop moves on to the
-                        // next one.
+                        // A fragment that fails to send ends the update: the file is closed and
+                        // the error goes to the caller.
                         m_WCFServer.SendFileFragmentRequest(Request, sesConnection);
                     }
                     catch(Exception)
                     {
+                        fs.Close();
+                        throw;
                     }
                     // Files under 10 fragments send a notice for every fragment; larger files send
                     // one every count fragments.
@@ -474,6 +476,8 @@ namespace BelveNex.BPAServer.Execution
                     }
                     catch(Exception)
                     {
+                        fs.Close();
+                        throw;
                     }
                     if (filesizemod < 10 || i%count == 0)
                     {

@@ -231,12 +231,11 @@ namespace BelveNex.BPAServer.Execution
                 {
                     // Variables are matched by exact, case-sensitive name. Entries in
                     // WorkFlow.Variables that are not VariableConstruct are filtered out before
-                    // FindIndex, so the resulting index only matches WorkFlow.Variables when every
-                    // element is a VariableConstruct.
+                    // FindIndex, and the index is applied to the same filtered list.
                     var index = WorkFlow.Variables.OfType<VariableConstruct>().ToList().FindIndex(w => w.Name == requestVariable.Key);
                     if (index >= 0)
                     {
-                        VariableConstruct var = WorkFlow.Variables[index] as VariableConstruct;
+                        VariableConstruct var = WorkFlow.Variables.OfType<VariableConstruct>().ElementAt(index);
                         if (var.VariableType == VariableType.Numeric)
                         {
                             int num;
@@ -286,13 +285,14 @@ namespace BelveNex.BPAServer.Execution
             }
 
             int _DelayMiliseconds = 10;
+            Stopwatch _Waited = Stopwatch.StartNew();
 
             List<ExecutionEventConstruct> _TransactionEvents = null;
-            // The loop blocks until exactly _NumberOfWorkflows distinct instance IDs have been
-            // seen, polling every 10 ms, with no timeout. If fewer instances ever start (for
-            // example, an empty agent group yields 0 and exits at once, but a failed start never
-            // matches), the calling thread waits indefinitely.
-            while(_ToReturn.Count != _NumberOfWorkflows)
+            // The loop polls every 10 ms until exactly _NumberOfWorkflows distinct instance IDs
+            // have been seen, or for at most 50,000 ms (the bound the other management requests
+            // wait for the server's work), so a start that fails or an agent that never starts
+            // its instance returns the IDs seen so far.
+            while(_ToReturn.Count != _NumberOfWorkflows && _Waited.ElapsedMilliseconds < 50000)
             {
                 _TransactionEvents = m_LoggingManager.GetTransactionEvents(TransactionID);
                 foreach(ExecutionEventConstruct _EventConstruct in _TransactionEvents)

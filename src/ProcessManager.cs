@@ -5,6 +5,7 @@ using BelveNex.Constructs.v11;
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Threading;
 
 #endregion using directives
 
@@ -145,14 +146,17 @@ namespace BelveNex.BPAServer.Execution
             }
 
             // increment the lifetime instance count
-            m_LifetimeProcessInstanceCount++;
+            Interlocked.Increment(ref m_LifetimeProcessInstanceCount);
 
-            // count the instances
-            int InstanceCount = m_RunningProcessInstances.Count;
+            lock (m_RunningProcessInstances)
+            {
+                // count the instances
+                int InstanceCount = m_RunningProcessInstances.Count;
 
-            // update the peak count if necessary
-            if (InstanceCount > m_PeakProcessInstanceCount)
-                m_PeakProcessInstanceCount = InstanceCount;
+                // update the peak count if necessary
+                if (InstanceCount > m_PeakProcessInstanceCount)
+                    m_PeakProcessInstanceCount = InstanceCount;
+            }
 
             // raise event telling BPA server to send our new instance a message
             if (OnSendStartProcessRequest != null)
@@ -330,15 +334,15 @@ namespace BelveNex.BPAServer.Execution
 
                 // retrieve the agent instances dictionary
                 Dictionary<string, InstanceConstruct> AgentInstancesDictionary = null;
-                // if this is the first time this agent is referenced
-                if (!m_AgentInstances.ContainsKey(Instance.AgentID))
+                lock (m_AgentInstances)
                 {
-                    // instantiate the dictionary
-                    AgentInstancesDictionary = new Dictionary<string, InstanceConstruct>();
-
-                    // add the dictionary to our stored list
-                    lock (m_AgentInstances)
+                    // if this is the first time this agent is referenced
+                    if (!m_AgentInstances.ContainsKey(Instance.AgentID))
                     {
+                        // instantiate the dictionary
+                        AgentInstancesDictionary = new Dictionary<string, InstanceConstruct>();
+
+                        // add the dictionary to our stored list
                         m_AgentInstances.Add(Instance.AgentID, AgentInstancesDictionary);
                     }
                 }
@@ -401,17 +405,21 @@ namespace BelveNex.BPAServer.Execution
                 Dictionary<string, InstanceConstruct> AgentInstances = null;
                 lock (m_AgentInstances)
                 {
-                    // The indexer throws if the agent has no entry, so this assumes
-                    // StartProcessRequestReply registered the agent before completion.
-                    AgentInstances = m_AgentInstances[TheInstance.Agent.ID];
+                    // The agent has no entry when no start reply was registered for it, e.g. a
+                    // run stopped before its agent replied.
+                    if (m_AgentInstances.ContainsKey(TheInstance.Agent.ID))
+                        AgentInstances = m_AgentInstances[TheInstance.Agent.ID];
                 }
 
-                lock (AgentInstances)
+                if (AgentInstances != null)
                 {
-                    if (AgentInstances.ContainsKey(InstanceID))
+                    lock (AgentInstances)
                     {
-                        TheInstance2 = AgentInstances[InstanceID];
-                        AgentInstances.Remove(InstanceID);
+                        if (AgentInstances.ContainsKey(InstanceID))
+                        {
+                            TheInstance2 = AgentInstances[InstanceID];
+                            AgentInstances.Remove(InstanceID);
+                        }
                     }
                 }
             }

@@ -180,13 +180,14 @@ namespace BelveNex.BPAServer.Execution
                 m_RunningTaskInstances.Add(rti.InstanceID, rti);
             }
 
-            // These counters are updated outside the lock, so the lifetime and peak figures are
-            // best-effort when starts happen at the same time.
-            m_LifetimeTaskInstanceCount++;
+            Interlocked.Increment(ref m_LifetimeTaskInstanceCount);
 
-            int nRunningInstances = m_RunningTaskInstances.Count;
-            if (nRunningInstances > m_PeakTaskInstanceCount) 
-                m_PeakTaskInstanceCount = nRunningInstances;
+            lock (m_RunningTaskInstances)
+            {
+                int nRunningInstances = m_RunningTaskInstances.Count;
+                if (nRunningInstances > m_PeakTaskInstanceCount) 
+                    m_PeakTaskInstanceCount = nRunningInstances;
+            }
 
             if (OnSendStartTaskRequest != null) OnSendStartTaskRequest(rti);
 
@@ -320,13 +321,13 @@ namespace BelveNex.BPAServer.Execution
 
                 Dictionary<string, InstanceConstruct> instances = null;
 
-                // The containment check is made outside the lock, so two replies for the same
-                // agent arriving together can both try to Add, and Add throws on the second one.
-                if (!m_AgentInstances.ContainsKey(ic.AgentID))
+                // The containment check is made under the lock, so two replies for the same
+                // agent arriving together add its dictionary once.
+                lock (m_AgentInstances)
                 {
-                    instances = new Dictionary<string, InstanceConstruct>();
-                    lock (m_AgentInstances)
+                    if (!m_AgentInstances.ContainsKey(ic.AgentID))
                     {
+                        instances = new Dictionary<string, InstanceConstruct>();
                         m_AgentInstances.Add(ic.AgentID, instances);
                     }
                 }

@@ -21,5 +21,19 @@ namespace BelveNex.BPAServer.Execution.Tests.Engine
 
             Assert.Equal(new[] { "pause P1", "resume P1" }, Requests);
         }
+
+        [Fact]
+        public void AProcessStoppedBeforeItsAgentRepliedStillReportsItsEnd()
+        {
+            ProcessManager theManager = new ProcessManager();
+            List<AutomationObjectRunResultType> Results = new List<AutomationObjectRunResultType>();
+            theManager.OnRunningInstanceCompleted += (Instance, Result) => Results.Add(Result.Result);
+            theManager.StartProcess("P1", new ProcessConstruct(), new AgentConstruct(), new AgentPropertiesConstruct(), string.Empty, string.Empty, null, false);
+
+            // As the stop's failsafe does when the agent has not replied to the start.
+            theManager.ProcessCompleted("P1", RunTaskResult_t.STOPPED, string.Empty, null, string.Empty);
+
+            Assert.Equal(AutomationObjectRunResultType.Stopped, Assert.Single(Results));
+        }
     }
 }

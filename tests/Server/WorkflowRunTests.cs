@@ -125,6 +125,19 @@ namespace BelveNex.BPAServer.Execution.Tests.Server
         }
     
         [Fact]
+        public void RunningWorkflowsOwnEntryIsNamedAfterTheWorkflow()
+        {
+            WorkFlowConstruct theWorkflow = OneTaskWorkflow();
+            StartFromGUI(theWorkflow);
+            RunTaskOnAgentRequestMessage theRun = Queued<RunTaskOnAgentRequestMessage>();
+
+            RunningWorkflowItemInstanceInfo theEntry = Running().Single(i => i.WorkflowID == theWorkflow.ID && i.ConstructType == ConstructType.Workflow);
+            Assert.Equal(theWorkflow.Name, theEntry.ConstructName);
+            Assert.Contains("'" + theWorkflow.Name + "'", theEntry.Notes);
+            m_Rig.Get<TaskManager>("m_TaskManager").TaskCompleted(theRun.InstanceID, RunTaskResult_t.OK, string.Empty, null);
+        }
+
+        [Fact]
         public void ProcessOfAWorkflowGoesToItsAgentIsPausedAndResumedThereAndItsResultEndsTheWorkflow()
         {
             WorkFlowConstruct theWorkflow = OneTaskWorkflow(null, new ProcessConstruct { Name = "Process", ParentID = "{8E19BEB0-9625-4810-AF6E-5EAD7069E83C}" });
