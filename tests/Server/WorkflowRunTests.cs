@@ -82,6 +82,9 @@ namespace BelveNex.BPAServer.Execution.Tests.Server
 
             RunTaskOnAgentRequestMessage theRun = Queued<RunTaskOnAgentRequestMessage>();
             Assert.Equal(m_Session.SessionID, theRun.ConnectionID);
+            RunningWorkflowItemInstanceInfo theEntry = Running().Single(i => i.WorkflowID == theWorkflow.ID && i.ConstructType == ConstructType.Workflow);
+            Assert.Equal(theWorkflow.Name, theEntry.ConstructName);
+            Assert.Contains("'" + theWorkflow.Name + "'", theEntry.Notes);
 
             m_Rig.Get<TaskManager>("m_TaskManager").TaskCompleted(theRun.InstanceID, RunTaskResult_t.OK, string.Empty, null);
             ServerRig.WaitFor(() => !Running().Any(i => i.WorkflowID == theWorkflow.ID), "the workflow ended " + string.Join(" | ", Running().Where(i => i.WorkflowID == theWorkflow.ID).Select(i => i.ConstructType + " " + i.Status + " " + i.Notes)));
@@ -124,19 +127,6 @@ namespace BelveNex.BPAServer.Execution.Tests.Server
             ServerRig.WaitFor(() => !Running().Any(i => i.WorkflowInstanceID == theInstanceID), "the stopped workflow ended");
         }
     
-        [Fact]
-        public void RunningWorkflowsOwnEntryIsNamedAfterTheWorkflow()
-        {
-            WorkFlowConstruct theWorkflow = OneTaskWorkflow();
-            StartFromGUI(theWorkflow);
-            RunTaskOnAgentRequestMessage theRun = Queued<RunTaskOnAgentRequestMessage>();
-
-            RunningWorkflowItemInstanceInfo theEntry = Running().Single(i => i.WorkflowID == theWorkflow.ID && i.ConstructType == ConstructType.Workflow);
-            Assert.Equal(theWorkflow.Name, theEntry.ConstructName);
-            Assert.Contains("'" + theWorkflow.Name + "'", theEntry.Notes);
-            m_Rig.Get<TaskManager>("m_TaskManager").TaskCompleted(theRun.InstanceID, RunTaskResult_t.OK, string.Empty, null);
-        }
-
         [Fact]
         public void ProcessOfAWorkflowGoesToItsAgentIsPausedAndResumedThereAndItsResultEndsTheWorkflow()
         {
