@@ -160,7 +160,7 @@ namespace BelveNex.BPAServer.Execution
                                                 {
                                                     NotifyOfAgentEventRequestMessage theNotifyRequest = new NotifyOfAgentEventRequestMessage();
                                                     theNotifyRequest.AgentEvent = AgentEventType.Connected;
-                                                    theNotifyRequest.AgentID = theConnectionID;
+                                                    theNotifyRequest.AgentID = theClientID;
 
                                                     try
                                                     {
@@ -218,17 +218,17 @@ namespace BelveNex.BPAServer.Execution
                 }
 
 
-                if (m_AgentIDToUpgradeTimer.ContainsKey(theAgent.ID))
+                lock (m_AgentIDToUpgradeTimer)
                 {
-                    System.Timers.Timer theUpgradeTimer = m_AgentIDToUpgradeTimer[theAgent.ID];
-
-                    theUpgradeTimer.Stop();
-                    theUpgradeTimer.Elapsed -= theAgentUpgradeTimer_Elapsed;
-                    theUpgradeTimer.Dispose();
-
-                    lock (m_AgentIDToUpgradeTimer)
+                    if (m_AgentIDToUpgradeTimer.ContainsKey(theAgent.ID))
                     {
-                        m_AgentIDToUpgradeTimer.Remove(theClientID);
+                        System.Timers.Timer theUpgradeTimer = m_AgentIDToUpgradeTimer[theAgent.ID];
+
+                        theUpgradeTimer.Stop();
+                        theUpgradeTimer.Elapsed -= theAgentUpgradeTimer_Elapsed;
+                        theUpgradeTimer.Dispose();
+
+                        m_AgentIDToUpgradeTimer.Remove(theAgent.ID);
                     }
                 }
 
@@ -392,7 +392,7 @@ namespace BelveNex.BPAServer.Execution
                                                 {
                                                     NotifyOfAgentEventRequestMessage theNotifyRequest = new NotifyOfAgentEventRequestMessage();
                                                     theNotifyRequest.AgentEvent = AgentEventType.Connected;
-                                                    theNotifyRequest.AgentID = theConnectionID;
+                                                    theNotifyRequest.AgentID = theClientID;
 
                                                     try
                                                     {
@@ -449,17 +449,17 @@ namespace BelveNex.BPAServer.Execution
                     }
 
 
-                    if (m_AgentIDToUpgradeTimer.ContainsKey(theAgent.ID))
+                    lock (m_AgentIDToUpgradeTimer)
                     {
-                        System.Timers.Timer theUpgradeTimer = m_AgentIDToUpgradeTimer[theAgent.ID];
-
-                        theUpgradeTimer.Stop();
-                        theUpgradeTimer.Elapsed -= theAgentUpgradeTimer_Elapsed;
-                        theUpgradeTimer.Dispose();
-
-                        lock (m_AgentIDToUpgradeTimer)
+                        if (m_AgentIDToUpgradeTimer.ContainsKey(theAgent.ID))
                         {
-                            m_AgentIDToUpgradeTimer.Remove(theClientID);
+                            System.Timers.Timer theUpgradeTimer = m_AgentIDToUpgradeTimer[theAgent.ID];
+
+                            theUpgradeTimer.Stop();
+                            theUpgradeTimer.Elapsed -= theAgentUpgradeTimer_Elapsed;
+                            theUpgradeTimer.Dispose();
+
+                            m_AgentIDToUpgradeTimer.Remove(theAgent.ID);
                         }
                     }
 
@@ -682,7 +682,7 @@ namespace BelveNex.BPAServer.Execution
             NotifyOfAgentEventRequestMessage theNotifyRequest = new NotifyOfAgentEventRequestMessage();
 
             theNotifyRequest.AgentEvent = AgentEventType.Disconnected;
-            theNotifyRequest.AgentID = theSession.Agent.ID;
+            theNotifyRequest.AgentID = theSession.Agent?.ID;
 
             try
             {

@@ -583,7 +583,7 @@ namespace BelveNex.BPAServer.Execution
                                 }
                                 catch (Exception ex)
                                 {
-                                    throw ex;
+                                    ExceptionManager.HandleServerException(m_EventLogSourceName, ex);
                                 }
                             }
                         }
@@ -610,7 +610,7 @@ namespace BelveNex.BPAServer.Execution
                             }
                             catch (Exception ex)
                             {
-                                throw ex;
+                                ExceptionManager.HandleServerException(m_EventLogSourceName, ex);
                             }
                         }
                     }
@@ -679,7 +679,7 @@ namespace BelveNex.BPAServer.Execution
                             }
                             catch (Exception ex)
                             {
-                                throw ex;
+                                ExceptionManager.HandleServerException(m_EventLogSourceName, ex);
                             }
                         }
                     }
@@ -742,10 +742,13 @@ namespace BelveNex.BPAServer.Execution
         {
             List<TriggerConstruct> theTriggers = new List<TriggerConstruct>();
             AgentID = AgentID.ToLower();
-            if (m_AgentTriggerAssignments.ContainsKey(AgentID))
+            lock (m_AgentTriggerAssignments)
             {
-                Dictionary<string, TriggerConstruct> theTriggerAssignments = m_AgentTriggerAssignments[AgentID];
-                theTriggers.AddRange(theTriggerAssignments.Values);
+                if (m_AgentTriggerAssignments.ContainsKey(AgentID))
+                {
+                    Dictionary<string, TriggerConstruct> theTriggerAssignments = m_AgentTriggerAssignments[AgentID];
+                    theTriggers.AddRange(theTriggerAssignments.Values);
+                }
             }
 
             return theTriggers;

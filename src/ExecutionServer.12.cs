@@ -47,9 +47,10 @@ namespace BelveNex.BPAServer.Execution
                                 }
                                 catch (Exception ex)
                                 {
-                                    // Rethrowing here ends the loop, so the remaining agents get
-                                    // no stop request and the failsafe timer below is not started.
-                                    throw ex;
+                                    // A failed send is logged and the loop goes on, so the
+                                    // remaining agents get their stop request and the failsafe
+                                    // timer below is started.
+                                    ExceptionManager.HandleServerException(m_EventLogSourceName, ex);
                                 }
                             }
                         }
@@ -227,9 +228,10 @@ namespace BelveNex.BPAServer.Execution
             else
             {
                 // theResult is captured by both tasks below, and the logging task can reassign it
-                // for NotRun items. Because the tasks run concurrently, the update task may read
-                // either the translated value or the resolved one.
+                // for NotRun items. The update task runs after the logging task, so it reads the
+                // resolved value; whether the item was NotRun is read before either task runs.
                 AutomationObjectRunResultType theResult = BelvenexConstants.TranslateEnums(theRunningWorkflowItemInstanceInfo.Status);
+                bool blnNotRun = theRunningWorkflowItemInstanceInfo.Status == WorkFlowItemExecutionStatus.NotRun;
 
                 Task loggingTask = Task.Factory.StartNew(() =>
                     {
@@ -262,7 +264,7 @@ namespace BelveNex.BPAServer.Execution
                         m_LoggingManager.LogInstanceEndEvent(theRunningWorkflowItemInstanceInfo, theRunningWorkflowItemInstanceInfo.Notes, (int)theResult, WorkflowInstance.ReportingConnectionID);
                     }, TaskCreationOptions.PreferFairness);
 
-                Task updateTask = Task.Factory.StartNew(() =>
+                Task updateTask = loggingTask.ContinueWith((theLoggingTask) =>
                     {
                         if (theConstruct != null)
                         {
@@ -271,10 +273,8 @@ namespace BelveNex.BPAServer.Execution
                             theConstruct.ResultText = theRunningWorkflowItemInstanceInfo.Notes;
 
                             // NotRun items update the result fields but are left out of
-                            // SuccessCount and FailureCount. The logging task may already have
-                            // remapped Status away from NotRun, so whether counting happens
-                            // depends on which task runs first.
-                            if (theRunningWorkflowItemInstanceInfo.Status != WorkFlowItemExecutionStatus.NotRun)
+                            // SuccessCount and FailureCount.
+                            if (!blnNotRun)
                             {
                                 if (theResult == AutomationObjectRunResultType.Success)
                                     theConstruct.SuccessCount ++;
@@ -284,7 +284,7 @@ namespace BelveNex.BPAServer.Execution
 
                             m_DataManager.UpdateRecordExecutionInfo(theConstruct);
                         }
-                    }, TaskCreationOptions.PreferFairness);
+                    }, TaskContinuationOptions.PreferFairness);
 
                 Task.WaitAll(new Task[] { loggingTask, updateTask });
             }

@@ -183,7 +183,14 @@ namespace BelveNex.BPAServer.Execution {
                                             }
                                         }
                                         //RecalculateAgentsTriggerAssignments
-                                        m_AgentTriggerAssignments = DetermineAgentTriggerAssignment(null);
+                                        // The table is refilled under its lock rather than
+                                        // replaced, so every thread keeps locking the same object.
+                                        Dictionary<string, Dictionary<string, TriggerConstruct>> RecalculatedAssignments = DetermineAgentTriggerAssignment(null);
+                                        lock (m_AgentTriggerAssignments) {
+                                            m_AgentTriggerAssignments.Clear();
+                                            foreach (KeyValuePair<string, Dictionary<string, TriggerConstruct>> thisAssignment in RecalculatedAssignments)
+                                                m_AgentTriggerAssignments.Add(thisAssignment.Key, thisAssignment.Value);
+                                        }
                                         break;
 
                                     //------TEMP IS LOCAL TO BPA SERVER, SO NOTHING NEEDS TO GO TO AGENTS-----
@@ -269,8 +276,8 @@ namespace BelveNex.BPAServer.Execution {
                                     if (!ChangedWorkFlow.Enabled || !ActualTriggerInScope.Enabled || !thisParentlessTrigger.Enabled) {
                                         TriggersForThisAgent.Remove(ActualTriggerInScope.ID);
                                     }
+                                    m_AgentTriggerAssignments[thisAgentIDLowered] = TriggersForThisAgent;
                                 }
-                                m_AgentTriggerAssignments[thisAgentIDLowered] = TriggersForThisAgent;
                                 TriggersForThisAgent = null;
 
                                 //Get the agent if possible

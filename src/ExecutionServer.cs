@@ -266,7 +266,10 @@ namespace BelveNex.BPAServer.Execution
 
             try
             {
-                string theSchemaVersion = "22.1.0.64";
+                // A database that gives no version (no bpasystem, or no value in it) is taken as
+                // 11.0.0.0, the version a missing bpasystem row is created with below, so the
+                // guard and every preloading change run for it.
+                string theSchemaVersion = "11.0.0.0";
                 
                 DataStoreType dsType = m_ExecutionServerProperties.DataStore;
                 
@@ -346,13 +349,13 @@ namespace BelveNex.BPAServer.Execution
                     }
                     catch (Exception)
                     {
-                        // do nothing: bpasystem table doesn't exists yet in the database, so it will be pre-7.2
+                        // do nothing: bpasystem table doesn't exists yet in the database (an empty one, or an older one)
                     }
                 }
                 finally
                 {
                     // For an unknown store type both objects stay null, so the lookup is expected
-                    // to fail and fall back to the built-in version.
+                    // to fail and fall back to 11.0.0.0.
                     if (schemaCon != null)
                     {
                         if (schemaCon.State == ConnectionState.Open)
@@ -364,16 +367,14 @@ namespace BelveNex.BPAServer.Execution
 
                 }
 
-                // theSchemaVersion stays at the built-in version when the lookup fails or returns
-                // empty, so a database without bpasystem is treated as current here; the Version
-                // constructor throws on a malformed string, which lands in the outer catch and
-                // aborts startup.
+                // theSchemaVersion stays at 11.0.0.0 when the lookup fails or returns empty; the
+                // Version constructor throws on a malformed string, which lands in the outer catch
+                // and aborts startup.
                 Version dbSchemaVersion = new Version(theSchemaVersion);
                 Version serverSchemaVersion = new Version("22.1.0.64");
-                // The guard is skipped whenever the built-in major version equals the current year
-                // minus 2000 (22 in 2022), so a database older than 11 is rejected only outside
-                // that year.
-                if (serverSchemaVersion.Major != (DateTime.Now.Year - 2000))
+                // A database older than the server's version is rejected when it is older than 11,
+                // whatever the date.
+                if (dbSchemaVersion.CompareTo(serverSchemaVersion) < 0)
                 {
                     if (dbSchemaVersion.Major < 11)
                     {
