@@ -61,6 +61,29 @@ namespace BelveNex.BPAServer.Execution.Tests.Server
         }
 
         [Fact]
+        public void StartAppliesTheSchemaChangesToADatabaseThatGivesNoVersion()
+        {
+            using (ServerRig theRig = new ServerRig())
+            {
+                theRig.Server.Stop();
+                // A new database has no columns of the schema changes; its bpasystem without a
+                // version, then without bpasystem, as an older database is.
+                foreach (string theOlderDatabase in new[] { "UPDATE bpasystem SET SchemaVersion = NULL", "DROP TABLE bpasystem" })
+                {
+                    theRig.Database.Values("ALTER TABLE belvenexconstructs DROP COLUMN IF EXISTS SuccessCount");
+                    theRig.Database.Values(theOlderDatabase);
+                    ExecutionServer theServer = Program.CreateServer();
+                    theServer.Start();
+                    Assert.True(theServer.RetrieveExecutionServerStatusRequested());
+                    theServer.Stop();
+
+                    Assert.Equal("SuccessCount", theRig.Database.Values("SELECT COLUMN_NAME FROM information_schema.COLUMNS WHERE TABLE_SCHEMA = @p0 AND TABLE_NAME = 'belvenexconstructs' AND COLUMN_NAME = 'SuccessCount'", theRig.Database.Name));
+                    Assert.Equal("22.1.0.64", theRig.Database.Values("SELECT SchemaVersion FROM bpasystem"));
+                }
+            }
+        }
+
+        [Fact]
         public void AgentOpeningASessionOverTcpIsRefusedForTheLicence()
         {
             OpenSessionResponseMessage theResponse = m_Shared.AsAgent(theAgent => theAgent.OpenSessionRequest(new OpenSessionRequestMessage { ClientType = ClientType.ExecutionAgent, ClientID = "agent-1", ClientVersion = "22.1.0.64", MessageID = "m1" }));
