@@ -2740,10 +2740,9 @@ namespace BelveNex.BPAServer.Execution
 					foreach (RunningWorkFlowInstance RW in m_RunningWorkflowInstances.Values)
 						instances.Add(RW);
 					// The loop iterates over a copy because StopWorkFlowInstance may end instances
-					// while it runs. The running ID is lowercased, but RunningConstructID is
-					// compared as given.
+					// while it runs.
 					foreach (RunningWorkFlowInstance RW in instances)
-						if (RW.WorkFlow.ID.ToLower() == WorkflowItemInstance.RunningConstructID)
+						if (RW.WorkFlow.ID.ToLower() == WorkflowItemInstance.RunningConstructID.ToLower())
 							StopWorkFlowInstance(RW.ID);
 					instances.Clear();
 					instances = null;
@@ -2768,7 +2767,7 @@ namespace BelveNex.BPAServer.Execution
 					// same lock again. This works because Monitor locks are re-entrant on the same
 					// thread.
 					foreach (RunningWorkFlowInstance RW in m_RunningWorkflowInstances.Values)
-						if (RW.WorkFlow.ID.ToLower() == WorkflowItemInstance.RunningConstructID)
+						if (RW.WorkFlow.ID.ToLower() == WorkflowItemInstance.RunningConstructID.ToLower())
 							PauseWorkflowInstance(RW.ID);
 				}
 			}
@@ -2788,7 +2787,7 @@ namespace BelveNex.BPAServer.Execution
 				lock (m_RunningWorkflowInstances)
 				{
 					foreach (RunningWorkFlowInstance RW in m_RunningWorkflowInstances.Values)
-						if (RW.WorkFlow.ID.ToLower() == WorkflowItemInstance.RunningConstructID)
+						if (RW.WorkFlow.ID.ToLower() == WorkflowItemInstance.RunningConstructID.ToLower())
 							ResumeWorkflowInstance(RW.ID);
 				}
 			}

@@ -360,6 +360,28 @@ namespace BelveNex.BPAServer.Execution.Tests.Engine
         }
 
         [Fact]
+        public void TwoHeldStartsThatMayBothStartWhenTheRunningInstanceEndsBothStart()
+        {
+            m_WorkflowProperties = new WorkflowPropertiesConstruct { ConcurrencyType = CountLimitationType.SameActiveInstance, MaxWorkflowInstances = 1, PriorityAction = PriorityAction.Enqueue };
+            WorkFlowConstruct theWorkflow = TriggerThenAThenB(LinkType.Success);
+
+            StartFromGUI(theWorkflow);
+            WaitFor("started A");
+            StartFromGUI(theWorkflow);
+            StartFromGUI(theWorkflow);
+            NotSeen(Ended(AutomationObjectRunResultType.Failure));
+            Assert.Equal(1, Count("workflow started"));
+
+            // The limit is raised while both wait; the end of the running instance starts both.
+            m_WorkflowProperties.MaxWorkflowInstances = 3;
+            Post("A", AutomationObjectRunResultType.Success);
+            WaitFor("started B");
+            Post("B", AutomationObjectRunResultType.Success);
+            WaitFor(Ended(AutomationObjectRunResultType.Success));
+            ServerRig.WaitFor(() => Count("workflow started") >= 3, "both held starts", 15);
+        }
+
+        [Fact]
         public void AWorkflowExclusionPeriodBlocksATriggeredStart()
         {
             WorkFlowConstruct theWorkflow = TriggerThenAThenB(LinkType.Success);

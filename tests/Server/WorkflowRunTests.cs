@@ -244,6 +244,27 @@ namespace BelveNex.BPAServer.Execution.Tests.Server
         }
 
         [Fact]
+        public void PauseResumeAndStopOfAWorkflowReachTheTaskOfItsEmbeddedWorkflow()
+        {
+            WorkFlowConstruct theChild = OneTaskWorkflow();
+            WorkFlowConstruct theWorkflow = new WorkFlowConstruct { Name = "P", ParentID = "{589D12C2-1282-4466-B7E3-FE547509AF31}" };
+            theWorkflow.Items.Add(new WorkFlowItemConstruct { ID = "E", Name = "E", ConstructType = ConstructType.Workflow, ConstructID = theChild.ID });
+            m_Data.CreateRecord(theWorkflow);
+            StartFromGUI(theWorkflow, false, null, new List<string>());
+            Queued<RunTaskOnAgentRequestMessage>();
+            WorkflowManager theManager = m_Rig.Get<WorkflowManager>("m_WorkflowManager");
+            string theInstanceID = Running().First(i => i.WorkflowID == theWorkflow.ID).WorkflowInstanceID;
+
+            theManager.PauseWorkflowInstance(theInstanceID);
+            Queued<PauseTaskOnAgentRequestMessage>();
+            theManager.ResumeWorkflowInstance(theInstanceID);
+            Queued<ResumeTaskOnAgentRequestMessage>();
+            theManager.StopWorkFlowInstance(theInstanceID);
+            Queued<StopTaskOnAgentRequestMessage>();
+            ServerRig.WaitFor(() => !Running().Any(i => i.WorkflowID == theWorkflow.ID || i.WorkflowID == theChild.ID), "both workflows ended");
+        }
+
+        [Fact]
         public void AgentsInstanceStatusAndStepsReachTheRunningTaskAndTheDataStoreBehindTheLicence()
         {
             StartFromGUI(OneTaskWorkflow());
