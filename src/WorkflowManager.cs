@@ -332,16 +332,16 @@ namespace BelveNex.BPAServer.Execution
 			}
 
 			/// <summary>
-			/// Comparer for List.Sort. When only y is a hold-and-stop entry, x sorts after y. Every
-			/// other pair that does not have both x and y as hold-and-stop entries compares equal.
+			/// Comparer for List.Sort. A hold-and-stop entry sorts before any other entry; two
+			/// entries of the same kind compare equal.
 			/// </summary>
 			public static int CompareQueuePriorityActions(PriorityQueueWorkflow x, PriorityQueueWorkflow y)
 			{
 				if (PriorityAction.HoldAndStopRunningInstancesThenStart == x.WorkflowNotification.WorkFlowProperties.PriorityAction)
 				{
 					if (PriorityAction.HoldAndStopRunningInstancesThenStart == y.WorkflowNotification.WorkFlowProperties.PriorityAction)
-						return -1;
-					return 0;
+						return 0;
+					return -1;
 				}
 
 				if (PriorityAction.HoldAndStopRunningInstancesThenStart == y.WorkflowNotification.WorkFlowProperties.PriorityAction)
@@ -1387,11 +1387,14 @@ namespace BelveNex.BPAServer.Execution
 			// WorkflowInstanceCount.
 			if( ((ObjectConstruct) WorkFlowInstance.WorkFlow).ParentID != "{7A6D4D66-90FF-404D-807B-97C403F6198A}" ) // ConstructType.EditorWorkflowInstance
 			{
-				m_LifetimeWorkflowInstanceCount++;
+				lock( m_RunningWorkflowInstances )
+				{
+					m_LifetimeWorkflowInstanceCount++;
 
-				Int32 workflowInstanceCount = WorkflowInstanceCount;
-				if( workflowInstanceCount > m_PeakWorkflowInstanceCount )
-					m_PeakWorkflowInstanceCount = workflowInstanceCount;
+					Int32 workflowInstanceCount = WorkflowInstanceCount;
+					if( workflowInstanceCount > m_PeakWorkflowInstanceCount )
+						m_PeakWorkflowInstanceCount = workflowInstanceCount;
+				}
 			}
 
 			if (OnWorkflowInstanceStarted != null)
@@ -2160,7 +2163,7 @@ namespace BelveNex.BPAServer.Execution
 							if (blockedWorkflowInfo != null)
 							{
 								blockedWorkflowInfo.Status = WorkFlowItemExecutionStatus.Blocked;
-								blockedWorkflowInfo.Notes = string.Format("Workflow '" + queuedMessage.WorkFlow.Name + "' was removed from the queue due to a workflow stoppage event.");
+								blockedWorkflowInfo.Notes = string.Format("Workflow '{0}' was removed from the queue due to a workflow stoppage event.", queuedMessage.WorkFlow.Name);
 
 								// Here the log option is the numeric value of
 								// WorkflowFailureAction, not the 1 and 2 mapping used elsewhere.
@@ -2215,7 +2218,10 @@ namespace BelveNex.BPAServer.Execution
 			
 			try
 			{
-				m_PriorityQueuedWorkflowMessages.Add(queueItem);
+				lock (m_PriorityQueuedWorkflowMessages)
+				{
+					m_PriorityQueuedWorkflowMessages.Add(queueItem);
+				}
 
 				if (queueItem.Timer != null)
 				{
@@ -3047,7 +3053,7 @@ namespace BelveNex.BPAServer.Execution
 				int waitTime = workflow.WorkflowNotification.WorkFlowProperties.PriorityWaitTimeOut;
 				RunningWorkflowItemInstanceInfo workflowToBlock = GetRunningWorkflowItemInstanceInfoLoggingPrototype(workflow.WorkflowNotification);
 				workflowToBlock.Status = WorkFlowItemExecutionStatus.Blocked;
-				workflowToBlock.Notes = string.Format(string.Format("Workflow '{0}' was aborted after exceeding the {1} minute hold duration on the priority queue.", workflowName, waitTime));
+				workflowToBlock.Notes = string.Format("Workflow '{0}' was aborted after exceeding the {1} minute hold duration on the priority queue.", workflowName, waitTime);
 				m_LoggingManager.LogConstructBlockedEvent(workflowToBlock, workflowToBlock.Notes, loggingWorkflowAction, string.Empty);
 			}
 			catch (Exception ex)
