@@ -105,8 +105,10 @@ namespace BelveNex.BPAServer.Execution.Tests.Engine
             {
                 if (Item != null)
                 {
+                    // An item's result goes to its latest start (a halted item's end may be told after its step starts it).
+                    if (Event == "started")
+                        m_Items[Item.RunningWorkFlowItemID] = Item;
                     Event += " " + Item.RunningWorkFlowItemID;
-                    m_Items[Item.RunningWorkFlowItemID] = Item;
                 }
                 m_Events.Add(Event);
                 if (Also != null) Also();
