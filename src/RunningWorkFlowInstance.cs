@@ -795,7 +795,8 @@ namespace BelveNex.BPAServer.Execution
 							{
 								// A trigger item expands into every item it triggers, and all of
 								// them share the starting item's serialized variables.
-								// Dictionary.Add throws if the same item ID comes up twice.
+								// Dictionary.Add throws if the same item ID comes up twice, and the
+								// run then ends with an error.
 								List<WorkFlowItemConstruct> EPs = GetTriggeredExecutableWorkFlowItems(ID);
 								foreach (WorkFlowItemConstruct EP in EPs)
 								{
@@ -877,7 +878,10 @@ namespace BelveNex.BPAServer.Execution
 			}
 			catch (Exception e)
 			{
+				// A failed setup ends the run, as a failed dispatch does in Execute, so it does not
+				// stay NotStarted with its timers running and no end reported.
 				ExceptionManager.HandleServerException("Belvenex Execution Server 2022", e);
+				EndWorkFlow(AutomationObjectRunResultType.Exception, RunningWorkflowInstanceStrings.FatalEngineError);
 			}
 			sw.Stop();
 			// The elapsed time is padded to at least four digits. For example, 37 ms is written as

@@ -240,6 +240,15 @@ namespace BelveNex.BPAServer.Execution.Tests.Engine
         }
 
         [Fact]
+        public void AWorkflowWhoseSetupFailsEnds()
+        {
+            // The same starting item twice makes the setup throw.
+            StartFromGUI(TriggerThenAThenB(LinkType.Success), "A", "A");
+            WaitFor(Ended(AutomationObjectRunResultType.Failure));
+            Assert.False(Seen("started A"));
+        }
+
+        [Fact]
         public async Task AFailedWorkflowMailsItsErrorToTheAddressOfItsProperties()
         {
             using (SmtpSink theSink = new SmtpSink())
