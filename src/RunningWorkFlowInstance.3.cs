@@ -1541,9 +1541,16 @@ namespace BelveNex.BPAServer.Execution
             catch (Exception e)
             {
                 // Any exception thrown while processing the item, including those from the
-                // parallel tasks, ends up here and is handed to the server exception manager. No
-                // completion is reported for the item on this path.
+                // parallel tasks, ends up here and is handed to the server exception manager. The
+                // item is then completed with a Failure result, so its branch does not wait forever.
                 ExceptionManager.HandleServerException("Belvenex Execution Server 2022", e);
+                WorkFlowItemConstruct FailedWorkFlowItem = (WorkFlowItemConstruct)((List<object>)Parameters)[0];
+                RunningWorkFlowItemInstance FailedInstance = new RunningWorkFlowItemInstance(ID, FailedWorkFlowItem.ID, FailedWorkFlowItem.ConstructID, FailedWorkFlowItem.Name, FailedWorkFlowItem.ConstructType, FailedWorkFlowItem.AgentID);
+                FailedInstance.OnWorkflowItemInstanceStatusChanged += new RunningWorkFlowItemInstance.OnWorkflowItemInstanceStatusChangedEvent(RunningItemInstance_OnInstanceStatusChanged);
+                AutomationObjectRunResult FailedRunResult = new AutomationObjectRunResult(FailedInstance.ID, AutomationObjectRunResultType.Failure, String.Empty, null);
+                AddRunningWorkflowItemInstance(FailedInstance.ID, FailedInstance);
+                FailedRunResult.Text = e.Message;
+                ProcessWorkflowItemInstanceCompletion(FailedInstance.ID, FailedRunResult);
             }
 
             // The elapsed time is appended to Report after both normal and exception exits, but

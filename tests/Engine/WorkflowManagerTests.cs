@@ -249,6 +249,16 @@ namespace BelveNex.BPAServer.Execution.Tests.Engine
         }
 
         [Fact]
+        public void AnItemWhoseStartThrowsEndsItsBranch()
+        {
+            // A control character in the item's properties makes their XML unreadable.
+            m_ItemProperties.ConditionID = "\u0001";
+            StartFromGUI(TriggerThenAThenB(LinkType.Success));
+            WaitFor(Ended(AutomationObjectRunResultType.Failure));
+            Assert.False(Seen("started A"));
+        }
+
+        [Fact]
         public async Task AFailedWorkflowMailsItsErrorToTheAddressOfItsProperties()
         {
             using (SmtpSink theSink = new SmtpSink())
