@@ -544,6 +544,10 @@ namespace BelveNex.BPAServer.Execution
 							// "not answered yet".
 							m_AgentMetricQueryIDToResult.Add(agentMetricQueryID, AutomationObjectRunResultType.None);
 						}
+						// The item's timeout also bounds each query, so an agent that never answers
+						// ends its query as TimedOut.
+						if (WorkflowItemProperties.TimeoutEnabled)
+							StartWorkflowItemInstanceTimeoutTimer(theRunningItemInstance.ID, WorkflowItemProperties.Timeout, WorkflowItemProperties.TimeoutUnit);
 						if (OnWorkflowItemInstanceStarted != null)
 						{
 
@@ -566,7 +570,8 @@ namespace BelveNex.BPAServer.Execution
 					bool hasResult = false;
 					AutomationObjectRunResultType theResult;
 					// Polls every 500 ms. It only ends once every query for this call has a result
-					// other than None, with no time limit.
+					// other than None; with the item's timeout enabled, an unanswered query gets
+					// TimedOut when it expires.
 					while (!hasResult)
 					{
 						//Wait half a second and check, if they did it fast we don't need to wait

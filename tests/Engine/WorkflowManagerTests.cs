@@ -342,6 +342,22 @@ namespace BelveNex.BPAServer.Execution.Tests.Engine
             WaitFor(ItemEnded(AutomationObjectRunResultType.TimedOut, "A"));
             WaitFor(Ended(AutomationObjectRunResultType.Failure));
         }
+
+        [Fact]
+        public void ACompositeAgentQueryThatNoAgentAnswersEndsAtTheItemTimeout()
+        {
+            m_ItemProperties.DistributionType = AgentDistributionTypes.CompositeAgent;
+            m_ItemProperties.TimeoutEnabled = true;
+            m_ItemProperties.Timeout = 1;
+            m_ItemProperties.TimeoutUnit = TimeMeasure.Seconds;
+            // A's agent is a group of two, and both take the condition query without answering.
+            m_Manager.OnMapAgentGroupIDToAgentIDs += ID => new List<string> { m_Store.Agent.ID, "Agent 2" };
+            m_Manager.OnWorkflowItemInstanceStarted += (Instance, Item, AgentID) => ConstructExecutionResult.Success;
+
+            StartFromGUI(TriggerThenAThenB(LinkType.Success));
+            WaitFor(Ended(AutomationObjectRunResultType.Failure));
+            Assert.False(Seen("started A"));
+        }
         #endregion
 
         #region Rules
