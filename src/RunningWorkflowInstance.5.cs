@@ -327,6 +327,7 @@ namespace BelveNex.BPAServer.Execution {
 											if (runResults.Values.Count < adgi.TotalAgentsInGroup) {
 
 												done = false;
+												returnValue = 1;
 												StartWorkFlowItem(workflowItem, rwfi.LastInlineConditionAgentID, rwfi.PreviousExecutionAgentID);
 
 											}
@@ -343,6 +344,7 @@ namespace BelveNex.BPAServer.Execution {
 
 											if (runResults.Values.Count < adgi.TotalAgentsInGroup) {
 												done = false;
+												returnValue = 1;
 												StartWorkFlowItem(workflowItem, rwfi.LastInlineConditionAgentID, rwfi.PreviousExecutionAgentID);
 
 											}
