@@ -382,81 +382,86 @@ namespace BelveNex.BPAServer.Execution
                         List<WorkFlowItemConstruct> ParentList = m_WorkFlow.GetParentConstructs(WorkFlowItem, false);
                         //get associated dictionary
 
-                        Dictionary<string, AutomationObjectRunResultType> WaitList = m_WaitLists[WorkFlowItem.ID];
-
-                        // A parent whose slot is still Undefined has not reported in this round.
-                        // Every other value counts toward TaskFinished.
-                        bool SameRound = true;	//set to false if ANY are not 'Finished' status but we can start
-                        int TaskFinished = 0;
-
-                        foreach (WorkFlowItemConstruct tTask in ParentList)
+                        // The join reads and resets the wait list under the workflow lock, which the
+                        // completions that fill it hold, so two parents finishing together join once.
+                        lock (m_WorkFlow)
                         {
-                            if (WaitList[tTask.ID] == AutomationObjectRunResultType.Undefined)
-                                SameRound = false;
-                            else
-                                TaskFinished++;
-                        }
-                        //All parents are in the same round, the wait for is ready for executing.
-                        if (SameRound)
-                        {
-                            //Run wait, clear parent status list
-                            AutomationObjectRunResultType status = AutomationObjectRunResultType.Success;
-                            // The join reports Failure if any parent reported Failure. Every other
-                            // non-Undefined value, including Error and Unrunnable, counts as
-                            // Success here.
+                            Dictionary<string, AutomationObjectRunResultType> WaitList = m_WaitLists[WorkFlowItem.ID];
+
+                            // A parent whose slot is still Undefined has not reported in this round.
+                            // Every other value counts toward TaskFinished.
+                            bool SameRound = true;	//set to false if ANY are not 'Finished' status but we can start
+                            int TaskFinished = 0;
+
                             foreach (WorkFlowItemConstruct tTask in ParentList)
                             {
-                                if (WaitList[tTask.ID] == AutomationObjectRunResultType.Failure)
+                                if (WaitList[tTask.ID] == AutomationObjectRunResultType.Undefined)
+                                    SameRound = false;
+                                else
+                                    TaskFinished++;
+                            }
+                            //All parents are in the same round, the wait for is ready for executing.
+                            if (SameRound)
+                            {
+                                //Run wait, clear parent status list
+                                AutomationObjectRunResultType status = AutomationObjectRunResultType.Success;
+                                // The join reports Failure if any parent reported Failure. Every other
+                                // non-Undefined value, including Error and Unrunnable, counts as
+                                // Success here.
+                                foreach (WorkFlowItemConstruct tTask in ParentList)
                                 {
-                                    status = AutomationObjectRunResultType.Failure;
-                                    break;
+                                    if (WaitList[tTask.ID] == AutomationObjectRunResultType.Failure)
+                                    {
+                                        status = AutomationObjectRunResultType.Failure;
+                                        break;
+                                    }
                                 }
-                            }
 
-                            // Each parent's slot is reset to Undefined so the next round of this
-                            // WaitFor starts from an empty join.
-                            foreach (WorkFlowItemConstruct tTask in ParentList)
+                                // Each parent's slot is reset to Undefined so the next round of this
+                                // WaitFor starts from an empty join.
+                                foreach (WorkFlowItemConstruct tTask in ParentList)
+                                {
+                                    WaitList.Remove(tTask.ID);
+                                    WaitList.Add(tTask.ID, AutomationObjectRunResultType.Undefined);
+                                }
+
+                                RunningWorkFlowItemInstance WaitInstance = CreateRunningWorkflowItemInstance(WorkFlowItem, WorkFlowItem.AgentID,
+                                    LastInlineConditionAgentID, PreviousExecutionAgentID);
+                                WaitInstance.Status = WorkFlowItemExecutionStatus.Running;
+                                WaitInstance.OnWorkflowItemInstanceStatusChanged += new RunningWorkFlowItemInstance.OnWorkflowItemInstanceStatusChangedEvent(RunningItemInstance_OnInstanceStatusChanged);
+                                AddRunningWorkflowItemInstance(WaitInstance.ID, WaitInstance);
+                                string tResultData = string.Empty;
+
+                                switch (status)
+                                {
+                                    case AutomationObjectRunResultType.Success:
+                                        break;
+                                    case AutomationObjectRunResultType.Failure:
+                                        tResultData = ResourceStrings.RunningWorkflowInstanceStrings.WaitFinishedWithAFailure;
+                                        break;
+                                }
+
+                                AutomationObjectRunResult RunResult = new AutomationObjectRunResult(WaitInstance.ID, status, tResultData, null);
+                                // The text is copied from the result data, which is empty on Success
+                                // and holds WaitFinishedWithAFailure on Failure.
+                                RunResult.Text = RunResult.ResultData;
+
+                                ProcessWorkflowItemInstanceCompletion(WaitInstance.ID, RunResult);
+                            }
+                            //if is not in the same same wait for is halted. 
+                            else
                             {
-                                WaitList.Remove(tTask.ID);
-                                WaitList.Add(tTask.ID, AutomationObjectRunResultType.Undefined);
+
+                                //All parent is not finished this is ANOTHER Wait for when other parent have not finished execution. Wait Until they finish execution create the instance.
+
+                                RunningWorkFlowItemInstance WaitInstance = CreateRunningWorkflowItemInstance(WorkFlowItem, WorkFlowItem.AgentID, LastInlineConditionAgentID, PreviousExecutionAgentID);
+                                // The status text is set only when exactly one parent has reported so
+                                // far.
+                                if (TaskFinished == 1)
+                                    WaitInstance.StatusText = "1";
+                                WaitInstance.OnWorkflowItemInstanceStatusChanged += new RunningWorkFlowItemInstance.OnWorkflowItemInstanceStatusChangedEvent(RunningItemInstance_OnInstanceStatusChanged);
+                                WaitInstance.Status = WorkFlowItemExecutionStatus.Running;
                             }
-
-                            RunningWorkFlowItemInstance WaitInstance = CreateRunningWorkflowItemInstance(WorkFlowItem, WorkFlowItem.AgentID,
-                                LastInlineConditionAgentID, PreviousExecutionAgentID);
-                            WaitInstance.Status = WorkFlowItemExecutionStatus.Running;
-                            WaitInstance.OnWorkflowItemInstanceStatusChanged += new RunningWorkFlowItemInstance.OnWorkflowItemInstanceStatusChangedEvent(RunningItemInstance_OnInstanceStatusChanged);
-                            AddRunningWorkflowItemInstance(WaitInstance.ID, WaitInstance);
-                            string tResultData = string.Empty;
-
-                            switch (status)
-                            {
-                                case AutomationObjectRunResultType.Success:
-                                    break;
-                                case AutomationObjectRunResultType.Failure:
-                                    tResultData = ResourceStrings.RunningWorkflowInstanceStrings.WaitFinishedWithAFailure;
-                                    break;
-                            }
-
-                            AutomationObjectRunResult RunResult = new AutomationObjectRunResult(WaitInstance.ID, status, tResultData, null);
-                            // The text is copied from the result data, which is empty on Success
-                            // and holds WaitFinishedWithAFailure on Failure.
-                            RunResult.Text = RunResult.ResultData;
-
-                            ProcessWorkflowItemInstanceCompletion(WaitInstance.ID, RunResult);
-                        }
-                        //if is not in the same same wait for is halted. 
-                        else
-                        {
-
-                            //All parent is not finished this is ANOTHER Wait for when other parent have not finished execution. Wait Until they finish execution create the instance.
-
-                            RunningWorkFlowItemInstance WaitInstance = CreateRunningWorkflowItemInstance(WorkFlowItem, WorkFlowItem.AgentID, LastInlineConditionAgentID, PreviousExecutionAgentID);
-                            // The status text is set only when exactly one parent has reported so
-                            // far.
-                            if (TaskFinished == 1)
-                                WaitInstance.StatusText = "1";
-                            WaitInstance.OnWorkflowItemInstanceStatusChanged += new RunningWorkFlowItemInstance.OnWorkflowItemInstanceStatusChangedEvent(RunningItemInstance_OnInstanceStatusChanged);
-                            WaitInstance.Status = WorkFlowItemExecutionStatus.Running;
                         }
                         break;
 
