@@ -603,19 +603,16 @@ namespace BelveNex.BPAServer.Execution
                         List<AgentDistributionGroupInstance> tAgentDistributionGroupInstances = null;
 
                         // Each workflow item keeps one list of distribution-group instances,
-                        // created on first use. The ContainsKey check runs outside the lock, and
-                        // only the Add is locked.
-                        if (!m_AgentDistributionGroupLists.ContainsKey(WorkFlowItem.ID))
+                        // created on first use. The lookup and the Add run under one lock, so
+                        // items starting together neither add the same key twice nor read the
+                        // dictionary while another Add changes it.
+                        lock (m_AgentDistributionGroupLists)
                         {
-                            tAgentDistributionGroupInstances = new List<AgentDistributionGroupInstance>();
-                            lock (m_AgentDistributionGroupLists)
+                            if (!m_AgentDistributionGroupLists.TryGetValue(WorkFlowItem.ID, out tAgentDistributionGroupInstances))
                             {
+                                tAgentDistributionGroupInstances = new List<AgentDistributionGroupInstance>();
                                 m_AgentDistributionGroupLists.Add(WorkFlowItem.ID, tAgentDistributionGroupInstances);
                             }
-                        }
-                        else
-                        {
-                            tAgentDistributionGroupInstances = m_AgentDistributionGroupLists[WorkFlowItem.ID];
                         }
 
                         if (tIsVirtualAgentASystemAgent)
@@ -1223,17 +1220,13 @@ namespace BelveNex.BPAServer.Execution
                         AgentDistributionGroupInstance tAgentDistributionGroupInstanceTrigger = null;
                         List<AgentDistributionGroupInstance> tAgentDistributionGroupInstancesTrigger = null;
 
-                        if (!m_AgentDistributionGroupLists.ContainsKey(WorkFlowItem.ID))
+                        lock (m_AgentDistributionGroupLists)
                         {
-                            tAgentDistributionGroupInstancesTrigger = new List<AgentDistributionGroupInstance>();
-                            lock (m_AgentDistributionGroupLists)
+                            if (!m_AgentDistributionGroupLists.TryGetValue(WorkFlowItem.ID, out tAgentDistributionGroupInstancesTrigger))
                             {
+                                tAgentDistributionGroupInstancesTrigger = new List<AgentDistributionGroupInstance>();
                                 m_AgentDistributionGroupLists.Add(WorkFlowItem.ID, tAgentDistributionGroupInstancesTrigger);
                             }
-                        }
-                        else
-                        {
-                            tAgentDistributionGroupInstancesTrigger = m_AgentDistributionGroupLists[WorkFlowItem.ID];
                         }
 
                         // The agent-selection rules match the Task case, except that an empty
