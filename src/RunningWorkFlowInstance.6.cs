@@ -762,7 +762,8 @@ namespace BelveNex.BPAServer.Execution
 			{
 				lock (m_WorkflowItemTimeoutTimers)
 				{
-					foreach (string WorkflowItemInstanceID in m_WorkflowItemTimeoutTimers.Keys)
+					// The keys are copied, because each stop removes its timer from the map.
+					foreach (string WorkflowItemInstanceID in new List<string>(m_WorkflowItemTimeoutTimers.Keys))
 						StopWorkflowItemInstanceTimeoutTimer(WorkflowItemInstanceID);
 				}
 			}

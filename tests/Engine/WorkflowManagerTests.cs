@@ -344,6 +344,24 @@ namespace BelveNex.BPAServer.Execution.Tests.Engine
         }
 
         [Fact]
+        public void AFailureThatStopsTheWorkflowEndsItWhileAnotherItemHasATimeout()
+        {
+            m_ItemProperties.OnErrorAction = OnErrorActions.STOP_WORKFLOW;
+            m_ItemProperties.TimeoutEnabled = true;
+            m_ItemProperties.Timeout = 1;
+            m_ItemProperties.TimeoutUnit = TimeMeasure.Minutes;
+            WorkFlowConstruct theWorkflow = TriggerThenAThenB(LinkType.Success);
+            theWorkflow.Links.RemoveAt(1);
+            theWorkflow.Links.Add(new WorkFlowLinkConstruct { SourceID = "T", DestinationID = "B" });
+
+            StartFromGUI(theWorkflow);
+            WaitFor("started A");
+            WaitFor("started B");
+            Post("A", AutomationObjectRunResultType.Failure);
+            WaitFor(Ended(AutomationObjectRunResultType.Failure));
+        }
+
+        [Fact]
         public void ACompositeAgentQueryThatNoAgentAnswersEndsAtTheItemTimeout()
         {
             m_ItemProperties.DistributionType = AgentDistributionTypes.CompositeAgent;
