@@ -266,7 +266,7 @@ namespace BelveNex.BPAServer.Execution
 		private Timer m_AgentCheckTimer = null;
 		private int CheckPeriodInMilliseconds = 20000;
 		private Timer m_TimeoutTimer = null;
-		private Dictionary<string, Timer> m_WorkflowItemTimeoutTimers = null;
+		private Dictionary<string, Timer> m_WorkflowItemTimeoutTimers = new Dictionary<string, Timer>();
 		#endregion Common Properties
 
 		#region Misc Properties
