@@ -954,24 +954,24 @@ namespace BelveNex.BPAServer.Execution
 			object[] objs = new object[1];
 			objs[0] = WorkflowItemInstanceID;
 
-			int timeoutInterval = 0;
+			long timeoutInterval = 0;
 
-			// The interval is computed in int milliseconds. For example, 2 hours gives 2 * 60 * 60
-			// * 1000 = 7,200,000. A unit not listed here leaves the interval at 0, so the timer
-			// fires immediately.
+			// The interval is computed in long milliseconds, so 25 days or more do not overflow.
+			// For example, 2 hours gives 2 * 60 * 60 * 1000 = 7,200,000. A unit not listed here
+			// leaves the interval at 0, so the timer fires immediately.
 			switch (TimeoutUnit)
 			{
 				case TimeMeasure.Days:
-					timeoutInterval = TimeoutValue * 24 * 60 * 60 * 1000;
+					timeoutInterval = TimeoutValue * 24L * 60 * 60 * 1000;
 					break;
 				case TimeMeasure.Hours:
-					timeoutInterval = TimeoutValue * 60 * 60 * 1000;
+					timeoutInterval = TimeoutValue * 60L * 60 * 1000;
 					break;
 				case TimeMeasure.Minutes:
-					timeoutInterval = TimeoutValue * 60 * 1000;
+					timeoutInterval = TimeoutValue * 60L * 1000;
 					break;
 				case TimeMeasure.Seconds:
-					timeoutInterval = TimeoutValue * 1000;
+					timeoutInterval = TimeoutValue * 1000L;
 					break;
 			}
 

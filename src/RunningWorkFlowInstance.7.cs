@@ -181,24 +181,24 @@ namespace BelveNex.BPAServer.Execution
 		/// </summary>
 		private void StartWorkflowInstanceTimeoutTimer()
 		{
-			// Set up the timer
-			Int32 miltliseconds = 0;
+			// Set up the timer (in Int64, so a timeout of 25 days or more does not overflow)
+			Int64 miltliseconds = 0;
 
 			// A unit that is not listed leaves the due time at 0. The timer treats a zero due time
 			// as "fire now".
 			switch (m_WorkFlowProperties.TimeoutUnit)
 			{
 				case TimeMeasure.Days:
-					miltliseconds = m_WorkFlowProperties.Timeout * 86400000;
+					miltliseconds = m_WorkFlowProperties.Timeout * 86400000L;
 					break;
 				case TimeMeasure.Hours:
-					miltliseconds = m_WorkFlowProperties.Timeout * 3600000;
+					miltliseconds = m_WorkFlowProperties.Timeout * 3600000L;
 					break;
 				case TimeMeasure.Minutes:
-					miltliseconds = m_WorkFlowProperties.Timeout * 60000;
+					miltliseconds = m_WorkFlowProperties.Timeout * 60000L;
 					break;
 				case TimeMeasure.Seconds:
-					miltliseconds = m_WorkFlowProperties.Timeout * 1000;
+					miltliseconds = m_WorkFlowProperties.Timeout * 1000L;
                     break;
 			}
 
