@@ -467,7 +467,11 @@ namespace BelveNex.BPAServer.Execution
 				}
 				if (m_WorkflowItemTimeoutTimers != null)
 				{
-					m_WorkflowItemTimeoutTimers.Clear();
+					lock (m_WorkflowItemTimeoutTimers)
+					{
+						foreach (Timer t in m_WorkflowItemTimeoutTimers.Values) { try { if (t != null) t.Dispose(); } catch { } }
+						m_WorkflowItemTimeoutTimers.Clear();
+					}
 					m_WorkflowItemTimeoutTimers = null;
 				}
 				if (m_TimeoutTimer != null)
@@ -575,24 +579,32 @@ namespace BelveNex.BPAServer.Execution
 					// Clearing the handlers drops references to subscribers, so they are not kept
 					// alive by this instance after it ends.
 					OnWorkflowInstanceEnded = null;
+					OnWorkflowInstancePaused = null;
+					OnWorkflowInstanceResumed = null;
 					OnWorkflowItemInstanceStarted = null;
 					OnWorkflowItemInstanceEnded = null;
 					OnWorkflowItemInstanceStopped = null;
 					OnWorkflowItemInstancePaused = null;
+					OnWorkflowItemInstanceResumed = null;
 					OnWorkflowItemInstanceFailed = null;
 					OnWorkflowItemInstanceStatusChanged = null;
 
 					OnGetServerPropertiesConstruct = null;
 					OnGetTriggerConstruct = null;
+					OnGetConstruct = null;
 					OnMapAgentGroupIDToAgentIDs = null;
+					OnGetAgentSessionID = null;
 					OnIsAgentOnline = null;
 					OnIsAgentEnabled = null;
 					OnIsAgentSystemDefined = null;
+					OnGetAgentUtilization = null;
+					OnIsTriggerTypeLicensed = null;
 					OnGetAgentIDFromAgentName = null;
 					OnGetAgentGroup = null;
 					OnUpdateWorkflowItemProperties = null;
 					OnGetCompositeWorkflowItemProperties = null;
 					OnGetWorkflowItemProperties = null;
+					OnGetConstructTypeByID = null;
 				}
 
 				m_CleanedUp = true;
