@@ -514,7 +514,9 @@ namespace BelveNex.BPAServer.Execution
 
 					lock (m_HaltedWorkflowItems)
 					{
-						HaltedWorkflowItem = m_HaltedWorkflowItems[WorkflowItemInstanceID];
+						// A resume, step or stop of the same item may have taken it since the check.
+						if (!m_HaltedWorkflowItems.TryGetValue(WorkflowItemInstanceID, out HaltedWorkflowItem))
+							return;
 						m_HaltedWorkflowItems.Remove(WorkflowItemInstanceID);
 					}
 
@@ -583,9 +585,9 @@ namespace BelveNex.BPAServer.Execution
 		}
 
 		/// <summary>
-		/// Records the instance under its ID in the paused list and notifies its agent.
-		/// Dictionary.Add throws if the same instance is paused twice without being resumed in
-		/// between. Callers must make sure OnWorkflowItemInstancePaused is not null.
+		/// Records the instance under its ID in the paused list and notifies its agent when a
+		/// pause handler is attached. Dictionary.Add throws if the same instance is paused twice
+		/// without being resumed in between.
 		/// </summary>
 		private void PauseWorkFlowItemInstance(RunningWorkFlowItemInstance ItemInstance)
 		{
@@ -600,7 +602,8 @@ namespace BelveNex.BPAServer.Execution
 				m_PausedWorkflowItems.Add(ItemInstance.ID, Item);
 			}
 
-			OnWorkflowItemInstancePaused(this, ItemInstance, ItemInstance.AgentID);
+			if (OnWorkflowItemInstancePaused != null)
+				OnWorkflowItemInstancePaused(this, ItemInstance, ItemInstance.AgentID);
 		}
 
 		public void ResumeWorkFlowInstance()
@@ -658,7 +661,9 @@ namespace BelveNex.BPAServer.Execution
 
 				lock (m_HaltedWorkflowItems)
 				{
-					HaltedWorkflowItem = m_HaltedWorkflowItems[WorkflowItemInstanceID];
+					// A resume, step or stop of the same item may have taken it since the check.
+					if (!m_HaltedWorkflowItems.TryGetValue(WorkflowItemInstanceID, out HaltedWorkflowItem))
+						return;
 
 					// decrement the branch counter.
 					m_BranchCount--;
@@ -699,7 +704,9 @@ namespace BelveNex.BPAServer.Execution
 
 				lock (m_PausedWorkflowItems)
 				{
-					PausedWorkflowItem = m_PausedWorkflowItems[WorkflowItemInstanceID];
+					// A concurrent resume of the same item may have taken it since the check.
+					if (!m_PausedWorkflowItems.TryGetValue(WorkflowItemInstanceID, out PausedWorkflowItem))
+						return;
 					m_PausedWorkflowItems.Remove(WorkflowItemInstanceID);
 				}
 
