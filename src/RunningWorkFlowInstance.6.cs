@@ -54,13 +54,14 @@ namespace BelveNex.BPAServer.Execution
 		/// Adds the two server property variables to the workflow's variable list, then builds the
 		/// engine variables from that list into m_VariableData. It holds m_WorkFlow.Variables and
 		/// then m_VariableData, in that order. The server variables are skipped when no server
-		/// properties are returned.
+		/// properties handler is attached or no server properties are returned.
 		/// </summary>
 		private void CreateVariablesInEngine()
 		{
 			lock (m_WorkFlow.Variables)
 			{
-				ServerPropertiesConstruct SPC = this.OnGetServerPropertiesConstruct();
+				ServerPropertiesConstruct SPC = null;
+				if (OnGetServerPropertiesConstruct != null) SPC = this.OnGetServerPropertiesConstruct();
 
 				if (SPC != null)
 				{

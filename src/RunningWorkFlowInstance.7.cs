@@ -824,8 +824,8 @@ namespace BelveNex.BPAServer.Execution
 		}
 
 		/// <summary>
-		/// Converts a run result to an item status. TimedOut, AgentDisconnected and any other
-		/// unlisted result become Unknown.
+		/// Converts a run result to an item status. AgentDisconnected and any other unlisted
+		/// result become Unknown.
 		/// </summary>
 		public bool UpdateWorkFlowItemInstanceStatusByResult(string WorkFlowItemInstanceID, AutomationObjectRunResultType Status, string StatusText)
 		{
@@ -851,6 +851,10 @@ namespace BelveNex.BPAServer.Execution
 
 				case AutomationObjectRunResultType.Stopped:
 					status = WorkFlowItemExecutionStatus.Stopped;
+					break;
+
+				case AutomationObjectRunResultType.TimedOut:
+					status = WorkFlowItemExecutionStatus.TimedOut;
 					break;
 
 				case AutomationObjectRunResultType.WaitingOnTrigger:
