@@ -274,7 +274,12 @@ namespace BelveNex.BPAServer.Execution {
 						OnWorkflowItemInstanceEnded(this, rwfi, (int)setResult, Result.Text);
 
 					//Agent Distribution Group stuffs!!!
-					if (m_AgentDistributionGroupLists.ContainsKey(rwfi.RunningWorkFlowItemID)) {
+					// The lookup takes the lock that item starts take to add their lists.
+					bool hasGroupList;
+					lock (m_AgentDistributionGroupLists) {
+						hasGroupList = m_AgentDistributionGroupLists.ContainsKey(rwfi.RunningWorkFlowItemID);
+					}
+					if (hasGroupList) {
 						List<AgentDistributionGroupInstance> ls = null;
 
 						lock (m_AgentDistributionGroupLists) {
