@@ -54,13 +54,14 @@ namespace BelveNex.BPAServer.Execution
 		/// Adds the two server property variables to the workflow's variable list, then builds the
 		/// engine variables from that list into m_VariableData. It holds m_WorkFlow.Variables and
 		/// then m_VariableData, in that order. The server variables are skipped when no server
-		/// properties are returned.
+		/// properties handler is attached or no server properties are returned.
 		/// </summary>
 		private void CreateVariablesInEngine()
 		{
 			lock (m_WorkFlow.Variables)
 			{
-				ServerPropertiesConstruct SPC = this.OnGetServerPropertiesConstruct();
+				ServerPropertiesConstruct SPC = null;
+				if (OnGetServerPropertiesConstruct != null) SPC = this.OnGetServerPropertiesConstruct();
 
 				if (SPC != null)
 				{
@@ -514,7 +515,9 @@ namespace BelveNex.BPAServer.Execution
 
 					lock (m_HaltedWorkflowItems)
 					{
-						HaltedWorkflowItem = m_HaltedWorkflowItems[WorkflowItemInstanceID];
+						// A resume, step or stop of the same item may have taken it since the check.
+						if (!m_HaltedWorkflowItems.TryGetValue(WorkflowItemInstanceID, out HaltedWorkflowItem))
+							return;
 						m_HaltedWorkflowItems.Remove(WorkflowItemInstanceID);
 					}
 
@@ -583,9 +586,9 @@ namespace BelveNex.BPAServer.Execution
 		}
 
 		/// <summary>
-		/// Records the instance under its ID in the paused list and notifies its agent.
-		/// Dictionary.Add throws if the same instance is paused twice without being resumed in
-		/// between. Callers must make sure OnWorkflowItemInstancePaused is not null.
+		/// Records the instance under its ID in the paused list and notifies its agent when a
+		/// pause handler is attached. Dictionary.Add throws if the same instance is paused twice
+		/// without being resumed in between.
 		/// </summary>
 		private void PauseWorkFlowItemInstance(RunningWorkFlowItemInstance ItemInstance)
 		{
@@ -600,7 +603,8 @@ namespace BelveNex.BPAServer.Execution
 				m_PausedWorkflowItems.Add(ItemInstance.ID, Item);
 			}
 
-			OnWorkflowItemInstancePaused(this, ItemInstance, ItemInstance.AgentID);
+			if (OnWorkflowItemInstancePaused != null)
+				OnWorkflowItemInstancePaused(this, ItemInstance, ItemInstance.AgentID);
 		}
 
 		public void ResumeWorkFlowInstance()
@@ -658,7 +662,9 @@ namespace BelveNex.BPAServer.Execution
 
 				lock (m_HaltedWorkflowItems)
 				{
-					HaltedWorkflowItem = m_HaltedWorkflowItems[WorkflowItemInstanceID];
+					// A resume, step or stop of the same item may have taken it since the check.
+					if (!m_HaltedWorkflowItems.TryGetValue(WorkflowItemInstanceID, out HaltedWorkflowItem))
+						return;
 
 					// decrement the branch counter.
 					m_BranchCount--;
@@ -699,7 +705,9 @@ namespace BelveNex.BPAServer.Execution
 
 				lock (m_PausedWorkflowItems)
 				{
-					PausedWorkflowItem = m_PausedWorkflowItems[WorkflowItemInstanceID];
+					// A concurrent resume of the same item may have taken it since the check.
+					if (!m_PausedWorkflowItems.TryGetValue(WorkflowItemInstanceID, out PausedWorkflowItem))
+						return;
 					m_PausedWorkflowItems.Remove(WorkflowItemInstanceID);
 				}
 
@@ -762,7 +770,8 @@ namespace BelveNex.BPAServer.Execution
 			{
 				lock (m_WorkflowItemTimeoutTimers)
 				{
-					foreach (string WorkflowItemInstanceID in m_WorkflowItemTimeoutTimers.Keys)
+					// The keys are copied, because each stop removes its timer from the map.
+					foreach (string WorkflowItemInstanceID in new List<string>(m_WorkflowItemTimeoutTimers.Keys))
 						StopWorkflowItemInstanceTimeoutTimer(WorkflowItemInstanceID);
 				}
 			}
@@ -953,24 +962,24 @@ namespace BelveNex.BPAServer.Execution
 			object[] objs = new object[1];
 			objs[0] = WorkflowItemInstanceID;
 
-			int timeoutInterval = 0;
+			long timeoutInterval = 0;
 
-			// The interval is computed in int milliseconds. For example, 2 hours gives 2 * 60 * 60
-			// * 1000 = 7,200,000. A unit not listed here leaves the interval at 0, so the timer
-			// fires immediately.
+			// The interval is computed in long milliseconds, so 25 days or more do not overflow.
+			// For example, 2 hours gives 2 * 60 * 60 * 1000 = 7,200,000. A unit not listed here
+			// leaves the interval at 0, so the timer fires immediately.
 			switch (TimeoutUnit)
 			{
 				case TimeMeasure.Days:
-					timeoutInterval = TimeoutValue * 24 * 60 * 60 * 1000;
+					timeoutInterval = TimeoutValue * 24L * 60 * 60 * 1000;
 					break;
 				case TimeMeasure.Hours:
-					timeoutInterval = TimeoutValue * 60 * 60 * 1000;
+					timeoutInterval = TimeoutValue * 60L * 60 * 1000;
 					break;
 				case TimeMeasure.Minutes:
-					timeoutInterval = TimeoutValue * 60 * 1000;
+					timeoutInterval = TimeoutValue * 60L * 1000;
 					break;
 				case TimeMeasure.Seconds:
-					timeoutInterval = TimeoutValue * 1000;
+					timeoutInterval = TimeoutValue * 1000L;
 					break;
 			}
 

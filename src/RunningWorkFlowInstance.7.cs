@@ -181,24 +181,24 @@ namespace BelveNex.BPAServer.Execution
 		/// </summary>
 		private void StartWorkflowInstanceTimeoutTimer()
 		{
-			// Set up the timer
-			Int32 miltliseconds = 0;
+			// Set up the timer (in Int64, so a timeout of 25 days or more does not overflow)
+			Int64 miltliseconds = 0;
 
 			// A unit that is not listed leaves the due time at 0. The timer treats a zero due time
 			// as "fire now".
 			switch (m_WorkFlowProperties.TimeoutUnit)
 			{
 				case TimeMeasure.Days:
-					miltliseconds = m_WorkFlowProperties.Timeout * 86400000;
+					miltliseconds = m_WorkFlowProperties.Timeout * 86400000L;
 					break;
 				case TimeMeasure.Hours:
-					miltliseconds = m_WorkFlowProperties.Timeout * 3600000;
+					miltliseconds = m_WorkFlowProperties.Timeout * 3600000L;
 					break;
 				case TimeMeasure.Minutes:
-					miltliseconds = m_WorkFlowProperties.Timeout * 60000;
+					miltliseconds = m_WorkFlowProperties.Timeout * 60000L;
 					break;
 				case TimeMeasure.Seconds:
-					miltliseconds = m_WorkFlowProperties.Timeout * 1000;
+					miltliseconds = m_WorkFlowProperties.Timeout * 1000L;
                     break;
 			}
 
@@ -544,6 +544,10 @@ namespace BelveNex.BPAServer.Execution
 							// "not answered yet".
 							m_AgentMetricQueryIDToResult.Add(agentMetricQueryID, AutomationObjectRunResultType.None);
 						}
+						// The item's timeout also bounds each query, so an agent that never answers
+						// ends its query as TimedOut.
+						if (WorkflowItemProperties.TimeoutEnabled)
+							StartWorkflowItemInstanceTimeoutTimer(theRunningItemInstance.ID, WorkflowItemProperties.Timeout, WorkflowItemProperties.TimeoutUnit);
 						if (OnWorkflowItemInstanceStarted != null)
 						{
 
@@ -566,7 +570,8 @@ namespace BelveNex.BPAServer.Execution
 					bool hasResult = false;
 					AutomationObjectRunResultType theResult;
 					// Polls every 500 ms. It only ends once every query for this call has a result
-					// other than None, with no time limit.
+					// other than None; with the item's timeout enabled, an unanswered query gets
+					// TimedOut when it expires.
 					while (!hasResult)
 					{
 						//Wait half a second and check, if they did it fast we don't need to wait
@@ -819,8 +824,8 @@ namespace BelveNex.BPAServer.Execution
 		}
 
 		/// <summary>
-		/// Converts a run result to an item status. TimedOut, AgentDisconnected and any other
-		/// unlisted result become Unknown.
+		/// Converts a run result to an item status. AgentDisconnected and any other unlisted
+		/// result become Unknown.
 		/// </summary>
 		public bool UpdateWorkFlowItemInstanceStatusByResult(string WorkFlowItemInstanceID, AutomationObjectRunResultType Status, string StatusText)
 		{
@@ -846,6 +851,10 @@ namespace BelveNex.BPAServer.Execution
 
 				case AutomationObjectRunResultType.Stopped:
 					status = WorkFlowItemExecutionStatus.Stopped;
+					break;
+
+				case AutomationObjectRunResultType.TimedOut:
+					status = WorkFlowItemExecutionStatus.TimedOut;
 					break;
 
 				case AutomationObjectRunResultType.WaitingOnTrigger:

@@ -266,7 +266,7 @@ namespace BelveNex.BPAServer.Execution
 		private Timer m_AgentCheckTimer = null;
 		private int CheckPeriodInMilliseconds = 20000;
 		private Timer m_TimeoutTimer = null;
-		private Dictionary<string, Timer> m_WorkflowItemTimeoutTimers = null;
+		private Dictionary<string, Timer> m_WorkflowItemTimeoutTimers = new Dictionary<string, Timer>();
 		#endregion Common Properties
 
 		#region Misc Properties
@@ -467,7 +467,11 @@ namespace BelveNex.BPAServer.Execution
 				}
 				if (m_WorkflowItemTimeoutTimers != null)
 				{
-					m_WorkflowItemTimeoutTimers.Clear();
+					lock (m_WorkflowItemTimeoutTimers)
+					{
+						foreach (Timer t in m_WorkflowItemTimeoutTimers.Values) { try { if (t != null) t.Dispose(); } catch { } }
+						m_WorkflowItemTimeoutTimers.Clear();
+					}
 					m_WorkflowItemTimeoutTimers = null;
 				}
 				if (m_TimeoutTimer != null)
@@ -575,24 +579,32 @@ namespace BelveNex.BPAServer.Execution
 					// Clearing the handlers drops references to subscribers, so they are not kept
 					// alive by this instance after it ends.
 					OnWorkflowInstanceEnded = null;
+					OnWorkflowInstancePaused = null;
+					OnWorkflowInstanceResumed = null;
 					OnWorkflowItemInstanceStarted = null;
 					OnWorkflowItemInstanceEnded = null;
 					OnWorkflowItemInstanceStopped = null;
 					OnWorkflowItemInstancePaused = null;
+					OnWorkflowItemInstanceResumed = null;
 					OnWorkflowItemInstanceFailed = null;
 					OnWorkflowItemInstanceStatusChanged = null;
 
 					OnGetServerPropertiesConstruct = null;
 					OnGetTriggerConstruct = null;
+					OnGetConstruct = null;
 					OnMapAgentGroupIDToAgentIDs = null;
+					OnGetAgentSessionID = null;
 					OnIsAgentOnline = null;
 					OnIsAgentEnabled = null;
 					OnIsAgentSystemDefined = null;
+					OnGetAgentUtilization = null;
+					OnIsTriggerTypeLicensed = null;
 					OnGetAgentIDFromAgentName = null;
 					OnGetAgentGroup = null;
 					OnUpdateWorkflowItemProperties = null;
 					OnGetCompositeWorkflowItemProperties = null;
 					OnGetWorkflowItemProperties = null;
+					OnGetConstructTypeByID = null;
 				}
 
 				m_CleanedUp = true;
@@ -795,7 +807,8 @@ namespace BelveNex.BPAServer.Execution
 							{
 								// A trigger item expands into every item it triggers, and all of
 								// them share the starting item's serialized variables.
-								// Dictionary.Add throws if the same item ID comes up twice.
+								// Dictionary.Add throws if the same item ID comes up twice, and the
+								// run then ends with an error.
 								List<WorkFlowItemConstruct> EPs = GetTriggeredExecutableWorkFlowItems(ID);
 								foreach (WorkFlowItemConstruct EP in EPs)
 								{
@@ -877,7 +890,10 @@ namespace BelveNex.BPAServer.Execution
 			}
 			catch (Exception e)
 			{
+				// A failed setup ends the run, as a failed dispatch does in Execute, so it does not
+				// stay NotStarted with its timers running and no end reported.
 				ExceptionManager.HandleServerException("Belvenex Execution Server 2022", e);
+				EndWorkFlow(AutomationObjectRunResultType.Exception, RunningWorkflowInstanceStrings.FatalEngineError);
 			}
 			sw.Stop();
 			// The elapsed time is padded to at least four digits. For example, 37 ms is written as

@@ -242,6 +242,25 @@ namespace BelveNex.BPAServer.Execution.Tests.Engine
         }
 
         [Fact]
+        public void AWorkflowWhoseSetupFailsEnds()
+        {
+            // The same starting item twice makes the setup throw.
+            StartFromGUI(TriggerThenAThenB(LinkType.Success), "A", "A");
+            WaitFor(Ended(AutomationObjectRunResultType.Failure));
+            Assert.False(Seen("started A"));
+        }
+
+        [Fact]
+        public void AnItemWhoseStartThrowsEndsItsBranch()
+        {
+            // A control character in the item's properties makes their XML unreadable.
+            m_ItemProperties.ConditionID = "\u0001";
+            StartFromGUI(TriggerThenAThenB(LinkType.Success));
+            WaitFor(Ended(AutomationObjectRunResultType.Failure));
+            Assert.False(Seen("started A"));
+        }
+
+        [Fact]
         public async Task AFailedWorkflowMailsItsErrorToTheAddressOfItsProperties()
         {
             using (SmtpSink theSink = new SmtpSink())
@@ -324,6 +343,40 @@ namespace BelveNex.BPAServer.Execution.Tests.Engine
             WaitFor("started A");
             WaitFor(ItemEnded(AutomationObjectRunResultType.TimedOut, "A"));
             WaitFor(Ended(AutomationObjectRunResultType.Failure));
+        }
+
+        [Fact]
+        public void AFailureThatStopsTheWorkflowEndsItWhileAnotherItemHasATimeout()
+        {
+            m_ItemProperties.OnErrorAction = OnErrorActions.STOP_WORKFLOW;
+            m_ItemProperties.TimeoutEnabled = true;
+            m_ItemProperties.Timeout = 1;
+            m_ItemProperties.TimeoutUnit = TimeMeasure.Minutes;
+            WorkFlowConstruct theWorkflow = TriggerThenAThenB(LinkType.Success);
+            theWorkflow.Links.RemoveAt(1);
+            theWorkflow.Links.Add(new WorkFlowLinkConstruct { SourceID = "T", DestinationID = "B" });
+
+            StartFromGUI(theWorkflow);
+            WaitFor("started A");
+            WaitFor("started B");
+            Post("A", AutomationObjectRunResultType.Failure);
+            WaitFor(Ended(AutomationObjectRunResultType.Failure));
+        }
+
+        [Fact]
+        public void ACompositeAgentQueryThatNoAgentAnswersEndsAtTheItemTimeout()
+        {
+            m_ItemProperties.DistributionType = AgentDistributionTypes.CompositeAgent;
+            m_ItemProperties.TimeoutEnabled = true;
+            m_ItemProperties.Timeout = 1;
+            m_ItemProperties.TimeoutUnit = TimeMeasure.Seconds;
+            // A's agent is a group of two, and both take the condition query without answering.
+            m_Manager.OnMapAgentGroupIDToAgentIDs += ID => new List<string> { m_Store.Agent.ID, "Agent 2" };
+            m_Manager.OnWorkflowItemInstanceStarted += (Instance, Item, AgentID) => ConstructExecutionResult.Success;
+
+            StartFromGUI(TriggerThenAThenB(LinkType.Success));
+            WaitFor(Ended(AutomationObjectRunResultType.Failure));
+            Assert.False(Seen("started A"));
         }
         #endregion
 
