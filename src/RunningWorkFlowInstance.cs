@@ -469,7 +469,8 @@ namespace BelveNex.BPAServer.Execution
 				{
 					lock (m_WorkflowItemTimeoutTimers)
 					{
-						foreach (Timer t in m_WorkflowItemTimeoutTimers.Values) { try { if (t != null) t.Dispose(); } catch { } }
+						foreach (Timer theTimer in m_WorkflowItemTimeoutTimers.Values)
+							theTimer.Dispose();
 						m_WorkflowItemTimeoutTimers.Clear();
 					}
 					m_WorkflowItemTimeoutTimers = null;
