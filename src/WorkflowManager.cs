@@ -2740,19 +2740,21 @@ namespace BelveNex.BPAServer.Execution
 			#region embedded
 			if (WorkflowItemInstance.ConstructType == ConstructType.Workflow)
 			{
+				List<RunningWorkFlowInstance> instances = new List<RunningWorkFlowInstance>();
 				lock (m_RunningWorkflowInstances)
 				{
-					List<RunningWorkFlowInstance> instances = new List<RunningWorkFlowInstance>();
 					foreach (RunningWorkFlowInstance RW in m_RunningWorkflowInstances.Values)
 						instances.Add(RW);
-					// The loop iterates over a copy because StopWorkFlowInstance may end instances
-					// while it runs.
-					foreach (RunningWorkFlowInstance RW in instances)
-						if (RW.WorkFlow.ID.ToLower() == WorkflowItemInstance.RunningConstructID.ToLower())
-							StopWorkFlowInstance(RW.ID);
-					instances.Clear();
-					instances = null;
 				}
+				// The loop iterates over a copy because StopWorkFlowInstance may end instances
+				// while it runs; it runs outside the lock, as StopWorkFlowInstance takes the
+				// running list's lock and then the load queue's, which the queue's examination
+				// takes in the other order.
+				foreach (RunningWorkFlowInstance RW in instances)
+					if (RW.WorkFlow.ID.ToLower() == WorkflowItemInstance.RunningConstructID.ToLower())
+						StopWorkFlowInstance(RW.ID);
+				instances.Clear();
+				instances = null;
 			}
 			else
 			{
