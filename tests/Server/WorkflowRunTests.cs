@@ -109,14 +109,24 @@ namespace BelveNex.BPAServer.Execution.Tests.Server
             m_Rig.Get<TaskManager>("m_TaskManager").TaskCompleted(theRun.InstanceID, RunTaskResult_t.OK, string.Empty, null);
         }
 
-        [Fact]
-        public void PauseResumeAndStopOfARunningWorkflowReachItsAgent()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void PauseResumeAndStopOfARunningWorkflowReachItsAgent(bool ThroughAnEmbeddedWorkflow)
         {
             WorkFlowConstruct theWorkflow = OneTaskWorkflow();
-            StartFromGUI(theWorkflow);
+            WorkFlowConstruct theStarted = theWorkflow;
+            if (ThroughAnEmbeddedWorkflow)
+            {
+                // The started workflow's item E embeds the workflow of the task.
+                theStarted = new WorkFlowConstruct { Name = "P", ParentID = "{589D12C2-1282-4466-B7E3-FE547509AF31}" };
+                theStarted.Items.Add(new WorkFlowItemConstruct { ID = "E", Name = "E", ConstructType = ConstructType.Workflow, ConstructID = theWorkflow.ID });
+                m_Data.CreateRecord(theStarted);
+            }
+            StartFromGUI(theStarted, false, null, new List<string>());
             Queued<RunTaskOnAgentRequestMessage>();
             WorkflowManager theManager = m_Rig.Get<WorkflowManager>("m_WorkflowManager");
-            string theInstanceID = Running().First(i => i.WorkflowID == theWorkflow.ID).WorkflowInstanceID;
+            string theInstanceID = Running().First(i => i.WorkflowID == theStarted.ID).WorkflowInstanceID;
 
             theManager.PauseWorkflowInstance(theInstanceID);
             Queued<PauseTaskOnAgentRequestMessage>();
@@ -124,7 +134,7 @@ namespace BelveNex.BPAServer.Execution.Tests.Server
             Queued<ResumeTaskOnAgentRequestMessage>();
             theManager.StopWorkFlowInstance(theInstanceID);
             Queued<StopTaskOnAgentRequestMessage>();
-            ServerRig.WaitFor(() => !Running().Any(i => i.WorkflowInstanceID == theInstanceID), "the stopped workflow ended");
+            ServerRig.WaitFor(() => !Running().Any(i => i.WorkflowID == theStarted.ID || i.WorkflowID == theWorkflow.ID), "the stopped workflows ended");
         }
     
         [Fact]
@@ -244,27 +254,6 @@ namespace BelveNex.BPAServer.Execution.Tests.Server
             // A condition that an agent evaluates is sent to it behind the trigger-type licence.
             m_Rig.Call("IssueStartCondition", "i1", new TriggerConstruct { Name = "File" }, m_Agent.ID, m_Session.SessionID, string.Empty);
             Assert.Equal("i1", Queued<UpdateTriggerOnAgentRequestMessage>().Trigger.InstanceID);
-        }
-
-        [Fact]
-        public void PauseResumeAndStopOfAWorkflowReachTheTaskOfItsEmbeddedWorkflow()
-        {
-            WorkFlowConstruct theChild = OneTaskWorkflow();
-            WorkFlowConstruct theWorkflow = new WorkFlowConstruct { Name = "P", ParentID = "{589D12C2-1282-4466-B7E3-FE547509AF31}" };
-            theWorkflow.Items.Add(new WorkFlowItemConstruct { ID = "E", Name = "E", ConstructType = ConstructType.Workflow, ConstructID = theChild.ID });
-            m_Data.CreateRecord(theWorkflow);
-            StartFromGUI(theWorkflow, false, null, new List<string>());
-            Queued<RunTaskOnAgentRequestMessage>();
-            WorkflowManager theManager = m_Rig.Get<WorkflowManager>("m_WorkflowManager");
-            string theInstanceID = Running().First(i => i.WorkflowID == theWorkflow.ID).WorkflowInstanceID;
-
-            theManager.PauseWorkflowInstance(theInstanceID);
-            Queued<PauseTaskOnAgentRequestMessage>();
-            theManager.ResumeWorkflowInstance(theInstanceID);
-            Queued<ResumeTaskOnAgentRequestMessage>();
-            theManager.StopWorkFlowInstance(theInstanceID);
-            Queued<StopTaskOnAgentRequestMessage>();
-            ServerRig.WaitFor(() => !Running().Any(i => i.WorkflowID == theWorkflow.ID || i.WorkflowID == theChild.ID), "both workflows ended");
         }
 
         [Fact]
