@@ -199,7 +199,7 @@ namespace BelveNex.BPAServer.Execution
 		/// three snapshots of name/value pairs in a fixed order: the engine's current values, then
 		/// the values from OriginalSerialization, then the values from NewSerialization. The engine
 		/// ends holding the NewSerialization state, updated by UpdateNameValuePairs. Any exception
-		/// is swallowed, which can leave the engine in whichever of those states was last loaded.
+		/// is reported, and can leave the engine in whichever of those states was last loaded.
 		/// </summary>
 		private void UpdateModifiedSharedVariables(string OriginalSerialization, string NewSerialization)
 		{
@@ -282,8 +282,9 @@ namespace BelveNex.BPAServer.Execution
 						m_VariableEngineManager.UpdateNameValuePairs(m_ID, UpdatedNameValuePairs);
 					}
 				}
-				catch (Exception)
+				catch (Exception e)
 				{
+					ExceptionManager.HandleServerException("Belvenex Execution Server 2022", e);
 				}
 			}
 		}
