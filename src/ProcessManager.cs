@@ -5,7 +5,6 @@ using BelveNex.Constructs.v11;
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Threading;
 
 #endregion using directives
 
@@ -137,25 +136,22 @@ namespace BelveNex.BPAServer.Execution
                 // Adding to the running dictionary before queueing means every queued instance can
                 // also be found by ID.
                 m_RunningProcessInstances.Add(newInstance.InstanceID, newInstance);
-            }
 
-            // add new instance to list of process instances to start
-            lock (m_ProcessInstancesToStart)
-            {
-                m_ProcessInstancesToStart.Add(newInstance);
-            }
+                // increment the lifetime instance count
+                m_LifetimeProcessInstanceCount++;
 
-            // increment the lifetime instance count
-            Interlocked.Increment(ref m_LifetimeProcessInstanceCount);
-
-            lock (m_RunningProcessInstances)
-            {
                 // count the instances
                 int InstanceCount = m_RunningProcessInstances.Count;
 
                 // update the peak count if necessary
                 if (InstanceCount > m_PeakProcessInstanceCount)
                     m_PeakProcessInstanceCount = InstanceCount;
+            }
+
+            // add new instance to list of process instances to start
+            lock (m_ProcessInstancesToStart)
+            {
+                m_ProcessInstancesToStart.Add(newInstance);
             }
 
             // raise event telling BPA server to send our new instance a message

@@ -178,12 +178,9 @@ namespace BelveNex.BPAServer.Execution
             lock (m_RunningTaskInstances)
             {
                 m_RunningTaskInstances.Add(rti.InstanceID, rti);
-            }
 
-            Interlocked.Increment(ref m_LifetimeTaskInstanceCount);
+                m_LifetimeTaskInstanceCount++;
 
-            lock (m_RunningTaskInstances)
-            {
                 int nRunningInstances = m_RunningTaskInstances.Count;
                 if (nRunningInstances > m_PeakTaskInstanceCount) 
                     m_PeakTaskInstanceCount = nRunningInstances;
