@@ -245,7 +245,10 @@ namespace BelveNex.BPAServer.Execution.Tests.Server
             ServerRig.Set(theData.RefreshThread, "m_DataManager", theData.GetTransparentProxy());
             ServerRig.Set(theData.RefreshThread, "m_ExecutionServer", m_Rig.Server);
 
-            string theDebugFile = Path.Combine(InfoManager.GetExePath(), "BPAS_EXEC.debug.xml");
+            // A debug file of this thread's own: the shared server's refresh thread would fill its
+            // caches from the program's one once, before the other refresh test's trigger exists.
+            string theDebugFile = Path.GetTempFileName();
+            ServerRig.Set(theData.RefreshThread, "CONFIG_FILE", theDebugFile);
             File.WriteAllText(theDebugFile, "<Debug><EnableTriggerRefreshThread>true</EnableTriggerRefreshThread><TriggerRefreshFrequency>1</TriggerRefreshFrequency></Debug>");
             try
             {
