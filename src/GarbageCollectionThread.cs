@@ -33,18 +33,18 @@ namespace BelveNex.BPAServer.Execution
             //we want to run System.GC.Collect to force memory cleanup, but only if we haven't ran it in the last
             //15 minutes(we can assume that memory usage shouldn't have grown too much in that timeframe)
 
-            long _750MB = 750 * 1024 * 1024; //750MB in bytes
+            long MemoryThreshold = 750 * KILOBYTE * KILOBYTE; //750MB in bytes
             // If the counter read fails, this stays 0, so no collection is forced in that round.
-            long KBprivate = 0;
+            long WorkingSetKB = 0;
 
             using (Process Proc = Process.GetCurrentProcess())
             {
                 try
                 {
-                    using (PerformanceCounter PrivateBytesPC = new PerformanceCounter("Process", "Working Set", Proc.ProcessName))
+                    using (PerformanceCounter WorkingSetPC = new PerformanceCounter("Process", "Working Set", Proc.ProcessName))
                     {
-                        //private_bytes:value is in kilobytes (not bytes)
-                        KBprivate = PrivateBytesPC.RawValue / KILOBYTE;
+                        //working set:value is in kilobytes (not bytes)
+                        WorkingSetKB = WorkingSetPC.RawValue / KILOBYTE;
                     }
                 }
                 catch { }
@@ -53,7 +53,7 @@ namespace BelveNex.BPAServer.Execution
             try
             {
                 // Both sides are in KB: 750 * 1024 * 1024 / 1024 = 768000 KB.
-                if (KBprivate > _750MB / KILOBYTE)
+                if (WorkingSetKB > MemoryThreshold / KILOBYTE)
                 {
                     // LastGC starts at MinValue, so the first time the limit is exceeded the
                     // collection happens immediately.
