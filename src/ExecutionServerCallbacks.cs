@@ -86,7 +86,7 @@ namespace BelveNex.BPAServer.Execution
 
             // Logging and the record update touch different stores, so they run side by side. Both
             // read StatusInfo and its Notes, which must be fully set before either task starts.
-            var one = Task.Factory.StartNew(() =>
+            var LoggingTask = Task.Factory.StartNew(() =>
             {
                 m_LoggingManager.LogExecutionEvent(StatusInfo, WorkflowInstance.ReportingConnectionID);
                 m_LoggingManager.LogInstanceEndEvent(StatusInfo, StatusInfo.Notes, (int)ObjectRunResult.Result, WorkflowInstance.ReportingConnectionID);
@@ -95,7 +95,7 @@ namespace BelveNex.BPAServer.Execution
             // This task re-reads the workflow from the data manager instead of using the
             // instance's copy. The counts then grow from the stored values, not from whatever the
             // instance captured when it started.
-            var two = Task.Factory.StartNew(() =>
+            var ExecutionInfoTask = Task.Factory.StartNew(() =>
             {
                 WorkFlowConstruct Construct = WorkflowInstance.WorkFlow;
                 Construct = (WorkFlowConstruct)m_DataManager.GetRecord(Construct.ID, ConstructType.WorkFlow);
@@ -123,7 +123,7 @@ namespace BelveNex.BPAServer.Execution
             // The handler returns only after both the log entries and the execution-info update
             // are done. An exception in either task comes out here wrapped in an
             // AggregateException.
-            Task.WaitAll(one, two);
+            Task.WaitAll(LoggingTask, ExecutionInfoTask);
         }
 
         /// <summary>
@@ -249,28 +249,28 @@ namespace BelveNex.BPAServer.Execution
             {
                 case ConstructType.Process:
                     {
-                        var bt = Task.Factory.StartNew(() =>
+                        var AgentExistsTask = Task.Factory.StartNew(() =>
                         {
                             if (!DoesAgentExist(PhysicalAgentID))
                                 lock (WorkflowItemInstance.PotentialErrors)
                                     WorkflowItemInstance.PotentialErrors.Add(ConstructExecutionResult.AgentDoesNotExist);
                         }, TaskCreationOptions.PreferFairness);
 
-                        var bb = Task.Factory.StartNew(() =>
+                        var AgentEnabledTask = Task.Factory.StartNew(() =>
                         {
                             if (!IsAgentEnabled(PhysicalAgentID))
                                 lock (WorkflowItemInstance.PotentialErrors)
                                     WorkflowItemInstance.PotentialErrors.Add(ConstructExecutionResult.AgentDisabled);
                         }, TaskCreationOptions.PreferFairness);
 
-                        var bc = Task.Factory.StartNew(() =>
+                        var AgentOnlineTask = Task.Factory.StartNew(() =>
                         {
                             if (!IsAgentOnline(PhysicalAgentID))
                                 lock (WorkflowItemInstance.PotentialErrors)
                                     WorkflowItemInstance.PotentialErrors.Add(ConstructExecutionResult.AgentNotConnected);
                         }, TaskCreationOptions.PreferFairness);
 
-                        var bd = Task.Factory.StartNew(() =>
+                        var AgentStagingTask = Task.Factory.StartNew(() =>
                         {
                             // FoundConstruct may be null here, because NotFound does not stop the
                             // agent checks from running.
@@ -280,7 +280,7 @@ namespace BelveNex.BPAServer.Execution
                                         WorkflowItemInstance.PotentialErrors.Add(ConstructExecutionResult.AgentStagingProblem);
                         }, TaskCreationOptions.PreferFairness);
 
-                        var be = Task.Factory.StartNew(() =>
+                        var AgentTypeTask = Task.Factory.StartNew(() =>
                         {
                             // A Process may not run on a Service agent. Task and condition items
                             // check for Device instead.
@@ -289,7 +289,7 @@ namespace BelveNex.BPAServer.Execution
                                     WorkflowItemInstance.PotentialErrors.Add(ConstructExecutionResult.AgentIncorrectTypeForProcess);
                         }, TaskCreationOptions.PreferFairness);
 
-                        var bf = Task.Factory.StartNew(() =>
+                        var AgentExclusionTask = Task.Factory.StartNew(() =>
                         {
                             List<ExclusionPeriod> FoundExclusions = GetCompositeExclusions(PhysicalAgentID, null, "{F910794D-0969-409d-9096-BB9A5BF3D5FE}", true, ConstructType.Agent);
                             foreach (ExclusionPeriod Occurrence in FoundExclusions)
@@ -308,7 +308,7 @@ namespace BelveNex.BPAServer.Execution
                         // All six agent checks must finish before the error lists are read.
                         // Otherwise a late check could add an error after the start decision had
                         // been made.
-                        Task.WaitAll(bt, bb, bc, bd, be, bf);
+                        Task.WaitAll(AgentExistsTask, AgentEnabledTask, AgentOnlineTask, AgentStagingTask, AgentTypeTask, AgentExclusionTask);
                         if (StaggerTask != null)
                             StaggerTask.Wait();
 
@@ -326,28 +326,28 @@ namespace BelveNex.BPAServer.Execution
                     break;
                 case ConstructType.Task:
                     {
-                        var bt = Task.Factory.StartNew(() =>
+                        var AgentExistsTask = Task.Factory.StartNew(() =>
                         {
                             if (!DoesAgentExist(PhysicalAgentID))
                                 lock (WorkflowItemInstance.PotentialErrors)
                                     WorkflowItemInstance.PotentialErrors.Add(ConstructExecutionResult.AgentDoesNotExist);
                         });
 
-                        var bb = Task.Factory.StartNew(() =>
+                        var AgentEnabledTask = Task.Factory.StartNew(() =>
                         {
                             if (!IsAgentEnabled(PhysicalAgentID))
                                 lock (WorkflowItemInstance.PotentialErrors)
                                     WorkflowItemInstance.PotentialErrors.Add(ConstructExecutionResult.AgentDisabled);
                         });
 
-                        var bc = Task.Factory.StartNew(() =>
+                        var AgentOnlineTask = Task.Factory.StartNew(() =>
                         {
                             if (!IsAgentOnline(PhysicalAgentID))
                                 lock (WorkflowItemInstance.PotentialErrors)
                                     WorkflowItemInstance.PotentialErrors.Add(ConstructExecutionResult.AgentNotConnected);
                         });
 
-                        var bd = Task.Factory.StartNew(() =>
+                        var AgentStagingTask = Task.Factory.StartNew(() =>
                         {
                             if (FoundConstruct != null)
                                 if (!DoesConstructMeetAgentStaging(FoundConstruct, PhysicalAgentID))
@@ -355,7 +355,7 @@ namespace BelveNex.BPAServer.Execution
                                         WorkflowItemInstance.PotentialErrors.Add(ConstructExecutionResult.AgentStagingProblem);
                         });
 
-                        var be = Task.Factory.StartNew(() =>
+                        var AgentTypeTask = Task.Factory.StartNew(() =>
                         {
                             // Tasks reject Device agents, while Process items reject Service
                             // agents.
@@ -364,7 +364,7 @@ namespace BelveNex.BPAServer.Execution
                                     WorkflowItemInstance.PotentialErrors.Add(ConstructExecutionResult.AgentIncorrectType);
                         });
 
-                        var bf = Task.Factory.StartNew(() =>
+                        var AgentExclusionTask = Task.Factory.StartNew(() =>
                         {
                             List<ExclusionPeriod> FoundExclusions = GetCompositeExclusions(PhysicalAgentID, null, "{F910794D-0969-409d-9096-BB9A5BF3D5FE}", true, ConstructType.Agent);
                             foreach (ExclusionPeriod Occurrence in FoundExclusions)
@@ -380,7 +380,7 @@ namespace BelveNex.BPAServer.Execution
                             }
                         });
 
-                        Task.WaitAll(bt, bb, bc, bd, be, bf);
+                        Task.WaitAll(AgentExistsTask, AgentEnabledTask, AgentOnlineTask, AgentStagingTask, AgentTypeTask, AgentExclusionTask);
                         if (StaggerTask != null)
                             StaggerTask.Wait();
 
@@ -447,28 +447,28 @@ namespace BelveNex.BPAServer.Execution
                     break;
                 case ConstructType.ConditionImplementation:
                     {
-                        var bt = Task.Factory.StartNew(() =>
+                        var AgentExistsTask = Task.Factory.StartNew(() =>
                         {
                             if (!DoesAgentExist(PhysicalAgentID))
                                 lock (WorkflowItemInstance.PotentialErrors)
                                     WorkflowItemInstance.PotentialErrors.Add(ConstructExecutionResult.AgentDoesNotExist);
                         });
 
-                        var bb = Task.Factory.StartNew(() =>
+                        var AgentEnabledTask = Task.Factory.StartNew(() =>
                         {
                             if (!IsAgentEnabled(PhysicalAgentID))
                                 lock (WorkflowItemInstance.PotentialErrors)
                                     WorkflowItemInstance.PotentialErrors.Add(ConstructExecutionResult.AgentDisabled);
                         });
 
-                        var bc = Task.Factory.StartNew(() =>
+                        var AgentOnlineTask = Task.Factory.StartNew(() =>
                         {
                             if (!IsAgentOnline(PhysicalAgentID))
                                 lock (WorkflowItemInstance.PotentialErrors)
                                     WorkflowItemInstance.PotentialErrors.Add(ConstructExecutionResult.AgentNotConnected);
                         });
 
-                        var bd = Task.Factory.StartNew(() =>
+                        var AgentStagingTask = Task.Factory.StartNew(() =>
                         {
                             if (FoundConstruct != null)
                                 if (!DoesConstructMeetAgentStaging(FoundConstruct, PhysicalAgentID))
@@ -476,14 +476,14 @@ namespace BelveNex.BPAServer.Execution
                                         WorkflowItemInstance.PotentialErrors.Add(ConstructExecutionResult.AgentStagingProblem);
                         });
 
-                        var be = Task.Factory.StartNew(() =>
+                        var AgentTypeTask = Task.Factory.StartNew(() =>
                         {
                             if (WorkflowItemInstance.Agent != null && (WorkflowItemInstance.Agent as AgentConstruct).AgentType == AgentType.Device)
                                 lock (WorkflowItemInstance.PotentialErrors)
                                     WorkflowItemInstance.PotentialErrors.Add(ConstructExecutionResult.AgentIncorrectType);
                         });
 
-                        var bf = Task.Factory.StartNew(() =>
+                        var AgentExclusionTask = Task.Factory.StartNew(() =>
                         {
                             List<ExclusionPeriod> FoundExclusions = GetCompositeExclusions(PhysicalAgentID, null, "{F910794D-0969-409d-9096-BB9A5BF3D5FE}", true, ConstructType.Agent);
                             foreach (ExclusionPeriod Occurrence in FoundExclusions)
@@ -499,7 +499,7 @@ namespace BelveNex.BPAServer.Execution
                             }
                         });
 
-                        Task.WaitAll(bt, bb, bc, bd, be, bf);
+                        Task.WaitAll(AgentExistsTask, AgentEnabledTask, AgentOnlineTask, AgentStagingTask, AgentTypeTask, AgentExclusionTask);
                         if (StaggerTask != null)
                             StaggerTask.Wait();
 
