@@ -419,8 +419,7 @@ namespace BelveNex.BPAServer.Execution
                         Dictionary<String, List<WorkflowBreakpoint>> Breakpoints = new Dictionary<String, List<WorkflowBreakpoint>>();
                         foreach (var KVP in WorkflowInstance.Breakpoints)
                         {
-                            List<WorkflowBreakpoint> BPs = KVP.Value;
-                            List<WorkflowBreakpoint> FlatBPs = new List<WorkflowBreakpoint>(BPs);
+                            List<WorkflowBreakpoint> FlatBPs = new List<WorkflowBreakpoint>(KVP.Value);
                             Breakpoints.Add(KVP.Key, FlatBPs);
                         }
                         List<String> IgnoredErrors = new List<string>();

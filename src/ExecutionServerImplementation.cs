@@ -87,8 +87,7 @@ namespace BelveNex.BPAServer.Execution
             else
             {
                 // The agent is offline so lets just update its name on our side. On the clients side when these changes are requested it will notify, and the Notify here updates all other clients. So we should hit all the clients without requiring the update message bubble up here.
-                string _RenameAgentID = theAgent.ID;
-                RenameAgent(_RenameAgentID, _DesiredName, CurrentUserID, SenderConnectionID);
+                RenameAgent(theAgent.ID, _DesiredName, CurrentUserID, SenderConnectionID);
             }
 
             return _Response;
@@ -520,12 +519,9 @@ namespace BelveNex.BPAServer.Execution
 
         public ExecutionServerMetrics GetExecutionServerMetricsRequested()
         {
-            ExecutionServerMetrics _ReturnMetrics = null;
-
             // This returns the snapshot that the metrics thread last computed, which may be null
             // before the first pass. No license check is applied here.
-            _ReturnMetrics = MetricReporting.LatestMetrics; //Using calculated metrics from the async thread to not just query the same info over and over.
-            return _ReturnMetrics;
+            return MetricReporting.LatestMetrics; //Using calculated metrics from the async thread to not just query the same info over and over.
         }
 
         public List<AgentMetrics> GetAllAgentMetricsRequested()
