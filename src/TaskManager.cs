@@ -703,13 +703,13 @@ namespace BelveNex.BPAServer.Execution
         /// </summary>
         private void CacheFlushThread()
         {
-            int sequence = 30;
+            int nSeconds = 30;
 
             while (!m_Terminated)
             {
                 FlushTaskStepCache();
 
-                for (int i = 0; i < sequence; i++)
+                for (int i = 0; i < nSeconds; i++)
                 {
                     if (m_Terminated)
                     {
@@ -722,11 +722,11 @@ namespace BelveNex.BPAServer.Execution
 
         private void LogTrimmingThread()
         {
-            int sequence = 3600;
+            int nSeconds = 3600;
 
             while (!m_Terminated)
             {
-                for (int i = 0; i < sequence; i++)
+                for (int i = 0; i < nSeconds; i++)
                 {
                     if (m_Terminated)
                     {
