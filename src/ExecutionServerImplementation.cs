@@ -237,13 +237,13 @@ namespace BelveNex.BPAServer.Execution
                         VariableConstruct var = WorkFlow.Variables.OfType<VariableConstruct>().ElementAt(index);
                         if (var.VariableType == VariableType.Numeric)
                         {
-                            int num;
+                            int numericValue;
                             // A numeric variable only takes the value when it parses as an int.
                             // For example, "42" is applied, while "4.2" or "abc" leaves the
                             // existing initial value unchanged without any error.
-                            if (int.TryParse(requestVariable.Value, out num))
+                            if (int.TryParse(requestVariable.Value, out numericValue))
                             {
-                                var.InitalValue = num.ToString();
+                                var.InitalValue = numericValue.ToString();
                             }
                         } 
                         else
@@ -663,11 +663,11 @@ namespace BelveNex.BPAServer.Execution
             catch (Exception) { } // Eat exceptions since we are trying to shutdown the server which this potentially is in the process of doing.
 
             // Now kill the server... it will come back up from the process monitor now that the issue has been repaired (either DB is back up or we get a valid DB config).
-            Process[] _BelveNexServerProcessNameV1 = Process.GetProcessesByName("BPAS_EXEC.exe");
-            if (_BelveNexServerProcessNameV1.Length == 0) _BelveNexServerProcessNameV1 = Process.GetProcessesByName("BPAS_EXEC");
-            if (_BelveNexServerProcessNameV1.Length > 0)
+            Process[] _BelveNexServerProcesses = Process.GetProcessesByName("BPAS_EXEC.exe");
+            if (_BelveNexServerProcesses.Length == 0) _BelveNexServerProcesses = Process.GetProcessesByName("BPAS_EXEC");
+            if (_BelveNexServerProcesses.Length > 0)
             {
-                Process _BPAServerProcess = _BelveNexServerProcessNameV1[0];
+                Process _BPAServerProcess = _BelveNexServerProcesses[0];
                 _BPAServerProcess.Kill();
             }
         }
