@@ -87,8 +87,7 @@ namespace BelveNex.BPAServer.Execution
             else
             {
                 // The agent is offline so lets just update its name on our side. On the clients side when these changes are requested it will notify, and the Notify here updates all other clients. So we should hit all the clients without requiring the update message bubble up here.
-                string _RenameAgentID = theAgent.ID;
-                RenameAgent(_RenameAgentID, _DesiredName, CurrentUserID, SenderConnectionID);
+                RenameAgent(theAgent.ID, _DesiredName, CurrentUserID, SenderConnectionID);
             }
 
             return _Response;
@@ -238,13 +237,13 @@ namespace BelveNex.BPAServer.Execution
                         VariableConstruct var = WorkFlow.Variables.OfType<VariableConstruct>().ElementAt(index);
                         if (var.VariableType == VariableType.Numeric)
                         {
-                            int num;
+                            int numericValue;
                             // A numeric variable only takes the value when it parses as an int.
                             // For example, "42" is applied, while "4.2" or "abc" leaves the
                             // existing initial value unchanged without any error.
-                            if (int.TryParse(requestVariable.Value, out num))
+                            if (int.TryParse(requestVariable.Value, out numericValue))
                             {
-                                var.InitalValue = num.ToString();
+                                var.InitalValue = numericValue.ToString();
                             }
                         } 
                         else
@@ -520,12 +519,9 @@ namespace BelveNex.BPAServer.Execution
 
         public ExecutionServerMetrics GetExecutionServerMetricsRequested()
         {
-            ExecutionServerMetrics _ReturnMetrics = null;
-
             // This returns the snapshot that the metrics thread last computed, which may be null
             // before the first pass. No license check is applied here.
-            _ReturnMetrics = MetricReporting.LatestMetrics; //Using calculated metrics from the async thread to not just query the same info over and over.
-            return _ReturnMetrics;
+            return MetricReporting.LatestMetrics; //Using calculated metrics from the async thread to not just query the same info over and over.
         }
 
         public List<AgentMetrics> GetAllAgentMetricsRequested()
@@ -667,11 +663,11 @@ namespace BelveNex.BPAServer.Execution
             catch (Exception) { } // Eat exceptions since we are trying to shutdown the server which this potentially is in the process of doing.
 
             // Now kill the server... it will come back up from the process monitor now that the issue has been repaired (either DB is back up or we get a valid DB config).
-            Process[] _BelveNexServerProcessNameV1 = Process.GetProcessesByName("BPAS_EXEC.exe");
-            if (_BelveNexServerProcessNameV1.Length == 0) _BelveNexServerProcessNameV1 = Process.GetProcessesByName("BPAS_EXEC");
-            if (_BelveNexServerProcessNameV1.Length > 0)
+            Process[] _BelveNexServerProcesses = Process.GetProcessesByName("BPAS_EXEC.exe");
+            if (_BelveNexServerProcesses.Length == 0) _BelveNexServerProcesses = Process.GetProcessesByName("BPAS_EXEC");
+            if (_BelveNexServerProcesses.Length > 0)
             {
-                Process _BPAServerProcess = _BelveNexServerProcessNameV1[0];
+                Process _BPAServerProcess = _BelveNexServerProcesses[0];
                 _BPAServerProcess.Kill();
             }
         }
