@@ -7,8 +7,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using BelveNex.BPAServer.Execution.ResourceStrings;
 using BelveNex.Utilities.v11;
-using v = BelveNex.BPAServer.DataManager.v11;
-using b = BelveNex.Constructs.v11;
+using BelveNex.BPAServer.DataManager.v11;
+using BelveNex.Constructs.v11;
 
 namespace BelveNex.BPAServer.Execution
 {
@@ -21,7 +21,7 @@ namespace BelveNex.BPAServer.Execution
     {
         private const int TRIGGEREFRESHFREQUENCY_DEFAULT = 10;
 
-        private v.IBPAServerDataManager m_DataManager = null;
+        private IBPAServerDataManager m_DataManager = null;
         private ExecutionServer m_ExecutionServer = null;
         private bool m_Terminated = false;
         private bool m_Scan = true;
@@ -33,9 +33,9 @@ namespace BelveNex.BPAServer.Execution
 
         private System.Threading.Thread InternalThread;
 
-        private Dictionary<string, b.TriggerConstruct> m_IDToTrigger = new Dictionary<string, b.TriggerConstruct>();
+        private Dictionary<string, TriggerConstruct> m_IDToTrigger = new Dictionary<string, TriggerConstruct>();
 
-        private Dictionary<string, b.WorkFlowConstruct> m_IDToWorkflow = new Dictionary<string, b.WorkFlowConstruct>();
+        private Dictionary<string, WorkFlowConstruct> m_IDToWorkflow = new Dictionary<string, WorkFlowConstruct>();
 
         public TriggerRefreshThread()
         {
@@ -53,7 +53,7 @@ namespace BelveNex.BPAServer.Execution
             }
         }
 
-        public v.IBPAServerDataManager DataManager
+        public IBPAServerDataManager DataManager
         {
             set { m_DataManager = value; }
         }
@@ -76,8 +76,8 @@ namespace BelveNex.BPAServer.Execution
 
         private void Execute()
         {
-            b.ConstructCollection triggersAtFirst = null;
-            b.ConstructCollection workflowsAtFirst = null;
+            ConstructCollection triggersAtFirst = null;
+            ConstructCollection workflowsAtFirst = null;
 
             Stopwatch stimer = new Stopwatch();
 
@@ -106,10 +106,10 @@ namespace BelveNex.BPAServer.Execution
                         {
                             if (triggersAtFirst == null)
                             {
-                                triggersAtFirst = m_DataManager.GetAllConstructs(b.ConstructType.Trigger);
+                                triggersAtFirst = m_DataManager.GetAllConstructs(ConstructType.Trigger);
                                 for (int i = 0; i < triggersAtFirst.Count; i++)
                                 {
-                                    b.TriggerConstruct trigger = (b.TriggerConstruct)triggersAtFirst[i];
+                                    TriggerConstruct trigger = (TriggerConstruct)triggersAtFirst[i];
                                     // Duplicate IDs keep the first construct returned.
                                     lock (m_IDToTrigger)
                                         if (!m_IDToTrigger.ContainsKey(trigger.ID))
@@ -122,7 +122,7 @@ namespace BelveNex.BPAServer.Execution
                                 workflowsAtFirst = m_DataManager.GetAllWorkflows(true);
                                 for (int i = 0; i < workflowsAtFirst.Count; i++)
                                 {
-                                    b.WorkFlowConstruct workflow = (b.WorkFlowConstruct)workflowsAtFirst[i];
+                                    WorkFlowConstruct workflow = (WorkFlowConstruct)workflowsAtFirst[i];
                                     lock (m_IDToWorkflow)
                                         if (!m_IDToWorkflow.ContainsKey(workflow.ID))
                                             m_IDToWorkflow.Add(workflow.ID, workflow);
@@ -145,16 +145,16 @@ namespace BelveNex.BPAServer.Execution
                             // Dictionary for storing updated workflows.
                             // Constructs should not be retrieved multiple times if multiple triggers or task
                             // constructs that are located in the workflow are updated.
-                            Dictionary<string, b.WorkFlowConstruct> WorkflowsToUpdate = new Dictionary<string, b.WorkFlowConstruct>();
+                            Dictionary<string, WorkFlowConstruct> WorkflowsToUpdate = new Dictionary<string, WorkFlowConstruct>();
 
                             Task detectTrigger = Task.Factory.StartNew(() =>
                             {
                                 // Get triggers modified since the last reference
-                                b.ConstructCollection tempColle = m_DataManager.GetConstructsModifiedSinceReference(b.ConstructType.Trigger, Reference);
+                                ConstructCollection tempColle = m_DataManager.GetConstructsModifiedSinceReference(ConstructType.Trigger, Reference);
                                 for (int i = 0; i < tempColle.Count; i++)
                                 {
                                     bool bIsModifiedTrigger = false;
-                                    b.TriggerConstruct trigger = (b.TriggerConstruct)tempColle[i];
+                                    TriggerConstruct trigger = (TriggerConstruct)tempColle[i];
                                     DateTime dtNewModifiedOn = trigger.LastModifiedOn;
                                     DateTime dtOldModifiedOn = DateTime.MinValue;
                                     // The lookup takes the lock, as UpdateTrigger may replace
@@ -163,7 +163,7 @@ namespace BelveNex.BPAServer.Execution
                                     {
                                         if (m_IDToTrigger.ContainsKey(trigger.ID))
                                         {
-                                            b.TriggerConstruct stockTrigger = m_IDToTrigger[trigger.ID];
+                                            TriggerConstruct stockTrigger = m_IDToTrigger[trigger.ID];
                                             if(stockTrigger != null)
                                             {
                                                 dtOldModifiedOn = stockTrigger.LastModifiedOn;
@@ -197,10 +197,10 @@ namespace BelveNex.BPAServer.Execution
                                     if (bIsModifiedTrigger)
                                     {
                                         // Update all workflows containing this trigger
-                                        b.ConstructCollection workflowCollection = m_DataManager.GetWorkflowsContainingConstruct(trigger.ID);
+                                        ConstructCollection workflowCollection = m_DataManager.GetWorkflowsContainingConstruct(trigger.ID);
                                         for (int j = 0; j < workflowCollection.Count; j++)
                                         {
-                                            b.WorkFlowConstruct workflow = (b.WorkFlowConstruct)workflowCollection[j];
+                                            WorkFlowConstruct workflow = (WorkFlowConstruct)workflowCollection[j];
                                             // Both detect tasks write to WorkflowsToUpdate at
                                             // once, so every access takes its lock; keying by ID
                                             // means a workflow reached through several triggers
@@ -216,18 +216,18 @@ namespace BelveNex.BPAServer.Execution
                             Task detectWorkflow = Task.Factory.StartNew(() =>
                             {
                                 // Get workflows modified since the last reference
-                                b.ConstructCollection tempColle = m_DataManager.GetConstructsModifiedSinceReference(b.ConstructType.Workflow, Reference);
+                                ConstructCollection tempColle = m_DataManager.GetConstructsModifiedSinceReference(ConstructType.Workflow, Reference);
                                 for (int i = 0; i < tempColle.Count; i++)
                                 {
                                     bool bIsModifiedWorkflow = false;
-                                    b.WorkFlowConstruct workflow = (b.WorkFlowConstruct)tempColle[i];
+                                    WorkFlowConstruct workflow = (WorkFlowConstruct)tempColle[i];
                                     DateTime dtNewModifiedOn = workflow.LastModifiedOn;
                                     DateTime dtOldModifiedOn = DateTime.MinValue;
                                     lock (m_IDToWorkflow)
                                     {
                                         if (m_IDToWorkflow.ContainsKey(workflow.ID))
                                         {
-                                            b.WorkFlowConstruct stockWorkflow = m_IDToWorkflow[workflow.ID];
+                                            WorkFlowConstruct stockWorkflow = m_IDToWorkflow[workflow.ID];
                                             if (stockWorkflow != null)
                                             {
                                                 dtOldModifiedOn = stockWorkflow.LastModifiedOn;
@@ -273,8 +273,8 @@ namespace BelveNex.BPAServer.Execution
                                 ExceptionManager.HandleServerException(ex);
                             }
 
-                            List<b.WorkFlowConstruct> theWorkflows = new List<b.WorkFlowConstruct>();
-                            foreach(b.WorkFlowConstruct flow in WorkflowsToUpdate.Values)                           
+                            List<WorkFlowConstruct> theWorkflows = new List<WorkFlowConstruct>();
+                            foreach(WorkFlowConstruct flow in WorkflowsToUpdate.Values)                           
                                 theWorkflows.Add(flow);          
 
                             // The notification is not awaited, so a slow reload in the execution
@@ -336,7 +336,7 @@ namespace BelveNex.BPAServer.Execution
         /// Replaces the cached copy, so later scans compare against this trigger's timestamp; the
         /// same ID is never left duplicated.
         /// </summary>
-        public void UpdateTrigger(b.TriggerConstruct UpdatedTrigger)
+        public void UpdateTrigger(TriggerConstruct UpdatedTrigger)
         {
             lock (m_IDToTrigger)
             {
@@ -346,7 +346,7 @@ namespace BelveNex.BPAServer.Execution
             }
         }
 
-        public void UpdateWorkflow(b.WorkFlowConstruct UpdatedWorkflow)
+        public void UpdateWorkflow(WorkFlowConstruct UpdatedWorkflow)
         {
             lock (m_IDToWorkflow)
             {
