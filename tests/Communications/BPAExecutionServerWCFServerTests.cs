@@ -13,7 +13,7 @@ namespace BelveNex.BPAServer.Execution.Tests.Communications
     public class BPAExecutionServerWCFServerTests : IDisposable
     {
         #region Test Implementor
-        /// <summary>Answers OpenSession, drains the queue as ExecutionServer.11.cs does, and answers QueryAgentMessageQueue without looking at the session.</summary>
+        /// <summary>Answers OpenSession, drains the queue as ExecutionServer.AgentMessagesAndCommBridgeEvents.cs does, and answers QueryAgentMessageQueue without looking at the session.</summary>
         private class TestImplementor : IBPAExecutionServer
         {
             public OpenSessionResponseMessage OpenSessionRequest(OpenSessionRequestMessage Request, ref BPAExecutionServerSession theSession)

@@ -15,7 +15,7 @@ namespace BelveNex.Utilities.Database
     /// double-quoted identifiers into MySQL syntax.
     /// Every table has the key column ID, the columns that the server filters or orders on, the
     /// class name of the construct the row holds (ClassName), and that construct serialized with
-    /// XmlSerializer (Data). Tables that only the schema steps of ExecutionServer.2/.3 name hold
+    /// XmlSerializer (Data). Tables that only the schema steps of ExecutionServer.SchemaChanges11_0To11_1/11_3To22_1 name hold
     /// constructs that this server does not keep; they exist so those steps find them (a new schema
     /// is current, and the steps add their own columns).
     /// </summary>
