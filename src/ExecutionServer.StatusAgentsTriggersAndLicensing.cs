@@ -11,8 +11,6 @@ using BelveNex.Messages.WCF;
 using BelveNex.Utilities.v11;
 using System.Threading;
 using System.Threading.Tasks;
-using uint32 = System.UInt32;
-using uint64 = System.UInt64;
 using BelveNex.Utilities.Database;
 using BelveNex.Communications.Server;
 using BelveNex.Triggers.Stock.Runtime;
