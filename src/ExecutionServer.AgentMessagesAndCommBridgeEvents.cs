@@ -17,7 +17,7 @@ namespace BelveNex.BPAServer.Execution
 {
     public partial class ExecutionServer : ServerBase, BelveNex.Communications.Server.IBPAExecutionServer, IExecutionServer
     {
-        #region Execution Server - BPAExecutionServerWCFServerIBPAExecutionServer Interface
+        #region Execution Server - IBPAExecutionServer Interface
 
         public GetTriggersForAgentResponseMessage GetTriggersForAgentRequest(GetTriggersForAgentRequestMessage Request, BPAExecutionServerSession theSession)
         {
