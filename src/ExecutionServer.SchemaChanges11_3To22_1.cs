@@ -51,7 +51,7 @@ namespace BelveNex.BPAServer.Execution
 					EventText = string.Format("{0} schema changes started", Version);
 					StringManager.GuardedWriteToEventLog(m_EventLogSourceName, EventText, System.Diagnostics.EventLogEntryType.Information);
 
-					string sConnectionString = ((ServerPropertiesBaseConstruct)m_ExecutionServerProperties).ConnectionString;
+					string sConnectionString = m_ExecutionServerProperties.ConnectionString;
 
 					DbConnection theConnection = null;
 					DbCommand theCommand = null;
@@ -150,7 +150,7 @@ namespace BelveNex.BPAServer.Execution
 				EventText = string.Format("{0} schema changes started", Version);
 				StringManager.GuardedWriteToEventLog(m_EventLogSourceName, EventText, System.Diagnostics.EventLogEntryType.Information);
 
-				string sConnectionString = ((ServerPropertiesBaseConstruct)m_ExecutionServerProperties).ConnectionString;
+				string sConnectionString = m_ExecutionServerProperties.ConnectionString;
 
 				DbConnection theConnection = null;
 				DbCommand theCommand = null;
@@ -275,7 +275,7 @@ namespace BelveNex.BPAServer.Execution
 				EventText = string.Format("{0} schema changes started", Version);
 				StringManager.GuardedWriteToEventLog(m_EventLogSourceName, EventText, System.Diagnostics.EventLogEntryType.Information);
 
-				string sConnectionString = ((ServerPropertiesBaseConstruct)m_ExecutionServerProperties).ConnectionString;
+				string sConnectionString = m_ExecutionServerProperties.ConnectionString;
 
 				DbConnection theConnection = null;
 				DbCommand theCommand = null;
@@ -381,7 +381,7 @@ namespace BelveNex.BPAServer.Execution
 				EventText = string.Format("{0} schema changes started", Version);
 				StringManager.GuardedWriteToEventLog(m_EventLogSourceName, EventText, System.Diagnostics.EventLogEntryType.Information);
 
-				string sConnectionString = ((ServerPropertiesBaseConstruct)m_ExecutionServerProperties).ConnectionString;
+				string sConnectionString = m_ExecutionServerProperties.ConnectionString;
 
 				DbConnection theConnection = null;
 				DbCommand theCommand = null;
@@ -504,7 +504,7 @@ namespace BelveNex.BPAServer.Execution
 				EventText = string.Format("{0} schema changes started", Version);
 				StringManager.GuardedWriteToEventLog(m_EventLogSourceName, EventText, System.Diagnostics.EventLogEntryType.Information);
 
-				string sConnectionString = ((ServerPropertiesBaseConstruct)m_ExecutionServerProperties).ConnectionString;
+				string sConnectionString = m_ExecutionServerProperties.ConnectionString;
 
 				DbConnection theConnection = null;
 				DbCommand theCommand = null;
@@ -610,7 +610,7 @@ namespace BelveNex.BPAServer.Execution
 				EventText = string.Format("{0} schema changes started", Version);
 				StringManager.GuardedWriteToEventLog(m_EventLogSourceName, EventText, System.Diagnostics.EventLogEntryType.Information);
 
-				string sConnectionString = ((ServerPropertiesBaseConstruct)m_ExecutionServerProperties).ConnectionString;
+				string sConnectionString = m_ExecutionServerProperties.ConnectionString;
 
 				DbConnection theConnection = null;
 				DbCommand theCommand = null;

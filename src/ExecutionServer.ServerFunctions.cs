@@ -526,7 +526,7 @@ namespace BelveNex.BPAServer.Execution
 		{
 			// Looks the user up by the fixed name "Administrator". If no such user exists and null
 			// comes back, Enabled throws.
-			UserConstruct userConstruct = (UserConstruct)m_DataManager.GetUserByUsername("Administrator");
+			UserConstruct userConstruct = m_DataManager.GetUserByUsername("Administrator");
 
 			// A disabled administrator is re-enabled before the warning is written. The log entry
 			// reports a change already made.

@@ -680,7 +680,7 @@ namespace BelveNex.BPAServer.Execution
             {             
                 // The default is whichever agent the collection lists first. When there are no
                 // agents, the result is String.Empty.
-                AutomationConstruct theAgent = (AutomationConstruct)theAgentConstructs[0];
+                AutomationConstruct theAgent = theAgentConstructs[0];
                 DefaultAgentID = theAgent.ID;
             }
 

@@ -310,7 +310,7 @@ namespace BelveNex.BPAServer.Execution
             {
                 if (!string.IsNullOrEmpty(Username))
                 {
-                    User = (UserConstruct)m_DataManager.GetUserByUsernameAndPassword(Username, Password);
+                    User = m_DataManager.GetUserByUsernameAndPassword(Username, Password);
                     FolderConstruct f = new FolderConstruct();
                     f.ID = "{A5B6AF52-5DAC-45a0-8B26-602E3E3BBC59}";
                     if (!(User != null && User.ValidatePassword(Password)

@@ -170,7 +170,7 @@ namespace BelveNex.BPAServer.Execution {
                                     //------WORKFLOW GETS DEFAULT AGENTS FROM THE WORKFLOW PROPERTIES----
                                     case WorkFlowAgentConstruct._ID:
                                         if (TheContainerWorkflowProperties == null)
-                                            TheContainerWorkflowProperties = GetCompositeWorkflowProperties(ChangedWorkFlow.ID, WorkflowPropertiesConstruct._ID, null) as WorkflowPropertiesConstruct;
+                                            TheContainerWorkflowProperties = GetCompositeWorkflowProperties(ChangedWorkFlow.ID, WorkflowPropertiesConstruct._ID, null);
 
                                         if (TheContainerWorkflowProperties != null) {
                                             AgentConstruct ThisAgent = null;
@@ -386,7 +386,7 @@ namespace BelveNex.BPAServer.Execution {
 
                             thisWorkFlow.ParseWorkflow();
 
-                            foreach (WorkFlowTriggerConstruct thisParentlessTrigger in ((WorkFlowConstruct)thisWorkFlow).GetParentlessTriggers()) {
+                            foreach (WorkFlowTriggerConstruct thisParentlessTrigger in thisWorkFlow.GetParentlessTriggers()) {
 
                                 // This uses the same filter as NotifyAgentsOfTriggerChanges, plus
                                 // the node's Enabled flag. Disabled nodes never enter the table.
@@ -411,7 +411,7 @@ namespace BelveNex.BPAServer.Execution {
                                                     // Properties are loaded lazily, once per workflow,
                                                     // and reset for each workflow.
                                                     if (UpdatedWorkflowProperties == null)
-                                                        UpdatedWorkflowProperties = GetCompositeWorkflowProperties(thisWorkFlow.ID, WorkflowPropertiesConstruct._ID, null) as WorkflowPropertiesConstruct;
+                                                        UpdatedWorkflowProperties = GetCompositeWorkflowProperties(thisWorkFlow.ID, WorkflowPropertiesConstruct._ID, null);
 
                                                     if (UpdatedWorkflowProperties != null) {
                                                         AgentConstruct ThisAgent = null;
