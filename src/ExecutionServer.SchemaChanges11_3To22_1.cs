@@ -408,11 +408,9 @@ namespace BelveNex.BPAServer.Execution
 						theCommand = new SqlCommand();
 
 						Dictionary<string, string> sqlTableCommands = BelveNex.Utilities.Database.DatabaseManager.GetTableCreationCommands_SQL();
-						// The variable name mentions credentials, but the command it holds creates
-						// VaultConnections.
-						string sqlCreateCredentialsCommand = sqlTableCommands["VaultConnections"];
+						string sqlCreateVaultConnectionCommand = sqlTableCommands["VaultConnections"];
 
-						Commands.Add(sqlCreateCredentialsCommand);
+						Commands.Add(sqlCreateVaultConnectionCommand);
 
 						Commands.Add("ALTER TABLE systempermissions ADD ViewVaultConnectionsPermission smallint NULL");
 						Commands.Add("ALTER TABLE systempermissions ADD EditVaultConnectionsPermission smallint NULL");
@@ -423,10 +421,10 @@ namespace BelveNex.BPAServer.Execution
 						theCommand = new Devart.Data.MySql.MySqlCommand();
 
 						Dictionary<string, string> mysqlTableCommands = BelveNex.Utilities.Database.DatabaseManager.GetTableCreationCommands_SQL();
-						string mysqlCreateCredentialsCommand = mysqlTableCommands["VaultConnections"];
-						mysqlCreateCredentialsCommand = BelveNex.Utilities.Database.DatabaseManager.ConvertToMYSQLSyntax(mysqlCreateCredentialsCommand);
+						string mysqlCreateVaultConnectionCommand = mysqlTableCommands["VaultConnections"];
+						mysqlCreateVaultConnectionCommand = BelveNex.Utilities.Database.DatabaseManager.ConvertToMYSQLSyntax(mysqlCreateVaultConnectionCommand);
 
-						Commands.Add(mysqlCreateCredentialsCommand);
+						Commands.Add(mysqlCreateVaultConnectionCommand);
 
 						Commands.Add("ALTER TABLE systempermissions ADD ViewVaultConnectionsPermission smallint NULL");
 						Commands.Add("ALTER TABLE systempermissions ADD EditVaultConnectionsPermission smallint NULL");
@@ -437,9 +435,9 @@ namespace BelveNex.BPAServer.Execution
 						theCommand = new Oracle.ManagedDataAccess.Client.OracleCommand();
 
 						Dictionary<string, string> oracleTableCommands = BelveNex.Utilities.Database.DatabaseManager.GetTableCreationCommands_Oracle();
-						string oracleCreateCredentialsCommand = oracleTableCommands["VaultConnections"];
+						string oracleCreateVaultConnectionCommand = oracleTableCommands["VaultConnections"];
 
-						Commands.Add(oracleCreateCredentialsCommand);
+						Commands.Add(oracleCreateVaultConnectionCommand);
 
 						// On Oracle the permission columns are named "ViewVaultConnectionsPermiss"
 						// and "EditVaultConnectionsPermiss". The other stores use the full
