@@ -142,29 +142,29 @@ namespace BelveNex.BPAServer.Execution
             }
 
             //look for user groups for admins,  do we already have a default group, if not create one
-            bool userGroupExists = false;
+            bool userGroupMissing = false;
             ConstructCollection userGroups = m_DataManager.GetConstructsByParentID(ConstructType.UserGroup, "{E6B6C664-3B87-43a1-AD19-4B60191B8F3C}");
 
             // The flag is true when the group must be created. That is the case when there are no
             // groups under this parent, or when none has Notes starting with the marker text. A
             // group whose Notes start with that text stops the search.
             if (userGroups == null || userGroups.Count == 0)
-                userGroupExists = true;
+                userGroupMissing = true;
             else
             {
-                userGroupExists = true;
+                userGroupMissing = true;
                 for (int i = 0; i < userGroups.Count; i++)
                 {
                     UserGroupConstruct ugc = (UserGroupConstruct)userGroups[i];
                     if (ugc.Notes.StartsWith("Default user group that has all permissions granted"))
                     {
-                        userGroupExists = false;
+                        userGroupMissing = false;
                         break;
                     }
                 }
             }
 
-            if (userGroupExists == true)
+            if (userGroupMissing == true)
             {
                 UserGroupConstruct newUserGroup = new UserGroupConstruct();
                 newUserGroup.Name = "Administrators";
