@@ -398,54 +398,54 @@ namespace BelveNex.BPAServer.Execution
             // These four lists are parallel. Index i pairs an item type, its items, the root ID
             // they move to, and the log heading. Any entry added must be added to all four in the
             // same position.
-            var constructsToCheck = new List<string>();
+            var rootFolderIDs = new List<string>();
             var sErrorMessages = new List<string>();
             var types = new List<ConstructType>();
             var collections = new List<ConstructCollection>();
 
             types.Add(ConstructType.WorkflowConstruct);
             collections.Add(m_DataManager.GetAllConstructInfos(ConstructType.WorkflowConstruct));
-            constructsToCheck.Add("{589D12C2-1282-4466-B7E3-FE547509AF31}");
+            rootFolderIDs.Add("{589D12C2-1282-4466-B7E3-FE547509AF31}");
             sErrorMessages.Add("Workflows:");
 
             types.Add(ConstructType.TaskConstruct);
             collections.Add(m_DataManager.GetAllConstructInfos(ConstructType.TaskConstruct));
-            constructsToCheck.Add("{E893A7FD-2758-4315-9181-93F8728332E5}");
+            rootFolderIDs.Add("{E893A7FD-2758-4315-9181-93F8728332E5}");
             sErrorMessages.Add("Tasks:");
 
             types.Add(ConstructType.TriggerConstruct);
             collections.Add(m_DataManager.GetAllConstructInfos(ConstructType.TriggerConstruct));
-            constructsToCheck.Add("{5B00CA35-3EFB-41ea-95C0-D8B50B9BFA9F}");
+            rootFolderIDs.Add("{5B00CA35-3EFB-41ea-95C0-D8B50B9BFA9F}");
             sErrorMessages.Add("Conditions:");
 
             types.Add(ConstructType.ProcessConstruct);
             collections.Add(m_DataManager.GetAllConstructInfos(ConstructType.ProcessConstruct));
-            constructsToCheck.Add("{8E19BEB0-9625-4810-AF6E-5EAD7069E83C}");
+            rootFolderIDs.Add("{8E19BEB0-9625-4810-AF6E-5EAD7069E83C}");
             sErrorMessages.Add("Processes:");
 
             types.Add(ConstructType.User);
             collections.Add(m_DataManager.GetAllConstructInfos(ConstructType.User));
-            constructsToCheck.Add("{CF0A8EFD-08A7-47b1-9A2A-335B743D284A}");
+            rootFolderIDs.Add("{CF0A8EFD-08A7-47b1-9A2A-335B743D284A}");
             sErrorMessages.Add("Users:");
 
             types.Add(ConstructType.UserGroup);
             collections.Add(m_DataManager.GetAllConstructInfos(ConstructType.UserGroup));
-            constructsToCheck.Add("{E6B6C664-3B87-43a1-AD19-4B60191B8F3C}");
+            rootFolderIDs.Add("{E6B6C664-3B87-43a1-AD19-4B60191B8F3C}");
             sErrorMessages.Add("User Groups:");
 
             types.Add(ConstructType.AgentGroup);
             collections.Add(m_DataManager.GetAllConstructInfos(ConstructType.AgentGroup));
-            constructsToCheck.Add("{65B26C46-C286-45d8-88AE-2E16774F0DAB}");
+            rootFolderIDs.Add("{65B26C46-C286-45d8-88AE-2E16774F0DAB}");
             sErrorMessages.Add("Agent Groups:");
 
-            ConstructCollection agents1 = m_DataManager.GetAllConstructs(ConstructType.AgentConstruct);
+            ConstructCollection allAgents = m_DataManager.GetAllConstructs(ConstructType.AgentConstruct);
             ConstructCollection taskAgents = new ConstructCollection();
             ConstructCollection processAgents = new ConstructCollection();
             // Agents are split by AgentType into separate collections so each kind can move to its
             // own root. Agents of any other type are not checked.
-            for (int j = 0; j < agents1.Count; ++j)
+            for (int j = 0; j < allAgents.Count; ++j)
             {
-                AgentConstruct agent = (AgentConstruct)agents1[j];
+                AgentConstruct agent = (AgentConstruct)allAgents[j];
                 // Wrapping each agent as an info construct gives it the same shape as the
                 // collections fetched by GetAllConstructInfos.
                 var info = new AutomationObjectInfoConstruct(agent);
@@ -456,12 +456,12 @@ namespace BelveNex.BPAServer.Execution
             }
             types.Add(ConstructType.AgentConstruct);
             collections.Add(taskAgents);
-            constructsToCheck.Add("{A5B6AF52-5DAC-45a0-8B26-602E3E3BBC59}");
+            rootFolderIDs.Add("{A5B6AF52-5DAC-45a0-8B26-602E3E3BBC59}");
             sErrorMessages.Add("Task Agents:");
 
             types.Add(ConstructType.AgentConstruct);
             collections.Add(processAgents);
-            constructsToCheck.Add("{84334DCF-3643-4988-83CA-79019097AA7D}");
+            rootFolderIDs.Add("{84334DCF-3643-4988-83CA-79019097AA7D}");
             sErrorMessages.Add("Process Agents:");
 
             for (int i = 0; i < types.Count; ++i)
@@ -478,7 +478,7 @@ namespace BelveNex.BPAServer.Execution
                         // The full record is loaded because the collection holds only info
                         // constructs. UpdateRecord is given the loaded record.
                         ObjectConstruct objToUpdate = m_DataManager.GetRecord(constructs[j].ID, constructs[j].Type);
-                        string parentID = constructsToCheck[i];
+                        string parentID = rootFolderIDs[i];
 
                         if (!hasHeader)
                         {
