@@ -361,8 +361,8 @@ namespace BelveNex.BPAServer.Execution
             // int.MinValue is returned when the agent has no live session, so callers can tell "no
             // data" apart from a real CPU percentage of 0.
             int val = int.MinValue;
-            string agentID = GetAgentSessionID(VirtualAgentID);
-            BPAExecutionServerSession theSession = m_WCFServer.GetSessionFromSessionID(agentID);
+            string sessionID = GetAgentSessionID(VirtualAgentID);
+            BPAExecutionServerSession theSession = m_WCFServer.GetSessionFromSessionID(sessionID);
             if (theSession != null)
             {
                 val = theSession.LatestMetrics.TotalCPUPercentage;
