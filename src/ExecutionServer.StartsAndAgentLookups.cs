@@ -230,10 +230,8 @@ namespace BelveNex.BPAServer.Execution
                     // Trigger, so the message carries whatever values this call sets.
                     EvaluateConditionExpressions(Trigger, WorkflowInstanceID);
 
-                    TriggerConstruct triggerCopyGUID = triggerCopy;
-
                     UpdateTriggerOnAgentRequestMessage triggerMessage = new UpdateTriggerOnAgentRequestMessage();
-                    triggerMessage.Trigger = triggerCopyGUID;
+                    triggerMessage.Trigger = triggerCopy;
                     triggerMessage.ConnectionID = Session.SessionID;
 
                     try
