@@ -620,7 +620,7 @@ namespace BelveNex.BPAServer.Execution
                 theResponse.AgentProperties = theAgentProperties;
                 theResponse.AuthenticationResultCode = AuthenticationResult.Succeeded;
                 theResponse.Authority = AuthenticatingAuthority.Agent;
-                theResponse.Version = 22010064;
+                theResponse.Version = SERVER_VERSION;
 
                 LicenseKeyInfo theLicenseKeyInfo = null;
                 m_LicenseManager.GetLicenseKeyInfo(ref theLicenseKeyInfo);
