@@ -210,7 +210,7 @@ namespace BelveNex.BPAServer.Execution
 			//now do agents missing names
 			if (agentsMissingNames != null)
 			{
-				foreach (RunningWorkflowItemInstanceInfo acaws in agentsMissingNames)
+				foreach (RunningWorkflowItemInstanceInfo infoMissingAgentName in agentsMissingNames)
 				{
 					//Try to get name of construct if we have more then one
 					AutomationConstruct creAgent = null;
@@ -233,23 +233,23 @@ namespace BelveNex.BPAServer.Execution
 							}
 						}
 
-						if (agents.ContainsKey(acaws.AgentID))
+						if (agents.ContainsKey(infoMissingAgentName.AgentID))
 						{
-							AgentConstruct agent = agents[acaws.AgentID];
+							AgentConstruct agent = agents[infoMissingAgentName.AgentID];
 							creAgent = agent;
 						}
 					}
 					else
 					{
 						//just hit db for agent
-						creAgent = m_DataManager.GetRecord(acaws.AgentID, ConstructType.Agent);
+						creAgent = m_DataManager.GetRecord(infoMissingAgentName.AgentID, ConstructType.Agent);
 					}
 
 					//Set Agent name
 					if (creAgent != null)
-						acaws.AgentName = creAgent.Name;
+						infoMissingAgentName.AgentName = creAgent.Name;
 					else
-						acaws.AgentName = acaws.AgentID;
+						infoMissingAgentName.AgentName = infoMissingAgentName.AgentID;
 				}
 			}
 
