@@ -152,11 +152,11 @@ namespace BelveNex.BPAServer.Execution {
 
                             // All agents are reloaded for each qualifying trigger. This lets a
                             // plain agent ID be checked for the BPA_Agent type.
-                            ConstructCollection AllAgentsX = m_DataManager.GetAllConstructs(ConstructType.Agent);
-                            if (AllAgentsX != null) {
-                                for (int x = 0; x < AllAgentsX.Count; x++) {
+                            ConstructCollection AllAgents = m_DataManager.GetAllConstructs(ConstructType.Agent);
+                            if (AllAgents != null) {
+                                for (int x = 0; x < AllAgents.Count; x++) {
 
-                                    AgentConstruct thisAgent = (AgentConstruct)AllAgentsX[x];
+                                    AgentConstruct thisAgent = (AgentConstruct)AllAgents[x];
                                     Agents.Add(thisAgent.ID, thisAgent);
                                 }
                             }
@@ -287,14 +287,14 @@ namespace BelveNex.BPAServer.Execution {
                                 if (session != null && m_WCFServer.IsSessionAuthenticated(session.SessionID)) {
 
                                     //The evaluation of expressions is done here, because there could be more that one trigger to evaluate for each agent. There are several cases where a single parentless trigger applies to more than one client agent. The evaluation is done several times over, and we don't want to incur that penalty, so we will just do it once here for each agent that we need to modifiy
-                                    TriggerConstruct TriggerToSendX = ActualTriggerInScope;
+                                    TriggerConstruct TriggerToSend = ActualTriggerInScope;
                                     // This evaluates once per agent entry. The result can be a new
                                     // copy or, when no property holds a '%', the stored trigger
                                     // itself.
-                                    TriggerToSendX = EvaluateTriggerExpressions(ActualTriggerInScope);
+                                    TriggerToSend = EvaluateTriggerExpressions(ActualTriggerInScope);
 
                                     UpdateTriggerOnAgentRequestMessage request = new UpdateTriggerOnAgentRequestMessage();
-                                    request.Trigger = TriggerToSendX;
+                                    request.Trigger = TriggerToSend;
                                     request.ConnectionID = session.SessionID;
 
                                     // Messages are only collected here. They are sent after every
