@@ -18,7 +18,6 @@ using BelveNex.Communications.CredentialBroker;
 
 using BelveNex.Utilities.v11;
 using BelveNex.Utilities.Database;
-using System.Threading.Tasks;
 
 namespace BelveNex.BPAServer.Execution
 {
