@@ -230,10 +230,8 @@ namespace BelveNex.BPAServer.Execution
                     // Trigger, so the message carries whatever values this call sets.
                     EvaluateConditionExpressions(Trigger, WorkflowInstanceID);
 
-                    TriggerConstruct triggerCopyGUID = triggerCopy;
-
                     UpdateTriggerOnAgentRequestMessage triggerMessage = new UpdateTriggerOnAgentRequestMessage();
-                    triggerMessage.Trigger = triggerCopyGUID;
+                    triggerMessage.Trigger = triggerCopy;
                     triggerMessage.ConnectionID = Session.SessionID;
 
                     try
@@ -680,7 +678,7 @@ namespace BelveNex.BPAServer.Execution
             {             
                 // The default is whichever agent the collection lists first. When there are no
                 // agents, the result is String.Empty.
-                AutomationConstruct theAgent = (AutomationConstruct)theAgentConstructs[0];
+                AutomationConstruct theAgent = theAgentConstructs[0];
                 DefaultAgentID = theAgent.ID;
             }
 

@@ -18,7 +18,6 @@ using BelveNex.Communications.CredentialBroker;
 
 using BelveNex.Utilities.v11;
 using BelveNex.Utilities.Database;
-using System.Threading.Tasks;
 
 namespace BelveNex.BPAServer.Execution
 {
@@ -620,7 +619,7 @@ namespace BelveNex.BPAServer.Execution
                 theResponse.AgentProperties = theAgentProperties;
                 theResponse.AuthenticationResultCode = AuthenticationResult.Succeeded;
                 theResponse.Authority = AuthenticatingAuthority.Agent;
-                theResponse.Version = 22010064;
+                theResponse.Version = SERVER_VERSION;
 
                 LicenseKeyInfo theLicenseKeyInfo = null;
                 m_LicenseManager.GetLicenseKeyInfo(ref theLicenseKeyInfo);

@@ -152,11 +152,11 @@ namespace BelveNex.BPAServer.Execution {
 
                             // All agents are reloaded for each qualifying trigger. This lets a
                             // plain agent ID be checked for the BPA_Agent type.
-                            ConstructCollection AllAgentsX = m_DataManager.GetAllConstructs(ConstructType.Agent);
-                            if (AllAgentsX != null) {
-                                for (int x = 0; x < AllAgentsX.Count; x++) {
+                            ConstructCollection AllAgents = m_DataManager.GetAllConstructs(ConstructType.Agent);
+                            if (AllAgents != null) {
+                                for (int x = 0; x < AllAgents.Count; x++) {
 
-                                    AgentConstruct thisAgent = (AgentConstruct)AllAgentsX[x];
+                                    AgentConstruct thisAgent = (AgentConstruct)AllAgents[x];
                                     Agents.Add(thisAgent.ID, thisAgent);
                                 }
                             }
@@ -170,7 +170,7 @@ namespace BelveNex.BPAServer.Execution {
                                     //------WORKFLOW GETS DEFAULT AGENTS FROM THE WORKFLOW PROPERTIES----
                                     case WorkFlowAgentConstruct._ID:
                                         if (TheContainerWorkflowProperties == null)
-                                            TheContainerWorkflowProperties = GetCompositeWorkflowProperties(ChangedWorkFlow.ID, WorkflowPropertiesConstruct._ID, null) as WorkflowPropertiesConstruct;
+                                            TheContainerWorkflowProperties = GetCompositeWorkflowProperties(ChangedWorkFlow.ID, WorkflowPropertiesConstruct._ID, null);
 
                                         if (TheContainerWorkflowProperties != null) {
                                             AgentConstruct ThisAgent = null;
@@ -287,14 +287,14 @@ namespace BelveNex.BPAServer.Execution {
                                 if (session != null && m_WCFServer.IsSessionAuthenticated(session.SessionID)) {
 
                                     //The evaluation of expressions is done here, because there could be more that one trigger to evaluate for each agent. There are several cases where a single parentless trigger applies to more than one client agent. The evaluation is done several times over, and we don't want to incur that penalty, so we will just do it once here for each agent that we need to modifiy
-                                    TriggerConstruct TriggerToSendX = ActualTriggerInScope;
+                                    TriggerConstruct TriggerToSend = ActualTriggerInScope;
                                     // This evaluates once per agent entry. The result can be a new
                                     // copy or, when no property holds a '%', the stored trigger
                                     // itself.
-                                    TriggerToSendX = EvaluateTriggerExpressions(ActualTriggerInScope);
+                                    TriggerToSend = EvaluateTriggerExpressions(ActualTriggerInScope);
 
                                     UpdateTriggerOnAgentRequestMessage request = new UpdateTriggerOnAgentRequestMessage();
-                                    request.Trigger = TriggerToSendX;
+                                    request.Trigger = TriggerToSend;
                                     request.ConnectionID = session.SessionID;
 
                                     // Messages are only collected here. They are sent after every
@@ -386,7 +386,7 @@ namespace BelveNex.BPAServer.Execution {
 
                             thisWorkFlow.ParseWorkflow();
 
-                            foreach (WorkFlowTriggerConstruct thisParentlessTrigger in ((WorkFlowConstruct)thisWorkFlow).GetParentlessTriggers()) {
+                            foreach (WorkFlowTriggerConstruct thisParentlessTrigger in thisWorkFlow.GetParentlessTriggers()) {
 
                                 // This uses the same filter as NotifyAgentsOfTriggerChanges, plus
                                 // the node's Enabled flag. Disabled nodes never enter the table.
@@ -411,7 +411,7 @@ namespace BelveNex.BPAServer.Execution {
                                                     // Properties are loaded lazily, once per workflow,
                                                     // and reset for each workflow.
                                                     if (UpdatedWorkflowProperties == null)
-                                                        UpdatedWorkflowProperties = GetCompositeWorkflowProperties(thisWorkFlow.ID, WorkflowPropertiesConstruct._ID, null) as WorkflowPropertiesConstruct;
+                                                        UpdatedWorkflowProperties = GetCompositeWorkflowProperties(thisWorkFlow.ID, WorkflowPropertiesConstruct._ID, null);
 
                                                     if (UpdatedWorkflowProperties != null) {
                                                         AgentConstruct ThisAgent = null;

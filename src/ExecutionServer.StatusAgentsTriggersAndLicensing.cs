@@ -11,8 +11,6 @@ using BelveNex.Messages.WCF;
 using BelveNex.Utilities.v11;
 using System.Threading;
 using System.Threading.Tasks;
-using uint32 = System.UInt32;
-using uint64 = System.UInt64;
 using BelveNex.Utilities.Database;
 using BelveNex.Communications.Server;
 using BelveNex.Triggers.Stock.Runtime;
@@ -312,7 +310,7 @@ namespace BelveNex.BPAServer.Execution
             {
                 if (!string.IsNullOrEmpty(Username))
                 {
-                    User = (UserConstruct)m_DataManager.GetUserByUsernameAndPassword(Username, Password);
+                    User = m_DataManager.GetUserByUsernameAndPassword(Username, Password);
                     FolderConstruct f = new FolderConstruct();
                     f.ID = "{A5B6AF52-5DAC-45a0-8B26-602E3E3BBC59}";
                     if (!(User != null && User.ValidatePassword(Password)
