@@ -601,7 +601,7 @@ namespace BelveNex.BPAServer.Execution
                 WorkFlowTriggerConstruct wftc = (WorkFlowTriggerConstruct)ChangedWorkFlow.Triggers[i];
                 // Only start-schedule triggers are registered. Null entries and other trigger
                 // types are skipped.
-                if (wftc != null && wftc.TriggerType == TriggerType.StartySchedule)
+                if (wftc != null && wftc.TriggerType == TriggerType.Schedule)
                 {
                     TriggerConstruct tc = null;
                     // A trigger ID that is not found is cached as null. Later references to it in

@@ -1,8 +1,7 @@
 namespace BelveNex.Constructs.v11
 {
     /// <summary>
-    /// The kind of a trigger (condition). StartySchedule is the schedule trigger that starts a
-    /// workflow, i.e. Schedule.
+    /// The kind of a trigger (condition).
     /// </summary>
     public enum TriggerType
     {
@@ -20,8 +19,6 @@ namespace BelveNex.Constructs.v11
         SNMP,
         Startup,
         Window,
-        WMI,
-
-        StartySchedule = Schedule
+        WMI
     }
 }
