@@ -4,7 +4,6 @@ using System.Threading;
 using System.Diagnostics;
 using BelveNex.Constructs.v11;
 using BelveNex.Utilities.v11;
-using WorkFlow = BelveNex.Constructs.v11;
 
 namespace BelveNex.BPAServer.Execution {
 
@@ -45,7 +44,7 @@ namespace BelveNex.BPAServer.Execution {
 						return returnValue;
 					}
 
-					if (rwfi.ConstructType == WorkFlow::ConstructType.WORKFLOW) rwfi.Output = Result.ResultData;
+					if (rwfi.ConstructType == ConstructType.WORKFLOW) rwfi.Output = Result.ResultData;
 
 					// A step with this status marker only records its raw result under its item ID
 					// for a pending agent metric query and returns. It does not follow links,
@@ -71,74 +70,74 @@ namespace BelveNex.BPAServer.Execution {
 
 					switch (workflowItem.ConstructType) {
 					
-						case WorkFlow::ConstructType.TRIGGER:
-							if (Result.Result == WorkFlow::AutomationObjectRunResultType.FAILED) {
+						case ConstructType.TRIGGER:
+							if (Result.Result == AutomationObjectRunResultType.FAILED) {
 								if (!properties.TriggerEvaluationFailure) {
 									rwfi.IgnoredErrors.Add(Result.Text);
-									resultType = WorkFlow::AutomationObjectRunResultType.DONE;
+									resultType = AutomationObjectRunResultType.DONE;
 								}
-								else resultType = WorkFlow::AutomationObjectRunResultType.FAILED;
+								else resultType = AutomationObjectRunResultType.FAILED;
 							}
-							if (Result.Result == WorkFlow::AutomationObjectRunResultType.STOPPED) {
+							if (Result.Result == AutomationObjectRunResultType.STOPPED) {
 								if (!properties.TriggerStopped) {
 									rwfi.IgnoredErrors.Add(ResourceStrings.RunningWorkflowInstanceStrings.ConditionEvaluationStopped);
-									resultType = WorkFlow::AutomationObjectRunResultType.DONE;
+									resultType = AutomationObjectRunResultType.DONE;
 								}
-								else resultType = WorkFlow::AutomationObjectRunResultType.FAILED;
+								else resultType = AutomationObjectRunResultType.FAILED;
 							}
-							if (Result.Result == WorkFlow::AutomationObjectRunResultType.TIMEDOUT) {
+							if (Result.Result == AutomationObjectRunResultType.TIMEDOUT) {
 								if (!properties.TriggerTimedOut) {
 									rwfi.IgnoredErrors.Add(ResourceStrings.RunningWorkflowInstanceStrings.ConditionEvaluationTimedOut);
-									resultType = WorkFlow::AutomationObjectRunResultType.DONE;
+									resultType = AutomationObjectRunResultType.DONE;
 								}
-								else resultType = WorkFlow::AutomationObjectRunResultType.FAILED;
+								else resultType = AutomationObjectRunResultType.FAILED;
 							}
-							if (Result.Result == WorkFlow::AutomationObjectRunResultType.END_TASK_EARLY) {
-								resultType = WorkFlow::AutomationObjectRunResultType.END_TASK_EARLY;
+							if (Result.Result == AutomationObjectRunResultType.END_TASK_EARLY) {
+								resultType = AutomationObjectRunResultType.END_TASK_EARLY;
 							}
 							break;
-						case WorkFlow::ConstructType.TASK:
-						case WorkFlow::ConstructType.BEGIN:
-						case WorkFlow::ConstructType.WORKFLOW:
-							if (Result.Result == WorkFlow::AutomationObjectRunResultType.FAILED) {
+						case ConstructType.TASK:
+						case ConstructType.BEGIN:
+						case ConstructType.WORKFLOW:
+							if (Result.Result == AutomationObjectRunResultType.FAILED) {
 								if (!properties.TaskRuntimeFailure) {
 									rwfi.IgnoredErrors.Add(ResourceStrings.RunningWorkflowInstanceStrings.ExecutionFailed);
-									resultType = WorkFlow::AutomationObjectRunResultType.DONE;
+									resultType = AutomationObjectRunResultType.DONE;
 								}
-								else resultType = WorkFlow::AutomationObjectRunResultType.FAILED;
+								else resultType = AutomationObjectRunResultType.FAILED;
 							}
-							if (Result.Result == WorkFlow::AutomationObjectRunResultType.ABORTED) {
+							if (Result.Result == AutomationObjectRunResultType.ABORTED) {
 								if (!properties.TaskAborted) {
 									rwfi.IgnoredErrors.Add(ResourceStrings.RunningWorkflowInstanceStrings.ExecutionAborted);
-									resultType = WorkFlow::AutomationObjectRunResultType.DONE;
+									resultType = AutomationObjectRunResultType.DONE;
 								}
-								else resultType = WorkFlow::AutomationObjectRunResultType.FAILED;
+								else resultType = AutomationObjectRunResultType.FAILED;
 							}
-							if (Result.Result == WorkFlow::AutomationObjectRunResultType.STOPPED) {
+							if (Result.Result == AutomationObjectRunResultType.STOPPED) {
 								if (!properties.TaskStopped) {
 									rwfi.IgnoredErrors.Add(ResourceStrings.RunningWorkflowInstanceStrings.ExecutionStopped);
-									resultType = WorkFlow::AutomationObjectRunResultType.DONE;
+									resultType = AutomationObjectRunResultType.DONE;
 								}
-								else resultType = WorkFlow::AutomationObjectRunResultType.FAILED;
+								else resultType = AutomationObjectRunResultType.FAILED;
 							}
-							if (Result.Result == WorkFlow::AutomationObjectRunResultType.TIMEDOUT) {
+							if (Result.Result == AutomationObjectRunResultType.TIMEDOUT) {
 								if (!properties.TaskTimedOut) {
 									rwfi.IgnoredErrors.Add(ResourceStrings.RunningWorkflowInstanceStrings.ExecutionTimedOut);
-									resultType = WorkFlow::AutomationObjectRunResultType.DONE;
+									resultType = AutomationObjectRunResultType.DONE;
 								}
-								else resultType = WorkFlow::AutomationObjectRunResultType.FAILED;
+								else resultType = AutomationObjectRunResultType.FAILED;
 							}
-							if (Result.Result == WorkFlow::AutomationObjectRunResultType.END_TASK) {
-								resultType = WorkFlow::AutomationObjectRunResultType.FAILED;
+							if (Result.Result == AutomationObjectRunResultType.END_TASK) {
+								resultType = AutomationObjectRunResultType.FAILED;
 							}
-							if (Result.Result == WorkFlow::AutomationObjectRunResultType.END_TASK_EARLY) {
-								resultType = WorkFlow::AutomationObjectRunResultType.END_TASK_EARLY;
+							if (Result.Result == AutomationObjectRunResultType.END_TASK_EARLY) {
+								resultType = AutomationObjectRunResultType.END_TASK_EARLY;
 							}
-							if (Result.Result == WorkFlow::AutomationObjectRunResultType.END_TASK_INDICATE_FAILURE) {
-								resultType = WorkFlow::AutomationObjectRunResultType.END_TASK_INDICATE_FAILURE;
+							if (Result.Result == AutomationObjectRunResultType.END_TASK_INDICATE_FAILURE) {
+								resultType = AutomationObjectRunResultType.END_TASK_INDICATE_FAILURE;
 							}
-							if (Result.Result == WorkFlow::AutomationObjectRunResultType.FAILED_TO_START) {
-								resultType = WorkFlow::AutomationObjectRunResultType.FAILED_TO_START;
+							if (Result.Result == AutomationObjectRunResultType.FAILED_TO_START) {
+								resultType = AutomationObjectRunResultType.FAILED_TO_START;
 							}
 							break;
 						default:
@@ -148,21 +147,21 @@ namespace BelveNex.BPAServer.Execution {
 					// For this exact failure text, the instance status is written as DONE.
 					// resultType keeps its value, so the links and failure handling below are not
 					// affected.
-					if (setResult == WorkFlow::AutomationObjectRunResultType.FAILED && Result.Text == @"01191980")
-						UpdateWorkFlowItemInstanceStatusByResult(WorkflowItemInstanceID, WorkFlow::AutomationObjectRunResultType.DONE, Result.Text);
+					if (setResult == AutomationObjectRunResultType.FAILED && Result.Text == @"01191980")
+						UpdateWorkFlowItemInstanceStatusByResult(WorkflowItemInstanceID, AutomationObjectRunResultType.DONE, Result.Text);
 					else UpdateWorkFlowItemInstanceStatusByResult(WorkflowItemInstanceID, resultType, Result.Text);
 
 					// This runs after the status update, so the stored status stays
 					// FAILED_TO_START while link choice uses the resolved did-not-run status.
-					if (Result.Result == WorkFlow::AutomationObjectRunResultType.FAILED_TO_START) {
+					if (Result.Result == AutomationObjectRunResultType.FAILED_TO_START) {
 						resultType = TaskManager.ResolveDidNotRunStatus(Result.Text);
 					}
 
 					RemoveRunningWorkflowItemInstance(WorkflowItemInstanceID);
 
 					//ok
-					if (resultType == WorkFlow::AutomationObjectRunResultType.FAILED) {
-						if (properties.OnBeforeErrorAction == WorkFlow::OnErrorActions.BEFORERETRY_TASK) {
+					if (resultType == AutomationObjectRunResultType.FAILED) {
+						if (properties.OnBeforeErrorAction == OnErrorActions.BEFORERETRY_TASK) {
 							//get retry varibales
 							bool shouldRetry = false;
 							if (rwfi.PotentialErrors != null && rwfi.PotentialErrors.Count > 0) {
@@ -176,8 +175,8 @@ namespace BelveNex.BPAServer.Execution {
 							// END_TASK and FAILED_TO_START become FAILED only for task-like steps,
 							// so they are retried here as well as agent failure or agent offline.
 							// Any other failure is not retried.
-							if (setResult == WorkFlow::AutomationObjectRunResultType.END_TASK) shouldRetry = true;
-							if (setResult == WorkFlow::AutomationObjectRunResultType.FAILED_TO_START) shouldRetry = true;
+							if (setResult == AutomationObjectRunResultType.END_TASK) shouldRetry = true;
+							if (setResult == AutomationObjectRunResultType.FAILED_TO_START) shouldRetry = true;
 
 							if (shouldRetry) {
 
@@ -214,7 +213,7 @@ namespace BelveNex.BPAServer.Execution {
 
 									WorkFlowItemConstruct rti = null;
 
-									if (rwfi.ConstructType == WorkFlow::ConstructType.TRIGGER) {
+									if (rwfi.ConstructType == ConstructType.TRIGGER) {
 
 										//triggers take trigger construct
 										rti = new WorkFlowTriggerConstruct { TriggerType = ((WorkFlowTriggerConstruct)workflowItem).TriggerType };
@@ -297,7 +296,7 @@ namespace BelveNex.BPAServer.Execution {
 
 								if (adgi.WorkflowItemInstanceIDToAgentID.ContainsKey(tID)) {
 									didRun = true;
-									Dictionary<string, WorkFlow::AutomationObjectRunResultType> runResults = adgi.WorkflowItemInstanceIDToRunResult;
+									Dictionary<string, AutomationObjectRunResultType> runResults = adgi.WorkflowItemInstanceIDToRunResult;
 
 									// The slot is updated only if it already exists. An instance
 									// the group did not register leaves the tally as it is.
@@ -307,20 +306,20 @@ namespace BelveNex.BPAServer.Execution {
 										runResults.Add(tID, setResult);
 									}
 
-									foreach (WorkFlow::AutomationObjectRunResultType i in runResults.Values)
-										if (i == WorkFlow::AutomationObjectRunResultType.UNKNOWN) done = false;
+									foreach (AutomationObjectRunResultType i in runResults.Values)
+										if (i == AutomationObjectRunResultType.UNKNOWN) done = false;
 
 									// UNKNOWN marks an agent that has not reported yet. The group
 									// result is decided only after every slot is filled.
 									if (!done) return 1;
 
-									WorkFlow::AutomationObjectRunResultType finalResult = WorkFlow::AutomationObjectRunResultType.DONE;
+									AutomationObjectRunResultType finalResult = AutomationObjectRunResultType.DONE;
 
-									if (properties.DistributionType == WorkFlow::AgentDistributionTypes.Subset) {
+									if (properties.DistributionType == AgentDistributionTypes.Subset) {
 										int count = 0;
 
-										foreach (WorkFlow::AutomationObjectRunResultType result in runResults.Values)
-											if (result == WorkFlow::AutomationObjectRunResultType.DONE) count++;
+										foreach (AutomationObjectRunResultType result in runResults.Values)
+											if (result == AutomationObjectRunResultType.DONE) count++;
 
 										// In Subset and PolicySubset modes, if no agent has
 										// succeeded and some agents have not been tried yet, the
@@ -339,11 +338,11 @@ namespace BelveNex.BPAServer.Execution {
 										}
 
 									}
-									else if (properties.DistributionType == WorkFlow::AgentDistributionTypes.PolicySubset) {
+									else if (properties.DistributionType == AgentDistributionTypes.PolicySubset) {
 										int count = 0;
 
-										foreach (WorkFlow::AutomationObjectRunResultType result in runResults.Values)
-											if (result == WorkFlow::AutomationObjectRunResultType.DONE) count++;
+										foreach (AutomationObjectRunResultType result in runResults.Values)
+											if (result == AutomationObjectRunResultType.DONE) count++;
 
 										if (count < 1) {
 
@@ -362,26 +361,26 @@ namespace BelveNex.BPAServer.Execution {
 											case SubsetErrorCauses.SubsetHasErrors:
 												int againCount = 0;
 
-												foreach (WorkFlow::AutomationObjectRunResultType result in runResults.Values)
-													if (result != WorkFlow::AutomationObjectRunResultType.DONE) againCount++;
+												foreach (AutomationObjectRunResultType result in runResults.Values)
+													if (result != AutomationObjectRunResultType.DONE) againCount++;
 
-												if (againCount >= 1) finalResult = WorkFlow::AutomationObjectRunResultType.FAILED;
+												if (againCount >= 1) finalResult = AutomationObjectRunResultType.FAILED;
 												break;
 											case SubsetErrorCauses.SubsetErrorsCount:
 
 												int count = 0;
 
-												foreach (WorkFlow::AutomationObjectRunResultType result in runResults.Values)
-													if (result != WorkFlow::AutomationObjectRunResultType.DONE) count++;
+												foreach (AutomationObjectRunResultType result in runResults.Values)
+													if (result != AutomationObjectRunResultType.DONE) count++;
 
-												if (count >= properties.ErrorsCount) finalResult = WorkFlow::AutomationObjectRunResultType.FAILED;
+												if (count >= properties.ErrorsCount) finalResult = AutomationObjectRunResultType.FAILED;
 												break;
 
 											case SubsetErrorCauses.SubsetErrorsPercentage:
 
 												int percentErrorCount = 0;
 
-												foreach (WorkFlow::AutomationObjectRunResultType result in runResults.Values)
+												foreach (AutomationObjectRunResultType result in runResults.Values)
 													if (result != AutomationObjectRunResultType.DONE) percentErrorCount++;
 
 												// Example: 2 errors out of 5 results gives 0.4. With
@@ -391,11 +390,11 @@ namespace BelveNex.BPAServer.Execution {
 												float errorPercentage = (float)percentErrorCount / (float)runResults.Values.Count;
 												float requestedPercentage = properties.ErrorsPercentage / 100f;
 
-												if (errorPercentage >= requestedPercentage) finalResult = WorkFlow::AutomationObjectRunResultType.FAILED;
+												if (errorPercentage >= requestedPercentage) finalResult = AutomationObjectRunResultType.FAILED;
 
 												break;
 											case SubsetErrorCauses.SubsetAlwaysSucceeds:
-												finalResult = WorkFlow::AutomationObjectRunResultType.DONE;
+												finalResult = AutomationObjectRunResultType.DONE;
 												break;
 										}
 									}
@@ -418,7 +417,7 @@ namespace BelveNex.BPAServer.Execution {
 						}
 					}
 
-					if (rwfi.ConstructType == WorkFlow::ConstructType.TRIGGER) {
+					if (rwfi.ConstructType == ConstructType.TRIGGER) {
 
 						// A trigger reports the agent it was evaluated on. Later steps that follow
 						// inline conditions run on that agent.
@@ -431,14 +430,14 @@ namespace BelveNex.BPAServer.Execution {
 							string baseAgentID = workflowItem.AgentID;
 
 							switch (properties.DistributionType) {
-								case WorkFlow::AgentDistributionTypes.Automatic:
-								case WorkFlow::AgentDistributionTypes.All:
+								case AgentDistributionTypes.Automatic:
+								case AgentDistributionTypes.All:
 									rwfi.PreviousExecutionAgentID = GetIDOfAgentGroupPrimaryAgent(baseAgentID, rwfi.LastInlineConditionAgentID, rwfi.PreviousExecutionAgentID);
 									break;
-								case WorkFlow::AgentDistributionTypes.Subset:
-								case WorkFlow::AgentDistributionTypes.RoundRobin:
-								case WorkFlow::AgentDistributionTypes.Random:
-								case WorkFlow::AgentDistributionTypes.PolicySubset:
+								case AgentDistributionTypes.Subset:
+								case AgentDistributionTypes.RoundRobin:
+								case AgentDistributionTypes.Random:
+								case AgentDistributionTypes.PolicySubset:
 									rwfi.PreviousExecutionAgentID = rwfi.AgentID;
 									break;
 								default:
@@ -458,9 +457,9 @@ namespace BelveNex.BPAServer.Execution {
 						m_BranchCount--;
 					}
 
-					if (rwfi.ConstructType == WorkFlow::ConstructType.ENDTASK) {
+					if (rwfi.ConstructType == ConstructType.ENDTASK) {
 
-						Dictionary<string, WorkFlow::AutomationObjectRunResultType> mylist = m_WaitLists[rwfi.RunningWorkFlowItemID];
+						Dictionary<string, AutomationObjectRunResultType> mylist = m_WaitLists[rwfi.RunningWorkFlowItemID];
 						// An end step reached by several waiting branches closes all of them.
 						// Example: a wait list with 3 sources lowers the count by 2 more, for 3 in
 						// total.
@@ -469,7 +468,7 @@ namespace BelveNex.BPAServer.Execution {
 					// If this was a group item check if we should fail or not
 					if (!didRun || (didRun && done)) {
 						
-						if (resultType == WorkFlow::AutomationObjectRunResultType.FAILED || resultType == WorkFlow::AutomationObjectRunResultType.FAILED_TO_START) {
+						if (resultType == AutomationObjectRunResultType.FAILED || resultType == AutomationObjectRunResultType.FAILED_TO_START) {
 							// ErrorOnUnhandledFailure is read into ignoreError. When it is set,
 							// this step is handled further down, where the workflow fails only if
 							// no link handles the failure.
@@ -482,7 +481,7 @@ namespace BelveNex.BPAServer.Execution {
 					if (!didRun || (didRun && done)) {
 
 						//timeout the workflow if needed
-						if (m_Status == WorkFlow::WorkFlowItemExecutionStatus.TIMING_OUT) {
+						if (m_Status == WorkFlowItemExecutionStatus.TIMING_OUT) {
 							//lets make sure this happens
 
 							if (m_BranchCount <= 0) {
@@ -496,22 +495,22 @@ namespace BelveNex.BPAServer.Execution {
 						}
 
 						//otherwise continue
-						else if (setResult == WorkFlow::AutomationObjectRunResultType.ENDWORKFLOW_BREAKLOOP) {
+						else if (setResult == AutomationObjectRunResultType.ENDWORKFLOW_BREAKLOOP) {
 							PerformWorkFlowErrorNotification(rwfi, Result);
 							EndWorkFlow(AutomationObjectRunResultType.FAILED, Result.Text);
 						}
-						else if (resultType == WorkFlow::AutomationObjectRunResultType.DONE || (ignoreError && resultType == WorkFlow::AutomationObjectRunResultType.FAILED) || (!ignoreError && resultType == WorkFlow::AutomationObjectRunResultType.FAILED && properties.OnBeforeErrorAction == WorkFlow::OnErrorActions.BEFORERETRY_TASK) || (!ignoreError && resultType == WorkFlow::AutomationObjectRunResultType.FAILED && properties.OnErrorAction == WorkFlow::OnErrorActions.STOP_TASK) || (!ignoreError && resultType == WorkFlow::AutomationObjectRunResultType.FAILED && properties.OnErrorAction == WorkFlow::OnErrorActions.KILL_TASK)) {
+						else if (resultType == AutomationObjectRunResultType.DONE || (ignoreError && resultType == AutomationObjectRunResultType.FAILED) || (!ignoreError && resultType == AutomationObjectRunResultType.FAILED && properties.OnBeforeErrorAction == OnErrorActions.BEFORERETRY_TASK) || (!ignoreError && resultType == AutomationObjectRunResultType.FAILED && properties.OnErrorAction == OnErrorActions.STOP_TASK) || (!ignoreError && resultType == AutomationObjectRunResultType.FAILED && properties.OnErrorAction == OnErrorActions.KILL_TASK)) {
 
-							if ((!ignoreError && resultType == WorkFlow::AutomationObjectRunResultType.FAILED && properties.OnErrorAction == WorkFlow::OnErrorActions.KILL_TASK)) {
+							if ((!ignoreError && resultType == AutomationObjectRunResultType.FAILED && properties.OnErrorAction == OnErrorActions.KILL_TASK)) {
 								KillAllRunningWorkFlowItemInstances();
 							}
 
 							//check the workflow status.
 							//you can not begin a new branch if the workflow is paused, pausing or any timing out status
 
-							if (m_Status != WorkFlow::WorkFlowItemExecutionStatus.PAUSED && m_Status != WorkFlow::WorkFlowItemExecutionStatus.TIMING_OUT) {
+							if (m_Status != WorkFlowItemExecutionStatus.PAUSED && m_Status != WorkFlowItemExecutionStatus.TIMING_OUT) {
 								if (!didRun || (didRun && done)) {
-									List<WorkFlow::WorkFlowLinkConstruct> links = null;
+									List<WorkFlowLinkConstruct> links = null;
 
 									// If the item also appears among the triggers, the trigger
 									// links take precedence.
@@ -524,10 +523,10 @@ namespace BelveNex.BPAServer.Execution {
 										// ignored error follows the success links. setResult is
 										// restored after the loop.
 										Result.Result = resultType;
-										foreach (WorkFlow::WorkFlowLinkConstruct myLink in links) {
+										foreach (WorkFlowLinkConstruct myLink in links) {
 											bool isLinkOK = false;
 											switch (workflowItem.ConstructType) {
-												case WorkFlow::ConstructType.BEGINLOOP://SETUP
+												case ConstructType.BEGINLOOP://SETUP
 
 													switch (myLink.LinkType) {
 
@@ -573,10 +572,10 @@ namespace BelveNex.BPAServer.Execution {
 										// If a loop step returned neither TRUE nor FALSE and no
 										// link matched, the ONEVENT links on the argument result
 										// are followed.
-										if (rwfi.ConstructType == WorkFlow::ConstructType.BEGINLOOP && localWorkflowItemsToRun.Count == 0) {//AFTER none of the links do
+										if (rwfi.ConstructType == ConstructType.BEGINLOOP && localWorkflowItemsToRun.Count == 0) {//AFTER none of the links do
 
 											//check for all link
-											foreach (WorkFlow::WorkFlowLinkConstruct myLink in links) {
+											foreach (WorkFlowLinkConstruct myLink in links) {
 												if (myLink.LinkType == LinkType.ONEVENT && myLink.ResultType == ResultType.ARGUMENT && Result.ResultData.ToUpper() != "TRUE" && Result.ResultData.ToUpper() != "FALSE") {
 													if (!String.IsNullOrEmpty(myLink.DestinationID)) {
 														if (m_WorkFlow.ItemIDToItem.ContainsKey(myLink.DestinationID)) {
@@ -599,7 +598,7 @@ namespace BelveNex.BPAServer.Execution {
 								}
 
 								foreach (string key in m_WaitLists.Keys) {
-									Dictionary<string, WorkFlow::AutomationObjectRunResultType> ls = m_WaitLists[key];
+									Dictionary<string, AutomationObjectRunResultType> ls = m_WaitLists[key];
 
 									if (ls.ContainsKey(rwfi.RunningWorkFlowItemID)) {
 										string waitDestinationID = key;
@@ -607,7 +606,7 @@ namespace BelveNex.BPAServer.Execution {
 										if (!didRun || (didRun && done)) {
 											bool found = false;
 
-											foreach (WorkFlow::WorkFlowItemConstruct ci in localWorkflowItemsToRun)
+											foreach (WorkFlowItemConstruct ci in localWorkflowItemsToRun)
 												if (ci.ID == waitDestinationID)
 													found = true;
 
@@ -617,11 +616,11 @@ namespace BelveNex.BPAServer.Execution {
 											// that every source has reported.
 											ls.Remove(rwfi.RunningWorkFlowItemID);
 											if (found) {
-												ls.Add(rwfi.RunningWorkFlowItemID, WorkFlow::AutomationObjectRunResultType.DONE);
+												ls.Add(rwfi.RunningWorkFlowItemID, AutomationObjectRunResultType.DONE);
 											}
 											else {
 												//force a not run
-												ls.Add(rwfi.RunningWorkFlowItemID, WorkFlow::AutomationObjectRunResultType.FAILED);
+												ls.Add(rwfi.RunningWorkFlowItemID, AutomationObjectRunResultType.FAILED);
 
 												WorkFlowItemConstruct failedItem = GetWorkflowItemByID(waitDestinationID);
 												localWorkflowItemsToRun.Add(failedItem);
@@ -634,19 +633,19 @@ namespace BelveNex.BPAServer.Execution {
 								if (ignoreError) {
 									// With ignoreError set, a failure that has no link to handle
 									// it applies the fail-workflow and error actions here.
-									if (resultType == WorkFlow::AutomationObjectRunResultType.FAILED || resultType == WorkFlow::AutomationObjectRunResultType.FAILED_TO_START)
+									if (resultType == AutomationObjectRunResultType.FAILED || resultType == AutomationObjectRunResultType.FAILED_TO_START)
 										if (localWorkflowItemsToRun.Count == 0) {
 											if (properties.FailWorkflow) {
 												m_WorkflowFailed = true;
 											}
-											if (properties.OnErrorAction == WorkFlow::OnErrorActions.KILL_TASK) KillAllRunningWorkFlowItemInstances();
-											else if (properties.OnErrorAction == WorkFlow::OnErrorActions.STOP_WORKFLOW) StopAllRunningWorkFlowItemInstances();
+											if (properties.OnErrorAction == OnErrorActions.KILL_TASK) KillAllRunningWorkFlowItemInstances();
+											else if (properties.OnErrorAction == OnErrorActions.STOP_WORKFLOW) StopAllRunningWorkFlowItemInstances();
 										}
 								}
 
 
 
-								foreach (WorkFlow::WorkFlowItemConstruct i in localWorkflowItemsToRun) {
+								foreach (WorkFlowItemConstruct i in localWorkflowItemsToRun) {
 									// When single-stepping this item, a breakpoint is queued on
 									// each next item before it starts.
 									if (m_ListOfSteppedWorkflowItemIDs.Contains(workflowItem.ID)) {
@@ -686,7 +685,7 @@ namespace BelveNex.BPAServer.Execution {
 
 							}
 
-							if (m_Status == WorkFlow::WorkFlowItemExecutionStatus.PAUSED) {
+							if (m_Status == WorkFlowItemExecutionStatus.PAUSED) {
 								//lets make sure this happens
 
 								if (m_BranchCount <= 0) {
@@ -711,7 +710,7 @@ namespace BelveNex.BPAServer.Execution {
 							}
 
 						}
-						else if (resultType == WorkFlow::AutomationObjectRunResultType.FAILED && !ignoreError && properties.OnErrorAction == WorkFlow::OnErrorActions.STOP_WORKFLOW) {
+						else if (resultType == AutomationObjectRunResultType.FAILED && !ignoreError && properties.OnErrorAction == OnErrorActions.STOP_WORKFLOW) {
 							// STOP_WORKFLOW stops every running instance and ends the workflow at
 							// once. The result is FAILED only if an earlier step set
 							// m_WorkflowFailed.
@@ -725,7 +724,7 @@ namespace BelveNex.BPAServer.Execution {
 								EndWorkFlow(AutomationObjectRunResultType.DONE);
 							}
 						}
-						else if (resultType == WorkFlow::AutomationObjectRunResultType.FAILED && !ignoreError && properties.OnErrorAction == WorkFlow::OnErrorActions.IGNORE_TASK) {
+						else if (resultType == AutomationObjectRunResultType.FAILED && !ignoreError && properties.OnErrorAction == OnErrorActions.IGNORE_TASK) {
 							if (returnValue == 0 && m_RunningWorkFlowItems.Count == 0 && m_BranchCount <= 0) {
 								if (m_WorkflowFailed) {
 									PerformWorkFlowErrorNotification(rwfi, Result);
