@@ -46,12 +46,12 @@ namespace BelveNex.BPAServer.Execution
                 TriggeredExecutableWorkFlowItems.AddRange(ParentlessConstructs);
 
                 //get parentless triggers... these are the start of the chain of executable items...
-                List<WorkFlowItemConstruct> ParentessTriggers = m_WorkFlow.GetParentlessTriggers();
+                List<WorkFlowItemConstruct> ParentlessTriggers = m_WorkFlow.GetParentlessTriggers();
                 
                 // Triggers that wait indefinitely are not run themselves: their children are what
                 // execute first. Any other parentless trigger is added directly so that it can run
                 // and fire later.
-                foreach (WorkFlowItemConstruct Parentless in ParentessTriggers)
+                foreach (WorkFlowItemConstruct Parentless in ParentlessTriggers)
                 {
                     if (DoesTriggerWaitIndefinitely(Parentless.ConstructID))
                     {

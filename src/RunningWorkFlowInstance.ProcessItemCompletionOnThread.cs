@@ -562,8 +562,8 @@ namespace BelveNex.BPAServer.Execution {
 													}
 
 													if (m_WorkFlow.TriggerItemIDToTriggerItem.ContainsKey(myLink.DestinationID)) {
-														WorkFlowTriggerConstruct triggerContruct = m_WorkFlow.TriggerItemIDToTriggerItem[myLink.DestinationID];
-														localWorkflowItemsToRun.Add((WorkFlowItemConstruct)triggerContruct);
+														WorkFlowTriggerConstruct triggerConstruct = m_WorkFlow.TriggerItemIDToTriggerItem[myLink.DestinationID];
+														localWorkflowItemsToRun.Add((WorkFlowItemConstruct)triggerConstruct);
 													}
 												}
 											}
@@ -584,8 +584,8 @@ namespace BelveNex.BPAServer.Execution {
 														}
 
 														if (m_WorkFlow.TriggerItemIDToTriggerItem.ContainsKey(myLink.DestinationID)) {
-															WorkFlowTriggerConstruct triggerContruct = m_WorkFlow.TriggerItemIDToTriggerItem[myLink.DestinationID];
-															localWorkflowItemsToRun.Add((WorkFlowItemConstruct)triggerContruct);
+															WorkFlowTriggerConstruct triggerConstruct = m_WorkFlow.TriggerItemIDToTriggerItem[myLink.DestinationID];
+															localWorkflowItemsToRun.Add((WorkFlowItemConstruct)triggerConstruct);
 														}
 													}
 												}

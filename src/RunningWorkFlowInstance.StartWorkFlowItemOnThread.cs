@@ -38,7 +38,7 @@ namespace BelveNex.BPAServer.Execution
                 string BeforeRunState = (string)((List<object>)Parameters)[3];
                 bool HaltAtAllBreakpoints = (bool)((List<object>)Parameters)[4];
                 string SerializedVariables = (string)((List<object>)Parameters)[5];
-                string RytryInstanceID = (string)((List<object>)Parameters)[6];
+                string RetryInstanceID = (string)((List<object>)Parameters)[6];
 
                 // This check happens after unpacking, so a stop requested while the item waited
                 // for its thread still prevents any instance from being created.
@@ -705,8 +705,8 @@ namespace BelveNex.BPAServer.Execution
                                 RunningItemInstance.OnWorkflowItemInstanceStatusChanged += new RunningWorkFlowItemInstance.OnWorkflowItemInstanceStatusChangedEvent(RunningItemInstance_OnInstanceStatusChanged);
                                 RunningItemInstance.IgnoredErrors.AddRange(tTempRunningItemInstance.IgnoredErrors);
 
-                                if (!String.IsNullOrEmpty(RytryInstanceID))
-                                    RunningItemInstance.RetryInstanceID = RytryInstanceID;
+                                if (!String.IsNullOrEmpty(RetryInstanceID))
+                                    RunningItemInstance.RetryInstanceID = RetryInstanceID;
 
                                 if (tAgentDistributionGroupInstance != null)
                                 {
@@ -1292,8 +1292,8 @@ namespace BelveNex.BPAServer.Execution
                             // NewTriggerInstance, so errors added below appear in both.
                             RunningItemInstanceTrigger.IgnoredErrors = NewTriggerInstance.IgnoredErrors;
 
-                            if (!String.IsNullOrEmpty(RytryInstanceID))
-                                RunningItemInstanceTrigger.RetryInstanceID = RytryInstanceID;
+                            if (!String.IsNullOrEmpty(RetryInstanceID))
+                                RunningItemInstanceTrigger.RetryInstanceID = RetryInstanceID;
 
                             if (tAgentDistributionGroupInstanceTrigger != null)
                             {

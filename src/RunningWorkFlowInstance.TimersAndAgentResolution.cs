@@ -182,30 +182,30 @@ namespace BelveNex.BPAServer.Execution
 		private void StartWorkflowInstanceTimeoutTimer()
 		{
 			// Set up the timer (in Int64, so a timeout of 25 days or more does not overflow)
-			Int64 miltliseconds = 0;
+			Int64 milliseconds = 0;
 
 			// A unit that is not listed leaves the due time at 0. The timer treats a zero due time
 			// as "fire now".
 			switch (m_WorkFlowProperties.TimeoutUnit)
 			{
 				case TimeMeasure.Days:
-					miltliseconds = m_WorkFlowProperties.Timeout * 86400000L;
+					milliseconds = m_WorkFlowProperties.Timeout * 86400000L;
 					break;
 				case TimeMeasure.Hours:
-					miltliseconds = m_WorkFlowProperties.Timeout * 3600000L;
+					milliseconds = m_WorkFlowProperties.Timeout * 3600000L;
 					break;
 				case TimeMeasure.Minutes:
-					miltliseconds = m_WorkFlowProperties.Timeout * 60000L;
+					milliseconds = m_WorkFlowProperties.Timeout * 60000L;
 					break;
 				case TimeMeasure.Seconds:
-					miltliseconds = m_WorkFlowProperties.Timeout * 1000L;
+					milliseconds = m_WorkFlowProperties.Timeout * 1000L;
                     break;
 			}
 
 			// The callback receives an empty parameter array, and HandleWorkflowTimeout never
 			// reads from it.
 			Object[] parameters = new Object[] { };
-			m_TimeoutTimer = new System.Threading.Timer(new TimerCallback(HandleWorkflowTimeout), parameters, miltliseconds, System.Threading.Timeout.Infinite);
+			m_TimeoutTimer = new System.Threading.Timer(new TimerCallback(HandleWorkflowTimeout), parameters, milliseconds, System.Threading.Timeout.Infinite);
 		}
 
 		private void StopWorkflowInstanceTimeoutTimer()
