@@ -28,15 +28,15 @@ namespace BelveNex.BPAServer.Execution
             try
             {
                 // Parameters is a List<object> with a fixed layout: 0 item construct, 1 last
-                // inline-condition agent ID, 2 previous execution agent ID, 3 state before the
-                // run, 4 halt-at-all-breakpoints flag, 5 serialized variables, 6 retry instance
+                // inline-condition agent ID, 2 previous execution agent ID, 3 source workflow
+                // item instance ID, 4 resuming flag, 5 serialized variables, 6 retry instance
                 // ID. Every index is cast directly, so a shorter list or a value of the wrong type
                 // throws and is caught by the outer handler.
                 WorkFlowItemConstruct WorkFlowItem = (WorkFlowItemConstruct)((List<object>)Parameters)[0];
                 string LastInlineConditionAgentID = (string)((List<object>)Parameters)[1];
                 string PreviousExecutionAgentID = (string)((List<object>)Parameters)[2];
-                string BeforeRunState = (string)((List<object>)Parameters)[3];
-                bool HaltAtAllBreakpoints = (bool)((List<object>)Parameters)[4];
+                string SourceWorkflowItemInstanceID = (string)((List<object>)Parameters)[3];
+                bool Resuming = (bool)((List<object>)Parameters)[4];
                 string SerializedVariables = (string)((List<object>)Parameters)[5];
                 string RetryInstanceID = (string)((List<object>)Parameters)[6];
 
@@ -45,10 +45,10 @@ namespace BelveNex.BPAServer.Execution
                 if (m_Status != WorkFlowItemExecutionStatus.Running) //if stopping or stopped, no more item will be processed.
                     return;
 
-                // Breakpoints are only consulted when the caller did not pass the halt-at-all
+                // Breakpoints are only consulted when the caller did not pass the resuming
                 // flag. With the flag set, the item runs straight through to the availability
                 // check.
-                if (!HaltAtAllBreakpoints)
+                if (!Resuming)
                 {
                     // Regular and stepping breakpoints for this workflow are copied into a local
                     // list under their own locks, so the matching loop below does not hold the
@@ -109,13 +109,13 @@ namespace BelveNex.BPAServer.Execution
                                     ProcessWorkflowItemInstanceCompletion(NewHaltedInstance.ID, HaltRunResult);
 
                                     // Only the first four parameters are stored for a halted item.
-                                    // The halt flag, serialized variables and retry ID are not
+                                    // The resuming flag, serialized variables and retry ID are not
                                     // kept with it.
                                     List<object> HaltedItemInfo = new List<object>();
                                     HaltedItemInfo.Add(WorkFlowItem);
                                     HaltedItemInfo.Add(LastInlineConditionAgentID);
                                     HaltedItemInfo.Add(PreviousExecutionAgentID);
-                                    HaltedItemInfo.Add(BeforeRunState);
+                                    HaltedItemInfo.Add(SourceWorkflowItemInstanceID);
 
                                     // The halted info is keyed by the new instance ID, which is
                                     // the key the halted item is later found by.

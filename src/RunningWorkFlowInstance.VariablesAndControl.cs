@@ -523,13 +523,14 @@ namespace BelveNex.BPAServer.Execution
 					}
 
 					// Halted entries are lists in a fixed layout: [0] the WorkFlowItemConstruct,
-					// [1] the branched instance ID, [2] the agent ID, [3] the agent name.
+					// [1] the last inline-condition agent ID, [2] the previous execution agent ID,
+					// [3] the source workflow item instance ID.
 					WorkFlowItemConstruct WorkflowItem = (WorkFlowItemConstruct)HaltedWorkflowItem[0];
-					string BranchedInstanceID = (string)HaltedWorkflowItem[1];
-					string AgentID = (string)HaltedWorkflowItem[2];
-					string AgentName = (string)HaltedWorkflowItem[3];
+					string LastInlineConditionAgentID = (string)HaltedWorkflowItem[1];
+					string PreviousExecutionAgentID = (string)HaltedWorkflowItem[2];
+					string SourceWorkflowItemInstanceID = (string)HaltedWorkflowItem[3];
 
-					RunningWorkFlowItemInstance RunningItemInstance = CreateRunningWorkflowItemInstance(WorkflowItem, WorkflowItem.AgentID, BranchedInstanceID, AgentID);
+					RunningWorkFlowItemInstance RunningItemInstance = CreateRunningWorkflowItemInstance(WorkflowItem, WorkflowItem.AgentID, LastInlineConditionAgentID, PreviousExecutionAgentID);
 					RunningItemInstance.ID = WorkflowItemInstanceID;
 					RunningItemInstance.OnWorkflowItemInstanceStatusChanged += new RunningWorkFlowItemInstance.OnWorkflowItemInstanceStatusChangedEvent(RunningItemInstance_OnInstanceStatusChanged);
 
@@ -674,11 +675,11 @@ namespace BelveNex.BPAServer.Execution
 				}
 
 				WorkFlowItemConstruct item = (WorkFlowItemConstruct)HaltedWorkflowItem[0];
-				string BranchedInstanceID = (string)HaltedWorkflowItem[1];
-				string AgentID = (string)HaltedWorkflowItem[2];
-				string AgentName = (string)HaltedWorkflowItem[3];
+				string LastInlineConditionAgentID = (string)HaltedWorkflowItem[1];
+				string PreviousExecutionAgentID = (string)HaltedWorkflowItem[2];
+				string SourceWorkflowItemInstanceID = (string)HaltedWorkflowItem[3];
 
-				RunningWorkFlowItemInstance RunningItemInstance = CreateRunningWorkflowItemInstance(item, item.AgentID, BranchedInstanceID, AgentID);
+				RunningWorkFlowItemInstance RunningItemInstance = CreateRunningWorkflowItemInstance(item, item.AgentID, LastInlineConditionAgentID, PreviousExecutionAgentID);
 
 				RunningItemInstance.ID = WorkflowItemInstanceID;
 				RunningItemInstance.OnWorkflowItemInstanceStatusChanged += new RunningWorkFlowItemInstance.OnWorkflowItemInstanceStatusChangedEvent(RunningItemInstance_OnInstanceStatusChanged);
@@ -695,7 +696,7 @@ namespace BelveNex.BPAServer.Execution
 				ProcessWorkflowItemInstanceCompletion(RunningItemInstance.ID, RunResult);
 
 				// now restart the paused workflow item.
-				StartWorkFlowItem(item, BranchedInstanceID, AgentID, AgentName, true, null, string.Empty);
+				StartWorkFlowItem(item, LastInlineConditionAgentID, PreviousExecutionAgentID, SourceWorkflowItemInstanceID, true, null, string.Empty);
 			}
 
 			// second check for paused workflow items.
@@ -715,7 +716,7 @@ namespace BelveNex.BPAServer.Execution
 				// A paused entry is built by PauseWorkFlowItemInstance as [ID, instance]. So [0]
 				// here holds the item instance ID, not an agent ID, and the notification uses
 				// item.AgentID instead.
-				string AgentID = (string)PausedWorkflowItem[0];
+				string ItemInstanceID = (string)PausedWorkflowItem[0];
 				RunningWorkFlowItemInstance item = (RunningWorkFlowItemInstance)PausedWorkflowItem[1];
 
 				if (OnWorkflowItemInstanceResumed != null)
