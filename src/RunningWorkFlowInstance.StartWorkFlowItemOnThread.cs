@@ -698,9 +698,9 @@ namespace BelveNex.BPAServer.Execution
                             // ignored errors gathered so far, and when a group instance exists it
                             // is registered there with an Undefined result, so that group's
                             // outcome can be gathered per agent later.
-                            foreach (String ReadyAgentDistributionGroupID in tAgentIDsReady)
+                            foreach (String ReadyAgentID in tAgentIDsReady)
                             {
-                                RunningItemInstance = CreateRunningWorkflowItemInstance(WorkFlowItem, ReadyAgentDistributionGroupID, LastInlineConditionAgentID, PreviousExecutionAgentID);
+                                RunningItemInstance = CreateRunningWorkflowItemInstance(WorkFlowItem, ReadyAgentID, LastInlineConditionAgentID, PreviousExecutionAgentID);
                                 RunningItemInstance.TransactionID = m_TransactionID;
                                 RunningItemInstance.OnWorkflowItemInstanceStatusChanged += new RunningWorkFlowItemInstance.OnWorkflowItemInstanceStatusChangedEvent(RunningItemInstance_OnInstanceStatusChanged);
                                 RunningItemInstance.IgnoredErrors.AddRange(tTempRunningItemInstance.IgnoredErrors);
@@ -1313,17 +1313,17 @@ namespace BelveNex.BPAServer.Execution
                                 int ErrorCount = 0;
                                 for (int i = 0; i < tAgentIDsTriggerReady.Count; i++)
                                 {
-                                    string ReadyAgentDistributionGroupID = tAgentIDsTriggerReady[i];
+                                    string ReadyAgentID = tAgentIDsTriggerReady[i];
 
                                     //if we are starting up the same trigger on multiple clients, we just need to register the first one.
                                     if (i > 0)
                                         RunningItemInstanceTrigger.RegisterInstance = false;
 
-                                    RunningItemInstanceTrigger.AgentID = ReadyAgentDistributionGroupID;
+                                    RunningItemInstanceTrigger.AgentID = ReadyAgentID;
 
                                     //this event called when a trigger started to execute
 
-                                    ConstructExecutionResult result = OnWorkflowItemInstanceStarted(this, RunningItemInstanceTrigger, ReadyAgentDistributionGroupID);
+                                    ConstructExecutionResult result = OnWorkflowItemInstanceStarted(this, RunningItemInstanceTrigger, ReadyAgentID);
 
                                     if (result == ConstructExecutionResult.Undefined)
                                     {

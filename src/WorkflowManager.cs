@@ -605,7 +605,7 @@ namespace BelveNex.BPAServer.Execution
 			WorkFlowConstruct WorkFlow = (WorkFlowConstruct)paramsArray[0];
 			TriggerConstruct Trigger = (TriggerConstruct)paramsArray[1];
 			Dictionary<string, string> TriggerParameters = (Dictionary<string, string>)paramsArray[2];
-			String TriggerParameterXml = (String)paramsArray[3];
+			String TriggeringAgentID = (String)paramsArray[3];
 			bool IgnoreWorkflowState = (bool)paramsArray[4];
 			AgentConstruct TriggeringAgent = (AgentConstruct)paramsArray[5];
 			ServerPropertiesConstruct ServerProperties = (ServerPropertiesConstruct)paramsArray[6];
@@ -635,7 +635,7 @@ namespace BelveNex.BPAServer.Execution
 								string.Empty, //string ReportingConnectionID,
 								Trigger,
 								TriggerParameters,
-								TriggerParameterXml, //string TriggeringAgentID,
+								TriggeringAgentID,
 								null, //EmbeddedWorkflowParameters theEmbeddedWorkflowParameters, 
 								IgnoreWorkflowState,//ignorestate
 								TriggeringAgent,
@@ -2096,10 +2096,10 @@ namespace BelveNex.BPAServer.Execution
             #endregion
             if (OnGetServerPropertiesConstruct != null)
             {
-                ServerPropertiesConstruct actionItemConstrutor = OnGetServerPropertiesConstruct();
-                if (actionItemConstrutor != null)
+                ServerPropertiesConstruct theServerProperties = OnGetServerPropertiesConstruct();
+                if (theServerProperties != null)
                 {
-                    ArrayList theConstants = new ArrayList(actionItemConstrutor.Constants);
+                    ArrayList theConstants = new ArrayList(theServerProperties.Constants);
                     m_VariableEngineManager.CreateServerConstants(TempWorkflowInstanceID, theConstants);
                 }
             }
