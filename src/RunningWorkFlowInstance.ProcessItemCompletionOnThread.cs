@@ -563,7 +563,7 @@ namespace BelveNex.BPAServer.Execution {
 
 													if (m_WorkFlow.TriggerItemIDToTriggerItem.ContainsKey(myLink.DestinationID)) {
 														WorkFlowTriggerConstruct triggerConstruct = m_WorkFlow.TriggerItemIDToTriggerItem[myLink.DestinationID];
-														localWorkflowItemsToRun.Add((WorkFlowItemConstruct)triggerConstruct);
+														localWorkflowItemsToRun.Add(triggerConstruct);
 													}
 												}
 											}
@@ -585,7 +585,7 @@ namespace BelveNex.BPAServer.Execution {
 
 														if (m_WorkFlow.TriggerItemIDToTriggerItem.ContainsKey(myLink.DestinationID)) {
 															WorkFlowTriggerConstruct triggerConstruct = m_WorkFlow.TriggerItemIDToTriggerItem[myLink.DestinationID];
-															localWorkflowItemsToRun.Add((WorkFlowItemConstruct)triggerConstruct);
+															localWorkflowItemsToRun.Add(triggerConstruct);
 														}
 													}
 												}

@@ -894,7 +894,7 @@ namespace BelveNex.BPAServer.Execution
 					m_Breakpoints.Add(m_WorkFlow.ID, breakpoints);
 				}
 
-				breakpoints = (List<WorkflowBreakpoint>)m_Breakpoints[m_WorkFlow.ID];
+				breakpoints = m_Breakpoints[m_WorkFlow.ID];
 
 				lock (breakpoints)
 				{
@@ -929,7 +929,7 @@ namespace BelveNex.BPAServer.Execution
 
 				if (m_Breakpoints.ContainsKey(m_WorkFlow.ID))
 				{
-					breakpoints = (List<WorkflowBreakpoint>)m_Breakpoints[m_WorkFlow.ID];
+					breakpoints = m_Breakpoints[m_WorkFlow.ID];
 
 					lock (breakpoints)
 					{

@@ -395,7 +395,7 @@ namespace BelveNex.BPAServer.Execution
 					PendingMessage PendingMessage;
 					lock (m_PendingMessages)
 					{
-						PendingMessage = (PendingMessage)(m_PendingMessages[0]);
+						PendingMessage = m_PendingMessages[0];
 						m_PendingMessages.RemoveAt(0);
 					}
 					switch (PendingMessage.Type)
@@ -800,7 +800,7 @@ namespace BelveNex.BPAServer.Execution
 							// that matches neither is skipped.
 							if (m_WorkFlow.ItemIDToItem.ContainsKey(ID))
 							{
-								WorkFlowItemConstruct EntryPointItem = (WorkFlowItemConstruct)m_WorkFlow.ItemIDToItem[ID];
+								WorkFlowItemConstruct EntryPointItem = m_WorkFlow.ItemIDToItem[ID];
 								EntryPointItems.Add(EntryPointItem);
 								WorkflowItemIDToSerializedVariables.Add(ID, StartingItem.SerializedVariables);
 							}

@@ -430,7 +430,7 @@ namespace BelveNex.BPAServer.Execution
 					{
 						// Editor instances, marked by this ParentID, are not counted as workflow
 						// instances.
-						if( ((ObjectConstruct) RWI.WorkFlow).ParentID != "{7A6D4D66-90FF-404D-807B-97C403F6198A}" ) // ConstructType.EditorWorkflowInstance
+						if( RWI.WorkFlow.ParentID != "{7A6D4D66-90FF-404D-807B-97C403F6198A}" ) // ConstructType.EditorWorkflowInstance
 							Result++;
 					}
 				}
@@ -828,7 +828,7 @@ namespace BelveNex.BPAServer.Execution
 									}
 									else
 									{
-										AutomationConstruct ag = (AutomationConstruct)m_DataManager.GetRecord(triggerAgentID, ConstructType.AgentGroup);
+										AutomationConstruct ag = m_DataManager.GetRecord(triggerAgentID, ConstructType.AgentGroup);
 										if (ag != null)
 										{
 											AgentGroupConstruct agent = (AgentGroupConstruct)ag;
@@ -1280,7 +1280,7 @@ namespace BelveNex.BPAServer.Execution
 						BlockedWorkflowRunningInfo.Notes = string.Format("User '{0}' manually started workflow '{1}'", WorkFlowInstance.ManualRunUserName, BlockedWorkflowRunningInfo.WorkflowName);
 					else
 					{
-						WorkFlowItemConstruct item = (WorkFlowItemConstruct)WorkFlowInstance.WorkFlow.Items[0];
+						WorkFlowItemConstruct item = WorkFlowInstance.WorkFlow.Items[0];
 						AutomationConstruct ac = null;
 						switch (item.ConstructType)
 						{
@@ -1385,7 +1385,7 @@ namespace BelveNex.BPAServer.Execution
 
 			// Editor instances are excluded from the lifetime and peak counters, matching
 			// WorkflowInstanceCount.
-			if( ((ObjectConstruct) WorkFlowInstance.WorkFlow).ParentID != "{7A6D4D66-90FF-404D-807B-97C403F6198A}" ) // ConstructType.EditorWorkflowInstance
+			if( WorkFlowInstance.WorkFlow.ParentID != "{7A6D4D66-90FF-404D-807B-97C403F6198A}" ) // ConstructType.EditorWorkflowInstance
 			{
 				lock( m_RunningWorkflowInstances )
 				{
@@ -1398,7 +1398,7 @@ namespace BelveNex.BPAServer.Execution
 			}
 
 			if (OnWorkflowInstanceStarted != null)
-				OnWorkflowInstanceStarted(WorkFlowInstance, ((ObjectConstruct)WorkFlowInstance.WorkFlow).Name);
+				OnWorkflowInstanceStarted(WorkFlowInstance, WorkFlowInstance.WorkFlow.Name);
 			WorkFlowInstance.Execute();
 		}
 		#region public
@@ -1425,7 +1425,7 @@ namespace BelveNex.BPAServer.Execution
 				{
 					for (int i = 0; i < m_QueuedWorkflowMessages.Count; i++)
 					{
-						BeginWorkflowNotification queuedWorkflow = (BeginWorkflowNotification)m_QueuedWorkflowMessages[i];
+						BeginWorkflowNotification queuedWorkflow = m_QueuedWorkflowMessages[i];
 						// A queued load-management message is removed and reported as Canceled
 						// through the normal ended path. That path also re-examines the queues.
 						if (queuedWorkflow.RunningWorkflowInstance.ID.ToLower() == WorkflowInstanceID.ToLower())
@@ -2526,7 +2526,7 @@ namespace BelveNex.BPAServer.Execution
 								AgentProperties = WorkflowItemInstance.AgentProperties;
 								if (AgentProperties == null)
 								{
-									AgentProperties = (AgentPropertiesConstruct)OnGetAgentPropertiesConstruct(WorkflowItemInstance.AgentID);
+									AgentProperties = OnGetAgentPropertiesConstruct(WorkflowItemInstance.AgentID);
 									WorkflowItemInstance.AgentProperties = AgentProperties;
 								}
 							}, TaskCreationOptions.PreferFairness);
@@ -2580,7 +2580,7 @@ namespace BelveNex.BPAServer.Execution
 								AgentProperties = WorkflowItemInstance.AgentProperties;
 								if (AgentProperties == null)
 								{
-									AgentProperties = (AgentPropertiesConstruct)OnGetAgentPropertiesConstruct(WorkflowItemInstance.AgentID);
+									AgentProperties = OnGetAgentPropertiesConstruct(WorkflowItemInstance.AgentID);
 									WorkflowItemInstance.AgentProperties = AgentProperties;
 								}
 							}, TaskCreationOptions.PreferFairness);
@@ -2880,7 +2880,7 @@ namespace BelveNex.BPAServer.Execution
 			else
 			{
 				Result = new WorkflowItemPropertiesConstruct();
-				( ( AutomationConstruct ) Result ).CreatedBy = "{F910794D-0969-409d-9096-BB9A5BF3D5FE}";
+				Result.CreatedBy = "{F910794D-0969-409d-9096-BB9A5BF3D5FE}";
 				Result.ParentID = WorkflowItemID;
 
 				m_DataManager.CreateRecord(Result);
@@ -2891,7 +2891,7 @@ namespace BelveNex.BPAServer.Execution
 
 		private void WorkflowInstance_OnUpdateWorkflowItemProperties(WorkflowItemPropertiesConstruct theWorkflowItemProperties)
 		{
-			m_DataManager.UpdateRecord( ( ( ObjectConstruct ) theWorkflowItemProperties ), "{D861132E-8459-4201-A487-7349CA0AAA80}" );
+			m_DataManager.UpdateRecord( theWorkflowItemProperties, "{D861132E-8459-4201-A487-7349CA0AAA80}" );
 		}
 
 		private bool WorkflowInstance_OnDoesConstructMeetServerStaging(AutomationConstruct Construct)
