@@ -672,12 +672,12 @@ namespace BelveNex.BPAServer.Execution
 			sw.Start();
 			try
 			{
-				// These flags are written inside t1 and read only after Task.WaitAll, so the
-				// values seen below are final.
+				// These flags are written inside variableEngineTask and read only after
+				// Task.WaitAll, so the values seen below are final.
 				bool VariableEngineInitialized = false;
 				bool ServerConstantsCreated = false;
 				bool SharedVariablesCreated = false;
-				Task t1 = Task.Factory.StartNew(() =>
+				Task variableEngineTask = Task.Factory.StartNew(() =>
 				{
 					int failCount = 0;
 					int failLimit = 10;
@@ -747,7 +747,7 @@ namespace BelveNex.BPAServer.Execution
 						SetTriggerParameters();
 					}
 				}, TaskCreationOptions.PreferFairness);
-				Task t2 = Task.Factory.StartNew(() =>
+				Task waitListsTask = Task.Factory.StartNew(() =>
 				{
 					// Builds one wait list per enabled wait item, keyed by the wait item's ID.
 					// Each list holds the item's parent constructs, all starting as Ready. An ID
@@ -774,7 +774,7 @@ namespace BelveNex.BPAServer.Execution
 				}, TaskCreationOptions.PreferFairness);
 				// The workflow-level timeout timer is started only when TimeoutEnabled is set in
 				// the workflow properties.
-				Task t3 = Task.Factory.StartNew(() =>
+				Task timeoutTimerTask = Task.Factory.StartNew(() =>
 				{
 					if (m_WorkFlowProperties.TimeoutEnabled)
 					{
@@ -787,7 +787,7 @@ namespace BelveNex.BPAServer.Execution
 				// them and each item's serialized variables are carried over. If no starting items
 				// are supplied, the run starts from the trigger when TriggerID is set, and from
 				// the first executable items otherwise.
-				Task t4 = Task.Factory.StartNew(() =>
+				Task entryPointsTask = Task.Factory.StartNew(() =>
 				{
 					if ((m_StartingItems != null)
 						&& (m_StartingItems.Count > 0))
@@ -828,7 +828,7 @@ namespace BelveNex.BPAServer.Execution
 					}
 
 				}, TaskCreationOptions.PreferFairness);
-				Task t5 = Task.Factory.StartNew(() =>
+				Task agentCheckTimerTask = Task.Factory.StartNew(() =>
 				{
 					// The timer is created with both due time and period set to Infinite, so it
 					// cannot fire before StartAgentCheckTimer configures it.
@@ -837,7 +837,7 @@ namespace BelveNex.BPAServer.Execution
 					StartAgentCheckTimer();
 				}, TaskCreationOptions.PreferFairness);
 
-				Task.WaitAll(new Task[] { t1, t2, t3, t4, t5 });
+				Task.WaitAll(new Task[] { variableEngineTask, waitListsTask, timeoutTimerTask, entryPointsTask, agentCheckTimerTask });
 
 				// Failures are checked in setup order: first the engine, then the constants, then
 				// the shared variables. Only the first failure is reported.
