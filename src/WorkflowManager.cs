@@ -3085,9 +3085,8 @@ namespace BelveNex.BPAServer.Execution
 					m_PriorityQueuedWorkflowMessages.Remove(workflow);
 					ClearWorkflowQueue();
 					StopAllWorkFlows();
-					BeginWorkflowNotification messageBean = workflow.WorkflowNotification;
 
-					StartWorkflowPart2(messageBean);
+					StartWorkflowPart2(workflow.WorkflowNotification);
 				}
 				catch (Exception ex)
 				{
