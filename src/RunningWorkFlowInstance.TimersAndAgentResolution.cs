@@ -590,8 +590,8 @@ namespace BelveNex.BPAServer.Execution
 						}
 					}
 					//Result
-					AutomationObjectRunResultType theT;
-					string theRAgentID;
+					AutomationObjectRunResultType theQueryResult;
+					string thePassedAgentID;
 					// The entries for this call are removed from the shared result map here, so
 					// the map does not grow with each composite run.
 					lock (m_AgentMetricQueryIDToResult)
@@ -599,14 +599,14 @@ namespace BelveNex.BPAServer.Execution
 						//Loop through all the results and run on the passes.
 						foreach (string theID in agentMetricQueryIDToAgentIDMap.Keys)
 						{
-							theT = m_AgentMetricQueryIDToResult[theID];
-							if (theT == AutomationObjectRunResultType.Success)
+							theQueryResult = m_AgentMetricQueryIDToResult[theID];
+							if (theQueryResult == AutomationObjectRunResultType.Success)
 							{
 		 
 								if (agentMetricQueryIDToAgentIDMap.ContainsKey(theID))
 								{
-									theRAgentID = agentMetricQueryIDToAgentIDMap[theID];
-									AgentIDsToRunOn.Add(theRAgentID);
+									thePassedAgentID = agentMetricQueryIDToAgentIDMap[theID];
+									AgentIDsToRunOn.Add(thePassedAgentID);
 								}
 							}
 							//remove the map

@@ -332,18 +332,18 @@ namespace BelveNex.BPAServer.Execution
 		{
 			ChangeStatus(theStatus);
 			m_AbortCode = 0;
-			string[] WorkFlowItemNames = null;
+			string[] WorkFlowItemInstanceIDs = null;
 			// The keys are copied while the lock is held, and stopping happens outside it.
 			// Stopping an item can change m_HaltedWorkflowItems, and enumerating the live key
 			// collection during that change would throw.
 			lock (m_HaltedWorkflowItems)
 			{
-				WorkFlowItemNames = new string[m_HaltedWorkflowItems.Keys.Count];
-				m_HaltedWorkflowItems.Keys.CopyTo(WorkFlowItemNames, 0);
+				WorkFlowItemInstanceIDs = new string[m_HaltedWorkflowItems.Keys.Count];
+				m_HaltedWorkflowItems.Keys.CopyTo(WorkFlowItemInstanceIDs, 0);
 			}
-			for (int t = 0; t < WorkFlowItemNames.Length; t++)
+			for (int t = 0; t < WorkFlowItemInstanceIDs.Length; t++)
 			{
-				string RunningWorkFlowItemInstanceID = WorkFlowItemNames[t];
+				string RunningWorkFlowItemInstanceID = WorkFlowItemInstanceIDs[t];
 				StopRunningWorkFlowItemInstance(RunningWorkFlowItemInstanceID);
 			}
 
