@@ -359,12 +359,12 @@ namespace BelveNex.BPAServer.Execution {
 									if (done) {
 										switch (properties.AgentGroupSubsetErrors) {
 											case SubsetErrorCauses.SubsetHasErrors:
-												int againCount = 0;
+												int errorCount = 0;
 
 												foreach (AutomationObjectRunResultType result in runResults.Values)
-													if (result != AutomationObjectRunResultType.DONE) againCount++;
+													if (result != AutomationObjectRunResultType.DONE) errorCount++;
 
-												if (againCount >= 1) finalResult = AutomationObjectRunResultType.FAILED;
+												if (errorCount >= 1) finalResult = AutomationObjectRunResultType.FAILED;
 												break;
 											case SubsetErrorCauses.SubsetErrorsCount:
 
