@@ -38,7 +38,7 @@ namespace BelveNex.BPAServer.Execution
 
 			//Workflow Level
 
-			List<RunningWorkFlowInstance> workflowInstances = m_WorkflowManager.GetRunnningWorkflowInstances();
+			List<RunningWorkFlowInstance> workflowInstances = m_WorkflowManager.GetRunningWorkflowInstances();
 			for (int i = 0; i < workflowInstances.Count; i++)
 			{
 				RunningWorkFlowInstance workflowInstance = workflowInstances[i];

@@ -1091,10 +1091,10 @@ namespace BelveNex.BPAServer.Execution
 							}
 						case PriorityAction.StopInstanceThenStart:
 							{
-								// GetRunnningWorkflowInstances returns a snapshot, so stopping
+								// GetRunningWorkflowInstances returns a snapshot, so stopping
 								// instances inside this loop does not change the collection being
 								// enumerated.
-								var instancesToStop = GetRunnningWorkflowInstances();
+								var instancesToStop = GetRunningWorkflowInstances();
 								foreach (RunningWorkFlowInstance instanceToStop in instancesToStop)
 								{
 									if (instanceToStop.WorkFlow.ID == WorkFlow.ID)
@@ -1919,7 +1919,7 @@ namespace BelveNex.BPAServer.Execution
 			return Result;
 		}
 
-		public List<RunningWorkFlowInstance> GetRunnningWorkflowInstances()
+		public List<RunningWorkFlowInstance> GetRunningWorkflowInstances()
 		{
 			List<RunningWorkFlowInstance> Result = new List<RunningWorkFlowInstance>();
 
