@@ -831,9 +831,9 @@ namespace BelveNex.BPAServer.Execution
 										AutomationConstruct ag = m_DataManager.GetRecord(triggerAgentID, ConstructType.AgentGroup);
 										if (ag != null)
 										{
-											AgentGroupConstruct agent = (AgentGroupConstruct)ag;
-											if (agent.Enabled)
-												potentialAgentIDs = agent.AgentIDs;
+											AgentGroupConstruct agentGroup = (AgentGroupConstruct)ag;
+											if (agentGroup.Enabled)
+												potentialAgentIDs = agentGroup.AgentIDs;
 										}
 									}
 								}
