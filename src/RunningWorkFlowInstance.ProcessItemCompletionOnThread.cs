@@ -657,8 +657,7 @@ namespace BelveNex.BPAServer.Execution {
 											List<WorkflowBreakpoint> points;
 
 											if (!m_SteppingBreakpoints.ContainsKey(m_WorkFlow.ID)) {
-												List<WorkflowBreakpoint> temp = new List<WorkflowBreakpoint>();
-												m_SteppingBreakpoints.Add(m_WorkFlow.ID, temp);
+												m_SteppingBreakpoints.Add(m_WorkFlow.ID, new List<WorkflowBreakpoint>());
 											}
 
 											points = m_SteppingBreakpoints[m_WorkFlow.ID];
