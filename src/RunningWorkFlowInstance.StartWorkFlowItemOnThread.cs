@@ -161,7 +161,7 @@ namespace BelveNex.BPAServer.Execution
                 // parallel tasks, and WaitAll below joins both before the switch runs. Any
                 // exception from either task surfaces as an AggregateException in the outer
                 // handler.
-                Task taskfirst = Task.Factory.StartNew(() =>
+                Task variableEngineTask = Task.Factory.StartNew(() =>
                 {
                     m_VariableEngineManager.CreateWorkflowItemVariableEngine(WorkFlowItem.ID, SerializedVariables);
                 }, TaskCreationOptions.PreferFairness);
@@ -169,7 +169,7 @@ namespace BelveNex.BPAServer.Execution
                 WorkflowItemPropertiesConstruct WorkflowItemProperties = null;
 
                 //Extracting the deserialized string
-                Task task = Task.Factory.StartNew(() =>
+                Task propertiesTask = Task.Factory.StartNew(() =>
                 {
                     // For a Condition the properties are never deserialized, so
                     // WorkflowItemProperties stays null for that branch; the Condition case does
@@ -191,7 +191,7 @@ namespace BelveNex.BPAServer.Execution
 
                 // Every case below needs the item's variable engine and the properties object, so
                 // nothing may run before both tasks finish.
-                Task.WaitAll(taskfirst, task);
+                Task.WaitAll(variableEngineTask, propertiesTask);
 
                 switch (WorkFlowItem.ConstructType)
                 {
