@@ -28,27 +28,27 @@ namespace BelveNex.BPAServer.Execution
             try
             {
                 // Parameters is a List<object> with a fixed layout: 0 item construct, 1 last
-                // inline-condition agent ID, 2 previous execution agent ID, 3 state before the
-                // run, 4 halt-at-all-breakpoints flag, 5 serialized variables, 6 retry instance
+                // inline-condition agent ID, 2 previous execution agent ID, 3 source workflow
+                // item instance ID, 4 resuming flag, 5 serialized variables, 6 retry instance
                 // ID. Every index is cast directly, so a shorter list or a value of the wrong type
                 // throws and is caught by the outer handler.
                 WorkFlowItemConstruct WorkFlowItem = (WorkFlowItemConstruct)((List<object>)Parameters)[0];
                 string LastInlineConditionAgentID = (string)((List<object>)Parameters)[1];
                 string PreviousExecutionAgentID = (string)((List<object>)Parameters)[2];
-                string BeforeRunState = (string)((List<object>)Parameters)[3];
-                bool HaltAtAllBreakpoints = (bool)((List<object>)Parameters)[4];
+                string SourceWorkflowItemInstanceID = (string)((List<object>)Parameters)[3];
+                bool Resuming = (bool)((List<object>)Parameters)[4];
                 string SerializedVariables = (string)((List<object>)Parameters)[5];
-                string RytryInstanceID = (string)((List<object>)Parameters)[6];
+                string RetryInstanceID = (string)((List<object>)Parameters)[6];
 
                 // This check happens after unpacking, so a stop requested while the item waited
                 // for its thread still prevents any instance from being created.
                 if (m_Status != WorkFlowItemExecutionStatus.Running) //if stopping or stopped, no more item will be processed.
                     return;
 
-                // Breakpoints are only consulted when the caller did not pass the halt-at-all
+                // Breakpoints are only consulted when the caller did not pass the resuming
                 // flag. With the flag set, the item runs straight through to the availability
                 // check.
-                if (!HaltAtAllBreakpoints)
+                if (!Resuming)
                 {
                     // Regular and stepping breakpoints for this workflow are copied into a local
                     // list under their own locks, so the matching loop below does not hold the
@@ -109,13 +109,13 @@ namespace BelveNex.BPAServer.Execution
                                     ProcessWorkflowItemInstanceCompletion(NewHaltedInstance.ID, HaltRunResult);
 
                                     // Only the first four parameters are stored for a halted item.
-                                    // The halt flag, serialized variables and retry ID are not
+                                    // The resuming flag, serialized variables and retry ID are not
                                     // kept with it.
                                     List<object> HaltedItemInfo = new List<object>();
                                     HaltedItemInfo.Add(WorkFlowItem);
                                     HaltedItemInfo.Add(LastInlineConditionAgentID);
                                     HaltedItemInfo.Add(PreviousExecutionAgentID);
-                                    HaltedItemInfo.Add(BeforeRunState);
+                                    HaltedItemInfo.Add(SourceWorkflowItemInstanceID);
 
                                     // The halted info is keyed by the new instance ID, which is
                                     // the key the halted item is later found by.
@@ -161,7 +161,7 @@ namespace BelveNex.BPAServer.Execution
                 // parallel tasks, and WaitAll below joins both before the switch runs. Any
                 // exception from either task surfaces as an AggregateException in the outer
                 // handler.
-                Task taskfirst = Task.Factory.StartNew(() =>
+                Task variableEngineTask = Task.Factory.StartNew(() =>
                 {
                     m_VariableEngineManager.CreateWorkflowItemVariableEngine(WorkFlowItem.ID, SerializedVariables);
                 }, TaskCreationOptions.PreferFairness);
@@ -169,7 +169,7 @@ namespace BelveNex.BPAServer.Execution
                 WorkflowItemPropertiesConstruct WorkflowItemProperties = null;
 
                 //Extracting the deserialized string
-                Task task = Task.Factory.StartNew(() =>
+                Task propertiesTask = Task.Factory.StartNew(() =>
                 {
                     // For a Condition the properties are never deserialized, so
                     // WorkflowItemProperties stays null for that branch; the Condition case does
@@ -191,7 +191,7 @@ namespace BelveNex.BPAServer.Execution
 
                 // Every case below needs the item's variable engine and the properties object, so
                 // nothing may run before both tasks finish.
-                Task.WaitAll(taskfirst, task);
+                Task.WaitAll(variableEngineTask, propertiesTask);
 
                 switch (WorkFlowItem.ConstructType)
                 {
@@ -698,15 +698,15 @@ namespace BelveNex.BPAServer.Execution
                             // ignored errors gathered so far, and when a group instance exists it
                             // is registered there with an Undefined result, so that group's
                             // outcome can be gathered per agent later.
-                            foreach (String ReadyAgentDistributionGroupID in tAgentIDsReady)
+                            foreach (String ReadyAgentID in tAgentIDsReady)
                             {
-                                RunningItemInstance = CreateRunningWorkflowItemInstance(WorkFlowItem, ReadyAgentDistributionGroupID, LastInlineConditionAgentID, PreviousExecutionAgentID);
+                                RunningItemInstance = CreateRunningWorkflowItemInstance(WorkFlowItem, ReadyAgentID, LastInlineConditionAgentID, PreviousExecutionAgentID);
                                 RunningItemInstance.TransactionID = m_TransactionID;
                                 RunningItemInstance.OnWorkflowItemInstanceStatusChanged += new RunningWorkFlowItemInstance.OnWorkflowItemInstanceStatusChangedEvent(RunningItemInstance_OnInstanceStatusChanged);
                                 RunningItemInstance.IgnoredErrors.AddRange(tTempRunningItemInstance.IgnoredErrors);
 
-                                if (!String.IsNullOrEmpty(RytryInstanceID))
-                                    RunningItemInstance.RetryInstanceID = RytryInstanceID;
+                                if (!String.IsNullOrEmpty(RetryInstanceID))
+                                    RunningItemInstance.RetryInstanceID = RetryInstanceID;
 
                                 if (tAgentDistributionGroupInstance != null)
                                 {
@@ -1292,8 +1292,8 @@ namespace BelveNex.BPAServer.Execution
                             // NewTriggerInstance, so errors added below appear in both.
                             RunningItemInstanceTrigger.IgnoredErrors = NewTriggerInstance.IgnoredErrors;
 
-                            if (!String.IsNullOrEmpty(RytryInstanceID))
-                                RunningItemInstanceTrigger.RetryInstanceID = RytryInstanceID;
+                            if (!String.IsNullOrEmpty(RetryInstanceID))
+                                RunningItemInstanceTrigger.RetryInstanceID = RetryInstanceID;
 
                             if (tAgentDistributionGroupInstanceTrigger != null)
                             {
@@ -1313,17 +1313,17 @@ namespace BelveNex.BPAServer.Execution
                                 int ErrorCount = 0;
                                 for (int i = 0; i < tAgentIDsTriggerReady.Count; i++)
                                 {
-                                    string ReadyAgentDistributionGroupID = tAgentIDsTriggerReady[i];
+                                    string ReadyAgentID = tAgentIDsTriggerReady[i];
 
                                     //if we are starting up the same trigger on multiple clients, we just need to register the first one.
                                     if (i > 0)
                                         RunningItemInstanceTrigger.RegisterInstance = false;
 
-                                    RunningItemInstanceTrigger.AgentID = ReadyAgentDistributionGroupID;
+                                    RunningItemInstanceTrigger.AgentID = ReadyAgentID;
 
                                     //this event called when a trigger started to execute
 
-                                    ConstructExecutionResult result = OnWorkflowItemInstanceStarted(this, RunningItemInstanceTrigger, ReadyAgentDistributionGroupID);
+                                    ConstructExecutionResult result = OnWorkflowItemInstanceStarted(this, RunningItemInstanceTrigger, ReadyAgentID);
 
                                     if (result == ConstructExecutionResult.Undefined)
                                     {
