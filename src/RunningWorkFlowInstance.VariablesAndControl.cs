@@ -713,9 +713,8 @@ namespace BelveNex.BPAServer.Execution
 					m_PausedWorkflowItems.Remove(WorkflowItemInstanceID);
 				}
 
-				// A paused entry is built by PauseWorkFlowItemInstance as [ID, instance]. So [0]
-				// here holds the item instance ID, not an agent ID, and the notification uses
-				// item.AgentID instead.
+				// A paused entry is built by PauseWorkFlowItemInstance as [ID, instance]; the
+				// notification uses item.AgentID.
 				string ItemInstanceID = (string)PausedWorkflowItem[0];
 				RunningWorkFlowItemInstance item = (RunningWorkFlowItemInstance)PausedWorkflowItem[1];
 
